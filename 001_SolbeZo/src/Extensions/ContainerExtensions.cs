@@ -1,0 +1,78 @@
+using SolbeZo.ViewModel;
+using SolbeZo.ViewModel.AST.Settings;
+using SolbeZo.ViewModel.MatrixMixer.Settings;
+using SolbeZo.View;
+using SolbeZo.View.AST.Settings;
+using SolbeZo.ViewModel.MatrixMixer;
+using SolbeZo.ViewModel.VideoWall;
+using SolbeZo.ViewModel.VideoWall.Settings;
+using SolbeZo.View.VideoWall;
+using SolbeZo.View.VideoWall.Settings;
+using SolbeZo.Data.VideoWall;
+using SolbeZo.Data.AST;
+using SolbeZo.View.MatrixMixer;
+using SolbeZo.ViewModel.VideoWall.Settings.Manage;
+using SolbeZo.ViewModel.AST.Settings.Manage;
+using Prism.Ioc;
+using Prism.Services;
+using Microsoft.Datasync.Client;
+using Microsoft.Datasync.Client.SQLiteStore;
+using Prism.Navigation;
+
+#nullable enable
+namespace SolbeZo.Extensions
+{
+     static partial class ContainerExtensions
+    {
+        /// <summary>
+        /// Maps each navigation key to a page and its view model. Prism resolves pages by these
+        /// string keys, so renaming a key breaks every navigation call that uses the old name.
+        /// </summary>
+        internal static void RegisterRoutes(this IContainerRegistry provider)
+        {
+        
+            provider.RegisterForNavigation<SplashPage, SplashViewModel>("Splash");
+            // Reuses the splash page under a second key with a different view model. Prism pairs
+            // each key with its own view model, so one page type can appear under several keys.
+            provider.RegisterForNavigation<SplashPage, WindowsFix>("WindowsFix");
+
+            provider.RegisterForNavigation<LoginPage, LoginViewModel>("Login");
+            provider.RegisterForNavigation<AvailableDevicesView, AvailableDevicesViewModel>("Devices");
+            provider.RegisterForNavigation<MainView>("Device");
+            provider.RegisterForNavigation<GenericDeviceSettingsPage, DeviceSettingsViewModel>("DeviceSettings");
+            provider.RegisterForNavigation<PinCodePage, EnterPinCodeViewModel>("EnterPincode");
+            provider.RegisterForNavigation<SelectModel, SelectModelViewModel>("SelectModel");
+            provider.RegisterForNavigation<ShortcutSettings, ShortcutSettingsViewModel>("Shortcuts");
+            
+            // The same AddPreset page is registered three times with different closed generic view
+            // models. The key picks which preset flavour the page is bound to.
+            provider.RegisterForNavigation<AddPreset, ViewModel.MatrixMixer.PresetViewModel<PresetDestinationViewModel, Data.RoutingPreset>>("MatrixPreset");
+            // The generic arguments must match the data tables registered in InstallCore for the
+            // AST tables, or resolution fails when the page is opened.
+            provider.RegisterForNavigation<AddPreset, ViewModel.VideoWall.PresetViewModel<PresetDestinationViewModel, Data.AST.Preset, SimpleVideowallViewModel<Data.AST.Videowall, NodeVideowallParameters>, Data.AST.Videowall, NodeVideowallParameters, NodePresetPair, VideowallPresetPair>>("AstPreset");
+            provider.RegisterForNavigation<AddPreset, ViewModel.VideoWall.PresetViewModel<PresetDestinationViewModel, VwRoutingPreset, SimpleVideowallViewModel<VwGroups, VwParameters>, VwGroups, VwParameters, VwConnectorPresetPair, VwGroupPresetPair>>("VwPreset");
+            provider.RegisterForNavigation<AddDisplayView, AddOrEditDisplayViewModel>("AddDisplay");
+            
+            provider.RegisterForNavigation<NodesSettingsPage, NodeSettingsViewModel>("AstNodesSettings");
+            provider.RegisterForNavigation<NodeSettingsPopup, ViewModel.AST.Settings.NodeSettingsPopupViewModel>("AstNodePopupSettings");
+            provider.RegisterForNavigation<GroupSettingsPage, GroupSettingsPageViewModel>("AstGroupSettings");
+            provider.RegisterForNavigation<EditVideowallPopup, AstEditVideowallPopupViewModel>("AstVideowallNodeSettings");
+            provider.RegisterForNavigation<GroupsSettingsPage, ViewModel.AST.Settings.GroupsSettingsViewModel>("AstVideowallSettings");
+            provider.RegisterForNavigation<EditVideowallEndpointView, EditVideowallEndpointViewModel>("AstVideowallEndpointSettings");
+
+            provider.RegisterForNavigation<ConnectionSettingsPage, ViewModel.MatrixMixer.Settings.ConnectionSettingsViewModel>("MatrixConnectionSettings");
+            // EditConnectorsView serves both matrix and video wall connector editing. Only the
+            // view model differs between the two keys.
+            provider.RegisterForNavigation<EditConnectorsView, ViewModel.MatrixMixer.Settings.Connectors>("MatrixConnectorsSettings");
+
+            provider.RegisterForNavigation<VideoWallSettings, ViewModel.VideoWall.Settings.Connection>("VwConnection");
+            provider.RegisterForNavigation<EditConnectorsView, ViewModel.VideoWall.Settings.Connectors>("VwConnectorsSettings");
+            // GroupsSettingsPage is also shared with the AST videowall settings key, with a
+            // different view model.
+            provider.RegisterForNavigation<GroupsSettingsPage, GroupsViewModel>("VideowallSettings");
+            provider.RegisterForNavigation<EditVideoWallPopup, VwEditVideowallPopupViewModel>("EditVideowallModal");
+            provider.RegisterForNavigation<DisplaysSettingsView, DisplaysSettingsViewModel>("Displays");
+            provider.RegisterForNavigation<ColorPickerView, ColorPickerViewModel>("ColorPicker");
+        }
+    }
+}

@@ -1,0 +1,73 @@
+using System;
+using System.Linq;
+using SolbeZo.Abstractions;
+using CommunityToolkit.Mvvm.ComponentModel;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Xaml;
+using Prism.Navigation;
+
+namespace SolbeZo.View;
+
+[XamlCompilation(XamlCompilationOptions.Compile),ObservableObject]
+public partial class RoutingView : ContentPage, IDestructible
+{
+    public RoutingView()
+    {
+        InitializeComponent();
+        routingList.SizeChanged += RoutingList_SizeChanged;
+    }
+
+    [ObservableProperty]
+    double _minimumSourceWidth = 100;
+
+
+
+    protected override void OnBindingContextChanged()
+    {
+        base.OnBindingContextChanged();
+        if (ViewModel is not null)
+        {
+            ViewModel.PropertyChanged += ViewModel_PropertyChanged;
+        }
+    }
+
+    void ViewModel_PropertyChanged(object sender,System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        // Only a change of Sources alters the count; the width tracks the list through
+        // SizeChanged.
+        if (e.PropertyName == "Sources")
+        {
+            MinimumSourceWidth = GetMinimumSourceWidth();
+        }
+    }
+
+    void RoutingList_SizeChanged(object sender,EventArgs e)
+    {
+        MinimumSourceWidth = GetMinimumSourceWidth();
+    }
+
+    public IMainViewModel? ViewModel => BindingContext as IMainViewModel;
+
+    public double GetMinimumSourceWidth()
+    {
+        // A null view model yields -1, so a missing model and an empty source list both fall back
+        // to 100.
+        var sourceCount = ViewModel?.Sources.Value.Count() ?? -1;
+        if (sourceCount <= 0)
+        {
+            return 100;
+        }
+        // Reserves 80 units of the list width and splits the rest evenly; a 480-wide list with 4
+        // sources gives (480 - 80) / 4 = 100. Before layout the width can be negative, so the
+        // result can be too.
+        return (routingList.Width - 80) / sourceCount;
+    }
+
+    public void Destroy()
+    {
+        if (ViewModel is not null)
+        {
+            ViewModel.PropertyChanged -= ViewModel_PropertyChanged;
+        }
+    }
+}

@@ -1,0 +1,221 @@
+using SolbeZo.Abstractions;
+using SolbeZo.Extensions;
+using SolbeZo.Shared;
+using CommunityToolkit.Diagnostics;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.Logging;
+using Microsoft.Maui.Dispatching;
+using Prism.Ioc;
+using Prism.Navigation;
+using System.ComponentModel;
+
+namespace SolbeZo.ViewModel.VideoWall;
+
+internal sealed partial class PresetViewModel<TPresetDestination, TData, TVwDest, TVwData, TVwParams, TDestPairs, TVwPairs> : BasePresetViewModel<TData>, IElementEditor, IEquatable<PresetViewModel<TPresetDestination, TData, TVwDest, TVwData, TVwParams, TDestPairs, TVwPairs>>
+    where TData : IGenericVwPresetData
+    where TPresetDestination : IPresetDestination, IEquatable<TPresetDestination>
+    where TVwDest : IVwDestination<TVwData, TVwParams>
+    where TVwData : IVwGroup
+    where TVwParams : IVideoWallDestinationParameters
+    where TDestPairs : IPresetPairById, ITableData, new()
+    where TVwPairs : IPresetPairById, ITableData, new()
+{
+    private readonly ICloudTable<TData> configProvider;
+    private readonly ICloudTable<TVwPairs> _videowallPairs;
+    private readonly ICloudTable<TDestPairs> _destPairs;
+    private readonly IContainerProvider _container;
+    private string _pageRoute;
+    private TData? _model;
+
+    [ObservableProperty]
+    private bool isEdit;
+
+    [ObservableProperty]
+    private Lazy<TrulyObservableCollection<ISource>> sources;
+
+    public PresetViewModel(
+          IConfigProvider          cp
+        , IDispatcherProvider      dispatcherProvider
+        , IContainerProvider       container
+        , ILogger<BasePresetViewModel<TData>> logger)
+        : base(dispatcherProvider)
+    {
+        Guard.IsNotNull(cp);
+        Guard.IsNotNull(logger);
+
+        configProvider      = cp.GetTable<TData>();
+        _videowallPairs     = cp.GetTable<TVwPairs>();
+        _destPairs          = cp.GetTable<TDestPairs>();
+        _container          = container;
+
+        // Subscribed once per instance; the handler enforces the wall/screen exclusivity as rows
+        // are toggled.
+        Destinations.ItemPropertyChanged += Destinations_ItemPropertyChanged;
+        Logger = logger;
+    }
+
+    /// <inheritdoc/>
+    public override Task InitializeAsync(INavigationParameters parameters)
+    {
+        // Sources, destinations, edit flag and route come from the navigation parameters and must
+        // all be present before the model is applied.
+        Sources = parameters.GetSources();
+        GetDestinations  = parameters.GetDestinations();
+        IsEdit      = parameters.GetEditFlag();
+        _pageRoute  = parameters.GetPageRoute();
+
+        UpdateFromModel(parameters.GetModel<TData>());
+
+        return Task.CompletedTask;
+    }
+
+    /// <inheritdoc/>
+    public override TData? Model => _model;
+
+
+    protected override ILogger Logger { get; }
+
+    [RelayCommand]
+    public async Task Cancel()
+    {
+        await Navigation.ReturnToParent(_model);
+    }
+
+    [RelayCommand]
+    public async Task Save(CancellationToken cts = default)
+    {
+        // Both pair tables are read in full on every save.
+        var vwPairs = await getVideowallPairs();
+        var destPairs = await getPresetPairs();
+
+        // Plain screens are split from walls so Returns and For can be built from the two groups
+        // separately; only entries with a current source end up in either list.
+        var firstOff = Destinations.Where(x => x.Destination is not TVwDest);
+        var firstOn = firstOff.Where(x => x.Destination.CurrentSource is not null);
+
+        var second = Destinations.Where(x => x.Destination is TVwDest);
+        var secOn = second.Where(x => x.Destination.CurrentSource is not null);
+
+        var selectNot =   firstOff
+                        .Concat(secOn)
+                        .Where(x => x.Destination.CurrentSource is not null)
+                        .Select(x => x.Destination);
+
+        // Returns takes every screen and wall that has a current source.
+        _model.Returns = selectNot.ToList();
+
+        var selected = firstOn.Concat(second
+                        .Where(x => x.Destination.CurrentSource != null));
+
+        // For takes the same entries with the screens listed first, then the walls.
+        _model.For = selected.Select(x => x.Destination).ToList();
+
+
+        await Navigation.ReturnToParent(_model);
+    }
+
+    private ValueTask<TVwPairs[]> getVideowallPairs()
+    {
+        return _videowallPairs.GetItems(_ => true).ToArrayAsync();
+    }
+
+    private ValueTask<TDestPairs[]> getPresetPairs()
+    {
+        return _destPairs.GetItems(_ => true).ToArrayAsync();
+    }
+
+    public override void UpdateFromModel(TData presetData)
+    {
+        void update()
+        {
+            _model = presetData;
+            Name = presetData.Name;
+
+            // Clearing first keeps repeated updates from duplicating rows.
+            Destinations.Clear();
+
+            // The bool passed to each preset destination marks it as initially on: a wall only
+            // when it is in video-wall mode and has a source, a plain screen whenever it has a
+            // source.
+            var resolved = GetDestinations.Value.Select(x => _container.Resolve<TPresetDestination>(
+                  (typeof(IDestination), x)
+                , (typeof(ISource), x.CurrentSource)
+                , (typeof(bool), x is TVwDest dest ? dest.InVideoWallMode && x.CurrentSource is not null : x.CurrentSource is not null)
+                ));
+
+            foreach (var item in resolved)
+            {
+                Destinations.Add(item);
+            }
+
+            NotifyChanges();
+        }
+
+        // Destinations is bound to the UI, so clearing and refilling it is posted to the main
+        // thread; the model and Name are therefore set later than this call returns.
+        _dispatcherProvider.BeginInvokeOnMainThreadSafely(() =>
+        {
+            update();
+        }, this);
+    }
+
+    private void Destinations_ItemPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(PresetDestinationViewModel.Enabled))
+        {
+            // Sender is assumed to be a PresetDestinationViewModel; any other item type raising an
+            // Enabled change would fail on the next line.
+            var n = sender as PresetDestinationViewModel;
+            var destination = n.Destination;
+
+            // Enabling a wall switches off its member screens and any other wall sharing a member
+            // screen, so a screen never stays on under two owners. Disabling anything changes
+            // nothing else.
+            if (destination is TVwDest vw)
+            {
+                if (n.Enabled)
+                {
+                    foreach (var d in Destinations.Where(x => vw.DestinationParameters.Any(y => y.DestinationId == x.Model.Id)))
+                    {
+                        d.Enabled = false;
+                    }
+
+                    // Two walls overlap when any of their DestinationId values match; the wall
+                    // being enabled is excluded by its own Id so it is not switched back off.
+                    foreach (var d in Destinations.Where(x => x.Model.Id != vw.Id && x.Model is TVwDest dest && dest.DestinationParameters.Any(node => vw.DestinationParameters.Any(currentNode => currentNode.DestinationId == node.DestinationId))))
+                    {
+                        d.Enabled = false;
+                    }
+                }
+            }
+            else
+            {
+                if (n.Destination is { } node)
+                {
+                    if (n.Enabled)
+                    {
+                        // Enabling a single screen switches off every wall that lists that screen
+                        // among its DestinationParameters.
+                        foreach (var d in Destinations.Where(x => x.Model is TVwDest dest && dest.DestinationParameters.Any(y => y.DestinationId == node.Id)))
+                        {
+                            d.Enabled = false;
+                        }
+                    }
+                }
+            }
+        }
+    }
+
+    public bool Equals(PresetViewModel<TPresetDestination, TData, TVwDest, TVwData, TVwParams, TDestPairs, TVwPairs>? other)
+    {
+        return base.Equals((IPresetViewModel)other);
+    }
+
+    public override void OnNavigatedFrom(INavigationParameters parameters)
+    {
+        base.OnNavigatedFrom(parameters);
+        // The stored route is handed back so the page navigated to can tell where it came from.
+        parameters.AddLastRoute(_pageRoute);
+    }
+}

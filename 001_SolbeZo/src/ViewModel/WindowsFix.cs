@@ -1,0 +1,20 @@
+using SolbeZo.Extensions;
+
+namespace SolbeZo.ViewModel;
+
+class WindowsFix : ViewModelBase
+{
+    /// <summary>
+    /// Starts navigation without awaiting, so OnAppearing returns at once.
+    /// </summary>
+    public override void OnAppearing() =>
+        SolbeZo.Extensions.TaskExtension.FireAndForgetSafeAsync(ResolveNextPage(), this);
+
+    internal async Task ResolveNextPage()
+    {
+        // Removes this page from the stack and moves on to Devices.
+        await Navigate("__RemovePage/Devices").ConfigureAwait(false);
+    }
+
+    public override string Id => nameof(WindowsFix);
+}

@@ -1,0 +1,7 @@
+namespace SolbeZo.Abstractions
+{
+    internal interface IPage<TViewModel> where TViewModel : IViewModelBase
+    {
+        TViewModel Model { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace SolbeZo.Abstractions
+{
+    public interface IRestart
+    {
+        Task Restart();
+    }
+}

@@ -1,0 +1,11 @@
+using System.ComponentModel;
+
+namespace SolbeZo.Abstractions
+{
+    public interface IServiceBase : INotifyPropertyChanged
+    {
+        public event ServiceInitialized ServiceInitialized;
+    }
+
+    public delegate void ServiceInitialized();
+}

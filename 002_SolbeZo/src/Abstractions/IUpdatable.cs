@@ -1,0 +1,7 @@
+namespace SolbeZo.Abstractions
+{
+    public interface IUpdatable<T>
+    {
+        void UpdateFromModel(T model);
+    }
+}

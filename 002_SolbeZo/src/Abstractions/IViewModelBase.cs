@@ -1,0 +1,7 @@
+namespace SolbeZo.Abstractions
+{
+    public interface IViewModelBase<T> : IViewModelBase
+    {
+        T Model { get; }
+    }
+}

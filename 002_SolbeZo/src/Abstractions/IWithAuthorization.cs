@@ -1,0 +1,7 @@
+namespace SolbeZo.Abstractions
+{
+    public interface IWithAuthorization
+    {
+        public bool Authorized { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace SolbeZo.Abstractions
+{
+    public interface IWithBusy
+    {
+        public bool IsBusy { get; set; }
+    }
+}

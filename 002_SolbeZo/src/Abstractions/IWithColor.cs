@@ -1,0 +1,7 @@
+namespace SolbeZo.Abstractions
+{
+    public interface IWithColor
+    {
+        public string ButtonColor { get; set; }
+    }
+}

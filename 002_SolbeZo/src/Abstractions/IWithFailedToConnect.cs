@@ -1,0 +1,9 @@
+using SolbeZo.Devices;
+
+namespace SolbeZo.Abstractions
+{
+    internal interface IWithFailedToConnect
+    {
+        event FailedToConnect FailedToConnect;
+    }
+}

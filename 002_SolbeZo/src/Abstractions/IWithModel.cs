@@ -1,0 +1,9 @@
+using System;
+
+namespace SolbeZo.Abstractions
+{
+    public interface IWithModel<TModel> where TModel : Enum
+    {
+        TModel DeviceModel { get; }
+    }
+}

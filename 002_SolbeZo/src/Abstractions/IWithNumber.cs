@@ -1,0 +1,7 @@
+namespace SolbeZo.Abstractions
+{
+    public interface IWithNumber
+    {
+        public int Number { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace SolbeZo.Abstractions
+{
+    internal interface IWithReboot
+    {
+        Task Reboot();
+    }
+}

@@ -1,0 +1,7 @@
+namespace SolbeZo.Abstractions
+{
+    public interface IWithSerialNumber
+    {
+        string SerialNumber { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace SolbeZo.Abstractions
+{
+    public interface IWithShortcut
+    {
+        int ShortcutId { get; set; }
+    }
+}

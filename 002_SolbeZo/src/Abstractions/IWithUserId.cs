@@ -1,0 +1,7 @@
+namespace SolbeZo.Abstractions
+{
+    public interface IWithUserId
+    {
+        public string UserId { get; }
+    }
+}

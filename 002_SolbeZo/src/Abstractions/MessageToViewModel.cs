@@ -1,0 +1,4 @@
+namespace SolbeZo.Abstractions
+{
+    public delegate void MessageToViewModel(string message);
+}

@@ -1,0 +1,7 @@
+namespace SolbeZo.Services;
+
+interface IMulticastLock
+{
+    void Lock();
+    void Unlock();
+}

@@ -1,0 +1,6 @@
+namespace SolbeZo.Services;
+
+public interface IOnlineResolver
+{
+    bool IsOnline{ get; }
+}

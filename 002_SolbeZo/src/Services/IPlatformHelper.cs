@@ -1,0 +1,7 @@
+namespace SolbeZo.Services;
+
+
+public interface IPlatformHelper
+{
+    string DirPwd{ get; }
+}
