@@ -27,5 +27,6 @@ public enum ConnectionResult
     /// <summary>
     /// The attempt was cancelled before it finished.
     /// </summary>
-    Canceled
+    Canceled,
+    Success = Online
 }

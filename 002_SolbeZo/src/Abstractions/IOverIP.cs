@@ -5,6 +5,10 @@ using System.Threading.Tasks;
 
 namespace SolbeZo.Abstractions
 {
+    internal interface IOverIP<TGroupData, TNodeData>
+    {
+    }
+
     internal interface IOverIP<TGroupData, TNodeData, TNode, TVwDeviceGroup, TVwDestParam, TPreset> : IOverIP<TGroupData, TNodeData>
         where TGroupData : IAlbetixGroupDevice<eDeviceModels, TNodeData>
         where TNodeData : INodeData, IAlbetixDevice<eDeviceModels>, new()

@@ -1,5 +1,9 @@
 namespace SolbeZo.Abstractions
 {
+    internal interface IPresetPair
+    {
+    }
+
     /// <summary>
     /// Pairs a source with a destination by their ids; a null SourceId leaves the destination
     /// without a source.

@@ -1,5 +1,11 @@
+using System.ComponentModel;
+
 namespace SolbeZo.Abstractions
 {
+    public interface IViewModelBase : INotifyPropertyChanged
+    {
+    }
+
     public interface IViewModelBase<T> : IViewModelBase
     {
         T Model { get; }

@@ -3,6 +3,10 @@ using System;
 
 namespace SolbeZo.Abstractions
 {
+    internal interface IVwGroup : IConnectorBase, ITableData, IWithGroupIdSetter
+    {
+    }
+
     internal interface IVwGroupCascade : IVwGroup
     {
         public int Mode { get; set; }

@@ -77,7 +77,7 @@ public static class EnumExtensions
     /// <param name="enumType">The type of enumeration to inspect. Must be a valid enum type.</param>
     /// <returns>An enumerable sequence of tuples, where each tuple contains the API version as a string and the corresponding
     /// enumeration value.</returns>
-    public static IEnumerable<(string version, object value)> GetEnumVersionMapping(Type enumType)
+    public static IEnumerable<(string version, object value)> GetEnumVersionMapping(this Type enumType)
            => enumType.GetEnumNames().Select((x) => (Version: enumType.GetMember(x).Single().GetCustomAttribute<ApiVersionAttribute>()?.Version ?? "1.0", value: Enum.Parse(enumType, x))).GroupBy(x => x.Version).Select(x => x.Max());
     /// <summary>
     /// Gets the display name associated with the specified enum value, or returns its string representation if no

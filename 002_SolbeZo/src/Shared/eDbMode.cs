@@ -9,5 +9,8 @@ public enum eDbMode : short
 {
     Unknown = 0,
     Offline = 1,
-    Online = 2
+    Online = 2,
+    Unloaded = Unknown,
+    Unsynced = Offline,
+    LocalOnly = Offline
 }

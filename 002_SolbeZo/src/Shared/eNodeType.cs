@@ -9,4 +9,12 @@ public enum eNodeType
     Unknown = 0,
     In = 1,
     Out = 2,
+    None = Unknown,
+    Input = In,
+    Source = In,
+    Tx = In,
+    Output = Out,
+    Destination = Out,
+    Rx = Out,
+    receiver = Out,
 }

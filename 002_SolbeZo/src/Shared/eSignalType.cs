@@ -15,5 +15,17 @@ public enum eSignalType
     IR = 5,
     Serial = 6,
     GPIO = 7,
-    CEC = 8
+    CEC = 8,
+    Undefined = Unknown,
+    Audio = A,
+    Video = V,
+    AudioVideo = AV,
+    Audio_Video = AV,
+    Audio_and_Video = AV,
+    All = AV,
+    SerialControl = Serial,
+    [Obsolete]
+    Control = 9,
+    Com = 10,
+    Ps2 = 11
 }

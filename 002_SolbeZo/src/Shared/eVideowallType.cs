@@ -7,4 +7,5 @@ public enum eVideowallType
 {
     Rectang = 0,
     Mozaic = 1,
+    None = 2,
 }

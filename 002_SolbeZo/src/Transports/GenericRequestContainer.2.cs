@@ -20,5 +20,15 @@ public enum eRequestType
     Edge = 9,
     Mode = 10,
     Sync = 11,
-    Auth = 12
+    Auth = 12,
+    Output_write = Route,
+    Routing = Route,
+    SingleRoute = Route,
+    Power = Standby,
+    Composite = 13,
+    ReceiveOnly = 14,
+    SendAndReceive = 15,
+    Online = 16,
+    Response = 17,
+    Command = 18
 }
