@@ -35,5 +35,5 @@ internal static class DataExtensions
         ICloudTable<InputOutputPair> ioPairs) =>
         preset.GetEnabledPairs(ioPairs)
             .GroupBy(x => x.Input)
-            .SelectAwait(async x => (x.Key, await x.Select(y => y.Output).ToArrayAsync()));
+            .Select(x => (x.Key, x.Select(y => y.Output).ToArray()));
 }

@@ -10,7 +10,6 @@ using Microsoft.IdentityModel.JsonWebTokens;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using SolbeZo.Shared.Abstractions;
 
 namespace SolbeZo.Services
 {
@@ -28,9 +27,9 @@ namespace SolbeZo.Services
         public event UserWentOut UserWentOut;
         private const string CacheKey = "userId";
         private const string easyAuthMeEndpoint = "/.auth/me";
-        private const string easyAuthMeHost = Constants.Constants.EasyAuthUrl + easyAuthMeEndpoint;
+        private static string easyAuthMeHost => Constants.Constants.EasyAuthUrl + easyAuthMeEndpoint;
         private const string easyAuthEndpoint = "/.auth/login/aad";
-        private const string easyAuthHost = Constants.Constants.EasyAuthUrl + easyAuthEndpoint;
+        private static string easyAuthHost => Constants.Constants.EasyAuthUrl + easyAuthEndpoint;
 
         public async Task<IAccount> GetAccount()
         {

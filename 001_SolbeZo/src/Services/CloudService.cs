@@ -4,10 +4,8 @@ using System.Net.Http.Json;
 using APES.UI.XF;
 
 using SolbeZo.Abstractions;
-using SolbeZo.ApiItems;
 using SolbeZo.Constants;
 using SolbeZo.Data;
-using SolbeZo.Dynamic;
 using SolbeZo.Extensions;
 using SolbeZo.Shared;
 
@@ -192,6 +190,11 @@ internal partial class CloudService : ObservableObject, IConfigProvider, IErrorH
     }
 
     public eDbMode DbMode { get; private set; }
+
+    /// <summary>
+    /// The user's database is open and synced with the backend.
+    /// </summary>
+    internal bool Online => DbMode == eDbMode.Online;
 
     /// <summary>
     /// A token for a different user than the one whose database is open forces a logout instead of

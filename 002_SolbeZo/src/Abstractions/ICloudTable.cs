@@ -15,7 +15,7 @@ namespace SolbeZo.Abstractions
         /// With pushTables false, the sync is only asked to pull; the flag asks it to push local
         /// tables as well.
         /// </summary>
-        Task Sync(CancellationToken cts, bool pushTables = false);
+        Task Sync(CancellationToken cts = default, bool pushTables = false);
     }
 
     /// <summary>

@@ -7,6 +7,6 @@ namespace SolbeZo.Abstractions
         /// <summary>
         /// Caps parallel connections per host; handlers are chained in the order they are given.
         /// </summary>
-        HttpClient Build(int maxConnectionsPerHost, params DelegatingHandler[] handlers);
+        HttpClient Build(int maxConnectionsPerHost = int.MaxValue, params DelegatingHandler[] handlers);
     }
 }

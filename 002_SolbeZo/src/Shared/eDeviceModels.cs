@@ -82,7 +82,8 @@ public enum eDeviceModels
     [Display(Name = "BL-PRO-MIX-72x72")]
     [ApiVersion(Version = "2.0")]
     [DeviceType(eDeviceType.MatrixMixer, "BL-PRO-MIX-72-72", 72, 72, "192.168.0.80", 4000, false, "", "")]
-    BLPROMIX7272 = 18
+    BLPROMIX7272 = 18,
+    AstGroupDevice = AST
 }
 
 
