@@ -83,7 +83,16 @@ public enum eDeviceModels
     [ApiVersion(Version = "2.0")]
     [DeviceType(eDeviceType.MatrixMixer, "BL-PRO-MIX-72-72", 72, 72, "192.168.0.80", 4000, false, "", "")]
     BLPROMIX7272 = 18,
-    AstGroupDevice = AST
+    AstGroupDevice = AST,
+    DntAst = AST,
+    Group = AST,
+    None = Unknown,
+    eVw = BL4X4VW224K,
+    ChromeCascader2x2 = BL4X4VW224K,
+    QscTSeriesVideowall = BL4X4VW224K,
+    eVw3x3 = BL9X9VW334K,
+    ChromeCascader3x3 = BL9X9VW334K,
+    QscTSeriesWallDisplay = BL9X9VW334K
 }
 
 
