@@ -1,0 +1,24 @@
+using System.Runtime.CompilerServices;
+using SolbeZo.Platform;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SolbeZo.Tests;
+
+/// <summary>
+/// What the platform gives a running app: the UI dispatcher, installed once for every test.
+/// </summary>
+internal static class TestSupport
+{
+    public static StandInDispatcher Ui { get; private set; }
+
+    [ModuleInitializer]
+    internal static void Init() => Ui = StandInDispatcher.Install();
+
+    /// <summary>
+    /// Runs UI work on the dispatcher's thread, as the platform runs page events.
+    /// </summary>
+    public static Task<T> OnUi<T>(Func<Task<T>> work) => Ui.DispatchAsync(work);
+
+    public static Task OnUi(Func<Task> work) => Ui.DispatchAsync(work);
+}
