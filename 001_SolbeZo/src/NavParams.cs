@@ -39,6 +39,6 @@ namespace SolbeZo
         /// of the keys above.
         /// </summary>
         public static (string, bool) UseModalInstance = new("useModalNavigation", true);
-        public static (string, bool) IsEditInstance = new(IsEdit, true);
+        public static (string key, bool value) IsEditInstance = new(IsEdit, true);
     }
 }

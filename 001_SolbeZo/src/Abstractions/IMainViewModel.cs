@@ -24,3 +24,14 @@ public interface IMainViewModel: IViewModelBase, IWithId, IErrorHandler, IWithNa
     IAsyncRelayCommand OpenSettingsCommand { get; }
 
 }
+
+/// <summary>
+/// A device's view model over its running device TDevice, built from the stored TData.
+/// </summary>
+public interface IMainViewModel<TData, TDevice> : IMainViewModel, IAlbetixDeviceViewModel<TData, TDevice>
+{
+}
+
+public interface IAlbetixDeviceViewModel<TData, TDevice> : IViewModelBase<TDevice>, IUpdatable<TDevice>
+{
+}

@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 
 namespace SolbeZo.Data;
 
-public class Connector : TableData, IConnector, IWithEnable, IEquatable<Connector>
+public class Connector : TableData, IConnector, IWithEnable, IWithNameSetter, IWithEnableSetter, IEquatable<Connector>
 {
     // 0-1 value to use in a color object //
     [JsonProperty( PropertyName = "buttonColorR" )]

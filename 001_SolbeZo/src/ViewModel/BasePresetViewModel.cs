@@ -21,6 +21,8 @@ abstract partial class BasePresetViewModel<TData> : UpdatableViewModelBase<TData
 
 	public TrulyObservableCollection<IPresetDestination> Destinations { get; } = [];
 
+	public override string Id => Model?.Id ?? string.Empty;
+
 	public BasePresetViewModel(IDispatcherProvider dispatcherProvider)
 	{
 		Guard.IsNotNull(dispatcherProvider);
@@ -53,6 +55,13 @@ partial class BasicPresetViewModel<TData> : BasePresetViewModel<TData>, IEquatab
 
 	public override TData Model => _model;
 	private TData _model;
+
+	public override void UpdateFromModel(TData model)
+	{
+		_model = model;
+		Name = model.Name;
+		OnPropertyChanged(nameof(Model));
+	}
 
 	public bool Equals(BasicPresetViewModel<TData>? other)
 	{

@@ -4,7 +4,6 @@ using CommunityToolkit.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SolbeZo.Abstractions;
-using SolbeZo.Exceptions;
 using SolbeZo.Shared;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -16,7 +15,7 @@ namespace SolbeZo.ViewModel;
 /// <summary>
 /// Represents a Radio Button part of a VideoWall.Destination
 /// </summary>
-internal partial class DestinationConnectorViewModel<TConnector> : BaseConnectorViewModel<TConnector>, IVwDesinationPart
+internal partial class DestinationConnectorViewModel<TConnector> : BaseConnectorViewModel<TConnector>, IVwDesinationPart, IEquatable<DestinationConnectorViewModel<TConnector>>
 	where TConnector : class, IConnectorBase
 {
 	[return: NotNull]

@@ -118,11 +118,11 @@ namespace SolbeZo.ViewModel
                                 var removedDevice = (TDeviceImpl)item;
                                 // Every entry is cast to the device view model interface of this
                                 // kind. If Devices also holds screens of another kind, that cast
-                                // can fail, so matching by IpId assumes the entries checked before
+                                // can fail, so matching by Id assumes the entries checked before
                                 // a match share the type.
                                 var devToRemove = Devices.FirstOrDefault(
                                     dev => ((IAlbetixDeviceViewModel<TDeviceData, TDeviceImpl>)dev)
-                                                .Model.IpId == removedDevice.IpId);
+                                                .Model.Id == removedDevice.Id);
 
                                 if (devToRemove != null)
                                 {
@@ -132,9 +132,9 @@ namespace SolbeZo.ViewModel
                         }
                         break;
                     
-                    // Replace and Move are both handled as upserts keyed by IpId: an unknown
+                    // Replace and Move are both handled as upserts keyed by Id: an unknown
                     // device gets a new screen, and a known one is refreshed in place. OldItems
-                    // are not looked at, so a replaced device whose IpId changed keeps its old
+                    // are not looked at, so a replaced device whose Id changed keeps its old
                     // screen.
                     case NotifyCollectionChangedAction.Replace:
                     case NotifyCollectionChangedAction.Move:
@@ -143,8 +143,8 @@ namespace SolbeZo.ViewModel
                             foreach (var device in e.NewItems.Cast<TDeviceImpl>())
                             {
                                 var dev = Devices.FirstOrDefault(
-                                    dev => ((IAlbetixDeviceViewModel<TDeviceData, TDeviceImpl>)dev).Model.IpId ==
-                                           device.IpId);
+                                    dev => ((IAlbetixDeviceViewModel<TDeviceData, TDeviceImpl>)dev).Model.Id ==
+                                           device.Id);
 
                                 if (dev == null)
                                 {

@@ -119,7 +119,7 @@ namespace SolbeZo.ViewModel
                 case nameof(IGenericDevice<eDeviceModels, TData>.Name):
                     OnPropertyChanged(nameof(Name));
                     break;
-                case nameof(IGenericDevice<eDeviceModels, TData>.State):
+                case nameof(IWithStandby.State):
                     OnPropertyChanged(nameof(PowerState));
                     break;
             }
@@ -151,6 +151,31 @@ namespace SolbeZo.ViewModel
         #endregion Displays
 
         #region Shared Properties
+
+        public override string Id => Model?.Id;
+
+        public eDeviceModels DeviceModel => Model?.Model ?? eDeviceModels.Unknown;
+
+        public bool Enabled => Model?.Enabled ?? false;
+
+        [RelayCommand]
+        public Task Enable(CancellationToken ct = default) => Model.Enable(ct);
+
+        [RelayCommand]
+        public Task Disable() => Model.Disable();
+
+        /// <summary>
+        /// Follows the new device's changes instead of the old one's.
+        /// </summary>
+        public override void UpdateFromModel(TDeviceClass model)
+        {
+            Guard.IsNotNull(model);
+            if (_model is not null)
+                _model.PropertyChanged -= Model_PropertyChanged;
+            _model = model;
+            _model.PropertyChanged += Model_PropertyChanged;
+            OnPropertyChanged(string.Empty);
+        }
 
         public string Name => Model?.Name ?? string.Empty;
 

@@ -1,7 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using SolbeZo.Abstractions;
-using SolbeZo.ViewModel.Routes;
-using SolbeZo.ViewModel.Routing;
 using CommunityToolkit.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -73,7 +71,7 @@ abstract partial class VideoWallSettingsViewModelBase<TParent, TData> : ViewMode
     /// Only destinations that are video walls are mirrored, re-sorted on every update.
     /// </summary>
     private void _updateNodes()
-        => Videowalls.UpdateCollection(Model.Destinations.Value.OfType<IVwDestination>(), alwaysSort: true);
+        => Videowalls.UpdateCollection(Model.Destinations.Value.OfType<IVwDestination>());
 
     [RelayCommand]
     internal async Task VideowallSettingsNext()
@@ -105,7 +103,7 @@ abstract partial class VideoWallSettingsViewModelBase<TParent, TData> : ViewMode
         {
             Id = Guid.NewGuid().ToString(),
             GroupId = Id,
-            ButtonColor = UIConstants.DefaultButtonColor,
+            ButtonColor = Constants.ColorsBase.Default,
         };
         return openVwEditPopup(model, false);
     }

@@ -16,7 +16,7 @@ public abstract class ViewModelBase<T> : ViewModelBase, IViewModelBase<T>
     public abstract T Model { get; }
 }
 
-public abstract partial class ViewModelBase : ObservableObject, IViewModelBase, IInitializeAsync, INavigatedAware, IPageLifecycleAware, IDestructible
+public abstract partial class ViewModelBase : ObservableObject, IViewModelBase, IErrorHandler, IInitializeAsync, INavigatedAware, IPageLifecycleAware, IDestructible
 {
     public abstract string Id { get; }
 

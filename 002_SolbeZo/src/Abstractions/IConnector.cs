@@ -5,5 +5,9 @@ namespace SolbeZo.Abstractions
     /// </summary>
     public interface IConnector : IConnectorBase, IWithNodeType
     {
+        /// <summary>
+        /// The connectors of these devices all carry video.
+        /// </summary>
+        bool CanRouteVideo => true;
     }
 }

@@ -1,6 +1,6 @@
 namespace SolbeZo.Abstractions
 {
-    public interface IConnectorViewModel : IViewModelBase, IConnectorBase
+    public interface IConnectorViewModel : IViewModelBase, IConnectorBase, IWithOnline
     {
     }
 

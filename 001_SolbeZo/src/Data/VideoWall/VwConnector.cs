@@ -6,7 +6,7 @@ namespace SolbeZo.Data.VideoWall
     /// <summary>
     /// An input or output of a cascade device; GroupId is the VwDevice's id.
     /// </summary>
-    public class VwConnector : TableData, IConnector
+    public class VwConnector : TableData, IConnector, IWithNameSetter, IWithEnableSetter
     {
         public string UserId { get; set; }
 

@@ -226,7 +226,7 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
         col.UpdateCollection(Model.Destinations.Where(x => x.Enabled), x => Container.Resolve<AstDest>(
             (typeof(NodeController), x), (typeof(RouteDelegate<ISource, IDestination>), RouteDelegate),
             (typeof(bool), SupportsDisplays && displayFactory.Value.Devices.Any(display => display.ReceiverId == x.Id))),
-            checkTypes: x => x is AstDest);
+            removeFilter: x => x is AstDest);
 
         UpdateVw(col);
     }
@@ -237,7 +237,7 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
         // from the previous pass in place.
         col.UpdateCollection(Model.WallDeviceGroups, x => Container.Resolve<SimpleVideowallViewModel<Videowall
         , NodeVideowallParameters>>((typeof(Videowall), x), (typeof(RouteDelegate<ISource, IVwDestination>), VwRouteDelegate),
-            (typeof(Func<TrulyObservableCollection<IVwDesinationPart>>), GetDestinations)), checkTypes: x => x is
+            (typeof(Func<TrulyObservableCollection<IVwDesinationPart>>), GetDestinations)), removeFilter: x => x is
             SimpleVideowallViewModel<Videowall, NodeVideowallParameters>);
     }
 

@@ -1,5 +1,4 @@
 using SolbeZo.Abstractions;
-using SolbeZo.Controls;
 using SolbeZo.Data;
 using SolbeZo.Devices;
 using SolbeZo.Extensions;

@@ -1,10 +1,8 @@
 using APES.UI.XF;
 using SolbeZo.Abstractions;
-using SolbeZo.Device.Cascade;
 using SolbeZo.Devices.AST;
 using SolbeZo.Extensions;
 using SolbeZo.Helpers;
-using SolbeZo.Models;
 using SolbeZo.Shared;
 using CommunityToolkit.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -73,7 +71,7 @@ internal abstract partial class BaseVideowallViewModel<TData, TParams> :
     {
         TData model = parameters.GetModel<TData>();
         Guard.IsNotNull(model, nameof(model));
-        RouteDelegate<ISource, IVwDestination> routeDelegate = parameters.GetRouteDelegate();
+        RouteDelegate<ISource, IVwDestination> routeDelegate = parameters.GetRouteDelegate<ISource, IVwDestination>();
         Func<Lazy<TrulyObservableCollection<IDestination>>> destinations = parameters.GetDestinations();
         Init(model, routeDelegate, destinations);
 

@@ -1,6 +1,5 @@
 using SolbeZo.Shared;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Navigations;
 using System.Collections.ObjectModel;
 using System.Reflection.Metadata;
 

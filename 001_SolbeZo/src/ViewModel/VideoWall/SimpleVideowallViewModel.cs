@@ -1,5 +1,4 @@
 using SolbeZo.Abstractions;
-using SolbeZo.Abstractions.Services;
 using SolbeZo.Shared;
 using CommunityToolkit.Diagnostics;
 using Microsoft.Extensions.Logging;

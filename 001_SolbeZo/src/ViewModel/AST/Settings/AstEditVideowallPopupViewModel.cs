@@ -2,7 +2,6 @@ using SolbeZo.Abstractions;
 using SolbeZo.Data.AST;
 using SolbeZo.Devices.AST;
 using SolbeZo.Extensions;
-using SolbeZo.Resources.Strings;
 using SolbeZo.Shared;
 using SolbeZo.ViewModel.VideoWall;
 using CommunityToolkit.Diagnostics;

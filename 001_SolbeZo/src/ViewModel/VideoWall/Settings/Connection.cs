@@ -19,7 +19,7 @@ namespace SolbeZo.ViewModel.VideoWall.Settings;
 /// <summary>
 /// View model for creating or editing a video wall cascade and its devices.
 /// </summary>
-internal class Connection : ViewModelBase<VwCascade>, IVwConnectionViewModel
+internal partial class Connection : ViewModelBase<VwCascade>, IVwConnectionViewModel
 {
 	private VwCascade _model;
 	public override string Id => _id;
