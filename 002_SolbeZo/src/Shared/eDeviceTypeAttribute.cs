@@ -78,7 +78,7 @@ namespace SolbeZo.Shared
                     var attr = model.GetCustomAttribute<DisplayAttribute>();
                     // Falls back to the member name when no DisplayAttribute Name is set.
                     var name = attr?.Name ?? eDeviceModel.ToString();
-                    dict.Add(eDeviceModel, name);
+                    dict.TryAdd(eDeviceModel, name);
                 }
             }
 
