@@ -30,7 +30,7 @@ namespace SolbeZo.Extensions
         /// </summary>
         internal static void RegisterRoutes(this IContainerRegistry provider)
         {
-        
+            provider.RegisterForNavigation<Prism.Controls.PrismNavigationPage>(NavRoutes.NavigationPage);
             provider.RegisterForNavigation<SplashPage, SplashViewModel>("Splash");
             // Reuses the splash page under a second key with a different view model. Prism pairs
             // each key with its own view model, so one page type can appear under several keys.
