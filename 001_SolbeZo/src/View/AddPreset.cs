@@ -1,13 +1,16 @@
 using SolbeZo.Abstractions;
-using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace SolbeZo.View;
 
-[ObservableObject]
 public partial class AddPreset : ContentPage
 {
-    [ObservableProperty]
     private double minimumSourceWidth;
+
+    public double MinimumSourceWidth
+    {
+        get => minimumSourceWidth;
+        set { if (minimumSourceWidth != value) { minimumSourceWidth = value; OnPropertyChanged(); } }
+    }
 
     public AddPreset()
 	{

@@ -28,7 +28,7 @@ public sealed partial class RoutingDestinationView : ContentView
             ContextMenuItem result = new ContextMenuItem();
             result.SetBinding(ContextMenuItem.TextProperty, nameof(IDestination.DisplayState), converter: new Converters.BoolToStringConverter("Display power off", "Display power on"));
             result.SetBinding(ContextMenuItem.IconProperty, nameof(IDestination.DisplayState), converter: new Converters.GenericBoolConverter<FileImageSource>("\uE99D", "\uE30C"));
-            result.SetBinding(ContextMenuItem.CommandProperty, nameof(ToggleDisplayCommand), source: this);
+            result.SetBinding(ContextMenuItem.CommandProperty, new Binding(nameof(ToggleDisplayCommand), source: this));
             result.SetBinding(ContextMenuItem.CommandParameterProperty, ".");
             // The item inherits this view's binding context, so the text, icon and command
             // parameter all follow the current destination.

@@ -1,14 +1,13 @@
 using System;
 using System.Linq;
 using SolbeZo.Abstractions;
-using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;
 using Prism.Navigation;
 
 namespace SolbeZo.View;
 
-[XamlCompilation(XamlCompilationOptions.Compile),ObservableObject]
+[XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class RoutingView : ContentPage, IDestructible
 {
     public RoutingView()
@@ -17,8 +16,13 @@ public partial class RoutingView : ContentPage, IDestructible
         routingList.SizeChanged += RoutingList_SizeChanged;
     }
 
-    [ObservableProperty]
     double _minimumSourceWidth = 100;
+
+    public double MinimumSourceWidth
+    {
+        get => _minimumSourceWidth;
+        set { if (_minimumSourceWidth != value) { _minimumSourceWidth = value; OnPropertyChanged(); } }
+    }
 
 
 

@@ -1,0 +1,7 @@
+using SolbeZo.Abstractions;
+using SolbeZo.Shared;
+
+namespace SolbeZo.Converters
+{
+    public class LazyDestinationsConverter : LazyConverter<TrulyObservableCollection<IDestination>> { }
+}
