@@ -16,9 +16,15 @@ public class PagesTests
     public Task Styles_hold_the_keys_pages_use_and_every_page_inflates() => OnUi(() =>
     {
         var styles = new SolbeZo.Styles.Styles();
-        var app = Application.Current ?? new Application();
-        app.Resources.MergedDictionaries.Add(styles);
+        // Pages find StaticResources in the app's resources (the App merges the styles there).
+        var host = Application.Current;
+        new Application().Resources.MergedDictionaries.Add(styles);
+        try { Inflate(styles); } finally { Application.Current = host; }
+        return Task.CompletedTask;
+    });
 
+    private static void Inflate(ResourceDictionary styles)
+    {
         var missing = new List<string>();
         foreach (var name in App.GetManifestResourceNames().Where(n => n.EndsWith(".xaml")))
         {
@@ -50,6 +56,5 @@ public class PagesTests
         }
         Assert.Empty(failed);
         Assert.Subset(created, new HashSet<string> { "SplashPage", "LoginPage", "MainView", "GenericDeviceSettingsPage", "EditConnectorsView", "DisplaysSettingsView", "EditVwDestinationConnector", "RoutingView", "PresetsView", "StateView", "MultiRoutingView" });
-        return Task.CompletedTask;
-    });
+    }
 }
