@@ -31,7 +31,7 @@ internal sealed partial class AvailableDevicesViewModel : ViewModelBase
         _authenticate = authenticate;
         _localAuth = localAuth;
         Logger = logger;
-        MenuItems = new(() => new[]
+        MenuItems = new(() => new SubMenuItem[]
         {
             new SubMenuItem { Text = "Add device", Icon = FontIcons.Add, Command = AddDeviceCommand },
             new SubMenuItem { Text = "Shortcuts", Icon = FontIcons.Shortcut, Command = OpenShortcutsCommand },
@@ -48,7 +48,7 @@ internal sealed partial class AvailableDevicesViewModel : ViewModelBase
 
     public TrulyObservableCollection<IMainViewModel> Devices => _availableDevices.Devices;
 
-    public Lazy<SubMenuItem[]> MenuItems { get; }
+    public Lazy<IEnumerable<SubMenuItem>> MenuItems { get; }
 
     public string AppVersion => typeof(AvailableDevicesViewModel).Assembly.GetName().Version?.ToString();
 
