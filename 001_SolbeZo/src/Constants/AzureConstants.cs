@@ -35,3 +35,16 @@ public static class Constants
     /// </summary>
     public static string EasyAuthUrl { get; set; } = AzureConstants.Setting("SOLBEZO_EASYAUTH_URL", AzureConstants.AzureMobileAppURL);
 }
+
+/// <summary>
+/// AST discovery: the group address the probe goes to, the port it goes to and the port replies
+/// come back on. A unicast address is sent to directly, without joining a group.
+/// </summary>
+public static class DiscoverySettings
+{
+    public static string Group { get; set; } = AzureConstants.Setting("SOLBEZO_DISCOVERY_GROUP", "225.1.0.0");
+
+    public static int SendPort { get; set; } = int.Parse(AzureConstants.Setting("SOLBEZO_DISCOVERY_SEND_PORT", "3333"));
+
+    public static int ReceivePort { get; set; } = int.Parse(AzureConstants.Setting("SOLBEZO_DISCOVERY_RECEIVE_PORT", "3334"));
+}

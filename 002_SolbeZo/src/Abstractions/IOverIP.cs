@@ -5,7 +5,10 @@ using System.Threading.Tasks;
 
 namespace SolbeZo.Abstractions
 {
-    internal interface IOverIP<TGroupData, TNodeData>
+    /// <summary>
+    /// A group of nodes; its model gives new nodes their default port and login.
+    /// </summary>
+    internal interface IOverIP<TGroupData, TNodeData> : IGenericDeviceBase<eDeviceModels>
     {
     }
 

@@ -9,8 +9,11 @@ namespace SolbeZo.Shared
         {
             var type = enumVal.GetType();
             // A combined flags value or an undefined number has no matching member, so it returns
-            // an empty array.
-            var memInfo = type.GetMember(enumVal.ToString());
+            // an empty array. An alias (AstGroupDevice = AST) shares its value with the member that
+            // carries the attributes, and ToString may give either name, so the member is found by
+            // value among those that carry T.
+            var memInfo = type.GetFields(BindingFlags.Public | BindingFlags.Static)
+                .Where(f => Equals(f.GetValue(null), enumVal) && f.IsDefined(typeof(T), false)).ToArray();
             if (memInfo.Length > 0)
             {
                 if (memInfo[0].GetCustomAttributes(typeof(T), false) is T[] attributes)

@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Reactive.Subjects;
 using System.Text;
 using SolbeZo.Abstractions;
+using SolbeZo.Constants;
 using Microsoft.Extensions.Logging;
 
 namespace SolbeZo.Devices.AST;
@@ -28,9 +29,9 @@ internal class Discovery(ILogger<Discovery> logger) : IDiscoveryService
     /// Static, so every Discovery instance shares one receive socket bound to port 3334.
     /// </summary>
     static UdpClient rx;
-    static IPAddress txip = IPAddress.Parse("225.1.0.0");
-    static IPEndPoint txEndpoint = new IPEndPoint(txip, 3333);
-    static IPEndPoint rxEndpoint = new IPEndPoint(IPAddress.Any, 3334);
+    static IPAddress txip => IPAddress.Parse(DiscoverySettings.Group);
+    static IPEndPoint txEndpoint => new IPEndPoint(txip, DiscoverySettings.SendPort);
+    static IPEndPoint rxEndpoint => new IPEndPoint(IPAddress.Any, DiscoverySettings.ReceivePort);
     ManualResetEvent receiveDone = new ManualResetEvent(false);
     /// <summary>
     /// Static, so subscribers on any instance see addresses found by every instance.
@@ -63,7 +64,9 @@ internal class Discovery(ILogger<Discovery> logger) : IDiscoveryService
         UdpClient tx = new();
         try
         {
-            tx.JoinMulticastGroup(txip);
+            // Only a multicast group (224.0.0.0/4) can be joined; a unicast address is sent to as is.
+            if (txip.GetAddressBytes()[0] >> 4 == 14)
+                tx.JoinMulticastGroup(txip);
             // Sends an all-zero 8-byte probe to the multicast group on port 3333. Devices reply to
             // port 3334.
             await tx.SendAsync(new Byte[8], 8, txEndpoint).ConfigureAwait(false);

@@ -19,7 +19,7 @@ using CommunityToolkit.Diagnostics;
 
 namespace SolbeZo.Devices.AST
 {
-    [SupportedDevice(eDeviceModels.BOAN_4x4x1)]
+    [SupportedDevice(eDeviceModels.AST)]
     internal partial class GroupOfNodes : ObservableObject, IGroupOfNodes, IEquatable<GroupOfNodes>
     {
         public event RoutingFeedback? Feedback;

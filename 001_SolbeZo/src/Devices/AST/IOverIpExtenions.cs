@@ -197,26 +197,24 @@ internal static class IOverIpExtenions
         }
 
         // A port of 0 matches a stored record on any port for the host.
-        TNodeData data = await configProvider.GetItem((e) => port == 0 ? e.Hostname == host.ToString() : e.Hostname == host.ToString() && e.Port == port);
+        TNodeData data = await configProvider.GetItems((e) => port == 0 ? e.Hostname == host.ToString() : e.Hostname == host.ToString() && e.Port == port).FirstOrDefaultAsync(cts);
         if (data is null)
         {
+            // A new record takes the group model's default port (when none is given) and login.
+            var defaults = EnumHelper.GetAttributeOfType<DeviceTypeAttribute>(model.Model);
             data = new TNodeData();
             data.Hostname = host.ToString();
-            data.Port = port;
+            data.Port = port == 0 ? defaults.Port : port;
+            data.Username = defaults.Username;
+            data.Password = defaults.Password;
             // A new record gets its group and Id before being saved, so it is stored with both
             // keys.
-            model.SetGroupId(data);
-            model.SetId(data);
-            await configProvider.Add(data);
+            data.SetGroupId(model.Id);
+            await configProvider.CreateItem(data, cts);
         }
-        // TNode must have a public constructor taking (TNodeData, CancellationToken), or this
-        // fails at run time.
-        TNode node = (TNode)Activator.CreateInstance(typeof(TNode), [data, cts]); ;
-        // The node is added before Initialize, so it stays in Devices even if initialization fails
-        // or is cancelled.
-        model.Devices.Add(node);
-        //initialize it
-        await node.Initialize();
+        // The group builds the node, adds it to Devices and enables it; it stays in Devices even if
+        // enabling fails or is cancelled.
+        TNode node = await model.AddOrUpdateNode(data);
         if (cts.IsCancellationRequested)
         {
             // A cancelled call returns default (null for reference types) even though the node was

@@ -8,7 +8,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using SolbeZo.Abstractions;
 using SolbeZo.Data.AST;
-using SolbeZo.Devices.Rs232Settings;
+using static SolbeZo.Devices.Rs232Settings;
 using SolbeZo.Extensions;
 using SolbeZo.Shared;
 using SolbeZo.Transports;
@@ -31,6 +31,10 @@ internal sealed partial class NodeController : ObservableObject, IRs232, IEquata
     private const string SOL = "/ #";
     private const string ASTPARAM = "astparam";
     private const string LMPARAM = "lmparam";
+    /// <summary>
+    /// Read poll delay while logging in; a login step waits up to ten of them.
+    /// </summary>
+    private const int LoginTimeOutMs = 500;
     private TelnetClient client;
     [ObservableProperty] private string id = "";
     [ObservableProperty] private string name;
@@ -217,7 +221,7 @@ internal sealed partial class NodeController : ObservableObject, IRs232, IEquata
 
                     client.Error += Client_Error;
 
-                    ConnectionResult loginResult = await client.Login(Username, Password, cts: cts);
+                    ConnectionResult loginResult = await client.Login(Username, Password, LoginTimeOutMs, cts);
                     switch (loginResult)
                     {
                         case ConnectionResult.LoginFailed:
@@ -1082,7 +1086,7 @@ internal sealed partial class NodeController : ObservableObject, IRs232, IEquata
     /// </summary>
     public async Task Restart()
     {
-        var res = await client.Enqueue(new TelnetRequestContainer("reboot", "reboot\r\n"));
+        var res = await client.Enqueue(new TelnetRequestContainer("reboot", "reboot\r\n"), CancellationToken.None);
 
         await client.Close(false);
 

@@ -12,11 +12,11 @@ namespace SolbeZo.Devices.Displays;
 /// This class supports turning the display on and off and ensures 
 /// that the command is awaited before updating internal state.
 /// </remarks>
-[SolbeZo.Shared.SupportedDisplays(Shared.eDisplayModel.LG_KVW49)]
+[SolbeZo.Shared.SupportedDisplays(Shared.eDisplayModel.LG494KVW)]
 internal class LG494KVW(string id, string deviceLinkId, string connectorId, IRs232 df, IErrorHandler err) : GenericRs232Display(id, deviceLinkId, connectorId, new LG494KVWCommander(), df, err)
 {
     /// <summary>
     /// Matches the model named in the SupportedDisplays attribute above.
     /// </summary>
-    public override SolbeZo.Shared.eDisplayModel Model => Shared.eDisplayModel.LG_KVW49;
+    public override SolbeZo.Shared.eDisplayModel Model => Shared.eDisplayModel.LG494KVW;
 }

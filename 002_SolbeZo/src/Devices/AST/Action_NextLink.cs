@@ -11,6 +11,10 @@ enum eLinkManagerState
     s_attaching = 2,
     s_srv_on = 3,
     s_error = 0,
+    /// <summary>
+    /// A working link is reported as s_srv_on.
+    /// </summary>
+    Connected = s_srv_on,
 }
 
 enum eLinkManagerActions
@@ -22,5 +26,9 @@ enum eLinkManagerActions
     e_button_link_1 = 4,
     e_button_pairing = 5,
     e_button_pairing_1 = 6,
-    e_debug = 7
+    e_debug = 7,
+    /// <summary>
+    /// Sent by name: "e videostream::{tx stream ip}::{channel letters}".
+    /// </summary>
+    videostream = 8
 }
