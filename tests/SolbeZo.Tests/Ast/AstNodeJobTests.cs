@@ -22,7 +22,7 @@ public class AstNodeJobTests
 
         Assert.Equal(1, rx.Reboots);
         Assert.False(controller.Online);
-        Assert.True(await AstRig.Until(() => controller.Online, 12), "the node did not come back after its reboot");
+        Assert.True(await rx.WaitUntilAsync(() => controller.Online, TimeSpan.FromSeconds(12)), "the node did not come back after its reboot");
     }
 
     [Fact]
@@ -66,9 +66,9 @@ public class AstNodeJobTests
         var tx = rig.Node(AstRole.Tx);
         var encoder = rig.Controller(tx);
         await encoder.Enable();
-        Assert.True(await AstRig.StreamIpKnown(encoder));
+        Assert.True(await AstRig.StreamIpKnown(tx, encoder));
         Assert.True(await controller.Route(encoder));
-        Assert.True(await AstRig.Until(() => rx.DisplayPower == true && display.State, 8), "the display was not switched on");
+        Assert.True(await rx.WaitUntilAsync(() => rx.DisplayPower == true && display.State, TimeSpan.FromSeconds(8)), "the display was not switched on");
     }
 
     [Fact]
@@ -83,7 +83,7 @@ public class AstNodeJobTests
 
         Assert.Equal(("n", "n", "y"), (rx.SavedParameters["no_soip"], rx.SavedParameters["soip_type2"], rx.SavedParameters["soip_guest_on"]));
         Assert.Equal(1, rx.Reboots);
-        Assert.True(await AstRig.Until(() => controller.Online, 12));
+        Assert.True(await rx.WaitUntilAsync(() => controller.Online, TimeSpan.FromSeconds(12)));
         await controller.Rs232UpdateSettings(new Rs232Settings.Dto(), CancellationToken.None);
         Assert.Equal(1, rx.Reboots);
     }

@@ -98,20 +98,9 @@ internal sealed class AstRig : IAsyncDisposable
         return (group, data);
     }
 
-    public static async Task<bool> Until(Func<bool> condition, double seconds = 5)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > end) return false;
-            await Task.Delay(25);
-        }
-        return true;
-    }
-
     /// <summary>A Tx's stream address is read by the node's poll (every 5 s); routes need it.</summary>
-    public static Task<bool> StreamIpKnown(params NodeController[] txs) =>
-        Until(() => txs.All(t => !string.IsNullOrEmpty(t.StreamIp)), 12);
+    public static Task<bool> StreamIpKnown(AstNode tx, NodeController controller) =>
+        tx.WaitUntilAsync(() => controller.StreamIp == tx.StreamIp, TimeSpan.FromSeconds(12));
 
     public async ValueTask DisposeAsync()
     {

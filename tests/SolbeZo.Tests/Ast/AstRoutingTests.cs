@@ -20,7 +20,7 @@ public class AstRoutingTests
         var (group, _) = await rig.GroupAsync(new[] { (camera, "Camera"), (slides, "Slides") }
             .Concat(screens.Select((s, i) => (s, $"Screen {i}"))).ToArray());
         NodeController Of(AstNode n) => group.Devices.Single(d => d.Port == n.Port);
-        Assert.True(await AstRig.StreamIpKnown(Of(camera), Of(slides)), "the transmitters' stream addresses were not read");
+        Assert.True(await AstRig.StreamIpKnown(camera, Of(camera)) && await AstRig.StreamIpKnown(slides, Of(slides)), "the transmitters' stream addresses were not read");
 
         // The group starts the route without awaiting it; the node shows the stream once linked.
         await group.Route(eSignalType.AV, Of(camera), Of(screens[0]));
@@ -33,7 +33,7 @@ public class AstRoutingTests
         Assert.All(screens, s => Assert.Equal("s_srv_on", s.LinkState));
 
         // The receivers' poll reads the new source back.
-        Assert.True(await AstRig.Until(() => screens.All(s => Of(s).RoutingState[eSignalType.Video] == slides.StreamIp), 8));
+        Assert.True(await slides.WaitUntilAsync(() => screens.All(s => Of(s).RoutingState[eSignalType.Video] == slides.StreamIp), TimeSpan.FromSeconds(8)));
     }
 
     [Fact]
@@ -45,7 +45,7 @@ public class AstRoutingTests
         var (group, data) = await rig.GroupAsync(new[] { (camera, "Camera") }
             .Concat(cells.Select((c, i) => (c, $"Cell {i}"))).ToArray());
         NodeController Of(AstNode n) => group.Devices.Single(d => d.Port == n.Port);
-        Assert.True(await AstRig.StreamIpKnown(Of(camera)));
+        Assert.True(await AstRig.StreamIpKnown(camera, Of(camera)));
 
         // What the wall editor saves: the wall, then a parameter row per cell (column x, row y).
         var wall = await rig.Table<Videowall>().CreateItem(new Videowall
@@ -76,7 +76,7 @@ public class AstRoutingTests
 
         // A plain route to one cell takes that screen out of the wall first.
         await group.Route(eSignalType.AV, Of(camera), Of(cells[0]));
-        Assert.True(await AstRig.Until(() => !Of(cells[0]).IsInVideoWallMode && cells[0].ConnectedTo == camera));
+        Assert.True(await cells[0].WaitUntilAsync(() => !Of(cells[0]).IsInVideoWallMode && cells[0].ConnectedTo == camera));
         Assert.Null(cells[0].VideoWall);
         Assert.Equal("n", cells[0].SavedParameters["en_video_wall"]);
         Assert.False(cells[0].SavedParameters.ContainsKey("blav_Videowall_id"));

@@ -72,7 +72,7 @@ public class GroupOfNodesTests
         await Task.WhenAll(group.Devices.Select(d => d.Restart()));
 
         Assert.All(nodes, n => Assert.Equal(1, n.Reboots));
-        Assert.True(await AstRig.Until(() => group.Devices.All(d => d.Online), 12), "not every node came back");
+        Assert.True(await nodes[0].WaitUntilAsync(() => group.Devices.All(d => d.Online), TimeSpan.FromSeconds(12)), "not every node came back");
     }
 
     [Fact]

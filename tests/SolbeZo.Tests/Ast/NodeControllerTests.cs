@@ -76,7 +76,7 @@ public class NodeControllerTests
 
         // The poll retries the login once the node answers again.
         rx.Start();
-        Assert.True(await AstRig.Until(() => controller.Online && controller.Type == eNodeType.Rx, 15), "the node did not come back online");
+        Assert.True(await rx.WaitUntilAsync(() => controller.Online && controller.Type == eNodeType.Rx, TimeSpan.FromSeconds(15)), "the node did not come back online");
     }
 
     [Fact]
