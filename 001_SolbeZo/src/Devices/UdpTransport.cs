@@ -148,7 +148,9 @@ internal class UdpTransport : ObservableObject, ITransport<GenericRequestContain
         }
         catch (SocketException ex)
         {
+            // The name did not resolve, or the host refused the datagram.
             _logger.LogDebug(ex, "Failed sending request");
+            OnFailedToConnect(ex);
         }
         finally
         {
@@ -184,7 +186,10 @@ internal class UdpTransport : ObservableObject, ITransport<GenericRequestContain
             }
             catch (SocketException ex)
             {
+                // On a connected socket this is the host's refusal of an earlier datagram: nothing
+                // listens on the device's port.
                 _logger.LogDebug(ex.Message);
+                OnFailedToConnect(ex);
             }
             catch (Exception ex)
             {

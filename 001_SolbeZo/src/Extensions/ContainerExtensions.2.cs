@@ -9,7 +9,6 @@ using SolbeZo.Devices;
 using SolbeZo.Devices.AST;
 using SolbeZo.Devices.Displays;
 using SolbeZo.Devices.MatrixMixers;
-using SolbeZo.Devices.Projectors.Kramer35XX;
 using SolbeZo.Services;
 using SolbeZo.Shared;
 using SolbeZo.ViewModel;
@@ -177,7 +176,7 @@ namespace SolbeZo.Extensions
                     {
                          // Pushes default RS-232 settings to the receiver without waiting for the
                          // result. Construction continues even if that update fails.
-                         recConTask.Rs232UpdateSettings(new Devices.Rs232Settings.Dto()).FireAndForgetSafeAsync(recConTask);
+                         recConTask.Rs232UpdateSettings(new Devices.Rs232Settings.Dto(), CancellationToken.None).FireAndForgetSafeAsync(recConTask);
                         return new LG494KVW(data.Id, recConTask!.GroupId, data.ReceiverId, recConTask!, recConTask);
                     }
                     else

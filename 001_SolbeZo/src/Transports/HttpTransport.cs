@@ -121,16 +121,25 @@ internal class HttpTransport: ObservableObject, ITransport<GenericRequestContain
                                 success = true;
                             }
                         }
-                        catch (TaskCanceledException)
+                        catch (TaskCanceledException) when (token.IsCancellationRequested)
                         {
-                            // Cancellation or an HttpClient timeout ends the outer loop once the
-                            // retries finish.
+                            // Cancellation ends the outer loop once the retries finish.
                             cancelFrominside = true;
+                        }
+                        catch (TaskCanceledException ex)
+                        {
+                            // The HttpClient timed out: the device did not answer in time.
+                            failedCount++;
+                            _logger.LogDebug(ex.Message);
+                            OnFailedToConnect(ex);
                         }
                         catch (HttpRequestException ex)
                         {
                             failedCount++;
                             _logger.LogDebug(ex.Message);
+                            // No connection could be made: nothing answers at the address.
+                            if (ex.HttpRequestError is HttpRequestError.ConnectionError or HttpRequestError.NameResolutionError)
+                                OnFailedToConnect(ex);
                         }
                         catch (WebException ex)
                         {

@@ -173,7 +173,16 @@ internal class TcpTransport : ObservableObject, ITransport<GenericRequestContain
                         byte[] result = local.ToArray();
                         if (result.Length != 0)
                         {
-                            ParseResponse(result);
+                            CommunicationSucceed?.Invoke();
+                            // A reply the commander cannot read is reported, and reading goes on.
+                            try
+                            {
+                                ParseResponse(result);
+                            }
+                            catch (Exception e)
+                            {
+                                HandleError(e);
+                            }
                         }
                     }
                  }
@@ -242,10 +251,12 @@ internal class TcpTransport : ObservableObject, ITransport<GenericRequestContain
                 catch (SocketException ex)
                 {
                     Debug(ex.Message);
+                    OnFailedToConnect(ex);
                 }
                 catch (TcpClientExtensions.TcpException ex)
                 {
                     Debug(ex.Message);
+                    OnFailedToConnect(ex);
                 }
                 finally
                 {
@@ -272,6 +283,9 @@ internal class TcpTransport : ObservableObject, ITransport<GenericRequestContain
 
     private void disable()
     {
+        // Cleared first, so the reader and the writer stop and the next Enable connects again.
+        Enabled = false;
+        Online = false;
         queueCts?.Cancel();
         // Waits up to two poll periods (1000 ms with the default rate) for the reader to stop
         // before the stream is closed.
@@ -302,6 +316,11 @@ internal class TcpTransport : ObservableObject, ITransport<GenericRequestContain
     }
 
     public event EventHandler<Exception>? FailedToConnect;
+
+    /// <summary>
+    /// Raised whenever data arrives from the device, before it is parsed.
+    /// </summary>
+    public event CommunicatrionSucceed? CommunicationSucceed;
 
     protected virtual void OnFailedToConnect(Exception ex)
     {

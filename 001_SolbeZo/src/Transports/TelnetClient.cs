@@ -96,6 +96,15 @@ namespace SolbeZo.Transports
             TimeOutMs = readTimeout;
         }
 
+        /// <summary>
+        /// The read-poll delay the login steps use when the caller names none: 500 ms, so each
+        /// step may take up to 5 seconds.
+        /// </summary>
+        public const int DefaultLoginTimeOutMs = 500;
+
+        public Task<ConnectionResult> Login(string Username, string Password, CancellationToken cts = default) =>
+            Login(Username, Password, DefaultLoginTimeOutMs, cts);
+
         public async Task<ConnectionResult> Login(string Username, string Password, int LoginTimeOutMs, CancellationToken cancelFromSource)
         {
             try
@@ -510,7 +519,7 @@ namespace SolbeZo.Transports
         }
 
 
-        public async Task<TelnetRequestContainer> Enqueue(TelnetRequestContainer request, CancellationToken sendCts)
+        public async Task<TelnetRequestContainer> Enqueue(TelnetRequestContainer request, CancellationToken sendCts = default)
         {
             TelnetRequestContainer? resp = null;
             request.Status = requestStatus.inQueue;
@@ -524,9 +533,9 @@ namespace SolbeZo.Transports
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cts.Token, sendCts, timeoutCts.Token);
             do
             {
-                // Replies are matched by Sequence; entries stay in the dictionary after they are
-                // found.
-                if (response.TryGetValue(request.Sequence, out var test))
+                // Replies are matched by Sequence; an entry is taken out once found, so answered
+                // requests do not pile up over a long session.
+                if (response.TryRemove(request.Sequence, out var test))
                     resp = test;
                 else
                 {

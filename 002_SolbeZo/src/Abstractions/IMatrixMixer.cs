@@ -44,7 +44,10 @@ namespace SolbeZo.Abstractions
         new event FailedToConnect FailedToConnect;
     }
 
-    internal interface IMatrixMixer : IAlbetixDevice<eDeviceModels>
+    /// <summary>
+    /// A stored matrix mixer row: the commanders read its model, id, address and login from here.
+    /// </summary>
+    internal interface IMatrixMixer : IAlbetixDevice<eDeviceModels>, IWithNetworkDetails
     {
         /// <summary>
         /// Number of inputs and outputs the matrix has.

@@ -46,6 +46,11 @@ interface IGenericMatrixMixerCommander
     /// </summary>
     ushort QueueRate { get; }
     ushort MaxConnections { get; }
+    /// <summary>
+    /// True: device feedback that arrives while a route is still queued is dropped, since the device
+    /// reports the state from before that route.
+    /// </summary>
+    bool SkipFeedbackIfRouteIsInQueue => true;
     void UpdateModel(IMatrixMixer Data);
 }
 

@@ -26,6 +26,7 @@ public static class EDeviceModelExtension
     /// associated with any display model attributes.</returns>
     public static Dictionary<eDisplayModel, eDeviceModels[]> GetSupportedDeviceAttributes()
         => Enum.GetValues<eDisplayModel>()
+        .Distinct()
         .Select(x => new { x, devices = x.GetAttributesOfType<SupportedDeviceAttribute>().SelectMany(a => a.DeviceModel).ToArray() })
         .ToDictionary(x => x.x, x => x.devices);
     /// <summary>

@@ -24,11 +24,9 @@ public static class EnumExtensions
     /// <param name="enumValue">The enum value whose associated member is examined for the specified attribute.</param>
     /// <returns>An instance of the specified attribute type if it is applied to the enum value; otherwise, null.</returns>
     public static TAttribute? GetAttribute<TAttribute>(this Enum enumValue) where TAttribute : Attribute
-        => enumValue
-            .GetType()
-            .GetMember(enumValue.ToString())
-            .Single()
-            .GetCustomAttribute<TAttribute>();
+        => enumValue.GetMembers().Any()
+            ? enumValue.GetAttributeOfType<TAttribute>()
+            : throw new InvalidOperationException($"{enumValue} is no member of {enumValue.GetType().Name}.");
     /// <summary>
     /// Returns a list containing all values of the specified enumeration type.
     /// </summary>
@@ -47,9 +45,9 @@ public static class EnumExtensions
     /// no version is specified.</returns>
     public static Version GetApiVersion(this Enum value)
     {
-        // GetAttribute looks up the member by the value's name and expects exactly one. A value
-        // with no single defined name, such as an undefined number cast to the enum, therefore
-        // throws here instead of reaching the 1.0 default.
+        // GetAttribute needs a member with this value (an alias reads its member's attributes). A
+        // value with none, such as an undefined number cast to the enum, therefore throws here
+        // instead of reaching the 1.0 default.
         var api = value.GetAttribute<ApiVersionAttribute>();
         // "1.0" is the same default that GetEnumVersionMapping uses, so both agree for unannotated
         // members. The attribute text is parsed by Version, which needs at least major.minor, so a
@@ -78,7 +76,7 @@ public static class EnumExtensions
     /// <returns>An enumerable sequence of tuples, where each tuple contains the API version as a string and the corresponding
     /// enumeration value.</returns>
     public static IEnumerable<(string version, object value)> GetEnumVersionMapping(this Type enumType)
-           => enumType.GetEnumNames().Select((x) => (Version: enumType.GetMember(x).Single().GetCustomAttribute<ApiVersionAttribute>()?.Version ?? "1.0", value: Enum.Parse(enumType, x))).GroupBy(x => x.Version).Select(x => x.Max());
+           => enumType.GetFields(BindingFlags.Public | BindingFlags.Static).Where(x => !x.IsAlias()).Select((x) => (Version: x.GetCustomAttribute<ApiVersionAttribute>()?.Version ?? "1.0", value: x.GetValue(null)!)).GroupBy(x => x.Version).Select(x => x.Max());
     /// <summary>
     /// Gets the display name associated with the specified enum value, or returns its string representation if no
     /// display name is defined.
@@ -87,5 +85,5 @@ public static class EnumExtensions
     /// <returns>The display name provided by a Display attribute if present; otherwise, the string representation of the enum
     /// value.</returns>
     public static string GetDisplayName(this Enum enumValue) =>
-        enumValue.GetType().GetMember(enumValue.ToString()).FirstOrDefault()?.GetCustomAttribute<DisplayAttribute>()?.GetName() ?? enumValue.ToString();
+        enumValue.GetAttributeOfType<DisplayAttribute>()?.GetName() ?? enumValue.ToString();
 }

@@ -83,7 +83,41 @@ public enum eDeviceModels
     [ApiVersion(Version = "2.0")]
     [DeviceType(eDeviceType.MatrixMixer, "BL-PRO-MIX-72-72", 72, 72, "192.168.0.80", 4000, false, "", "")]
     BLPROMIX7272 = 18,
-    AstGroupDevice = AST
+    /// <summary>
+    /// The MixProXX driver's models. No member above has their counts (16x16, 10x10, 10x6), so
+    /// they are models of their own; address and port are the PRO-MIX family's defaults.
+    /// </summary>
+    [Display(Name = "MX-1616-TP")]
+    [ApiVersion(Version = "2.1")]
+    [DeviceType(eDeviceType.MatrixMixer, "MX-1616-TP", 16, 16, "192.168.0.80", 4000, false, "", "")]
+    MX1616_TP = 19,
+    [Display(Name = "MX-1010-TP")]
+    [ApiVersion(Version = "2.1")]
+    [DeviceType(eDeviceType.MatrixMixer, "MX-1010-TP", 10, 10, "192.168.0.80", 4000, false, "", "")]
+    MX1010_TP = 20,
+    [Display(Name = "MX-106-TP")]
+    [ApiVersion(Version = "2.1")]
+    [DeviceType(eDeviceType.MatrixMixer, "MX-106-TP", 10, 6, "192.168.0.80", 4000, false, "", "")]
+    MX106_TP = 21,
+
+    // The names the drivers' [SupportedDevice] attributes and the data use for the models above:
+    // aliases, declared after the member they name, so the member keeps its attributes.
+    AstGroupDevice = AST,
+    /// <summary>BL16X164K's second model: the other 16x16 switcher on UDP port 5000.</summary>
+    BL16X16116GHan = BL16X16,
+    /// <summary>BLXHD20CEC: the two "-HD20-CEC" switchers, TCP port 8000 (eDisplayModel.CEC names both).</summary>
+    MatrixMixerBlxHD20CEC = BL16X16HD20,
+    MatrixMixerBlxHD20EP = BL8X8HD20,
+    /// <summary>HDBTHD20 (HTTP, 8x8, port 80): BL-8X8-HDBT-HD20.</summary>
+    HDBTHD20 = BL8X8HDBTHD20,
+    /// <summary>MixHDBT8x8 (HTTP, 8x8, port 80): BL-8X8-HDBT.</summary>
+    ZCSE_808 = BL8X8HDBT,
+    /// <summary>PROMIXV2: the two BL-PRO-MIX "-V2" switchers on port 4000.</summary>
+    PROMIXV2studio = BLPROMIX1818V2,
+    PROMIXV2 = BLPROMIX4040V2,
+    /// <summary>SXMX (HTTP, port 80; 0404 and 0808 are its 4x4 and 8x8): BL-4X4-HD20, BL-8X8-HD20.</summary>
+    SXMX0404 = BL4x4,
+    SXMX0808 = BL8x8,
 }
 
 

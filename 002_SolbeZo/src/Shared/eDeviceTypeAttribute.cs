@@ -69,17 +69,12 @@ namespace SolbeZo.Shared
         internal static Dictionary<eDeviceModels, String> ResolveNames()
         {
             var dict = new Dictionary<eDeviceModels, String>();
-            foreach (
-                var model in typeof(eDeviceModels).GetFields().Where(x => x.IsLiteral).ToList()
-            )
+            // One entry per value: an alias (a second name for a value) adds none.
+            foreach (var eDeviceModel in Enum.GetValues<eDeviceModels>().Distinct())
             {
-                if (model.GetValue(null) is eDeviceModels eDeviceModel)
-                {
-                    var attr = model.GetCustomAttribute<DisplayAttribute>();
-                    // Falls back to the member name when no DisplayAttribute Name is set.
-                    var name = attr?.Name ?? eDeviceModel.ToString();
-                    dict.Add(eDeviceModel, name);
-                }
+                var attr = eDeviceModel.GetAttributeOfType<DisplayAttribute>();
+                // Falls back to the member name when no DisplayAttribute Name is set.
+                dict.Add(eDeviceModel, attr?.Name ?? eDeviceModel.ToString());
             }
 
             return dict;

@@ -8,7 +8,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using SolbeZo.Abstractions;
 using SolbeZo.Data.AST;
-using SolbeZo.Devices.Rs232Settings;
+using static SolbeZo.Devices.Rs232Settings;
 using SolbeZo.Extensions;
 using SolbeZo.Shared;
 using SolbeZo.Transports;

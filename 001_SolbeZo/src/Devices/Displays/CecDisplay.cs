@@ -20,8 +20,8 @@ namespace SolbeZo.Devices.Displays
         private readonly IWithCec deviceLink;
         private readonly IDisplayStatus displayStatus;
         /// <summary>
-        /// The link must also implement IWithDisplays and expose a status whose ConnectorId equals
-        /// receiverId, otherwise the cast or First throws.
+        /// The link must expose a display status whose ConnectorId equals receiverId, otherwise
+        /// First throws.
         /// </summary>
         public CecDisplay(string id, string groupId, string receiverId, IWithCec deviceLink)
         {
@@ -31,7 +31,7 @@ namespace SolbeZo.Devices.Displays
             ReceiverId = receiverId ?? ThrowHelper.ThrowArgumentException<string>(nameof(receiverId));
             Id = id;
 
-            displayStatus = ((IWithDisplays)deviceLink).DisplayPowerState.First(x => x.ConnectorId == receiverId);
+            displayStatus = deviceLink.DisplayPowerState.First(x => x.ConnectorId == receiverId);
 
             // The local State follows the link's status so power changes reported by the device
             // reach bindings.
@@ -74,9 +74,9 @@ namespace SolbeZo.Devices.Displays
         public async Task<bool> SetPower(bool state, CancellationToken cts)
         {
 
-           // The CEC command sends the inverse of the current State and ignores the state
-           // argument; the result then stores the argument.
-           await deviceLink.SetCecPowerState(ReceiverId, !State);
+           // The CEC command carries the requested state; toggling is the caller's (it asks for
+           // !State).
+           await deviceLink.SetCecPowerState(ReceiverId, state);
 
             State = state;
             return state;

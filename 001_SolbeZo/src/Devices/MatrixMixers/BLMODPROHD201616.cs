@@ -150,9 +150,9 @@ class BLMODPROHD201616 : GenericTelnetMatrixMixer
             }
             else if (regexPollEcho.IsMatch(firstLine))
             {
-                // Rows are read only from split lines 24 to 38, which is 15 lines. The reply must
-                // have at least 39 non-empty lines or indexing throws.
-                for (int i = 24; i < 39; i++)
+                // Rows are read from split line 24 on, one per output (24 to 39 for 16 outputs);
+                // a shorter reply yields the rows it has.
+                for (int i = 24; i < 24 + OutputCount && i < Commands.Length; i++)
                 {
                     if (regexRoutingStateInPoll.IsMatch(Commands[i]))
                     {

@@ -21,7 +21,7 @@ namespace SolbeZo.Devices.MatrixMixers;
 /// and display CEC power all go through the nested commander over TCP.
 /// </summary>
 [SupportedDeviceAttribute(eDeviceModels.MatrixMixerBlxHD20CEC, eDeviceModels.MatrixMixerBlxHD20EP)]
-sealed class BLXHD20CEC : GenericTcpMatrixMixer, IWithCec, IWithDisplays, IWithReboot, IWithStandby
+sealed class BLXHD20CEC : GenericTcpMatrixMixer, IWithCec, IWithReboot, IWithStandby
 {
     /// <summary>
     /// Builds "!"-terminated text commands with CRLF and parses the switcher's CRLF-separated

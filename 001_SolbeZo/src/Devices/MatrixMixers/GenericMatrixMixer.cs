@@ -28,7 +28,7 @@ internal abstract class GenericMatrixMixer<T, TReq, TResp> : GenericMatrixMixer 
         _commander.Feedback += (s, a) =>
         {
             // if there is a write queued, drop the fnbk from the switcher because it will switch back to previous state
-            if (_transport.SendQueue.Any(x => x.Type == eRequestType.Output_write))
+            if (_commander.SkipFeedbackIfRouteIsInQueue && _transport.SendQueue.Any(x => x.Type == eRequestType.Output_write))
                 return; // just drop this.
 
             OnFeedback(a); //otherwise process it.
@@ -38,6 +38,9 @@ internal abstract class GenericMatrixMixer<T, TReq, TResp> : GenericMatrixMixer 
         {
             _transport.SendRequest(a).FireAndForgetSafeAsync(this);
         };
+
+        // A transport that cannot reach the device takes the device offline.
+        _transport.FailedToConnect += (s, e) => OnFailedToConnect(e);
 
         UpdateFromModel(data);
     }
@@ -50,17 +53,8 @@ internal abstract class GenericMatrixMixer<T, TReq, TResp> : GenericMatrixMixer 
     public async override Task Route(eSignalType Type, Connector In, params Connector[] Out)
     {
         Guard.IsNotEmpty(Out);
-        if (_commander.RoutingWithArrayIsSupported)
-        {
-            var route = _commander.Route(In.Number, Out.Select(x => x.Number), Type);
+        foreach (var route in _commander.RouteRequests(In.Number, Out.Select(x => x.Number).ToArray(), Type))
             await _transport.SendRequest(route);
-            return;
-        }
-        foreach (var c in Out)
-        {
-            var route = _commander.Route(In.Number, c.Number, Type);
-            await _transport.SendRequest(route);
-        }
     }
 
     /// <summary>
@@ -70,22 +64,8 @@ internal abstract class GenericMatrixMixer<T, TReq, TResp> : GenericMatrixMixer 
     /// </summary>
     public override async Task Route(RoutingPreset Preset)
     {
-        if (_commander.RoutingWithDictionaryIsSupported)
-        {
-            var routes = await Preset.RoutingState(ioPairs);
-            var route = _commander.Route(routes, eSignalType.Audio_and_Video);
+        await foreach (var route in _commander.PresetRequests(Preset, ioPairs, eSignalType.Audio_and_Video))
             await _transport.SendRequest(route);
-        }
-        else if (_commander.RoutingWithArrayIsSupported)
-        {
-            await foreach (var route in Preset.RoutingStateAE2(ioPairs).RouteByArray(_commander, eSignalType.Audio_and_Video).Select(route => _transport.SendRequest(route)))
-                await route;  
-        }
-        else
-        {
-            await foreach (var route in Preset.RoutingStateAE(ioPairs).RouteOneByOne(_commander, eSignalType.Audio_and_Video).Select(route => _transport.SendRequest(route)))
-                await route;
-        }
     }
     
 
@@ -152,7 +132,14 @@ internal abstract class GenericMatrixMixer<T, TReq, TResp> : GenericMatrixMixer 
             // The timer is created only after the transport is enabled, so its first tick cannot
             // queue a poll on a transport that is off.
             pollTimer = new();
-            pollTimer.Elapsed += (source, e) => addPollToQueue();
+            pollTimer.Elapsed += (source, e) =>
+            {
+                // Each tick counts as a failed exchange until the device answers (which sets the
+                // count back to 0), so a device that stops answering goes offline after a few
+                // ticks.
+                failedCount++;
+                addPollToQueue();
+            };
             pollTimer.Interval = _commander.PollRate;
             pollTimer.Enabled = true;
         }
@@ -199,9 +186,16 @@ internal abstract class GenericMatrixMixer<T, TReq, TResp> : GenericMatrixMixer 
     /// <summary>
     /// reads the commander RoutingState, translates the presentation values to the core values for consumption by the matrix mixer object
     /// </summary>
-    public override IReadOnlyDictionary<Connector, Connector> RoutingState => _commander.RoutingState.ToDictionary(
-        s => Destinations.First(d => d.Number == s.Key),
-        s => Sources.First(d => d.Number == s.Value));
+    public override IReadOnlyDictionary<Connector, Connector> RoutingState => MapRoutes(_commander.RoutingState);
+
+    /// <summary>
+    /// The commander follows the new row too (counts, login).
+    /// </summary>
+    public override void UpdateFromModel(SolbeZo.Data.MatrixMixer data)
+    {
+        base.UpdateFromModel(data);
+        _commander.UpdateModel(data);
+    }
 
     /// <summary>
     /// Disable runs before the commander and transport are disposed, so the poll timer cannot queue

@@ -1,83 +1,16 @@
-#pragma warning disable CS8618
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using SolbeZo.Abstractions;
-using SolbeZo.Transports;
-using SolbeZo.Shared;
-using SolbeZo.Data;
 
 namespace SolbeZo.Devices.MatrixMixers;
 
 /// <summary>
-/// This is the base for UDP matrix commanders. Device facts are read through from the current data
-/// model, while routing is kept locally per output.
+/// This is the base for UDP matrix commanders: a byte commander that also tells when a datagram it
+/// could read came in.
 /// </summary>
-internal abstract class GenericUdpCommander : IGenericUdpMatrixMixerCommander
+internal abstract class GenericUdpCommander : GenericByteCommander, IGenericUdpMatrixMixerCommander
 {
-    public string Id { get => ((IWithIdSetter)_data).Id; }
-
-    #region ICommanderBase
-    public int InputCount { get => _data.InputCount; }
-    public int OutputCount { get => _data.OutputCount; }
-    public Dictionary<int, int> RoutingState { get; private set; }
-    public string IP { get => ((IWithNetworkDetails)_data).Hostname; }
-    public int Port { get => ((IWithNetworkDetails)_data).Port; }
-    /// <summary>
-    /// The poll interval is in milliseconds, so 5000 means one poll every five seconds.
-    /// </summary>
-    public int PollRate { get; } = 5000;
-    public ushort QueueRate { get; } = 1000;
-    public ushort MaxConnections { get; } = 1;
-    public eDeviceModels Model { get => ((IWithModel<eDeviceModels>)_data).DeviceModel; }
-    public abstract bool PollAvailiable { get; }
-    public abstract bool RoutingWithDictionaryIsSupported { get; }
-    public abstract bool RoutingWithArrayIsSupported { get; }
-    public abstract void ParseResponse(byte[] ReceivedData);
-
-    protected IMatrixMixer _data { get; set; }
-    public event EventHandler<MatrixMixerRouteEventArgs> Feedback;
-
-    protected void OnFeedback(MatrixMixerRouteEventArgs args)
-    {
-        Feedback?.Invoke(this, args);
-    }
-
     public abstract event EventHandler CommunicationSucceeded;
-    public event SendFromCommander<GenericRequestContainer<byte[], byte[]>, byte[], byte[]> SendRequestFromCommander;
 
-    protected void OnSendRequestFromCommander(GenericRequestContainer<byte[], byte[]> args)
+    public GenericUdpCommander(IMatrixMixer data) : base(data)
     {
-        // This is invoked without a null check, so a handler must be attached before any request
-        // is raised.
-        SendRequestFromCommander(args);
     }
-    #endregion
-    public GenericUdpCommander(IMatrixMixer data)
-    {
-        UpdateModel(data);
-    }
-
-    public virtual void UpdateModel(IMatrixMixer data)
-    {
-        _data = data;
-        // The table is rebuilt only when the output count changes, so a model update with the same
-        // count keeps the known routes. Keys run 1..OutputCount and 0 means no input is known yet.
-        if (RoutingState == null || RoutingState.Count() != OutputCount)
-        {
-            RoutingState = new Dictionary<int, int>(OutputCount);
-            for (int i = 1; i <= OutputCount; i++)
-            {
-                RoutingState[i] = 0;
-            }
-        }
-    }
-
-    public abstract GenericRequestContainer<byte[], byte[]> Poll();
-
-    public abstract GenericRequestContainer<byte[], byte[]> Route(int Input, int Output, eSignalType Type = eSignalType.Audio);
-
-    public abstract GenericRequestContainer<byte[], byte[]> Route(int Input, IEnumerable<int> Output, eSignalType Type = eSignalType.Audio);
-
-    public abstract GenericRequestContainer<byte[], byte[]> Route(Dictionary<int, int> RoutingState, eSignalType Type = eSignalType.Audio);
 }

@@ -110,10 +110,8 @@ namespace SolbeZo.Devices.MatrixMixers
                 if (Identifier.SequenceEqual(Packet.Identifier))
                 {
                     Packet response = new Packet();
-                    // Bytes 2-3 are read with BitConverter, which uses the host's byte order,
-                    // while Packet.Length writes them big-endian; on a little-endian host the two
-                    // agree only when both bytes are equal.
-                    if (BitConverter.ToInt16(rx, 2) != rx.Length)
+                    // Bytes 2-3 hold the total length big-endian, as Packet.Length writes it.
+                    if (ReadBigEndian(rx, 2) != rx.Length)
                     {
                         ThrowHelper.ThrowArgumentOutOfRangeException(nameof(rx), $"Wrong length: {rx.ToHex()}");
                     }
@@ -122,8 +120,8 @@ namespace SolbeZo.Devices.MatrixMixers
                     // method, 7-8 command, 9-10 body length, 11 onward body.
                     Array.Copy(rx, 4, response.SequenceByte, 0, 2);
                     response.Method = (Method)rx[6];
-                    Array.Copy(rx, 7, response.Command, 0, 2);
-                    var BodyLength = BitConverter.ToInt16(rx, 9);
+                    response.Command = rx.SubArray(7, 2);
+                    var BodyLength = ReadBigEndian(rx, 9);
                     response.Body = new byte[BodyLength];
                     Array.Copy(rx, 11, response.Body, 0, BodyLength);
 
@@ -136,6 +134,11 @@ namespace SolbeZo.Devices.MatrixMixers
                     return default;
                 }
             }
+
+            /// <summary>
+            /// The two bytes at offset, high byte first.
+            /// </summary>
+            private static int ReadBigEndian(byte[] rx, int offset) => (rx[offset] << 8) | rx[offset + 1];
 
             /// <summary>
             /// Errors are logged and swallowed, so a bad datagram neither stops reception nor

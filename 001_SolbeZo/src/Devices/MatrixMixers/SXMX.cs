@@ -37,10 +37,10 @@ namespace SolbeZo.Devices.MatrixMixers
 
         /// <summary>
         /// _routingState is zero-based with index = output and value = input. Example:
-        /// _routingState[0]=2 maps destination 1 to source 3. First throws if a connector number is
-        /// absent.
+        /// _routingState[0]=2 maps destination 1 to source 3. A number with no stored connector is
+        /// left out.
         /// </summary>
-        public override IReadOnlyDictionary<Connector, Connector> RoutingState => _routingState.Select((value, index) => new {index, value}).ToDictionary(pair => Destinations.First(d => d.Number == pair.index + 1), pair => Sources.First(d => d.Number == pair.value + 1));
+        public override IReadOnlyDictionary<Connector, Connector> RoutingState => MapRoutes(_routingState.Select((value, index) => KeyValuePair.Create(index + 1, value + 1)));
 
         public SXMX(MatrixMixer data, IConfigProvider configProvider,IHttpServiceBuilder httpServiceBuilder, ILoggerFactory loggerFactory) : base(loggerFactory.CreateLogger<SXMX>(), configProvider)
         {
@@ -215,9 +215,10 @@ namespace SolbeZo.Devices.MatrixMixers
                     foreach (var Output in Out)
                     {
                         int _fC = 0;
+                        int attempts = 0;
                         // Each output is sent and polled repeatedly until the polled state shows
-                        // the requested input, or until the failure count reaches the limit; a
-                        // device that answers but never switches keeps the loop running.
+                        // the requested input, for at most 10 attempts, fewer when requests
+                        // fail.
                         do
                         {
                             var route = _commander.Route(In, Output);
@@ -237,7 +238,7 @@ namespace SolbeZo.Devices.MatrixMixers
                             // Polling after every attempt updates _routingState, which the loop
                             // condition reads.
                             await Poll();
-                        } while (_routingState[Output - 1] != In - 1 && _fC < 10);
+                        } while (_routingState[Output - 1] != In - 1 && _fC < 10 && ++attempts < 10);
                     }
 
                     return;

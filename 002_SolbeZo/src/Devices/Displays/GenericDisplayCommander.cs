@@ -19,7 +19,11 @@ interface IDisplayStatus : System.ComponentModel.INotifyPropertyChanged
     bool State { get; set; }
 }
 
-interface IWithDisplays
+/// <summary>
+/// A device that knows the power of the displays on its outputs. Not the view models'
+/// SolbeZo.Abstractions.IWithDisplays, which holds their display commands.
+/// </summary>
+interface IWithDisplayPowerState
 {
     /// <summary>
     /// Holds one power state per display connector; the collection type is meant to report changes
@@ -28,7 +32,7 @@ interface IWithDisplays
     TrulyObservableCollection<IDisplayStatus> DisplayPowerState { get; }
 }
 
-interface IWithCec : IWithDisplays
+interface IWithCec : IWithDisplayPowerState
 {
     /// <summary>
     /// Returns whether the CEC power command succeeded for the given destination.
