@@ -42,8 +42,10 @@ internal sealed class DeviceHarness : IAsyncDisposable
 
     public static async Task<DeviceHarness> StartAsync(ITestOutputHelper output)
     {
-        // Nothing listens there: the cloud is never reached, the store stays local.
-        AzureConstants.AzureMobileAppURL = "http://127.0.0.1:9/";
+        // The store is local; the odd pull it makes after a delete must not leave this machine. A
+        // loopback address set by another test (its backend stand-in) is left as it is.
+        if (!Uri.TryCreate(AzureConstants.AzureMobileAppURL, UriKind.Absolute, out var backend) || !backend.IsLoopback)
+            AzureConstants.AzureMobileAppURL = "http://127.0.0.1:9/";
         var folder = Directory.CreateTempSubdirectory("solbezo-devices-").FullName;
         var loggerFactory = LoggerFactory.Create(b => b.SetMinimumLevel(LogLevel.Debug).AddProvider(new TestOutputLoggerProvider(output)));
         var services = new ServiceCollection().AddSingleton(loggerFactory);

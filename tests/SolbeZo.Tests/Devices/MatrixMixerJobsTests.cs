@@ -67,6 +67,8 @@ public class MatrixMixerJobsTests(ITestOutputHelper output)
         await device.Poll();
         Assert.True(await Eventually.True(() => device.Online), "the device did not come online");
         await AssertPolledStateMatches(device, standIn);
+        if (standIn is UdpSwitcher { Profile: UdpProfile.BL16X164K } bl16)
+            Assert.True(await bl16.WaitUntilAsync(() => bl16.InitsReceived == 1 && bl16.AcksReceived == 1), "the init was not sent and acknowledged");
 
         // One source to one destination.
         await device.Route(eSignalType.Video, Input(device, 2), Output(device, 3));
