@@ -93,6 +93,21 @@ public class MatrixMixerJobsTests(ITestOutputHelper output)
         Assert.Empty(failures);
     }
 
+    [Fact]
+    public async Task A_route_the_switcher_refuses_is_given_up_after_ten_tries()
+    {
+        using var standIn = StandInFor(eDeviceModels.SXMX0404);
+        await using var harness = await DeviceHarness.StartAsync(output);
+        var device = await harness.BuildAsync(await harness.StoreMatrixMixer(eDeviceModels.SXMX0404, standIn.Port));
+
+        // The 4x4 switcher has no input 9: it answers each try, and never switches.
+        var noSuchInput = new Connector { Id = "in9", GroupId = device.Id, Type = eNodeType.In, Number = 9 };
+        var route = device.Route(eSignalType.Video, noSuchInput, Output(device, 1));
+        Assert.Same(route, await Task.WhenAny(route, Task.Delay(TimeSpan.FromSeconds(30))));
+        Assert.Equal(10, standIn.Received.Count(r => r.StartsWith("GET /@PORT1=9.")));
+        Assert.Equal(1, standIn.InputOf(1));
+    }
+
     /// <summary>Polls, then waits until the device's routing state is the hardware's whole table.</summary>
     internal static async Task AssertPolledStateMatches(IConcreteMatrixMixer device, MatrixStandIn standIn)
     {

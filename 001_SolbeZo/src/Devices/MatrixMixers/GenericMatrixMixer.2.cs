@@ -51,9 +51,14 @@ internal abstract class GenericMatrixMixer : ObservableObject, IConcreteMatrixMi
         // Connector edits made while the device runs show up in Sources and Destinations.
         connectorChanges = connectors.UpdatedItems().Select(c => (Connector: c, Removed: false))
             .Merge(connectors.RemovedItems().Select(c => (Connector: c, Removed: true)))
-            .Where(x => x.Connector.GroupId == Id)
-            .Subscribe(x => SetConnectors(ownConnectors.Where(c => c.Id != x.Connector.Id)
-                .Concat(x.Removed ? [] : [x.Connector])));
+            .Subscribe(x => ConnectorChanged(x.Connector, x.Removed));
+    }
+
+    private void ConnectorChanged(Connector connector, bool removed)
+    {
+        var ours = !removed && connector.GroupId == Id;
+        if (ours || ownConnectors.Any(c => c.Id == connector.Id))
+            SetConnectors(ownConnectors.Where(c => c.Id != connector.Id).Concat(ours ? [connector] : []));
     }
 
     /// <summary>

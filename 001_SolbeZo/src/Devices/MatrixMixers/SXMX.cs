@@ -215,10 +215,9 @@ namespace SolbeZo.Devices.MatrixMixers
                     foreach (var Output in Out)
                     {
                         int _fC = 0;
-                        int attempts = 0;
                         // Each output is sent and polled repeatedly until the polled state shows
-                        // the requested input, for at most 10 attempts, fewer when requests
-                        // fail.
+                        // the requested input, at most 10 times: a device that answers but does
+                        // not switch is given up on like one that fails.
                         do
                         {
                             var route = _commander.Route(In, Output);
@@ -228,17 +227,11 @@ namespace SolbeZo.Devices.MatrixMixers
                             } catch (Exception e)
                             {
                                 System.Console.WriteLine(e);
-                                _fC++;
-                                if (_fC > 10)
-                                {
-                                    failedCount++;
-                                    break;
-                                }
                             }
                             // Polling after every attempt updates _routingState, which the loop
                             // condition reads.
                             await Poll();
-                        } while (_routingState[Output - 1] != In - 1 && _fC < 10 && ++attempts < 10);
+                        } while (_routingState[Output - 1] != In - 1 && ++_fC < 10);
                     }
 
                     return;
