@@ -1,21 +1,36 @@
+using CommunityToolkit.Diagnostics;
 using SolbeZo.Abstractions;
 
 namespace SolbeZo.Services;
 
 /// <summary>
-/// Makes the HttpClients of the app: the handlers given are chained in order, the first one
-/// outermost, in front of a socket handler capped at the given connections per host.
+/// Builds the HTTP clients the web-controlled switchers are driven with.
 /// </summary>
-internal class HttpServiceBuilder : IHttpServiceBuilder
+internal sealed class HttpServiceBuilder : IHttpServiceBuilder
 {
+    /// <summary>How long opening a connection to a device may take.</summary>
+    public static TimeSpan ConnectTimeout { get; set; } = TimeSpan.FromSeconds(5);
+
+    /// <summary>How long one request may take, answer included.</summary>
+    public static TimeSpan RequestTimeout { get; set; } = TimeSpan.FromSeconds(10);
+
+    /// <summary>
+    /// handlers[0] sees each request first; the last one hands it to the socket handler. Handlers
+    /// join this client's chain, so each instance serves one client only.
+    /// </summary>
     public HttpClient Build(int maxConnectionsPerHost = int.MaxValue, params DelegatingHandler[] handlers)
     {
-        HttpMessageHandler handler = new SocketsHttpHandler { MaxConnectionsPerServer = maxConnectionsPerHost };
-        foreach (var outer in handlers.Reverse())
+        Guard.IsGreaterThan(maxConnectionsPerHost, 0);
+        HttpMessageHandler chain = new SocketsHttpHandler
         {
-            outer.InnerHandler = handler;
-            handler = outer;
+            MaxConnectionsPerServer = maxConnectionsPerHost,
+            ConnectTimeout = ConnectTimeout,
+        };
+        for (var i = handlers.Length - 1; i >= 0; i--)
+        {
+            handlers[i].InnerHandler = chain;
+            chain = handlers[i];
         }
-        return new HttpClient(handler);
+        return new HttpClient(chain) { Timeout = RequestTimeout };
     }
 }
