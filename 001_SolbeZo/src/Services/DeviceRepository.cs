@@ -56,6 +56,8 @@ internal sealed class DeviceRepository<M, D, A, T> : DeviceRepository, IDeviceRe
     private readonly CustomConstructor<M, D, T>? _customConstructor;
     private readonly Type[] _drivers;
     private readonly object _gate = new();
+    /// <summary>What each device was built to talk to (see <see cref="ConnectionOf"/>), by id.</summary>
+    private readonly Dictionary<string, string> _connections = new();
     private ICloudTable<D>? _table;
     private bool _enabled;
 
@@ -116,13 +118,15 @@ internal sealed class DeviceRepository<M, D, A, T> : DeviceRepository, IDeviceRe
         Guard.IsNotNull(data);
         T old;
         int index;
+        string builtFor;
         lock (_gate)
         {
             index = Devices.IndexOf(Devices.FirstOrDefault(d => d.Id == data.Id));
             if (index < 0) return null;
             old = Devices[index];
+            builtFor = _connections.GetValueOrDefault(data.Id);
         }
-        if (!NeedsNewDevice(old, data) && old is IUpdatable<D> updatable)
+        if (ConnectionOf(data) == builtFor && old is IUpdatable<D> updatable)
         {
             updatable.UpdateFromModel(data);
             OnUpdateViewModels(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, old, old, index));
@@ -162,7 +166,11 @@ internal sealed class DeviceRepository<M, D, A, T> : DeviceRepository, IDeviceRe
     public void Remove(T device)
     {
         bool removed;
-        lock (_gate) removed = Devices.Remove(device);
+        lock (_gate)
+        {
+            removed = Devices.Remove(device);
+            if (removed) _connections.Remove(device.Id);
+        }
         if (removed) Release(device);
     }
 
@@ -238,6 +246,7 @@ internal sealed class DeviceRepository<M, D, A, T> : DeviceRepository, IDeviceRe
 
     private T? Construct(D data)
     {
+        lock (_gate) _connections[data.Id] = ConnectionOf(data);
         if (_customConstructor is not null)
             return _customConstructor(_container, data);
         var driver = _drivers.FirstOrDefault(t => t.IsSupported<A, M>(data.DeviceModel));
@@ -249,12 +258,13 @@ internal sealed class DeviceRepository<M, D, A, T> : DeviceRepository, IDeviceRe
         return (T)_container.Resolve(driver, (typeof(D), data));
     }
 
-    private static bool NeedsNewDevice(T device, D data)
-    {
-        if (!device.Model.Equals(data.DeviceModel)) return true;
-        return device is IGenericDevice<M, D> { Data: IWithNetworkDetails was } && data is IWithNetworkDetails now
-            && (was.Hostname != now.Hostname || was.Port != now.Port || was.Username != now.Username || was.Password != now.Password);
-    }
+    /// <summary>
+    /// The model and, for a networked device, its address and login: a change to any of them needs
+    /// a new device. Kept as text, since the row itself may be the instance that was edited.
+    /// </summary>
+    private static string ConnectionOf(D data) => data is IWithNetworkDetails n
+        ? string.Join("\n", data.DeviceModel, n.Hostname, n.Port, n.Username, n.Password)
+        : data.DeviceModel.ToString();
 
     private void EnableIfRunning(T device)
     {

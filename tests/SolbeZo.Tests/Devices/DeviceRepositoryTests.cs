@@ -55,6 +55,12 @@ public class DeviceRepositoryTests(ITestOutputHelper output)
         Assert.Equal(2, rebuilt.Data.Port);
         Assert.Equal(2, repository.Count());
 
+        // So does an address edited on the device's own row.
+        rebuilt.Data.Hostname = "127.0.0.2";
+        await table.UpdateItem(rebuilt.Data);
+        Assert.NotSame(rebuilt, repository.Get(telnet.Id));
+        Assert.Equal("127.0.0.2", repository.Get(telnet.Id).Data.Hostname);
+
         // A row created later gets its device; a deleted row loses it.
         var later = await harness.StoreMatrixMixer(eDeviceModels.SXMX0808, 1);
         Assert.IsType<SXMX>(repository.Get(later.Id));

@@ -211,7 +211,8 @@ internal abstract class GenericTelnetMatrixMixer : GenericMatrixMixer
     {
         if (!(signedIn && client?.IsConnected == true) && !await Connect().ConfigureAwait(false))
             return;
-        var reply = await client!.Enqueue(request, lifetime.Token).ConfigureAwait(false);
+        var life = lifetime;
+        var reply = await client!.Enqueue(request, life.Token).ConfigureAwait(false);
         if (reply.Status == requestStatus.recieved)
         {
             OnCommunicationSucceed();
@@ -225,7 +226,8 @@ internal abstract class GenericTelnetMatrixMixer : GenericMatrixMixer
             }
             return;
         }
-        if (reply.Status == requestStatus.canceled && lifetime.IsCancellationRequested) return;
+        // Disabled while it waited: nothing failed.
+        if (life.IsCancellationRequested) return;
         if (!client.IsConnected)
         {
             signedIn = false;
