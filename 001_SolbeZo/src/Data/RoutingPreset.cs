@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 
 namespace SolbeZo.Data;
 
-public class RoutingPreset : TableData, IMatrixPresetData
+public class RoutingPreset : TableData, IMatrixPresetData, IWithNameSetter, IWithGroupIdSetter
 {
     /// <summary>
     /// Parameterless form for deserialization, starting with an empty group id.

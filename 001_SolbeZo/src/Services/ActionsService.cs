@@ -116,10 +116,6 @@ internal class ActionsService : IActionsService, IErrorHandler
 
   public IEnumerable<IAppAction> ActionHandlers => _actionHandlers;
 
-  /// <summary>
-  /// Only the first preset family honours the sync flag; the other two always build actions that
-  /// send commands without waiting.
-  /// </summary>
   public async Task UpdateActions(CancellationToken cts, bool sync)
   {
     // The three families are gathered into one list before publishing, so the quick actions are
@@ -152,26 +148,11 @@ internal class ActionsService : IActionsService, IErrorHandler
     where TDest : IConnectorBase
 
   {
-    await foreach(TPresetData currentData in presetData.ConfigureAwait(false).WithCancellation(cts))
+    await foreach(TPresetData currentData in presetData.GetAllItems().WithCancellation(cts).ConfigureAwait(false))
     {
-      // The handler captures this preset instance and its table, so the command list is rebuilt
-      // when the action is chosen, not when it is published.
+      // The handler recalls this preset on the device it belongs to when the action is chosen.
       yield return new(currentData.ShortcutId, currentData.Id, new AppAction(currentData.Id, currentData.Name, currentData.Name, PresetActionIcon),
-      async () => {
-        // Cached bounds are rebuilt when they do not deserialize or are older than the preset's
-        // UpdatedAt, then the refreshed preset is saved back before commands go out.
-        if (!currentData.Data.Bounds.TryDeserialize<MatrixBounds>(out IConcreteCommand[] commands, out DateTime timestamp) || timestamp < currentData.UpdatedAt)
-        {
-          currentData.Data.Bounds = currentData.Data.Presets.Serialize();
-          await Task.WhenAll(presetData.UpsertAsync(currentData, cts)).ConfigureAwait(false);
-        }
-        // With sync the whole command batch is awaited as one send; otherwise each command is
-        // started separately.
-        if (sync)
-          _ = await devices.SendCommandAsync(commands, cts: cts);
-        else
-          commands.Select(async (cmd, ct) => await devices.SendCommandAsync(cmd, cts: ct), cts);
-      });
+        () => devices.Get(currentData.GroupId).Route(currentData));
     }
   }
   public void HandleError(Exception ex)

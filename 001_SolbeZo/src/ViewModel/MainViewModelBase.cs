@@ -370,6 +370,7 @@ namespace SolbeZo.ViewModel
             if (await _la.CheckAuth(Navigation, CancellationToken.None))
             {
                 await Navigation.NavigateAsync(PresetPageRoute,
+                    (NavParams.PageRoute, PresetPageRoute),
                     (nameof(Sources), Sources),
                     (nameof(Destinations), GetDestinations),
                     (NavParams.IsEditInstance.key, NavParams.IsEditInstance.value),
@@ -444,6 +445,7 @@ namespace SolbeZo.ViewModel
             }
 
             var vmResult = await Navigation.NavigateAsync(PresetPageRoute,
+                (NavParams.PageRoute, PresetPageRoute),
                 (nameof(Sources), Sources),
                 (nameof(Destinations), GetDestinations));
             // A failed navigation is rethrown so that the command's error handling reports it

@@ -1,8 +1,8 @@
 using SolbeZo.Abstractions;
 using SolbeZo.Data;
 using SolbeZo.Devices;
+using SolbeZo.Devices.AST;
 using SolbeZo.Extensions;
-using SolbeZo.Messages;
 using SolbeZo.Services;
 using SolbeZo.Shared;
 using SolbeZo.Transports;
@@ -13,7 +13,6 @@ using Prism.Events;
 using Prism.Ioc;
 using Prism.Navigation;
 using Prism.Services;
-using Shared.Services;
 
 namespace SolbeZo.ViewModel.MatrixMixer;
 
@@ -125,32 +124,15 @@ internal class MainViewModel<TData, TDeviceClass, TConnector, TSource, TDestinat
     internal override async Task UpdatePresetsView(CancellationToken cts = default, bool sync = false)
     {
         Guard.IsNotNull(Model);
-        if (sync && presetData.CanSyncData)
-            try
-            {
-                // Short pause before pulling from the cloud table.
-                await Task.Delay(500);
-                // The query key includes the device id so each device tracks its own incremental
-                // pull.
-                await presetData.PullItemsAsync($"pull{type}Preset{Model!.Id}",
-                q => q.Where(x => x.Type == "Matrix Routing" && x.ParentId == Model.Id));
-                // Sent on both success and failure so the sync counter always drops back by one
-                // for this pull.
-                Messenger.Send(new SyncCountMessage(-1));
-            }
-            catch
-            {
-                Messenger.Send(new SyncCountMessage(-1));
-            }
+        // The presets are pulled first only on request; the list then shows this device's stored
+        // presets.
+        if (sync)
+            await presetData.Sync(cts, false);
         IPresetViewModel createPresetVm(TPresetData x)
         {
             return GetPresetVm(x);
         }
-        // Presets are filtered to this device and the "Matrix Routing" type and shown in their
-        // Sort order.
-        Presets.UpdateCollection((await presetData.GetItemsAsync<TPresetData>(cts).GetAllPagesAsync().ToListAsync(cts))
-            .Where(x => x.ParentId == Model!.Id && x.Type == "Matrix Routing")
-            .OrderBy(x => x.Sort), createPresetVm);
+        await Presets.UpdateCollection(presetData.GetByGroupId(Model.Id), createPresetVm);
     }
 
     private IPresetViewModel GetPresetVm(TPresetData data)
@@ -245,11 +227,11 @@ internal class MainViewModel<TData, TDeviceClass, TConnector, TSource, TDestinat
     {
         col.UpdateCollection(Model.Destinations.Where(x => x.CanRouteVideo).OrderBy(x => x.Number), x =>
         {
-            // The flag marks destinations that feed a display's sub HDMI output, and is only set
-            // when displays are supported.
+            // The flag marks destinations that feed a display, and is only set when displays are
+            // supported.
             return (IDestination)Container.Resolve<TDestination>((typeof(TConnector), x),
                 (typeof(RouteDelegate<ISource, IDestination>), _routeHandler),
-                (typeof(bool), SupportsDisplays && displayFactory.Value.Devices.Any(d => d.AvailableSubHDMIVideoOutputConnectors.Any(c => c.SubHDMIVideoOutputConnectorId == x.Id))));
+                (typeof(bool), SupportsDisplays && displayFactory.Value.Devices.Any(d => d.ReceiverId == x.Id)));
         });
     }
 

@@ -1,7 +1,6 @@
 using SolbeZo.Abstractions;
 using SolbeZo.Data;
 using SolbeZo.Extensions;
-using SolbeZo.Service;
 using SolbeZo.Shared;
 using CommunityToolkit.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -20,7 +19,7 @@ namespace SolbeZo.ViewModel.MatrixMixer;
 
 internal sealed partial class PresetViewModel<TPresetDestination, TData> : BasePresetViewModel<TData>, IElementEditor, IEquatable<PresetViewModel<TPresetDestination, TData>>
 	where TPresetDestination : IPresetDestination, IEquatable<TPresetDestination>
-	where TData : IMatrixPresetData
+	where TData : IMatrixPresetData, IWithNameSetter, IWithGroupIdSetter, new()
 {
 	private readonly IContainerProvider _container;
 	private readonly ICloudTable<TData> configProvider;
@@ -53,101 +52,63 @@ internal sealed partial class PresetViewModel<TPresetDestination, TData> : BaseP
 		Sources = parameters.GetSources();
 		GetDestinations = parameters.GetDestinations();
 		IsEdit = parameters.GetEditFlag();
+		_pageRoute = parameters.GetPageRoute();
 
-		UpdateFromModel(parameters.GetModel<TData>());
+		// A new preset belongs to the device whose outputs it routes.
+		UpdateFromModel(parameters.GetModel<TData>() ?? new TData { GroupId = GetDestinations().Value.First().GroupId });
 
 		return Task.CompletedTask;
 	}
 
+	private string _pageRoute;
+
+	public override void OnNavigatedFrom(INavigationParameters parameters) => parameters.AddLastRoute(_pageRoute);
+
 	[RelayCommand]
 	protected Task Cancel() => Navigation.ReturnToParent(_model);
 
-	[RelayCommand]
+	private bool CanSave() => !string.IsNullOrWhiteSpace(Name);
+
+	/// <summary>
+	/// Stores the preset, then one input/output pair for each output that is on and has a source;
+	/// the pairs stored before are replaced.
+	/// </summary>
+	[RelayCommand(CanExecute = nameof(CanSave))]
 	protected async Task Save(CancellationToken cts = default)
 	{
-		var kvps = await GetIoPairs().ToListAsync();
+		_model.Name = Name;
+		_model = await configProvider.UpsertItem(_model, cts);
 
-		// Any output that has a stored pair is rebound to that pair's input, replacing the user's
-		// choice for that output.
-		foreach (var dest in Destinations.OfType<IPresetDestination>())
-		{
-			var kvp = kvps.FirstOrDefault(x => x.Output == dest.Model.Number);
-			if (kvp != null)
-			{
-				var destinationIndex = Destinations.IndexOf(dest);
-				// First throws if no source has the pair's input number.
-				var sourceIndex = Sources.Value.IndexOf(Sources.Value.First(x => x.Number == kvp.Input));
-				Destinations[destinationIndex] = _container.Resolve<TPresetDestination>((typeof(IDestination), dest.Model)).Set(Sources.Value[sourceIndex]);
-				Destinations[destinationIndex].IsEdit = false;
-			}
-		}
-
-		// Destinations numbered zero are removed before they are written to the model.
-		Destinations.RemoveWhere(x => x.Number == 0);
-		Destinations.ForEach(x => x.IsEdit = false);
-
-		_model.Set(Destinations);
-
-		// A default Id marks a new preset; AddAsync supplies its Id.
-		if (_model.Id == default)
-			_model.Id = await configProvider.AddAsync(_model, cts);
-		else
-			await configProvider.UpdateAsync(_model, cts);
+		await foreach (var pair in GetIoPairs())
+			await _inputOutputPairs.DeleteItem(pair, cts);
+		foreach (var dest in Destinations.Where(x => x.Enabled && x.SelectedSource is not null))
+			await _inputOutputPairs.CreateItem(new InputOutputPair(true, dest.SelectedSource.Number, dest.Model.Number, _model.Id), cts);
 
 		await Navigation.ReturnToParent(_model);
 	}
 
 	private IAsyncEnumerable<InputOutputPair> GetIoPairs()
 	{
-		return _inputOutputPairs.GetItems(x => x.Preset == _model.Id);
+		return _inputOutputPairs.GetItems(x => x.PresetId == _model.Id);
 	}
 
 	public override void UpdateFromModel(TData presetData)
 	{
-		// Runs on the main thread because it replaces the bound Destinations collection.
+		_model = presetData;
+		Name = presetData.Name;
+		// Runs on the main thread because it refills the bound Destinations collection.
 		_dispatcherProvider.BeginInvokeOnMainThreadSafely(async () =>
 		{
-			// The old collection is disposed before a new one replaces it.
-			Destinations.Dispose();
-
-			var kvps = await _inputOutputPairs.GetItems(x => x.Preset == _model.Id)
-					.ToListAsync();
-
-			// Detach the handler from the old collection before it is replaced, and reattach it to
-			// the new one once it is fully built, so the rebuild itself raises no change events.
-			Destinations.CollectionChanged -= Destinations_CollectionChanged;
-
-			// Each destination with a stored pair for its output number gets that pair's input as
-			// its source. The list is then padded with destinations bound to UnknownSource; the
-			// pad count is the source count minus the current destination count.
-			Destinations =
-			[
-				.. GetDestinations()
-					.Select(x => _container.Resolve<TPresetDestination>((typeof(IDestination), x)))
-					.ForEach(dest =>
-					{
-						var kvp = kvps.FirstOrDefault(x => dest.Model.Number == x.Output);
-						if (kvp == null) return;
-
-						var number = ((IWithNumber)Sources.Value.FirstOrDefault(x => x.Number == kvp.Input)).Number;
-						dest.Source = Sources.Value
-							.FirstOrDefault(x => x.Number == number);
-						dest.IsEdit = false;
-					})
-					.Cast<IDestinationViewModel>(),
-				.. Enumerable.Range(1, Sources.Value.Count - Destinations.Count)
-					.Select(i => _container.Resolve<IDestination>().Set(UnknownSource.GetInstance()))
-					.ForEach(x => x.IsEdit = false)
-			];
-
-			var ids = Destinations.ToList().ConvertAll(x => x.GetIdentifier())
-				.Concat(presetData.GetBlocks());
-
-			IsEdit = false;
-			Destinations.CollectionChanged += Destinations_CollectionChanged;
-			// The model is set last, from the destination identifiers followed by the preset's
-			// blocks.
-			_model = presetData.Set(ids);
+			var kvps = await GetIoPairs().ToListAsync();
+			Destinations.Clear();
+			// Each output with a stored pair gets that pair's input as its source.
+			foreach (var dest in GetDestinations().Value.Select(x => _container.Resolve<TPresetDestination>((typeof(IDestination), x))))
+			{
+				var kvp = kvps.FirstOrDefault(x => dest.Model.Number == x.Output);
+				dest.Enabled = kvp?.Enabled ?? false;
+				dest.SelectedSource = kvp is null ? null : Sources.Value.FirstOrDefault(x => x.Number == kvp.Input);
+				Destinations.Add(dest);
+			}
 		}, this);
 	}
 
