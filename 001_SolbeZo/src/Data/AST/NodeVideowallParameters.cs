@@ -79,6 +79,15 @@ namespace SolbeZo.Data.AST
         {
         }
 
+        /// <summary>
+        /// Ties this cell to its stored wall and the wall's group.
+        /// </summary>
+        public void SetVwParamsId(string videowallId, string groupId)
+        {
+            VideowallId = videowallId;
+            GroupId = groupId;
+        }
+
         public bool Equals(NodeVideowallParameters? other)
         {
             if (other is null)

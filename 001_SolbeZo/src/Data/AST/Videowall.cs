@@ -8,7 +8,7 @@ namespace SolbeZo.Data.AST
     /// Video-wall layout: grid of HorCount by VertCount displays, each of DisplayWidth by
     /// DisplayHeight.
     /// </summary>
-    public class Videowall : TableData, IVwGroupOverIp, IEquatable<Videowall>
+    public class Videowall : TableData, IVwGroupOverIp, IWithNameSetter, IEquatable<Videowall>
     {
 
         [Newtonsoft.Json.JsonProperty("Name")]

@@ -53,8 +53,8 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
         // The wall delegate passes the source view model through as it is, while the
         // single-destination delegate below hands the model of both source and destination to the
         // device.
-        VwRouteDelegate = (t, s, d) => _model.Route(t, s, d.Model);
-        RouteDelegate = (t, source, destination) => _model.Route(t, source.Model, destination.Model);
+        VwRouteDelegate = (t, s, d) => _model.Route([t], s, ((SimpleVideowallViewModel<Videowall, NodeVideowallParameters>)d).Model);
+        RouteDelegate = (t, source, destination) => _model.Route(t, ((AstSource)source).Model, ((AstDest)destination).Model);
 
         UpdateFromModel(device);
     }
@@ -99,7 +99,7 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
         {
             switch (e.PropertyName)
             {
-                case nameof(IWithTypeDescriptor.Type):
+                case nameof(IWithNodeType.Type):
                 case nameof(IWithId.Id):
                     UpdateNodes();
                     break;
@@ -289,7 +289,7 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
 
     internal override Task RecallPreset(IPresetViewModel preset)
     {
-        return Model.Route(preset.Model);
+        return Model.Route(((IPresetViewModel<Preset>)preset).Model);
     }
 
     internal override async Task RemovePreset(IPresetViewModel preset, CancellationToken cts = default)
@@ -298,7 +298,7 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
         // nothing happens.
         if (await _la.CheckAuth(Navigation))
         {
-            await presetData.DeleteItem(preset.Model, cts);
+            await presetData.DeleteItem(((IPresetViewModel<Preset>)preset).Model, cts);
             await UpdatePresetsView(cts);
         }
     }

@@ -455,7 +455,7 @@ internal sealed partial class AstEditVideowallPopupViewModel : BaseVideowallView
 	{
 		GridButtonViewModel<NodeVideowallParameters>? em = button.BindingContext as GridButtonViewModel<NodeVideowallParameters>;
 		Guard.IsNotNull(em, nameof(em));
-		await Navigation.NavigateAsync("AstVideowallEndpointSettings", (nameof(em.Model), em.Model), ("Destinations", _destinations), this.NavParams.UseModalInstance);
+		await Navigation.NavigateAsync("AstVideowallEndpointSettings", (nameof(em.Model), em.Model), ("Destinations", _destinations), NavParams.UseModalInstance);
 	}
 
 	public override void OnAppearing()
