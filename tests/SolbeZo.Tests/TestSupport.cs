@@ -13,7 +13,12 @@ internal static class TestSupport
     public static StandInDispatcher Ui { get; private set; }
 
     [ModuleInitializer]
-    internal static void Init() => Ui = StandInDispatcher.Install();
+    internal static void Init()
+    {
+        // The app's data folder (stores, the PIN) is a fresh one for each run.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("solbezo-").FullName);
+        Ui = StandInDispatcher.Install();
+    }
 
     /// <summary>
     /// Runs UI work on the dispatcher's thread, as the platform runs page events.
