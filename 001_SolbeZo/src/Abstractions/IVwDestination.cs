@@ -19,4 +19,5 @@ internal interface IVwDestination<TData, TParams> : IViewModelBase<TData>, IVwDe
         where TParams : IVideoWallDestinationParameters
 {
     ICollection<TParams> DestinationParameters { get; }
+    bool InVideoWallMode { get; }
 }

@@ -30,6 +30,10 @@ namespace SolbeZo.Data.AST
         public string? GroupId { get; set; }
         [Newtonsoft.Json.JsonProperty("Name")]
         public string? Name { get; set; }
+        [Newtonsoft.Json.JsonIgnore]
+        public List<IDestination> Returns { get; set; }
+        [Newtonsoft.Json.JsonIgnore]
+        public List<IDestination> For { get; set; }
 
         public bool Equals(Preset? other)
         {

@@ -5,7 +5,7 @@ namespace SolbeZo.Data.VideoWall
     /// <summary>
     /// A wall of a cascade in one of its modes; GroupId is the VwCascade's id.
     /// </summary>
-    public class VwGroups : TableData, IVwGroupCascade
+    public class VwGroups : TableData, IVwGroupCascade, IWithNameSetter
     {
         public string UserId { get; set; }
 

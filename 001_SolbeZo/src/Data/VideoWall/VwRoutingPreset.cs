@@ -33,6 +33,10 @@ namespace SolbeZo.Data.VideoWall
         [Newtonsoft.Json.JsonProperty("CascadeId")]
         public string? GroupId { get; set; }
         public string? Name { get; set; }
+        [Newtonsoft.Json.JsonIgnore]
+        public List<IDestination> Returns { get; set; }
+        [Newtonsoft.Json.JsonIgnore]
+        public List<IDestination> For { get; set; }
 
         public bool Equals(VwRoutingPreset? other)
         {

@@ -7,16 +7,11 @@ using SolbeZo.Transports;
 using CommunityToolkit.Diagnostics;
 using System.Diagnostics;
 using System.Linq;
-using SolbeZo.Transports.Messaging;
-using static SolbeZo.Abstractions.IDatasyncClient;
 using System.Text.Json;
 using Newtonsoft.Json;
-using SolbeZo.Extensions.API.Datasync;
-using SolbeZo.Transports.Messaging.Response;
 using System.Collections.Concurrent;
 using SolbeZo.Shared;
 using System.Timers;
-using SolbeZo.Transports.Messaging.Request;
 
 namespace SolbeZo.Devices.VideoWall
 {
@@ -52,21 +47,21 @@ namespace SolbeZo.Devices.VideoWall
             doc = transport;
             _commander = commander;
             _destinationParameters = destinationParameters;
-
+            // Requests the commander makes on its own go out through the transport too.
+            _commander.SendRequestFromCommander += request => doc.SendRequest(request).FireAndForgetSafeAsync(this);
         }
 
         public override async Task Route(eSignalType[] type, IConnectorBase source, TVwDest group)
         {
-            // The group's destination parameters are read as an async stream, so commands go out
-            // one at a time in stream order.
-            await foreach (var dest in group.DestinationParameters)
+            // This device's places in the wall (its destination parameters) are read as an async
+            // stream, so commands go out one at a time in stream order.
+            await foreach (var dest in _destinationParameters.GetItems(x => x.VideowallId == group.Id && x.DestinationId == Id))
             {
                 // We just want to submit the command here. If the destination group needs to be recalled, this is handled elsewhere.
-                if (group.CasSync)
+                if (this is IWithSyncHandler { SyncState: true })
                 {
                     Debug.WriteLine("Casset should auto sync");
-                    // A destination whose group has CasSync off is skipped without any request
-                    // being sent.
+                    // With sync off, the wall is skipped without any request being sent.
                     await doc.SendRequest(_commander.Route(source, dest));
                 }
             }
@@ -90,8 +85,22 @@ namespace SolbeZo.Devices.VideoWall
 
         private CancellationTokenSource cts;
 
+        /// <summary>
+        /// A second call returns at once (each poll tick calls it). The poll timer starts with the
+        /// transport when the commander can poll.
+        /// </summary>
         public override async Task Enable(CancellationToken ct = default)
         {
+            if (Enabled) return;
+            Enabled = true;
+            cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            await doc.Enable();
+            if (_commander.PollAvailiable)
+            {
+                pollTimer = new System.Timers.Timer(_commander.PollRate);
+                pollTimer.Elapsed += OnTimedEvent;
+                pollTimer.Enabled = true;
+            }
         }
 
         public override async Task Disable()

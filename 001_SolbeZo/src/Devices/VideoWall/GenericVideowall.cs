@@ -1,6 +1,5 @@
 using SolbeZo.Abstractions;
 using SolbeZo.Extensions;
-using SolbeZo.Messaging;
 using SolbeZo.Shared;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;

@@ -23,4 +23,8 @@ internal interface IVideowallCommander<T, TReq, TResp, S, D, VW, P> : ICommander
     /// Builds the request that routes the source to the destination.
     /// </summary>
     T Route(S source, D destination);
+    /// <summary>
+    /// Builds the request that routes the source to this device's place in a wall.
+    /// </summary>
+    T Route(IConnectorBase source, P destination);
 }

@@ -91,25 +91,25 @@ internal sealed partial class PresetViewModel<TPresetDestination, TData, TVwDest
 
         // Plain screens are split from walls so Returns and For can be built from the two groups
         // separately; only entries with a current source end up in either list.
-        var firstOff = Destinations.Where(x => x.Destination is not TVwDest);
-        var firstOn = firstOff.Where(x => x.Destination.CurrentSource is not null);
+        var firstOff = Destinations.Where(x => x.Model is not TVwDest);
+        var firstOn = firstOff.Where(x => x.Model.CurrentSource is not null);
 
-        var second = Destinations.Where(x => x.Destination is TVwDest);
-        var secOn = second.Where(x => x.Destination.CurrentSource is not null);
+        var second = Destinations.Where(x => x.Model is TVwDest);
+        var secOn = second.Where(x => x.Model.CurrentSource is not null);
 
         var selectNot =   firstOff
                         .Concat(secOn)
-                        .Where(x => x.Destination.CurrentSource is not null)
-                        .Select(x => x.Destination);
+                        .Where(x => x.Model.CurrentSource is not null)
+                        .Select(x => x.Model);
 
         // Returns takes every screen and wall that has a current source.
         _model.Returns = selectNot.ToList();
 
         var selected = firstOn.Concat(second
-                        .Where(x => x.Destination.CurrentSource != null));
+                        .Where(x => x.Model.CurrentSource != null));
 
         // For takes the same entries with the screens listed first, then the walls.
-        _model.For = selected.Select(x => x.Destination).ToList();
+        _model.For = selected.Select(x => x.Model).ToList();
 
 
         await Navigation.ReturnToParent(_model);
@@ -138,7 +138,7 @@ internal sealed partial class PresetViewModel<TPresetDestination, TData, TVwDest
             // The bool passed to each preset destination marks it as initially on: a wall only
             // when it is in video-wall mode and has a source, a plain screen whenever it has a
             // source.
-            var resolved = GetDestinations.Value.Select(x => _container.Resolve<TPresetDestination>(
+            var resolved = GetDestinations().Value.Select(x => _container.Resolve<TPresetDestination>(
                   (typeof(IDestination), x)
                 , (typeof(ISource), x.CurrentSource)
                 , (typeof(bool), x is TVwDest dest ? dest.InVideoWallMode && x.CurrentSource is not null : x.CurrentSource is not null)
@@ -149,7 +149,7 @@ internal sealed partial class PresetViewModel<TPresetDestination, TData, TVwDest
                 Destinations.Add(item);
             }
 
-            NotifyChanges();
+            OnPropertyChanged(nameof(Model));
         }
 
         // Destinations is bound to the UI, so clearing and refilling it is posted to the main

@@ -84,12 +84,12 @@ internal sealed partial class VwEditVideowallPopupViewModel : BaseVideowallViewM
         AvailiableModes.Clear();
         IEnumerable<PickerOption<int>> combinations = _deviceModel switch
         {
-            eDeviceModels.eVw => Enum.GetValues(typeof(eVwModeGroups)).Cast<eVwModeGroups>().Select(e =>
+            eDeviceModels.eVw => Enum.GetValues(typeof(eVwModeGroups)).Cast<eVwModeGroups>().Distinct().Select(e =>
             {
                 var displayAttribute = e.GetAttributeOfType<DisplayAttribute>();
                 return new PickerOption<int>((int)e, displayAttribute?.Name ?? e.ToString());
             }),
-            eDeviceModels.eVw3x3 => Enum.GetValues(typeof(eVwModeGroups3x3)).Cast<eVwModeGroups3x3>().Select(e =>
+            eDeviceModels.eVw3x3 => Enum.GetValues(typeof(eVwModeGroups3x3)).Cast<eVwModeGroups3x3>().Distinct().Select(e =>
             {
                 var displayAttribute = e.GetAttributeOfType<DisplayAttribute>();
                 return new PickerOption<int>((int)e, displayAttribute?.Name ?? e.ToString());
@@ -115,7 +115,7 @@ internal sealed partial class VwEditVideowallPopupViewModel : BaseVideowallViewM
     {
         // Records this modal as the last route so the page it returns to can tell where it came
         // from.
-        parameters.AddLastRoute(nameof(EditVideowallModal));
+        parameters.AddLastRoute("EditVideowallModal");
     }
 
     /// <summary>

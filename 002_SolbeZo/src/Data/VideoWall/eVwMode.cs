@@ -34,5 +34,22 @@ namespace SolbeZo.Data.VideoWall
         _4x3_2 = 14,
         [Display(Name = "Third row")]
         _4x3_3 = 15,
+        /// <summary>
+        /// The two-device and three-device layouts of eVwModeGroups, numbered as the rows are.
+        /// </summary>
+        [Display(Name = "Wide left")]
+        Extended_Wide_Left = 16,
+        [Display(Name = "Narrow right")]
+        Extended_Narrow_Right = 17,
+        [Display(Name = "Wide right")]
+        Extended_Wide_Right = 18,
+        [Display(Name = "Narrow left")]
+        Extended_Narrow_Left = 19,
+        [Display(Name = "First view")]
+        Quadrolview = 20,
+        [Display(Name = "Second view")]
+        Quadrolview_2 = 21,
+        [Display(Name = "Third view")]
+        Quadrolview_3 = 22,
     }
 }

@@ -26,5 +26,15 @@ namespace SolbeZo.Data.VideoWall
         _4x2 = 11,
         [Display(Name = "4x3")]
         _4x3 = 13,
+        [Display(Name = "Wide left + narrow right")]
+        Extended_Wide_Left = 16,
+        [Display(Name = "Narrow left + wide right")]
+        Extended_Wide_Right = 18,
+        [Display(Name = "Quadroview")]
+        Quadroview = 20,
+        /// <summary>
+        /// One device showing one picture over its 2x2 outputs (the layout a new cascade starts with).
+        /// </summary>
+        Single_Extended = _2x2,
     }
 }

@@ -56,4 +56,8 @@ public enum eVwModeGroups3x3
     Splicing2 = 28,
     [Display(Name = "Splicing 3")]
     Splicing3 = 29,
+    /// <summary>
+    /// One device showing one picture over the whole 3x3 (the layout a new cascade starts with).
+    /// </summary>
+    Single = _3x3,
 }

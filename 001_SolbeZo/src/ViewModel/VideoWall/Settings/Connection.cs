@@ -239,10 +239,10 @@ internal partial class Connection : ViewModelBase<VwCascade>, IVwConnectionViewM
                         }, cts).ConfigureAwait(false);
                     await ((ICloudTable)_connectorData).Sync().ConfigureAwait(false);
 				}
-                // A default layout group is created only once per device; any device model other
-                // than the two cascaders throws here, after the cascade and devices are already
-                // stored.
-                if (!await _groupsData.GetItems(x => x.GroupId == d.Id).AnyAsync())
+                // A default layout group is created only once per device (while the device is in
+                // no wall); any device model other than the two cascaders throws here, after the
+                // cascade and devices are already stored.
+                if (!await _groupsParamsData.GetItems(x => x.DestinationId == d.Id).AnyAsync())
                 {
                     (int mode, int num, string title) = Model.DeviceModel switch
                     {
