@@ -11,7 +11,6 @@ using SolbeZo.View.VideoWall.Settings;
 using SolbeZo.Data.VideoWall;
 using SolbeZo.Data.AST;
 using SolbeZo.View.MatrixMixer;
-using SolbeZo.ViewModel.VideoWall.Settings.Manage;
 using SolbeZo.ViewModel.AST.Settings.Manage;
 using Prism.Ioc;
 using Prism.Services;
