@@ -31,6 +31,7 @@ Console.WriteLine($"Signed in {user}");
 await ui.DispatchAsync(async () =>
 {
     var application = (Application)app.Services.GetRequiredService<IApplication>();
+    StandInPlatform.Attach(application);
     application.PageAppearing += (_, page) =>
         Console.WriteLine($"{PageNavigationService.GetRoute(page)}\t{page.GetType().Name}\t{page.BindingContext?.GetType().Name}");
     await PrismAppHost.StartAsync(app.Services);

@@ -1,20 +1,33 @@
+using Prism.Ioc;
 using SolbeZo.Abstractions;
+using SolbeZo.Extensions;
 
 namespace SolbeZo;
 
 /// <summary>
-/// The application: its resources are the app's styles, and it keeps the quick actions service
-/// running from the start.
+/// The application: its resources are the app's styles, it keeps the quick actions service running
+/// from the start, and its devices run while the app is in front.
 /// </summary>
-public partial class App : Application
+public partial class App : Application, IErrorHandler
 {
-    public App(IActionsService actions)
+    private readonly IContainerProvider _container;
+
+    public App(IActionsService actions, IContainerProvider container)
     {
         Actions = actions;
+        _container = container;
         Resources.MergedDictionaries.Add(new Styles.Styles());
     }
 
     internal IActionsService Actions { get; }
 
-    protected override Window CreateWindow(IActivationState activationState) => new();
+    protected override void OnStart() => _container.EnableAll().FireAndForgetSafeAsync(this);
+
+    protected override void OnResume() => _container.EnableAll().FireAndForgetSafeAsync(this);
+
+    protected override void OnSleep() => _container.DisableAll().FireAndForgetSafeAsync(this);
+
+    public void HandleError(Exception ex) => _container.Resolve<IErrorHandler>().HandleError(ex);
+
+    protected override Window CreateWindow(Microsoft.Maui.IActivationState activationState) => new();
 }

@@ -26,7 +26,7 @@ public static class MauiProgram
             .AddSingleton<IPlatformHelper>(platform)
             .AddSingleton<IOnlineResolver, OnlineResolver>()
             .AddSingleton<IHttpServiceBuilder, HttpServiceBuilder>()
-            .AddSingleton(new EnvironmentInfo { BuildString = typeof(App).Assembly.GetName().Version?.ToString() })
+            .AddSingleton(typeof(EnvironmentInfo), new EnvironmentInfo { BuildString = typeof(App).Assembly.GetName().Version?.ToString() })
             .AddSingleton(new LocalAuthConfig(nameof(SolbeZo), Path.Combine(platform.DirPwd, "pin"), 4, 300_000))
             .AddSingleton<IActionsService, ActionsService>()
             .AddSingleton<IAuthenticate>(services => new AuthenticationProvider(

@@ -1,3 +1,4 @@
+using SolbeZo.Platform;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using static SolbeZo.Tests.TestSupport;
@@ -18,7 +19,9 @@ public class PagesTests
         var styles = new SolbeZo.Styles.Styles();
         // Pages find StaticResources in the app's resources (the App merges the styles there).
         var host = Application.Current;
-        new Application().Resources.MergedDictionaries.Add(styles);
+        var application = new Application();
+        StandInPlatform.Attach(application);
+        application.Resources.MergedDictionaries.Add(styles);
         try { Inflate(styles); } finally { Application.Current = host; }
         return Task.CompletedTask;
     });

@@ -81,6 +81,8 @@ public sealed class WindowManager : IWindowManager
             ?? new HostApplication();
         var window = (Window)app.CreateWindow(null);
         OpenWindow(window);
+        // As a platform does once the window exists: the application gets its start.
+        ((IWindow)window).Created();
         return window;
     }
 

@@ -34,7 +34,7 @@ internal sealed partial class ConnectionSettingsViewModel : ViewModelBase<Data.M
 
     protected override ILogger Logger { get; }
 
-    public string Title => IsEdit ? $"Edit {Name}" : $"New {eDeviceModelsHelpers.LazyNames.Value[_model.DeviceModel]}";
+    public string Title => IsEdit ? $"Edit {Name}" : $"New {(_model is null ? "device" : eDeviceModelsHelpers.LazyNames.Value[_model.DeviceModel])}";
 
     public bool HasAuth => _model?.DeviceModel.HasAuth() ?? false;
 

@@ -1,0 +1,86 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Identity.Client;
+using Prism;
+using Prism.Ioc;
+using Prism.Navigation;
+using Prism.Services;
+using SolbeZo.Abstractions;
+using SolbeZo.Constants;
+using SolbeZo.Stubs.Server;
+using SolbeZo.Stubs.SignIn;
+using SolbeZo.Platform;
+using static SolbeZo.Tests.TestSupport;
+
+namespace SolbeZo.Tests;
+
+/// <summary>
+/// The app as the platform runs it: MauiProgram.CreateMauiApp(), its window and first navigation,
+/// against the backend stand-in, with a test user signed in where the platform's web view would.
+/// </summary>
+internal sealed class AppRun : IAsyncDisposable
+{
+    public const string Password = "Passw0rd!";
+    public WebApplication Server { get; private init; }
+    public MauiApp App { get; private init; }
+    public string User { get; } = $"{Guid.NewGuid():N}@solbezo.test";
+    public List<string> Routes { get; } = [];
+    public List<string> Alerts { get; } = [];
+
+    public static async Task<AppRun> StartAsync(bool signedIn)
+    {
+        var (server, address) = await BackendServer.StartAsync();
+        AzureConstants.AzureMobileAppURL = address.ToString();
+        SolbeZo.Constants.Constants.EasyAuthUrl = address.ToString().TrimEnd('/');
+        var run = new AppRun { Server = server, App = MauiProgram.CreateMauiApp() };
+        var signIn = new B2CSignInStandIn();
+        signIn.AddUser(run.User, Password, "Tester");
+        run.Resolve<IContainerRegistry>().RegisterInstance<IMsalHttpClientFactory>(signIn);
+        PageDialogService.AlertShown += run.OnAlert;
+        if (signedIn)
+        {
+#pragma warning disable CS0618 // the username/password call stands in for the platform's web view
+            await run.Resolve<IAuthenticate>().PublicClient.AcquireTokenByUsernamePassword(AzureConstants.Scopes, run.User, Password).ExecuteAsync();
+#pragma warning restore CS0618
+        }
+        await OnUi(async () =>
+        {
+            var application = run.Application = (Application)run.App.Services.GetRequiredService<IApplication>();
+            StandInPlatform.Attach(application);
+            application.PageAppearing += (_, page) => { lock (run.Routes) run.Routes.Add(PageNavigationService.GetRoute(page)); };
+            await PrismAppHost.StartAsync(run.App.Services);
+        });
+        return run;
+    }
+
+    private void OnAlert(string title, string message, string[] buttons) { lock (Alerts) Alerts.Add(title); }
+
+    public T Resolve<T>() => App.Services.GetRequiredService<IContainerProvider>().Resolve<T>();
+
+    public Application Application { get; private set; }
+
+    public Page CurrentPage => Application.Windows[0].Page is NavigationPage navigation
+        ? navigation.Navigation.ModalStack.LastOrDefault() ?? navigation.CurrentPage
+        : Application.Windows[0].Page;
+
+    public static async Task Until(Func<bool> condition, int seconds = 30)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException();
+            await Task.Delay(50);
+        }
+        await Ui.FlushAsync();
+    }
+
+    /// <summary>
+    /// Until the page of that route is the one on top.
+    /// </summary>
+    public Task UntilPage(string route) => Until(() => PageNavigationService.GetRoute(CurrentPage) == route);
+
+    public async ValueTask DisposeAsync()
+    {
+        PageDialogService.AlertShown -= OnAlert;
+        await Server.DisposeAsync();
+    }
+}

@@ -1,0 +1,86 @@
+using SolbeZo.Abstractions;
+using SolbeZo.Data;
+using SolbeZo.Services;
+using SolbeZo.Shared;
+using SolbeZo.Stubs.Devices;
+using SolbeZo.ViewModel;
+using SolbeZo.ViewModel.MatrixMixer.Settings;
+using static SolbeZo.Tests.TestSupport;
+
+namespace SolbeZo.Tests;
+
+/// <summary>
+/// The device list's jobs, from the start: add a matrix switcher by model and address, and open a
+/// device's settings behind the PIN.
+/// </summary>
+public class DeviceJobsTests
+{
+    [Fact]
+    public async Task A_matrix_switcher_added_by_model_and_address_is_stored_and_comes_online()
+    {
+        using var switcher = new UdpSwitcher(UdpProfile.BL16X164K, inputs: 16, outputs: 16);
+        await using var run = await AppRun.StartAsync(true);
+        await run.UntilPage("Devices");
+        await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).AddDeviceCommand.ExecuteAsync(null));
+        await run.UntilPage("SelectModel");
+        var select = (SelectModelViewModel)run.CurrentPage.BindingContext;
+        await OnUi(() =>
+        {
+            select.SelectedModel = eDeviceModels.BL16X164K;
+            return select.NextCommand.ExecuteAsync(null);
+        });
+        await run.UntilPage("MatrixConnectionSettings");
+        var settings = (ConnectionSettingsViewModel)run.CurrentPage.BindingContext;
+        await AppRun.Until(() => settings.SerialNumberIsRequired);
+
+        // Typed on the page, as a user would: the view model is changed on the UI thread.
+        await OnUi(async () =>
+        {
+            settings.Name = "Hall";
+            settings.Address = "";
+            Assert.False(settings.SaveCommand.CanExecute(null));
+            settings.Address = "127.0.0.1";
+            settings.Port = (ushort)switcher.Port;
+            settings.SerialNumber = "SN-1";
+            await settings.SaveCommand.ExecuteAsync(null);
+        });
+
+        // The licence server refuses the serial: the alert shows and the switcher is kept.
+        Assert.Contains("Serial number is not authorized", run.Alerts);
+        var stored = Assert.Single(await run.Resolve<ICloudTable<MatrixMixer>>().GetAllItems().ToListAsync());
+        Assert.Equal(("Hall", "127.0.0.1", false), (stored.Name, stored.Hostname, stored.Authorized));
+        var connectors = await run.Resolve<ICloudTable<Connector>>().GetItems(c => c.GroupId == stored.Id).ToListAsync();
+        Assert.Equal((16, 16), (connectors.Count(c => c.Type == eNodeType.In), connectors.Count(c => c.Type == eNodeType.Out)));
+        var devices = run.Resolve<IAvailableDevices>().Devices;
+        await AppRun.Until(() => devices.Any(d => d.Id == stored.Id && d.Online));
+    }
+
+    [Fact]
+    public async Task Device_settings_open_only_after_the_right_pin()
+    {
+        using var switcher = new UdpSwitcher(UdpProfile.BL16X164K, inputs: 16, outputs: 16);
+        await using var run = await AppRun.StartAsync(true);
+        await run.UntilPage("Devices");
+        var row = await run.Resolve<ICloudTable<MatrixMixer>>().CreateItem(new MatrixMixer(eDeviceModels.BL16X164K, "Hall", "", "127.0.0.1", (ushort)switcher.Port, 16, 16));
+        var devices = run.Resolve<IAvailableDevices>().Devices;
+        await AppRun.Until(() => devices.Any(d => d.Id == row.Id));
+        var localAuth = run.Resolve<ILocalAuth>();
+        Assert.True(localAuth.Enable("1234"));
+        var list = (AvailableDevicesViewModel)run.CurrentPage.BindingContext;
+
+        _ = OnUi(() => list.OpenSettingsCommand.ExecuteAsync(devices.Single(d => d.Id == row.Id)));
+        await run.UntilPage("EnterPincode");
+        var pin = (EnterPinCodeViewModel)run.CurrentPage.BindingContext;
+        foreach (var digit in "1243")
+            pin.AddNumberCommand.Execute(digit.ToString());
+        await OnUi(() => pin.ApplyCommand.ExecuteAsync(null));
+        Assert.Equal("Wrong PIN", pin.Message);
+        Assert.Equal("EnterPincode", run.Routes.Last(r => r != "NavigationPage"));
+        foreach (var digit in "1234")
+            pin.AddNumberCommand.Execute(digit.ToString());
+        await OnUi(() => pin.ApplyCommand.ExecuteAsync(null));
+
+        await run.UntilPage("DeviceSettings");
+        Assert.Equal("Hall", ((DeviceSettingsViewModel)run.CurrentPage.BindingContext).Name);
+    }
+}
