@@ -149,20 +149,6 @@ internal sealed class DeviceHarness : IAsyncDisposable
         public string DirPwd => path;
     }
 
-    /// <summary>No one signs in: the database is opened directly with InitOfflineCache.</summary>
-    private sealed class SignedOut : IAuthenticate
-    {
-        public event UserWereAuthorized UserWereAuthorized { add { } remove { } }
-        public event UserWereAuthorizedBefore UserWereAuthorizedBefore { add { } remove { } }
-        public event UserWentOut UserWentOut { add { } remove { } }
-        public IPublicClientApplication PublicClient => null;
-        public AuthenticationToken? CurrentToken => null;
-        public IAccount CurrentAccount => null;
-        public Task<AuthenticationToken?> LoginAsync(bool useSilent = false, CancellationToken ct = default) => Task.FromResult<AuthenticationToken?>(null);
-        public Task LogoutAsync() => Task.CompletedTask;
-        public Task<IAccount> GetAccount() => Task.FromResult<IAccount>(null);
-        public Task<bool> RestoreToken() => Task.FromResult(false);
-    }
 }
 
 internal static class Eventually
