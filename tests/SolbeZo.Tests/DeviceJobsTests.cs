@@ -82,5 +82,43 @@ public class DeviceJobsTests
 
         await run.UntilPage("DeviceSettings");
         Assert.Equal("Hall", ((DeviceSettingsViewModel)run.CurrentPage.BindingContext).Name);
+        localAuth.Disable("1234");
+    }
+
+    [Fact]
+    public async Task Inputs_are_renamed_recoloured_and_disabled_from_the_device_settings()
+    {
+        await using var run = await AppRun.StartAsync(true);
+        await run.UntilPage("Devices");
+        var row = await run.Resolve<ICloudTable<MatrixMixer>>().CreateItem(new MatrixMixer(eDeviceModels.BL16X164K, "Hall", "", "127.0.0.1", 9, 2, 2));
+        var connectors = run.Resolve<ICloudTable<Connector>>();
+        foreach (var n in new[] { 1, 2 })
+            await connectors.CreateItem(new Connector { GroupId = row.Id, Name = $"Input {n}", Number = n, Enabled = true, Type = eNodeType.Input, ButtonColor = "#FF2080BF" });
+        var devices = run.Resolve<IAvailableDevices>().Devices;
+        await AppRun.Until(() => devices.Any(d => d.Id == row.Id));
+        await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).OpenSettingsCommand.ExecuteAsync(devices.Single(d => d.Id == row.Id)));
+        await run.UntilPage("DeviceSettings");
+        var settings = (DeviceSettingsViewModel)run.CurrentPage.BindingContext;
+        await OnUi(() => settings.OpenSettingsPageCommand.ExecuteAsync(settings.Settings.Single(x => x.Title == "Inputs")));
+        await run.UntilPage("MatrixConnectorsSettings");
+        var editor = (IEditConnectors)run.CurrentPage.BindingContext;
+        await AppRun.Until(() => editor.Connectors.Count == 2);
+
+        await OnUi(() =>
+        {
+            editor.Connectors[0].Name = "Camera";
+            editor.Connectors[1].Enabled = false;
+            return editor.EditColorCommand.ExecuteAsync(editor.Connectors[0]);
+        });
+        await run.UntilPage("ColorPicker");
+        var picker = (ColorPickerViewModel)run.CurrentPage.BindingContext;
+        await OnUi(() => picker.SelectColorCommand.ExecuteAsync(picker.Colors[2]));
+        await run.UntilPage("MatrixConnectorsSettings");
+        await OnUi(() => editor.SaveCommand.ExecuteAsync(null));
+
+        await run.UntilPage("DeviceSettings");
+        var stored = (await connectors.GetItems(c => c.GroupId == row.Id).ToListAsync()).OrderBy(c => c.Number).ToArray();
+        Assert.Equal(("Camera", true, "#FFC62828"), (stored[0].Name, stored[0].Enabled, stored[0].ButtonColor));
+        Assert.Equal(("Input 2", false), (stored[1].Name, stored[1].Enabled));
     }
 }
