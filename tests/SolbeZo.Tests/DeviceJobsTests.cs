@@ -122,3 +122,49 @@ public class DeviceJobsTests
         Assert.Equal(("Input 2", false), (stored[1].Name, stored[1].Enabled));
     }
 }
+
+/// <summary>
+/// A matrix switcher's routing preset, from its device page: saved with a name, then recalled.
+/// </summary>
+public class MatrixPresetJobsTests
+{
+    [Fact]
+    public async Task A_routing_preset_is_saved_from_the_device_page_and_recalled_on_the_switcher()
+    {
+        using var switcher = new UdpSwitcher(UdpProfile.BL16X164K, inputs: 16, outputs: 16);
+        await using var run = await AppRun.StartAsync(true);
+        await run.UntilPage("Devices");
+        var row = await run.Resolve<ICloudTable<MatrixMixer>>().CreateItem(new MatrixMixer(eDeviceModels.BL16X164K, "Hall", "", "127.0.0.1", (ushort)switcher.Port, 16, 16));
+        var connectors = run.Resolve<ICloudTable<Connector>>();
+        foreach (var (type, n) in new[] { (eNodeType.Input, 1), (eNodeType.Input, 2), (eNodeType.Output, 1), (eNodeType.Output, 2) })
+            await connectors.CreateItem(new Connector { GroupId = row.Id, Name = $"{type} {n}", Number = n, Enabled = true, Type = type, ButtonColor = "#FF2080BF" });
+        var devices = run.Resolve<IAvailableDevices>().Devices;
+        await AppRun.Until(() => devices.Any(d => d.Id == row.Id && d.Online));
+        var device = devices.Single(d => d.Id == row.Id);
+        await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).SelectCommand.ExecuteAsync(device));
+        await run.UntilPage("Device");
+
+        await OnUi(() => device.AddPresetCommand.ExecuteAsync(null));
+        await run.UntilPage("MatrixPreset");
+        var preset = (IAddPresetViewModel)run.CurrentPage.BindingContext;
+        var editor = (IElementEditor)preset;
+        var destinations = ((IPresetViewModel<RoutingPreset>)preset).Destinations;
+        await AppRun.Until(() => destinations.Count == 2);
+        Assert.False(editor.SaveCommand.CanExecute(null));
+        await OnUi(async () =>
+        {
+            ((BasePresetViewModel<RoutingPreset>)preset).Name = "Lecture";
+            destinations[1].Enabled = true;
+            await destinations[1].SelectSourceCommand.ExecuteAsync(preset.Sources.Value.Single(s => s.Number == 2));
+            editor.SaveCommand.NotifyCanExecuteChanged();
+            await editor.SaveCommand.ExecuteAsync(null);
+        });
+
+        // Back on the device page, its list shows the stored preset; recalling it routes the switcher.
+        await AppRun.Until(() => device.Presets.Any(p => p.Name == "Lecture"));
+        await OnUi(() => device.RecallPresetCommand.ExecuteAsync(device.Presets.Single()));
+        Assert.True(await switcher.WaitUntilAsync(() => switcher.InputOf(2) == 2 && switcher.Received.Count > 0));
+        var pairs = await run.Resolve<ICloudTable<InputOutputPair>>().GetAllItems().ToListAsync();
+        Assert.Equal((2, 2), (Assert.Single(pairs).Input, pairs[0].Output));
+    }
+}

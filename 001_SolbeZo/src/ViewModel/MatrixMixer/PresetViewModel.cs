@@ -17,7 +17,7 @@ using System.Threading.Tasks;
 
 namespace SolbeZo.ViewModel.MatrixMixer;
 
-internal sealed partial class PresetViewModel<TPresetDestination, TData> : BasePresetViewModel<TData>, IElementEditor, IEquatable<PresetViewModel<TPresetDestination, TData>>
+internal sealed partial class PresetViewModel<TPresetDestination, TData> : BasePresetViewModel<TData>, IAddPresetViewModel, IElementEditor, IEquatable<PresetViewModel<TPresetDestination, TData>>
 	where TPresetDestination : IPresetDestination, IEquatable<TPresetDestination>
 	where TData : IMatrixPresetData, IWithNameSetter, IWithGroupIdSetter, new()
 {

@@ -12,7 +12,7 @@ using System.ComponentModel;
 
 namespace SolbeZo.ViewModel.VideoWall;
 
-internal sealed partial class PresetViewModel<TPresetDestination, TData, TVwDest, TVwData, TVwParams, TDestPairs, TVwPairs> : BasePresetViewModel<TData>, IElementEditor, IEquatable<PresetViewModel<TPresetDestination, TData, TVwDest, TVwData, TVwParams, TDestPairs, TVwPairs>>
+internal sealed partial class PresetViewModel<TPresetDestination, TData, TVwDest, TVwData, TVwParams, TDestPairs, TVwPairs> : BasePresetViewModel<TData>, IAddPresetViewModel, IElementEditor, IEquatable<PresetViewModel<TPresetDestination, TData, TVwDest, TVwData, TVwParams, TDestPairs, TVwPairs>>
     where TData : IGenericVwPresetData
     where TPresetDestination : IPresetDestination, IEquatable<TPresetDestination>
     where TVwDest : IVwDestination<TVwData, TVwParams>
