@@ -3,6 +3,7 @@ using SolbeZo.Data;
 using SolbeZo.Services;
 using SolbeZo.Shared;
 using SolbeZo.Stubs.Devices;
+using SolbeZo.Stubs.Server;
 using SolbeZo.ViewModel;
 using SolbeZo.ViewModel.MatrixMixer.Settings;
 using static SolbeZo.Tests.TestSupport;
@@ -83,6 +84,34 @@ public class DeviceJobsTests
         await run.UntilPage("DeviceSettings");
         Assert.Equal("Hall", ((DeviceSettingsViewModel)run.CurrentPage.BindingContext).Name);
         localAuth.Disable("1234");
+    }
+
+    [Fact]
+    public async Task A_device_is_removed_and_then_the_account_deleted_from_the_device_list()
+    {
+        await using var run = await AppRun.StartAsync(true);
+        await run.UntilPage("Devices");
+        var table = run.Resolve<ICloudTable<MatrixMixer>>();
+        var row = await table.CreateItem(new MatrixMixer(eDeviceModels.BL16X164K, "Hall", "", "127.0.0.1", 9, 16, 16));
+        var devices = run.Resolve<IAvailableDevices>().Devices;
+        await AppRun.Until(() => devices.Any(d => d.Id == row.Id));
+        var list = (AvailableDevicesViewModel)run.CurrentPage.BindingContext;
+
+        await OnUi(() => list.RemoveCommand.ExecuteAsync(devices.Single(d => d.Id == row.Id)));
+        await AppRun.Until(() => devices.All(d => d.Id != row.Id));
+        Assert.Empty(await table.GetAllItems().ToListAsync());
+
+        Prism.Services.PageDialogService.Reply = (title, message, accept, cancel) => accept == "Delete";
+        try
+        {
+            await OnUi(() => list.RemoveAccountCommand.ExecuteAsync(null));
+            await run.UntilPage("Login");
+        }
+        finally
+        {
+            Prism.Services.PageDialogService.Reply = null;
+        }
+        Assert.Contains(run.Server.State().Requests, r => r.Method == "DELETE" && r.PathAndQuery.Contains("api/DeleteAccount"));
     }
 
     [Fact]
