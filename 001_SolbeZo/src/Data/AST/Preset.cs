@@ -6,7 +6,7 @@ namespace SolbeZo.Data.AST
     /// <summary>
     /// Routing preset for a group; mirrors VwRoutingPreset but keeps "GroupId" as its JSON name.
     /// </summary>
-    public class Preset : TableData, IGenericVwPresetData, IEquatable<Preset>
+    public class Preset : TableData, IGenericVwPresetData, IWithNameSetter, IWithGroupIdSetter, IEquatable<Preset>
     {
         public Preset() : this(string.Empty)
         {

@@ -6,7 +6,7 @@ namespace SolbeZo.Data.VideoWall
     /// Routing preset for a video-wall group, compared field by field so a synced table row can be
     /// matched to a local copy.
     /// </summary>
-    public class VwRoutingPreset : TableData, IEquatable<VwRoutingPreset>, IGenericVwPresetData
+    public class VwRoutingPreset : TableData, IEquatable<VwRoutingPreset>, IGenericVwPresetData, IWithNameSetter, IWithGroupIdSetter
     {
         public VwRoutingPreset() : this(string.Empty, string.Empty)
         {

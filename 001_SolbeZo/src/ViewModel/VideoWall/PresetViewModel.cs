@@ -13,7 +13,7 @@ using System.ComponentModel;
 namespace SolbeZo.ViewModel.VideoWall;
 
 internal sealed partial class PresetViewModel<TPresetDestination, TData, TVwDest, TVwData, TVwParams, TDestPairs, TVwPairs> : BasePresetViewModel<TData>, IAddPresetViewModel, IElementEditor, IEquatable<PresetViewModel<TPresetDestination, TData, TVwDest, TVwData, TVwParams, TDestPairs, TVwPairs>>
-    where TData : IGenericVwPresetData
+    where TData : IGenericVwPresetData, IWithNameSetter, IWithGroupIdSetter, new()
     where TPresetDestination : IPresetDestination, IEquatable<TPresetDestination>
     where TVwDest : IVwDestination<TVwData, TVwParams>
     where TVwData : IVwGroup
@@ -65,7 +65,8 @@ internal sealed partial class PresetViewModel<TPresetDestination, TData, TVwDest
         IsEdit      = parameters.GetEditFlag();
         _pageRoute  = parameters.GetPageRoute();
 
-        UpdateFromModel(parameters.GetModel<TData>());
+        // A new preset belongs to the group whose destinations it routes.
+        UpdateFromModel(parameters.GetModel<TData>() ?? new TData { GroupId = GetDestinations().Value.First().GroupId });
 
         return Task.CompletedTask;
     }
@@ -82,7 +83,9 @@ internal sealed partial class PresetViewModel<TPresetDestination, TData, TVwDest
         await Navigation.ReturnToParent(_model);
     }
 
-    [RelayCommand]
+    private bool CanSave() => !string.IsNullOrWhiteSpace(Name);
+
+    [RelayCommand(CanExecute = nameof(CanSave))]
     public async Task Save(CancellationToken cts = default)
     {
         // Both pair tables are read in full on every save.
@@ -111,6 +114,21 @@ internal sealed partial class PresetViewModel<TPresetDestination, TData, TVwDest
         // For takes the same entries with the screens listed first, then the walls.
         _model.For = selected.Select(x => x.Model).ToList();
 
+        // The preset is stored, then one pair per screen or wall that is on and has a source; the
+        // pairs stored before are replaced.
+        _model.Name = Name;
+        _model = await configProvider.UpsertItem(_model, cts);
+        foreach (var pair in vwPairs.Where(x => x.PresetId == _model.Id))
+            await _videowallPairs.DeleteItem(pair, cts);
+        foreach (var pair in destPairs.Where(x => x.PresetId == _model.Id))
+            await _destPairs.DeleteItem(pair, cts);
+        foreach (var dest in Destinations.Where(x => x.Enabled && x.SelectedSource is not null))
+        {
+            if (dest.Model is TVwDest)
+                await _videowallPairs.CreateItem(new TVwPairs { Enabled = true, SourceId = dest.SelectedSource.Id, DestinationId = dest.Model.Id, PresetId = _model.Id }, cts);
+            else
+                await _destPairs.CreateItem(new TDestPairs { Enabled = true, SourceId = dest.SelectedSource.Id, DestinationId = dest.Model.Id, PresetId = _model.Id }, cts);
+        }
 
         await Navigation.ReturnToParent(_model);
     }
