@@ -1,8 +1,11 @@
 using SolbeZo.Abstractions;
+using SolbeZo.Data;
+using SolbeZo.Shared;
 using SolbeZo.Data.AST;
 using SolbeZo.Stubs.Devices;
 using SolbeZo.Tests.Ast;
 using SolbeZo.ViewModel;
+using CommunityToolkit.Mvvm.Input;
 using static SolbeZo.Tests.TestSupport;
 
 namespace SolbeZo.Tests;
@@ -57,5 +60,52 @@ public class AstPresetJobsTests
         await AppRun.Until(() => ((SolbeZo.ViewModel.AST.AstSource)device.Sources.Value.Single()).Model.StreamIp == camera.StreamIp);
         await OnUi(() => device.RecallPresetCommand.ExecuteAsync(device.Presets.Single()));
         Assert.True(await screen.WaitUntilAsync(() => screen.ConnectedTo == camera, TimeSpan.FromSeconds(15)));
+    }
+}
+
+/// <summary>
+/// Home-screen shortcuts, from the device list menu: presets ordered and enabled by dragging, saved,
+/// and the published action recalls its preset on the device.
+/// </summary>
+public class ShortcutJobsTests
+{
+    [Fact]
+    public async Task Presets_ordered_and_enabled_as_shortcuts_are_stored_and_their_action_recalls_the_preset()
+    {
+        using var switcher = new UdpSwitcher(UdpProfile.BL16X164K, inputs: 16, outputs: 16);
+        await using var run = await AppRun.StartAsync(true);
+        await run.UntilPage("Devices");
+        var row = await run.Resolve<ICloudTable<MatrixMixer>>().CreateItem(new MatrixMixer(eDeviceModels.BL16X164K, "Hall", "", "127.0.0.1", (ushort)switcher.Port, 16, 16));
+        var presets = run.Resolve<ICloudTable<RoutingPreset>>();
+        var lecture = await presets.CreateItem(new RoutingPreset(row.Id) { Name = "Lecture" });
+        var concert = await presets.CreateItem(new RoutingPreset(row.Id) { Name = "Concert" });
+        await presets.CreateItem(new RoutingPreset(row.Id) { Name = "Idle" });
+        await run.Resolve<ICloudTable<InputOutputPair>>().CreateItem(new InputOutputPair(true, 3, 2, concert.Id));
+        var devices = run.Resolve<IAvailableDevices>().Devices;
+        await AppRun.Until(() => devices.Any(d => d.Id == row.Id && d.Online));
+
+        var list = (AvailableDevicesViewModel)run.CurrentPage.BindingContext;
+        await OnUi(() => ((IAsyncRelayCommand)list.MenuItems.Value.Single(m => m.Text == "Shortcuts").Command).ExecuteAsync(null));
+        await run.UntilPage("Shortcuts");
+        var shortcuts = (ShortcutSettingsViewModel)run.CurrentPage.BindingContext;
+        await AppRun.Until(() => shortcuts.GroupedItems[1].Count == 3);
+        ShortcutViewModel Item(string name) => shortcuts.GroupedItems.SelectMany(g => g).Single(i => i.PresetTitle == name);
+        await OnUi(async () =>
+        {
+            // Lecture to the shortcuts, then Concert dropped on Lecture takes the first place.
+            shortcuts.ItemDraggedCommand.Execute(Item("Lecture"));
+            shortcuts.ItemDroppedToGroupCommand.Execute(shortcuts.GroupedItems[0]);
+            shortcuts.ItemDraggedCommand.Execute(Item("Concert"));
+            shortcuts.ItemDroppedCommand.Execute(Item("Lecture"));
+            await shortcuts.SaveCommand.ExecuteAsync(null);
+        });
+
+        await run.UntilPage("Devices");
+        var stored = (await presets.GetAllItems().ToListAsync()).ToDictionary(p => p.Name, p => p.ShortcutId);
+        Assert.Equal((0, 1, -1), (stored["Concert"], stored["Lecture"], stored["Idle"]));
+        var actions = run.Resolve<IActionsService>();
+        await AppRun.Until(() => actions.ActionHandlers.Any(a => a.PresetId == concert.Id && a.ShortcutId == 0));
+        await actions.ActionHandlers.Single(a => a.PresetId == concert.Id).Handler();
+        Assert.True(await switcher.WaitUntilAsync(() => switcher.InputOf(2) == 3));
     }
 }
