@@ -109,3 +109,49 @@ public class ShortcutJobsTests
         Assert.True(await switcher.WaitUntilAsync(() => switcher.InputOf(2) == 3));
     }
 }
+
+/// <summary>
+/// An AST group's displays, from its device settings: one added on a receiver, turned on through
+/// the receiver's RS-232, then removed.
+/// </summary>
+public class DisplayJobsTests
+{
+    [Fact]
+    public async Task A_display_is_added_on_a_receiver_toggled_and_removed()
+    {
+        using var screen = new AstNode(AstRole.Rx);
+        await using var run = await AppRun.StartAsync(true);
+        await run.UntilPage("Devices");
+        var id = Guid.NewGuid().ToString();
+        var rx = await run.Resolve<ICloudTable<Node>>().CreateItem(AstRig.Row(id, screen, "Screen"));
+        await run.Resolve<ICloudTable<Group>>().CreateItem(new Group("Lab", "") { Id = id });
+        var devices = run.Resolve<IAvailableDevices>().Devices;
+        await AppRun.Until(() => devices.Any(d => d.Id == id && d.Destinations.Value.Count == 1));
+        await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).OpenSettingsCommand.ExecuteAsync(devices.Single(d => d.Id == id)));
+        await run.UntilPage("DeviceSettings");
+        var settings = (DeviceSettingsViewModel)run.CurrentPage.BindingContext;
+        await OnUi(() => settings.OpenSettingsPageCommand.ExecuteAsync(settings.Settings.Single(x => x.Title == "Displays")));
+        await run.UntilPage("Displays");
+        var displays = (DisplaysSettingsViewModel)run.CurrentPage.BindingContext;
+
+        await OnUi(() => displays.AddDisplayCommand.ExecuteAsync(null));
+        await run.UntilPage("AddDisplay");
+        var add = (AddOrEditDisplayViewModel)run.CurrentPage.BindingContext;
+        await OnUi(() =>
+        {
+            add.AssignedModel = add.AvailiableModels.Single(m => m.Item == eDisplayModel.LG494KVW);
+            add.AssignedReceiver = add.AvailiableReceivers.Single();
+            return add.SaveCommand.ExecuteAsync(null);
+        });
+        await run.UntilPage("Displays");
+        var stored = Assert.Single(await run.Resolve<ICloudTable<Display>>().GetAllItems().ToListAsync());
+        Assert.Equal((eDisplayModel.LG494KVW, rx.Id), (stored.DeviceModel, stored.ReceiverId));
+        await AppRun.Until(() => displays.Displays.Count == 1);
+
+        await OnUi(() => displays.ToggleDisplayCommand.ExecuteAsync(displays.Displays.Single()));
+        Assert.True(await screen.WaitUntilAsync(() => screen.DisplayPower == true));
+        await OnUi(() => displays.RemoveDisplayCommand.ExecuteAsync(displays.Displays.Single()));
+        Assert.Empty(displays.Displays);
+        Assert.Empty(await run.Resolve<ICloudTable<Display>>().GetAllItems().ToListAsync());
+    }
+}
