@@ -74,9 +74,16 @@ internal sealed class AppRun : IAsyncDisposable
     }
 
     /// <summary>
-    /// Until the page of that route is the one on top.
+    /// Until the page of that route is the one on top, and its navigation has settled.
     /// </summary>
-    public Task UntilPage(string route) => Until(() => PageNavigationService.GetRoute(CurrentPage) == route);
+    public async Task UntilPage(string route)
+    {
+        await Until(() => PageNavigationService.GetRoute(CurrentPage) == route);
+        // The navigation that showed the page may still be finishing (lifecycle calls, the page it
+        // removes): let it settle before the test acts on the page.
+        await Task.Delay(500);
+        await Ui.FlushAsync();
+    }
 
     public async ValueTask DisposeAsync()
     {
