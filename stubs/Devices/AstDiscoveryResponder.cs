@@ -80,31 +80,12 @@ public sealed class AstDiscoveryResponder : DeviceStandIn
         socket = null;
     }
 
-    protected override async Task RunAsync(CancellationToken ct)
+    protected override Task RunAsync(CancellationToken ct)
     {
         var s = socket!;
-        while (!ct.IsCancellationRequested)
+        return ReceiveLoopAsync(s, async query =>
         {
-            UdpReceiveResult query;
-            try
-            {
-                query = await s.ReceiveAsync(ct).ConfigureAwait(false);
-            }
-            catch (Exception) when (ct.IsCancellationRequested)
-            {
-                return;
-            }
-            catch (SocketException)
-            {
-                continue;
-            }
-            catch (ObjectDisposedException)
-            {
-                return;
-            }
-
             var sender = query.RemoteEndPoint;
-            if (!IPAddress.IsLoopback(sender.Address)) continue;
             Record(Hex(query.Buffer));
             lock (Gate) queries++;
 
@@ -128,11 +109,7 @@ public sealed class AstDiscoveryResponder : DeviceStandIn
                 catch (SocketException)
                 {
                 }
-                catch (Exception) when (ct.IsCancellationRequested)
-                {
-                    return;
-                }
             }
-        }
+        }, ct);
     }
 }

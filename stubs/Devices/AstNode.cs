@@ -28,7 +28,6 @@ public sealed partial class AstNode : DeviceStandIn, ITelnetDevice
 
     private static readonly List<AstNode> running = new();
 
-    private TcpListener? listener;
     private readonly string? hostname;
     private readonly string? streamIp;
     private readonly Dictionary<string, string> parameters = new();
@@ -208,17 +207,9 @@ public sealed partial class AstNode : DeviceStandIn, ITelnetDevice
     /// <summary>A line describing the node, sent as its discovery reply.</summary>
     public string DiscoveryInfo => $"{Hostname} {StreamIp} {Address}:{Port} {(Role == AstRole.Tx ? "TX" : "RX")}";
 
-    protected override int Bind(int port)
-    {
-        listener = ListenTcp(port);
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
+    protected override int Bind(int port) => BindTcp(port);
 
-    protected override void Unbind()
-    {
-        listener?.Stop();
-        listener = null;
-    }
+    protected override void Unbind() => UnbindTcp();
 
     protected override void OnStarted()
     {
@@ -230,7 +221,7 @@ public sealed partial class AstNode : DeviceStandIn, ITelnetDevice
         lock (running) running.Remove(this);
     }
 
-    protected override Task RunAsync(CancellationToken ct) => AcceptLoopAsync(listener!, (client, token) =>
+    protected override Task RunAsync(CancellationToken ct) => AcceptLoopAsync((client, token) =>
     {
         // While rebooting nothing answers.
         if (DateTime.UtcNow < RebootingUntil) return Task.CompletedTask;

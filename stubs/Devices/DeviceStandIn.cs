@@ -127,17 +127,28 @@ public abstract class DeviceStandIn : IDisposable
     /// <summary>Bytes 0-255 map one to one onto chars 0-255, as the app reads them.</summary>
     protected static readonly Encoding Wire = Encoding.Latin1;
 
-    protected TcpListener ListenTcp(int port)
+    private TcpListener? tcpListener;
+
+    /// <summary>A TCP stand-in's Bind: listens on the port and answers the port bound.</summary>
+    protected int BindTcp(int port)
     {
-        var listener = new TcpListener(Address, port);
-        listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-        listener.Start();
-        return listener;
+        tcpListener = new TcpListener(Address, port);
+        tcpListener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        tcpListener.Start();
+        return ((IPEndPoint)tcpListener.LocalEndpoint).Port;
+    }
+
+    /// <summary>A TCP stand-in's Unbind.</summary>
+    protected void UnbindTcp()
+    {
+        tcpListener?.Stop();
+        tcpListener = null;
     }
 
     /// <summary>Accepts connections until stopped; each one is handled on its own task.</summary>
-    protected async Task AcceptLoopAsync(TcpListener listener, Func<TcpClient, CancellationToken, Task> handle, CancellationToken ct)
+    protected async Task AcceptLoopAsync(Func<TcpClient, CancellationToken, Task> handle, CancellationToken ct)
     {
+        var listener = tcpListener!;
         while (!ct.IsCancellationRequested)
         {
             TcpClient client;
@@ -179,6 +190,46 @@ public abstract class DeviceStandIn : IDisposable
                     client.Dispose();
                 }
             });
+        }
+    }
+
+    /// <summary>
+    /// Receives datagrams until stopped; each from a loopback peer (the only ones answered) goes to
+    /// handle.
+    /// </summary>
+    protected static async Task ReceiveLoopAsync(UdpClient socket, Func<UdpReceiveResult, Task> handle, CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            UdpReceiveResult datagram;
+            try
+            {
+                datagram = await socket.ReceiveAsync(ct).ConfigureAwait(false);
+            }
+            catch (Exception) when (ct.IsCancellationRequested)
+            {
+                return;
+            }
+            catch (SocketException)
+            {
+                continue;
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
+            if (!IPAddress.IsLoopback(datagram.RemoteEndPoint.Address)) continue;
+            try
+            {
+                await handle(datagram).ConfigureAwait(false);
+            }
+            catch (Exception) when (ct.IsCancellationRequested)
+            {
+                return;
+            }
+            catch (SocketException)
+            {
+            }
         }
     }
 

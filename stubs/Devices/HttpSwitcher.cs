@@ -21,7 +21,6 @@ public sealed partial class HttpSwitcher : MatrixStandIn
 {
     public const int DefaultPort = 80;
 
-    private TcpListener? listener;
     private int polls;
 
     /// <param name="inputs">Default 8 (SXMX: 4, as SXMX0404).</param>
@@ -45,19 +44,11 @@ public sealed partial class HttpSwitcher : MatrixStandIn
 
     public override string Protocol => "tcp";
 
-    protected override int Bind(int port)
-    {
-        listener = ListenTcp(port);
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
+    protected override int Bind(int port) => BindTcp(port);
 
-    protected override void Unbind()
-    {
-        listener?.Stop();
-        listener = null;
-    }
+    protected override void Unbind() => UnbindTcp();
 
-    protected override Task RunAsync(CancellationToken ct) => AcceptLoopAsync(listener!, ServeAsync, ct);
+    protected override Task RunAsync(CancellationToken ct) => AcceptLoopAsync(ServeAsync, ct);
 
     private sealed record Request(string Method, string Target, Dictionary<string, string> Headers, string Body);
 

@@ -12,7 +12,6 @@ public sealed partial class TcpLineSwitcher : MatrixStandIn
 {
     public const int DefaultPort = 8000;
 
-    private TcpListener? listener;
     private readonly Dictionary<int, bool> displayPower = new();
     private readonly Dictionary<int, bool> sourcePower = new();
     private readonly List<NetworkStream> streams = new();
@@ -69,19 +68,11 @@ public sealed partial class TcpLineSwitcher : MatrixStandIn
     /// <summary>Sends an unsolicited line (e.g. "Initialization Finished!") to every connected client.</summary>
     public void Announce(string line) => Broadcast(line + "\r\n");
 
-    protected override int Bind(int port)
-    {
-        listener = ListenTcp(port);
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
+    protected override int Bind(int port) => BindTcp(port);
 
-    protected override void Unbind()
-    {
-        listener?.Stop();
-        listener = null;
-    }
+    protected override void Unbind() => UnbindTcp();
 
-    protected override Task RunAsync(CancellationToken ct) => AcceptLoopAsync(listener!, ServeAsync, ct);
+    protected override Task RunAsync(CancellationToken ct) => AcceptLoopAsync(ServeAsync, ct);
 
     private async Task ServeAsync(TcpClient client, CancellationToken ct)
     {

@@ -18,7 +18,6 @@ public sealed partial class TelnetSwitcher : MatrixStandIn, ITelnetDevice
 {
     public const int DefaultPort = 23;
 
-    private TcpListener? listener;
     private int failedLogins;
 
     /// <param name="username">BL4X4HDBTHD22 only (default admin); the prompt is the user name plus "&gt;".</param>
@@ -50,20 +49,12 @@ public sealed partial class TelnetSwitcher : MatrixStandIn, ITelnetDevice
 
     public override string Protocol => "tcp";
 
-    protected override int Bind(int port)
-    {
-        listener = ListenTcp(port);
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
+    protected override int Bind(int port) => BindTcp(port);
 
-    protected override void Unbind()
-    {
-        listener?.Stop();
-        listener = null;
-    }
+    protected override void Unbind() => UnbindTcp();
 
     protected override Task RunAsync(CancellationToken ct) =>
-        AcceptLoopAsync(listener!, (client, token) => new TelnetSession(this, client).RunAsync(token), ct);
+        AcceptLoopAsync((client, token) => new TelnetSession(this, client).RunAsync(token), ct);
 
     private bool IsBl4x4 => Profile == TelnetProfile.BL4X4HDBTHD22;
 

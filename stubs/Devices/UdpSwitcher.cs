@@ -64,51 +64,20 @@ public sealed partial class UdpSwitcher : MatrixStandIn
         socket = null;
     }
 
-    protected override async Task RunAsync(CancellationToken ct)
+    protected override Task RunAsync(CancellationToken ct)
     {
         var s = socket!;
-        while (!ct.IsCancellationRequested)
+        return ReceiveLoopAsync(s, async datagram =>
         {
-            UdpReceiveResult datagram;
-            try
-            {
-                datagram = await s.ReceiveAsync(ct).ConfigureAwait(false);
-            }
-            catch (Exception) when (ct.IsCancellationRequested)
-            {
-                return;
-            }
-            catch (SocketException)
-            {
-                continue;
-            }
-            catch (ObjectDisposedException)
-            {
-                return;
-            }
-
-            // Only loopback peers are answered.
-            if (!IPAddress.IsLoopback(datagram.RemoteEndPoint.Address)) continue;
-
             byte[]? reply = Profile switch
             {
                 UdpProfile.BL16X164K => HandleBl16(datagram.Buffer),
                 UdpProfile.MixProXX => HandleMixPro(datagram.Buffer),
                 _ => HandlePromixV2(datagram.Buffer),
             };
-            if (reply is null) continue;
-            try
-            {
+            if (reply is not null)
                 await s.SendAsync(reply, datagram.RemoteEndPoint, ct).ConfigureAwait(false);
-            }
-            catch (Exception) when (ct.IsCancellationRequested)
-            {
-                return;
-            }
-            catch (SocketException)
-            {
-            }
-        }
+        }, ct);
     }
 
     // ---- BL16X164K: 23 40 | type | addr | main | sub | seq | len | data | sum | 21 24 25 ----

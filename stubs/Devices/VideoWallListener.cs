@@ -10,7 +10,6 @@ public sealed class VideoWallListener : DeviceStandIn
 {
     public const int DefaultPort = 5000;
 
-    private TcpListener? listener;
     private int connections;
 
     public VideoWallListener(int port = 0, IPAddress? address = null) : base(port, address)
@@ -28,19 +27,11 @@ public sealed class VideoWallListener : DeviceStandIn
 
     public override string Protocol => "tcp";
 
-    protected override int Bind(int port)
-    {
-        listener = ListenTcp(port);
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
+    protected override int Bind(int port) => BindTcp(port);
 
-    protected override void Unbind()
-    {
-        listener?.Stop();
-        listener = null;
-    }
+    protected override void Unbind() => UnbindTcp();
 
-    protected override Task RunAsync(CancellationToken ct) => AcceptLoopAsync(listener!, async (client, token) =>
+    protected override Task RunAsync(CancellationToken ct) => AcceptLoopAsync(async (client, token) =>
     {
         lock (Gate) connections++;
         var stream = client.GetStream();
