@@ -263,8 +263,10 @@ namespace SolbeZo.Devices.AST
 
         public async Task Route(eSignalType type, NodeController source, NodeController destination)
         {
-            // The type argument is not used; routing always uses NodeController.EnabledTypes.
-            destination.Route(source.StreamIp, NodeController.EnabledTypes);
+            // The type argument is not used; routing always uses NodeController.EnabledTypes. A route
+            // the receiver does not take throws, so the page keeps the receiver's old source.
+            if (!await destination.Route(source.StreamIp, NodeController.EnabledTypes))
+                ThrowHelper.ThrowInvalidOperationException($"{destination.Name} did not take the route");
         }
 
         public async Task Route(Preset preset)

@@ -16,4 +16,4 @@ internal sealed class AstSource(NodeController connector, ILogger<SourceConnecto
 /// </summary>
 internal sealed class AstDest(NodeController connector, RouteDelegate<ISource, IDestination> routeHandler, bool hasDisplay,
     ILogger<DestinationConnectorViewModel<NodeController>> logger)
-    : DestinationConnectorViewModel<NodeController>(connector, routeHandler, hasDisplay, logger);
+    : DestinationConnectorViewModel<NodeController>(connector, routeHandler, hasDisplay, logger, () => connector.VideowallId);

@@ -118,11 +118,10 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
                         var d = Destinations.Value.GetByIdOrNull(node.Id);
                         if (d != null)
                         {
-                            //Remove from old source if it changed
-                            if (d.CurrentSource != null && d.CurrentSource != s &&
-                                d.CurrentSource.CurrentDestinations.Contains(d))
+                            //Remove from every other source: a route sets CurrentSource before the poll reads it back
+                            foreach (var old in Sources.Value.Where(x => x != s && x.CurrentDestinations.Contains(d)).ToArray())
                             {
-                                d.CurrentSource.CurrentDestinations.Remove(d);
+                                old.CurrentDestinations.Remove(d);
                             }
 
                             // A node in video-wall mode still records its CurrentSource, but it is
@@ -133,6 +132,15 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
                                 s.CurrentDestinations.Add(d);
                             }
                             d.CurrentSource = s;
+
+                            // The walls follow the receiver's wall id, as VwMainViewModel passes it on.
+                            if (e.PropertyName == nameof(NodeController.VideowallId))
+                            {
+                                foreach (var vw in Destinations.Value.OfType<SimpleVideowallViewModel<Videowall, NodeVideowallParameters>>())
+                                {
+                                    vw.OnChildPropertyChanged(d, e);
+                                }
+                            }
                         }
                     }
 
@@ -247,6 +255,15 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
         var col = Destinations.Value;
         switch (e.PropertyName)
         {
+            // A receiver's state reaches every wall, which shows a source only when all its receivers
+            // have it.
+            case nameof(IVwDesinationPart.Online) or nameof(IVwDesinationPart.CurrentSource)
+                or nameof(IVwDesinationPart.IsBusy) when sender is AstDest part:
+                foreach (var vw in col.OfType<SimpleVideowallViewModel<Videowall, NodeVideowallParameters>>())
+                {
+                    vw.OnChildPropertyChanged(part, e);
+                }
+                break;
             case nameof(IDestination.Selected):
             {
                 if (sender is SimpleVideowallViewModel<Videowall, NodeVideowallParameters> vw)

@@ -463,8 +463,10 @@ internal sealed partial class AstEditVideowallPopupViewModel : BaseVideowallView
 		if (_destinations is not null)
 		{
 			var dests = _destinations.Invoke().Value;
-			// These handlers are removed again in Destroy; both must use the same collection
-			// instance.
+			// The editor appears again after each cell popup: taken off first, the handlers are on
+			// once, and Destroy removes them from the same collection instance.
+			dests.ItemPropertyChanged -= Value_ItemPropertyChanged;
+			dests.CollectionChanged -= Value_CollectionChanged;
 			dests.ItemPropertyChanged += Value_ItemPropertyChanged;
 			dests.CollectionChanged += Value_CollectionChanged;
 		}

@@ -84,6 +84,18 @@ internal sealed partial class NodeSettingsPopupViewModel : ViewModelBase<IIpNode
         }
     }
 
+    /// <summary>
+    /// Save hands the settings to the node before it tries them: a cancelled edit puts the stored
+    /// ones back on the node.
+    /// </summary>
     [RelayCommand]
-    private Task Cancel() => Navigation.ReturnToParent(_model);
+    private async Task Cancel()
+    {
+        if (IsEdit && await _nodes.GetItem(_model.Id) is { } stored)
+        {
+            _model.UpdateViewController(stored.Name, stored.ButtonColor, stored.Number);
+            await _model.UpdateController(stored.Hostname, stored.Port, stored.Username, stored.Password);
+        }
+        await Navigation.ReturnToParent(_model);
+    }
 }

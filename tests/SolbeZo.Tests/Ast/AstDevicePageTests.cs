@@ -1,0 +1,183 @@
+using SolbeZo.Abstractions;
+using SolbeZo.Data.AST;
+using SolbeZo.Shared;
+using SolbeZo.Stubs.Devices;
+using SolbeZo.ViewModel;
+using SolbeZo.ViewModel.AST;
+using SolbeZo.ViewModel.AST.Settings;
+using SolbeZo.ViewModel.AST.Settings.Manage;
+using SolbeZo.ViewModel.VideoWall;
+using static SolbeZo.Tests.TestSupport;
+
+namespace SolbeZo.Tests.Ast;
+
+/// <summary>
+/// An AST group from the start: its routing page and State tab, its video wall and its nodes'
+/// settings, against the node stand-ins.
+/// </summary>
+public class AstDevicePageTests
+{
+    [Fact]
+    public async Task A_route_to_an_unreachable_receiver_is_not_shown_as_done_and_each_receiver_has_one_source()
+    {
+        using var camera = new AstNode(AstRole.Tx);
+        using var slides = new AstNode(AstRole.Tx);
+        using var screen = new AstNode(AstRole.Rx);
+        await using var run = await AppRun.StartAsync(true);
+        var device = await DevicePage(run, await Listed(run, (camera, "Camera"), (slides, "Slides"), (screen, "Screen")));
+        ISource Source(string name) => device.Sources.Value.Single(s => s.Name == name);
+        var dest = device.Destinations.Value.OfType<AstDest>().Single();
+
+        await OnUi(() => dest.RouteCommand.ExecuteAsync(Source("Camera")));
+        Assert.True(await screen.WaitUntilAsync(() => screen.ConnectedTo == camera));
+        // The receiver's poll reads its source back; the State tab lists the receiver under it.
+        await AppRun.Until(() => Source("Camera").CurrentDestinations.Contains(dest));
+
+        screen.Stop();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => OnUi(() => dest.RouteCommand.ExecuteAsync(Source("Slides"))));
+        Assert.Same(Source("Camera"), dest.CurrentSource);
+
+        // Back on, the receiver is routed by selecting source and destination.
+        screen.Start();
+        await AppRun.Until(() => dest.Online);
+        await OnUi(async () =>
+        {
+            await device.SelectSourceCommand.ExecuteAsync(Source("Slides"));
+            await device.SelectDestinationCommand.ExecuteAsync(dest);
+            await device.ApplyRoutingCommand.ExecuteAsync(null);
+        });
+        Assert.Same(slides, screen.ConnectedTo);
+        Assert.False(dest.Selected);
+        await AppRun.Until(() => Source("Slides").CurrentDestinations.Contains(dest));
+        Assert.Empty(Source("Camera").CurrentDestinations);
+    }
+
+    [Fact]
+    public async Task A_two_by_two_wall_built_in_the_settings_shows_its_source_on_the_routing_page()
+    {
+        using var camera = new AstNode(AstRole.Tx);
+        var cells = Enumerable.Range(0, 4).Select(_ => new AstNode(AstRole.Rx)).ToArray();
+        try
+        {
+            await using var run = await AppRun.StartAsync(true);
+            var device = await DevicePage(run, await Listed(run, new[] { (camera, "Camera") }.Concat(cells.Select((c, i) => (c, $"Cell {i}"))).ToArray()));
+
+            await OnUi(() => device.OpenSettingsCommand.ExecuteAsync(null));
+            await run.UntilPage("DeviceSettings");
+            var settings = (DeviceSettingsViewModel)run.CurrentPage.BindingContext;
+            await OnUi(() => settings.OpenSettingsPageCommand.ExecuteAsync(settings.Settings.Single(x => x.Title == "Video walls")));
+            await run.UntilPage("AstVideowallSettings");
+            var walls = (GroupsSettingsViewModel)run.CurrentPage.BindingContext;
+            await OnUi(() => walls.AddVideowallCommand.ExecuteAsync(null));
+            await run.UntilPage("AstVideowallNodeSettings");
+            var editor = (AstEditVideowallPopupViewModel)run.CurrentPage.BindingContext;
+            await OnUi(() => { (editor.Name, editor.HorCount) = ("Wall", 2); return Task.CompletedTask; });
+            await AppRun.Until(() => editor.Endpoints.Count == 2);
+            await OnUi(() => { editor.VertCount = 2; return Task.CompletedTask; });
+            await AppRun.Until(() => editor.Endpoints.Count == 4);
+            foreach (var cell in editor.Endpoints.ToArray())
+            {
+                var i = cell.PositionY * 2 + cell.PositionX;
+                await OnUi(() => editor.OpenEndpointCommand.ExecuteAsync(new Button { BindingContext = cell }));
+                await run.UntilPage("AstVideowallEndpointSettings");
+                var endpoint = (EditVideowallEndpointViewModel)run.CurrentPage.BindingContext;
+                await OnUi(() =>
+                {
+                    endpoint.AssignedNode = endpoint.AvailableNodes.Single(n => n.Name == $"Cell {i}");
+                    if (i == 3)
+                        (endpoint.RotationMode, endpoint.OffsetX) = (eVideowallRotationModes.ang_180, 10);
+                    return endpoint.SaveCommand.ExecuteAsync(null);
+                });
+                await run.UntilPage("AstVideowallNodeSettings");
+                Assert.Equal($"Cell {i}", cell.Name);
+            }
+            await OnUi(() => editor.SaveCommand.ExecuteAsync(null));
+            await run.UntilPage("AstVideowallSettings");
+            var stored = Assert.Single(await run.Resolve<ICloudTable<Videowall>>().GetAllItems().ToListAsync());
+            Assert.Equal(("Wall", 2, 2, device.Id), (stored.Name, stored.HorCount, stored.VertCount, stored.GroupId));
+            Assert.Equal(4, await run.Resolve<ICloudTable<NodeVideowallParameters>>().GetItems(p => p.VideowallId == stored.Id).CountAsync());
+
+            // Back to the routing page, where the wall is listed with the receivers.
+            await OnUi(() => walls.VideowallSettingsNextCommand.ExecuteAsync(null));
+            await run.UntilPage("Device");
+            var wall = device.Destinations.Value.OfType<SimpleVideowallViewModel<Videowall, NodeVideowallParameters>>().Single();
+            var source = device.Sources.Value.Single();
+            await OnUi(() => wall.RouteCommand.ExecuteAsync(source));
+
+            int[] at = { 0, 5000, 10000 };
+            for (int i = 0; i < 4; i++)
+            {
+                var (x, y) = (i % 2, i / 2);
+                var shift = i == 3 ? 10 : 0;
+                Assert.Equal((at[x] + shift, at[y], Math.Min(at[x + 1] + shift, 10000), at[y + 1]), cells[i].VideoWall);
+                Assert.Same(camera, cells[i].ConnectedTo);
+            }
+            Assert.Equal(new[] { 0, 0, 0, 3 }, cells.Select(c => c.VideoWallRotation));
+            // The receivers' poll reads the source back: the wall shows it, and the State tab lists
+            // the wall alone under it.
+            await AppRun.Until(() => wall.CurrentSourceName == "Camera");
+            Assert.Same(wall, Assert.Single(source.CurrentDestinations));
+        }
+        finally
+        {
+            foreach (var c in cells) c.Dispose();
+        }
+    }
+
+    [Fact]
+    public async Task A_node_edit_refused_by_the_node_and_cancelled_leaves_the_node_as_stored()
+    {
+        using var screen = new AstNode(AstRole.Rx);
+        await using var run = await AppRun.StartAsync(true);
+        var device = await Listed(run, (screen, "Screen"));
+        await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).OpenSettingsCommand.ExecuteAsync(device));
+        await run.UntilPage("DeviceSettings");
+        var settings = (DeviceSettingsViewModel)run.CurrentPage.BindingContext;
+        await OnUi(() => settings.OpenSettingsPageCommand.ExecuteAsync(settings.Settings.Single(x => x.Title == "Devices")));
+        await run.UntilPage("AstNodesSettings");
+        var nodes = (NodeSettingsViewModel)run.CurrentPage.BindingContext;
+        var node = Assert.Single(nodes.Nodes);
+
+        await OnUi(() => nodes.EditNodeCommand.ExecuteAsync(node));
+        await run.UntilPage("AstNodePopupSettings");
+        var popup = (NodeSettingsPopupViewModel)run.CurrentPage.BindingContext;
+        popup.Username = "admin";
+        await OnUi(() => popup.SaveCommand.ExecuteAsync(null));
+        Assert.StartsWith("Can't reach", popup.Message);
+        Assert.True(screen.FailedLogins >= 1);
+        await OnUi(() => popup.CancelCommand.ExecuteAsync(null));
+
+        await run.UntilPage("AstNodesSettings");
+        var row = Assert.Single(await run.Resolve<ICloudTable<Node>>().GetAllItems().ToListAsync());
+        Assert.Equal(("root", "Screen"), (row.Username, row.Name));
+        Assert.Equal((row.Username, row.Name, true), (node.Username, node.Name, node.Online));
+    }
+
+    /// <summary>
+    /// Stores the group's node rows and the group: its entry in the device list once every node is
+    /// listed and the transmitters' streams are known.
+    /// </summary>
+    private static async Task<IMainViewModel> Listed(AppRun run, params (AstNode Node, string Name)[] members)
+    {
+        await run.UntilPage("Devices");
+        var id = Guid.NewGuid().ToString();
+        foreach (var (node, name) in members)
+            await run.Resolve<ICloudTable<Node>>().CreateItem(AstRig.Row(id, node, name));
+        await run.Resolve<ICloudTable<Group>>().CreateItem(new Group("Lab", "") { Id = id });
+        var devices = run.Resolve<IAvailableDevices>().Devices;
+        await AppRun.Until(() => devices.Any(d => d.Id == id));
+        var device = devices.Single(d => d.Id == id);
+        var streams = members.Where(m => m.Node.Role == AstRole.Tx).Select(m => m.Node.StreamIp).ToArray();
+        await AppRun.Until(() => device.Sources.Value.Count + device.Destinations.Value.Count == members.Length
+            && streams.All(ip => device.Sources.Value.OfType<AstSource>().Any(s => s.Model.StreamIp == ip)));
+        return device;
+    }
+
+    /// <summary>The group selected in the device list: its routing page.</summary>
+    private static async Task<IMainViewModel> DevicePage(AppRun run, IMainViewModel device)
+    {
+        await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).SelectCommand.ExecuteAsync(device));
+        await run.UntilPage("Device");
+        return device;
+    }
+}
