@@ -113,10 +113,11 @@ public class AstDevicePageTests
                 Assert.Same(camera, cells[i].ConnectedTo);
             }
             Assert.Equal(new[] { 0, 0, 0, 3 }, cells.Select(c => c.VideoWallRotation));
-            // The receivers' poll reads the source back: the wall shows it, and the State tab lists
-            // the wall alone under it.
+            // The receivers' poll reads the source back: the wall shows it, the State tab lists the
+            // wall alone under it, and the closed editor no longer follows the receivers.
             await AppRun.Until(() => wall.CurrentSourceName == "Camera");
             Assert.Same(wall, Assert.Single(source.CurrentDestinations));
+            Assert.Null(editor.CurrentSource);
         }
         finally
         {

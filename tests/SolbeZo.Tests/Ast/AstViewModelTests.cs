@@ -15,7 +15,6 @@ using SolbeZo.Services;
 using SolbeZo.Shared;
 using SolbeZo.Stubs.Devices;
 using SolbeZo.View.AST.Settings;
-using SolbeZo.View.VideoWall.Settings;
 using SolbeZo.ViewModel.AST;
 using SolbeZo.ViewModel.AST.Settings;
 using SolbeZo.ViewModel.AST.Settings.Manage;
@@ -159,81 +158,6 @@ public class AstViewModelTests
         Assert.Equal(1, right.Reboots);
     }
 
-    [Fact]
-    public async Task A_source_is_routed_to_one_destination_and_to_several()
-    {
-        await using var ui = await Ui.StartAsync();
-        var (camera, slides) = (ui.Rig.Node(AstRole.Tx), ui.Rig.Node(AstRole.Tx));
-        var screens = new[] { ui.Rig.Node(AstRole.Rx), ui.Rig.Node(AstRole.Rx) };
-        var (group, _) = await ui.Group((camera, "Camera"), (slides, "Slides"), (screens[0], "Screen 0"), (screens[1], "Screen 1"));
-        var main = await ui.Main(group, camera, slides);
-        var dests = main.Destinations.Value.OfType<AstDest>().OrderBy(d => d.Name).ToArray();
-
-        await OnUi(() => dests[0].RouteCommand.ExecuteAsync(main.Sources.Value.Single(s => s.Name == "Camera")));
-        Assert.True(await screens[0].WaitUntilAsync(() => screens[0].ConnectedTo == camera));
-        Assert.Null(screens[1].ConnectedTo);
-
-        await OnUi(async () =>
-        {
-            await main.SelectSourceCommand.ExecuteAsync(main.Sources.Value.Single(s => s.Name == "Slides"));
-            foreach (var d in dests) await main.SelectDestinationCommand.ExecuteAsync(d);
-            await main.ApplyRoutingCommand.ExecuteAsync(null);
-        });
-        Assert.True(await slides.WaitUntilAsync(() => screens.All(s => s.ConnectedTo == slides)));
-        Assert.All(dests, d => Assert.False(d.Selected));
-    }
-
-    [Fact]
-    public async Task A_two_by_two_wall_is_built_cell_by_cell_and_routed_to()
-    {
-        await using var ui = await Ui.StartAsync();
-        var camera = ui.Rig.Node(AstRole.Tx);
-        var cells = Enumerable.Range(0, 4).Select(_ => ui.Rig.Node(AstRole.Rx)).ToArray();
-        var (group, data) = await ui.Group(new[] { (camera, "Camera") }.Concat(cells.Select((c, i) => (c, $"Cell {i}"))).ToArray());
-        var main = await ui.Main(group, camera);
-        var walls = await ui.Open<GroupsSettingsViewModel>("AstVideowallSettings", ("Id", data.Id), ("Model", main), ("IsEdit", true));
-
-        await OnUi(() => walls.AddVideowallCommand.ExecuteAsync(null));
-        var editor = (AstEditVideowallPopupViewModel)ui.Top.BindingContext;
-        await OnUi(async () =>
-        {
-            editor.Name = "Wall";
-            editor.HorCount = 2;
-            Assert.True(await camera.WaitUntilAsync(() => editor.Endpoints.Count == 2));
-            editor.VertCount = 2;
-            Assert.True(await camera.WaitUntilAsync(() => editor.Endpoints.Count == 4));
-        });
-        foreach (var cell in editor.Endpoints.ToArray())
-        {
-            var i = cell.PositionY * 2 + cell.PositionX;
-            await OnUi(() => editor.OpenEndpointCommand.ExecuteAsync(new Button { BindingContext = cell }));
-            var endpoint = (EditVideowallEndpointViewModel)ui.Top.BindingContext;
-            endpoint.AssignedNode = endpoint.AvailableNodes.Single(n => n.Name == $"Cell {i}");
-            if (i == 3)
-                (endpoint.RotationMode, endpoint.OffsetX) = (eVideowallRotationModes.ang_180, 10);
-            await OnUi(() => endpoint.SaveCommand.ExecuteAsync(null));
-            Assert.Equal($"Cell {i}", cell.Name);
-        }
-        await OnUi(() => editor.SaveCommand.ExecuteAsync(null));
-
-        Assert.IsType<GroupsSettingsPage>(ui.Top);
-        var stored = Assert.Single(await ui.Rig.Table<Videowall>().GetAllItems().ToListAsync());
-        Assert.Equal(("Wall", 2, 2, data.Id), (stored.Name, stored.HorCount, stored.VertCount, stored.GroupId));
-        Assert.Equal(4, await ui.Rig.Table<NodeVideowallParameters>().GetItems(p => p.VideowallId == stored.Id).CountAsync());
-        Assert.True(await camera.WaitUntilAsync(() => walls.Videowalls.Count == 1));
-
-        await OnUi(() => walls.Videowalls[0].RouteCommand.ExecuteAsync(main.Sources.Value.Single()));
-        int[] at = { 0, 5000, 10000 };
-        for (int i = 0; i < 4; i++)
-        {
-            var (x, y) = (i % 2, i / 2);
-            var shift = i == 3 ? 10 : 0;
-            Assert.Equal((at[x] + shift, at[y], Math.Min(at[x + 1] + shift, 10000), at[y + 1]), cells[i].VideoWall);
-            Assert.Same(camera, cells[i].ConnectedTo);
-        }
-        Assert.Equal(new[] { 0, 0, 0, 3 }, cells.Select(c => c.VideoWallRotation));
-    }
-
     /// <summary>The group repository the pages look groups up in, holding the one group of a test.</summary>
     public class Groups : DispatchProxy
     {
@@ -271,9 +195,6 @@ public class AstViewModelTests
             c.RegisterForNavigation<NodesSettingsPage, NodeSettingsViewModel>("AstNodesSettings");
             c.RegisterForNavigation<NodeSettingsPopup, NodeSettingsPopupViewModel>("AstNodePopupSettings");
             c.RegisterForNavigation<GroupSettingsPage, GroupSettingsPageViewModel>("AstGroupSettings");
-            c.RegisterForNavigation<EditVideowallPopup, AstEditVideowallPopupViewModel>("AstVideowallNodeSettings");
-            c.RegisterForNavigation<GroupsSettingsPage, GroupsSettingsViewModel>("AstVideowallSettings");
-            c.RegisterForNavigation<EditVideowallEndpointView, EditVideowallEndpointViewModel>("AstVideowallEndpointSettings");
             ui.window = await OnUi(() => { _ = new App(); return PrismAppHost.StartAsync(c); });
             ui.root = c.Resolve<INavigationService>();
             return ui;
@@ -296,14 +217,6 @@ public class AstViewModelTests
             var (group, data) = await Rig.GroupAsync(members);
             Groups.Group = group;
             return (group, data);
-        }
-
-        /// <summary>The group's page as the device list builds it, once the transmitters' streams are known.</summary>
-        public async Task<AstMainViewModel> Main(IGroupOfNodes group, params AstNode[] transmitters)
-        {
-            foreach (var tx in transmitters)
-                Assert.True(await AstRig.StreamIpKnown(tx, group.Devices.Single(d => d.Port == tx.Port)));
-            return await OnUi(() => Task.FromResult(Rig.Container.Resolve<AstMainViewModel>((typeof(IGroupOfNodes), group), (typeof(SolbeZo.ViewModel.ICommonRouting), null))));
         }
 
         public async ValueTask DisposeAsync()

@@ -255,10 +255,8 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
         var col = Destinations.Value;
         switch (e.PropertyName)
         {
-            // A receiver's state reaches every wall, which shows a source only when all its receivers
-            // have it.
-            case nameof(IVwDesinationPart.Online) or nameof(IVwDesinationPart.CurrentSource)
-                or nameof(IVwDesinationPart.IsBusy) when sender is AstDest part:
+            // A receiver's source reaches every wall, which shows it once all its receivers have it.
+            case nameof(IVwDesinationPart.CurrentSource) when sender is AstDest part:
                 foreach (var vw in col.OfType<SimpleVideowallViewModel<Videowall, NodeVideowallParameters>>())
                 {
                     vw.OnChildPropertyChanged(part, e);
