@@ -1,5 +1,7 @@
 using SolbeZo.Abstractions;
 using SolbeZo.Data;
+using SolbeZo.Extensions;
+using Prism.Ioc;
 using SolbeZo.Services;
 using SolbeZo.Shared;
 using SolbeZo.Stubs.Devices;
@@ -153,6 +155,37 @@ public class DeviceJobsTests
 }
 
 /// <summary>
+/// A switcher's routing page, from the device list: it shows the outputs' sources as soon as it
+/// opens, not from the next poll (a minute on this switcher).
+/// </summary>
+public class MatrixRoutingPageTests
+{
+    [Fact]
+    public async Task Opening_a_switchers_page_shows_its_outputs_sources_at_once()
+    {
+        using var switcher = new TcpLineSwitcher(inputs: 2, outputs: 2);
+        switcher.SetRoute(2, 1);
+        await using var run = await AppRun.StartAsync(true);
+        await run.UntilPage("Devices");
+        var row = await run.Resolve<ICloudTable<MatrixMixer>>().CreateItem(new MatrixMixer(eDeviceModels.MatrixMixerBlxHD20CEC, "Stage", "", "127.0.0.1", (ushort)switcher.Port, 2, 2));
+        var connectors = run.Resolve<ICloudTable<Connector>>();
+        foreach (var (type, n) in new[] { (eNodeType.Input, 1), (eNodeType.Input, 2), (eNodeType.Output, 1), (eNodeType.Output, 2) })
+            await connectors.CreateItem(new Connector { GroupId = row.Id, Name = $"{type} {n}", Number = n, Enabled = true, Type = type, ButtonColor = "#FF2080BF" });
+        var devices = run.Resolve<IAvailableDevices>().Devices;
+        await AppRun.Until(() => devices.Any(d => d.Id == row.Id && d.Online));
+        // The first poll's answer reached the driver before the page is opened.
+        var driver = run.Resolve<IContainerProvider>().MatrixMixers().Get(row.Id);
+        await AppRun.Until(() => driver.RoutingState.Any(r => r.Key.Number == 1 && r.Value.Number == 2));
+        var device = devices.Single(d => d.Id == row.Id);
+
+        await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).SelectCommand.ExecuteAsync(device));
+        await run.UntilPage("Device");
+        await AppRun.Until(() => device.Destinations.Value.Single(d => d.Number == 1).CurrentSource?.Number == 2, seconds: 10);
+        Assert.Contains(device.Sources.Value.Single(s => s.Number == 2).CurrentDestinations, d => d.Number == 1);
+    }
+}
+
+/// <summary>
 /// A matrix switcher's routing preset, from its device page: saved with a name, then recalled.
 /// </summary>
 public class MatrixPresetJobsTests
@@ -185,7 +218,8 @@ public class MatrixPresetJobsTests
             ((BasePresetViewModel<RoutingPreset>)preset).Name = "Lecture";
             destinations[1].Enabled = true;
             await destinations[1].SelectSourceCommand.ExecuteAsync(preset.Sources.Value.Single(s => s.Number == 2));
-            editor.SaveCommand.NotifyCanExecuteChanged();
+            // The typed name enables Save.
+            Assert.True(editor.SaveCommand.CanExecute(null));
             await editor.SaveCommand.ExecuteAsync(null);
         });
 

@@ -48,7 +48,8 @@ public class AstPresetJobsTests
             ((BasePresetViewModel<Preset>)preset).Name = "Talk";
             destinations[0].Enabled = true;
             await destinations[0].SelectSourceCommand.ExecuteAsync(preset.Sources.Value.Single());
-            editor.SaveCommand.NotifyCanExecuteChanged();
+            // The typed name enables Save.
+            Assert.True(editor.SaveCommand.CanExecute(null));
             await editor.SaveCommand.ExecuteAsync(null);
         });
 
@@ -111,8 +112,9 @@ public class ShortcutJobsTests
 }
 
 /// <summary>
-/// An AST group's displays, from its device settings: one added on a receiver, turned on through
-/// the receiver's RS-232, then removed.
+/// Displays, from a device's settings: on an AST group, one added on a receiver and switched through
+/// the receiver's RS-232 from the displays page, the group's card and the receiver, then removed; on
+/// a CEC switcher, the first one added on an output and switched from the output and the card.
 /// </summary>
 public class DisplayJobsTests
 {
@@ -150,8 +152,63 @@ public class DisplayJobsTests
 
         await OnUi(() => displays.ToggleDisplayCommand.ExecuteAsync(displays.Displays.Single()));
         Assert.True(await screen.WaitUntilAsync(() => screen.DisplayPower == true));
+
+        // The group's card offers all its displays off, its receiver the display's toggle.
+        var device = devices.Single(d => d.Id == id);
+        var receiver = device.Destinations.Value.Single();
+        Assert.True(device.SupportsDisplays && device.HasDisplays && receiver.HasDisplay);
+        await OnUi(() => device.SetDisplaysPowerCommand.ExecuteAsync(false));
+        Assert.True(await screen.WaitUntilAsync(() => screen.DisplayPower == false));
+        Assert.True(device.ToggleDisplayCommand.CanExecute(receiver));
+        await OnUi(() => device.ToggleDisplayCommand.ExecuteAsync(receiver));
+        Assert.True(await screen.WaitUntilAsync(() => screen.DisplayPower == true));
         await OnUi(() => displays.RemoveDisplayCommand.ExecuteAsync(displays.Displays.Single()));
         Assert.Empty(displays.Displays);
         Assert.Empty(await run.Resolve<ICloudTable<Display>>().GetAllItems().ToListAsync());
+    }
+
+    [Fact]
+    public async Task A_cec_switcher_offers_displays_and_its_display_is_switched_from_the_output_and_the_card()
+    {
+        using var switcher = new TcpLineSwitcher(inputs: 2, outputs: 2);
+        await using var run = await AppRun.StartAsync(true);
+        await run.UntilPage("Devices");
+        var row = await run.Resolve<ICloudTable<MatrixMixer>>().CreateItem(new MatrixMixer(eDeviceModels.MatrixMixerBlxHD20CEC, "Stage", "", "127.0.0.1", (ushort)switcher.Port, 2, 2));
+        var connectors = run.Resolve<ICloudTable<Connector>>();
+        foreach (var (type, n) in new[] { (eNodeType.Input, 1), (eNodeType.Input, 2), (eNodeType.Output, 1), (eNodeType.Output, 2) })
+            await connectors.CreateItem(new Connector { GroupId = row.Id, Name = $"{type} {n}", Number = n, Enabled = true, Type = type, ButtonColor = "#FF2080BF" });
+        var devices = run.Resolve<IAvailableDevices>().Devices;
+        await AppRun.Until(() => devices.Any(d => d.Id == row.Id && d.Online));
+        var device = devices.Single(d => d.Id == row.Id);
+        Assert.False(device.HasDisplays);
+
+        // With no display yet, the settings offer Displays: the first one is added on output 2.
+        await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).OpenSettingsCommand.ExecuteAsync(device));
+        await run.UntilPage("DeviceSettings");
+        var settings = (DeviceSettingsViewModel)run.CurrentPage.BindingContext;
+        await OnUi(() => settings.OpenSettingsPageCommand.ExecuteAsync(settings.Settings.Single(x => x.Title == "Displays")));
+        await run.UntilPage("Displays");
+        var displays = (DisplaysSettingsViewModel)run.CurrentPage.BindingContext;
+        Assert.Empty(displays.Displays);
+        await OnUi(() => displays.AddDisplayCommand.ExecuteAsync(null));
+        await run.UntilPage("AddDisplay");
+        var add = (AddOrEditDisplayViewModel)run.CurrentPage.BindingContext;
+        await OnUi(() =>
+        {
+            add.AssignedModel = add.AvailiableModels.Single();
+            add.AssignedReceiver = add.AvailiableReceivers.Single(r => r.Item.Number == 2);
+            return add.SaveCommand.ExecuteAsync(null);
+        });
+        await run.UntilPage("Displays");
+
+        await AppRun.Until(() => device.HasDisplays);
+        var output = device.Destinations.Value.Single(d => d.Number == 2);
+        Assert.True(device.SupportsDisplays && device.ToggleDisplayCommand.CanExecute(output));
+        Assert.False(device.ToggleDisplayCommand.CanExecute(device.Destinations.Value.Single(d => d.Number == 1)));
+        await OnUi(() => device.ToggleDisplayCommand.ExecuteAsync(output));
+        Assert.True(await switcher.WaitUntilAsync(() => switcher.DisplayPower.GetValueOrDefault(2)));
+        await OnUi(() => device.SetDisplaysPowerCommand.ExecuteAsync(false));
+        Assert.True(await switcher.WaitUntilAsync(() => !switcher.DisplayPower[2]));
+        Assert.Contains("s cec hdmi out 2 off!", switcher.Received);
     }
 }

@@ -40,6 +40,9 @@ abstract partial class BasePresetViewModel<TData> : UpdatableViewModelBase<TData
 
 	[ObservableProperty]
 	private string _name = string.Empty;
+
+	// The editors save only with a name, so a new name re-checks their Save.
+	partial void OnNameChanged(string value) => (this as IElementEditor)?.SaveCommand.NotifyCanExecuteChanged();
 }
 
 

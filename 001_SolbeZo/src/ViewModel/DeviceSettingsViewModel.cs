@@ -71,7 +71,7 @@ namespace SolbeZo.ViewModel
             _ = vm.AddOrUpdateSetting("MatrixConnectionSettings", "General", ("Id", Id), NavParams.IsEditInstance)
                   .AddOrUpdateSetting("MatrixConnectorsSettings", "Inputs", ("Id", Id), ("EnumFlag", eNodeType.Input), NavParams.IsEditInstance)
                   .AddOrUpdateSetting("MatrixConnectorsSettings", "Outputs", ("Id", Id), ("EnumFlag", eNodeType.Output), NavParams.IsEditInstance)
-                  .AddOrUpdateSetting(() => model.HasDisplays, "Displays", "Displays", ("Id", Id), ("DeviceModel", model.DeviceModel), ("Destinations", model.GetDestinations), NavParams.IsEditInstance);
+                  .AddOrUpdateSetting(() => model.SupportsDisplays, "Displays", "Displays", ("Id", Id), ("DeviceModel", model.DeviceModel), ("Destinations", model.GetDestinations), NavParams.IsEditInstance);
         }
 
         public static void VwSettings(this DeviceSettingsViewModel vm, string Id)

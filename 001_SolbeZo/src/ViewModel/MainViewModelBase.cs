@@ -174,6 +174,10 @@ namespace SolbeZo.ViewModel
                 _model.PropertyChanged -= Model_PropertyChanged;
             _model = model;
             _model.PropertyChanged += Model_PropertyChanged;
+            SupportsDisplays = model.Model.SupportsDisplays();
+            displayFactory.Value.Devices.CollectionChanged -= DisplaysOnCollectionChanged;
+            displayFactory.Value.Devices.CollectionChanged += DisplaysOnCollectionChanged;
+            CheckIfHasDisplays();
             OnPropertyChanged(string.Empty);
         }
 

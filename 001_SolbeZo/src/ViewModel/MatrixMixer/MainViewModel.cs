@@ -68,8 +68,8 @@ internal class MainViewModel<TData, TDeviceClass, TConnector, TSource, TDestinat
     {
         Logger.LogTrace("{0} feedback i {1} - o {2} - t {3}", e.ID, e.Input, string.Join(",", e.Output), e.Type);
         // Feedback can arrive before the view has built either list; forcing the lazy values here
-        // would create them off the main thread, so the event is dropped and routing is picked up
-        // when the lists are built.
+        // would create them off the main thread, so the event is dropped and the lists start from
+        // the device's routing state when they are built (ShowRoutingState).
         if (!Destinations.IsValueCreated || !Sources.IsValueCreated) return;
         // Collection and view model changes must run on the UI thread because feedback is raised
         // from the device connection.
@@ -213,6 +213,22 @@ internal class MainViewModel<TData, TDeviceClass, TConnector, TSource, TDestinat
         }
     }
 
+    /// <summary>
+    /// Once both lists are built (or rebuilt, with new view models), each destination takes its
+    /// current source from the device's routing state, as its feedback would show it.
+    /// </summary>
+    private void ShowRoutingState()
+    {
+        void show()
+        {
+            foreach (var (output, input) in Model.RoutingState)
+                Device_Feedback(new MatrixMixerRouteEventArgs(Id, input.Number, output.Number, eSignalType.Video));
+        }
+        // Queued, so that the list being built is in place first.
+        if (DispatcherProvider.GetForCurrentThread() is { } dispatcher) dispatcher.Dispatch(show);
+        else show();
+    }
+
     protected override void UpdateSources(in TrulyObservableCollection<ISource> col)
     {
         // Only video-capable connectors are shown, ordered by number to match the device's
@@ -221,6 +237,7 @@ internal class MainViewModel<TData, TDeviceClass, TConnector, TSource, TDestinat
         {
             return (ISource)Container.Resolve<TSource>((typeof(TConnector), x));
         });
+        ShowRoutingState();
     }
 
     protected override void UpdateDestinations(in TrulyObservableCollection<IDestination> col)
@@ -233,6 +250,7 @@ internal class MainViewModel<TData, TDeviceClass, TConnector, TSource, TDestinat
                 (typeof(RouteDelegate<ISource, IDestination>), _routeHandler),
                 (typeof(bool), SupportsDisplays && displayFactory.Value.Devices.Any(d => d.ReceiverId == x.Id)));
         });
+        ShowRoutingState();
     }
 
     internal override void SelectAll()
