@@ -1,7 +1,8 @@
-// The host's part of the app (what MAUI's platform code does on a phone): the UI dispatcher, the
-// app from MauiProgram.CreateMauiApp(), its window, and, in place of the platform's sign-in web
-// view, the test user signed in with MSAL's username/password call. Each page the app shows is
-// printed as its route, page type and view model type. Runs until stopped (Ctrl+C or end of input).
+// The host's part of the app (what MAUI's platform code does on a phone): the UI dispatcher, the home
+// screen's quick actions, the app from MauiProgram.CreateMauiApp(), its window, and, in place of the
+// platform's sign-in web view, the test user signed in with MSAL's username/password call. Each page
+// the app shows is printed as its route, page type and view model type. Runs until stopped (Ctrl+C
+// or end of input).
 using Microsoft.Identity.Client;
 using Prism;
 using Prism.Ioc;
@@ -16,6 +17,7 @@ var user = Environment.GetEnvironmentVariable("SOLBEZO_TEST_USER") ?? "tester@so
 var password = Environment.GetEnvironmentVariable("SOLBEZO_TEST_PASSWORD") ?? "Passw0rd!";
 
 var ui = StandInDispatcher.Install();
+StandInAppActions.Install();
 var signIn = new B2CSignInStandIn();
 signIn.AddUser(user, password, "Test User");
 

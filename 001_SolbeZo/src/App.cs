@@ -1,3 +1,4 @@
+using Microsoft.Maui.ApplicationModel;
 using Prism.Ioc;
 using SolbeZo.Abstractions;
 using SolbeZo.Extensions;
@@ -6,7 +7,7 @@ namespace SolbeZo;
 
 /// <summary>
 /// The application: its resources are the app's styles, it keeps the quick actions service running
-/// from the start, and its devices run while the app is in front.
+/// from the start and recalls the quick action the user chooses, and its devices run while the app is in front.
 /// </summary>
 public partial class App : Application, IErrorHandler
 {
@@ -16,6 +17,9 @@ public partial class App : Application, IErrorHandler
     {
         Actions = actions;
         _container = container;
+        // The quick action the user chooses on the home screen recalls its preset.
+        AppActions.Current.AppActionActivated += (_, e) =>
+            actions.ActionHandlers.FirstOrDefault(a => a.AppAction.Id == e.AppAction.Id)?.Handler().FireAndForgetSafeAsync(this);
         Resources.MergedDictionaries.Add(new Styles.Styles());
     }
 

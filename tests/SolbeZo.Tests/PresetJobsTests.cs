@@ -66,7 +66,7 @@ public class AstPresetJobsTests
 
 /// <summary>
 /// Home-screen shortcuts, from the device list menu: presets ordered and enabled by dragging, saved,
-/// and the published action recalls its preset on the device.
+/// published alone and in order, and the action chosen on the home screen recalls its preset.
 /// </summary>
 public class ShortcutJobsTests
 {
@@ -104,9 +104,9 @@ public class ShortcutJobsTests
         await run.UntilPage("Devices");
         var stored = (await presets.GetAllItems().ToListAsync()).ToDictionary(p => p.Name, p => p.ShortcutId);
         Assert.Equal((0, 1, -1), (stored["Concert"], stored["Lecture"], stored["Idle"]));
-        var actions = run.Resolve<IActionsService>();
-        await AppRun.Until(() => actions.ActionHandlers.Any(a => a.PresetId == concert.Id && a.ShortcutId == 0));
-        await actions.ActionHandlers.Single(a => a.PresetId == concert.Id).Handler();
+        // The home screen shows the two shortcuts in the page's order; choosing one recalls its preset.
+        await AppRun.Until(() => HomeScreen.Published.Select(a => a.Title).SequenceEqual(["Concert", "Lecture"]));
+        HomeScreen.Choose(concert.Id);
         Assert.True(await switcher.WaitUntilAsync(() => switcher.InputOf(2) == 3));
     }
 }

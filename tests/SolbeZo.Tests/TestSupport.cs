@@ -6,11 +6,15 @@ using SolbeZo.Platform;
 namespace SolbeZo.Tests;
 
 /// <summary>
-/// What the platform gives a running app: the UI dispatcher, installed once for every test.
+/// What the platform gives a running app: the UI dispatcher and the home screen's quick actions,
+/// installed once for every test.
 /// </summary>
 internal static class TestSupport
 {
     public static StandInDispatcher Ui { get; private set; }
+
+    /// <summary>The home screen's quick actions.</summary>
+    public static StandInAppActions HomeScreen { get; private set; }
 
     [ModuleInitializer]
     internal static void Init()
@@ -18,6 +22,7 @@ internal static class TestSupport
         // The app's data folder (stores, the PIN) is a fresh one for each run.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("solbezo-").FullName);
         Ui = StandInDispatcher.Install();
+        HomeScreen = StandInAppActions.Install();
     }
 
     /// <summary>

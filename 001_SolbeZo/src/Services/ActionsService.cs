@@ -150,6 +150,9 @@ internal class ActionsService : IActionsService, IErrorHandler
   {
     await foreach(TPresetData currentData in presetData.GetAllItems().WithCancellation(cts).ConfigureAwait(false))
     {
+      // A preset left out of the shortcuts keeps a ShortcutId of -1 and is not published.
+      if (currentData.ShortcutId < 0)
+        continue;
       // The handler recalls this preset on the device it belongs to when the action is chosen.
       yield return new(currentData.ShortcutId, currentData.Id, new AppAction(currentData.Id, currentData.Name, currentData.Name, PresetActionIcon),
         () => devices.Get(currentData.GroupId).Route(currentData));
