@@ -6,6 +6,7 @@ using Prism.Navigation;
 using Prism.Services;
 using SolbeZo.Abstractions;
 using SolbeZo.Constants;
+using SolbeZo.Shared;
 using SolbeZo.Stubs.Server;
 using SolbeZo.Stubs.SignIn;
 using SolbeZo.Platform;
@@ -53,6 +54,16 @@ internal sealed class AppRun : IAsyncDisposable
     }
 
     private void OnAlert(string title, string message, string[] buttons) { lock (Alerts) Alerts.Add(title); }
+
+    /// <summary>A switcher's row as "Add device" stores it, with two inputs and two outputs.</summary>
+    public async Task<SolbeZo.Data.MatrixMixer> StoreSwitcher(SolbeZo.Data.MatrixMixer row)
+    {
+        row = await Resolve<ICloudTable<SolbeZo.Data.MatrixMixer>>().CreateItem(row);
+        var connectors = Resolve<ICloudTable<SolbeZo.Data.Connector>>();
+        foreach (var (type, n) in new[] { (eNodeType.Input, 1), (eNodeType.Input, 2), (eNodeType.Output, 1), (eNodeType.Output, 2) })
+            await connectors.CreateItem(new SolbeZo.Data.Connector { GroupId = row.Id, Name = $"{type} {n}", Number = n, Enabled = true, Type = type, ButtonColor = "#FF2080BF" });
+        return row;
+    }
 
     public T Resolve<T>() => App.Services.GetRequiredService<IContainerProvider>().Resolve<T>();
 

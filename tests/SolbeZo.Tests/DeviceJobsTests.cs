@@ -167,10 +167,7 @@ public class MatrixRoutingPageTests
         switcher.SetRoute(2, 1);
         await using var run = await AppRun.StartAsync(true);
         await run.UntilPage("Devices");
-        var row = await run.Resolve<ICloudTable<MatrixMixer>>().CreateItem(new MatrixMixer(eDeviceModels.MatrixMixerBlxHD20CEC, "Stage", "", "127.0.0.1", (ushort)switcher.Port, 2, 2));
-        var connectors = run.Resolve<ICloudTable<Connector>>();
-        foreach (var (type, n) in new[] { (eNodeType.Input, 1), (eNodeType.Input, 2), (eNodeType.Output, 1), (eNodeType.Output, 2) })
-            await connectors.CreateItem(new Connector { GroupId = row.Id, Name = $"{type} {n}", Number = n, Enabled = true, Type = type, ButtonColor = "#FF2080BF" });
+        var row = await run.StoreSwitcher(new MatrixMixer(eDeviceModels.MatrixMixerBlxHD20CEC, "Stage", "", "127.0.0.1", (ushort)switcher.Port, 2, 2));
         var devices = run.Resolve<IAvailableDevices>().Devices;
         await AppRun.Until(() => devices.Any(d => d.Id == row.Id && d.Online));
         // The first poll's answer reached the driver before the page is opened.
@@ -196,10 +193,7 @@ public class MatrixPresetJobsTests
         using var switcher = new UdpSwitcher(UdpProfile.BL16X164K, inputs: 16, outputs: 16);
         await using var run = await AppRun.StartAsync(true);
         await run.UntilPage("Devices");
-        var row = await run.Resolve<ICloudTable<MatrixMixer>>().CreateItem(new MatrixMixer(eDeviceModels.BL16X164K, "Hall", "", "127.0.0.1", (ushort)switcher.Port, 16, 16));
-        var connectors = run.Resolve<ICloudTable<Connector>>();
-        foreach (var (type, n) in new[] { (eNodeType.Input, 1), (eNodeType.Input, 2), (eNodeType.Output, 1), (eNodeType.Output, 2) })
-            await connectors.CreateItem(new Connector { GroupId = row.Id, Name = $"{type} {n}", Number = n, Enabled = true, Type = type, ButtonColor = "#FF2080BF" });
+        var row = await run.StoreSwitcher(new MatrixMixer(eDeviceModels.BL16X164K, "Hall", "", "127.0.0.1", (ushort)switcher.Port, 16, 16));
         var devices = run.Resolve<IAvailableDevices>().Devices;
         await AppRun.Until(() => devices.Any(d => d.Id == row.Id && d.Online));
         var device = devices.Single(d => d.Id == row.Id);
