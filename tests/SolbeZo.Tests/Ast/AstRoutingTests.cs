@@ -22,9 +22,9 @@ public class AstRoutingTests
         NodeController Of(AstNode n) => group.Devices.Single(d => d.Port == n.Port);
         Assert.True(await AstRig.StreamIpKnown(camera, Of(camera)) && await AstRig.StreamIpKnown(slides, Of(slides)), "the transmitters' stream addresses were not read");
 
-        // The group starts the route without awaiting it; the node shows the stream once linked.
+        // The group awaits the route: the node shows the stream when it returns.
         await group.Route(eSignalType.AV, Of(camera), Of(screens[0]));
-        Assert.True(await screens[0].WaitUntilAsync(() => screens[0].ConnectedTo == camera));
+        Assert.Same(camera, screens[0].ConnectedTo);
         Assert.Contains($"e videostream::{camera.StreamIp}::va", screens[0].Received);
         Assert.All(screens[1..], s => Assert.Null(s.ConnectedTo));
 
