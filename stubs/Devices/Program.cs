@@ -16,7 +16,7 @@ internal static class Program
           http=80       http-profile=HDBTHD20|MixHDBT8x8|SXMX
           ast-tx=24     ast-rx=2424   (AST nodes; ast-rx-address=127.0.0.2 lets the Rx use port 24 too)
           discovery=3333  discovery-reply=3334  (0 = reply to the query's source port)
-          videowall=5000  (TCP; accepts and records only)
+          videowall=5000  videowall-2=5001  (TCP; the two devices of a video-wall cascade)
         A port of 0 picks a free one; key=off leaves that stand-in out.
         --no-stdin: do not stop when standard input ends. --quiet: do not print received commands.
         """;
@@ -40,6 +40,7 @@ internal static class Program
             ["discovery"] = AstDiscoveryResponder.DefaultPort.ToString(),
             ["discovery-reply"] = AstDiscoveryResponder.DefaultReplyPort.ToString(),
             ["videowall"] = VideoWallListener.DefaultPort.ToString(),
+            ["videowall-2"] = (VideoWallListener.DefaultPort + 1).ToString(),
         };
         bool watchStdin = true, quiet = false;
         foreach (var arg in args)
@@ -82,6 +83,7 @@ internal static class Program
         Add("ast-rx", p => new AstNode(AstRole.Rx, p, address: System.Net.IPAddress.Parse(options["ast-rx-address"])));
         Add("discovery", p => new AstDiscoveryResponder(p, int.Parse(options["discovery-reply"])));
         Add("videowall", p => new VideoWallListener(p));
+        Add("videowall-2", p => new VideoWallListener(p));
 
         if (started.Count == 0) return 1;
 

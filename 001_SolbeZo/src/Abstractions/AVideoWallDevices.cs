@@ -28,9 +28,12 @@ internal abstract class AVideoWallDevices : ObservableObject,
     private readonly ICloudTable<VwConnectorPresetPair> _presetPairs;
     private readonly ICloudTable<VwGroupPresetPair> _vwPresetPairs;
     private VwCascade _data;
+    private bool _enabled;
 
     protected AVideoWallDevices(ILoggerFactory loggerFactory, IConfigProvider cp, VwCascade data)
     {
+        LoggerFactory = loggerFactory;
+        ConfigProvider = cp;
         _logger = loggerFactory.CreateLogger(GetType());
         _devicesData = cp.GetTable<VwDevice>();
         _groupsData = cp.GetTable<VwGroups>();
@@ -62,6 +65,10 @@ internal abstract class AVideoWallDevices : ObservableObject,
     /// The driver of one device of the cascade.
     /// </summary>
     protected abstract VwDeviceDriver CreateDevice(VwDevice data);
+
+    /// <summary>What CreateDevice builds a driver with; set before the cascade's devices are loaded.</summary>
+    protected ILoggerFactory LoggerFactory { get; }
+    protected IConfigProvider ConfigProvider { get; }
 
     public TrulyObservableCollection<VwDeviceDriver> Devices { get; } = new();
     public IList<VwGroups> WallDeviceGroups { get; } = new List<VwGroups>();
@@ -112,7 +119,13 @@ internal abstract class AVideoWallDevices : ObservableObject,
         if (Devices.GetByIdOrNull(row.Id) is { } device)
             device.UpdateFromModel(row);
         else
-            Devices.Add(CreateDevice(row));
+        {
+            var created = CreateDevice(row);
+            Devices.Add(created);
+            // The cascade's devices load after it is enabled, and more can be added later.
+            if (_enabled)
+                created.Enable().FireAndForgetSafeAsync(this);
+        }
     }
 
     private void Devices_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
@@ -190,9 +203,17 @@ internal abstract class AVideoWallDevices : ObservableObject,
 
     public Task SetSync(bool state) => Task.WhenAll(Devices.OfType<IWithSyncHandler>().Select(d => d.SetSync(state)));
 
-    public Task Enable(CancellationToken ct = default) => Task.WhenAll(Devices.Select(d => d.Enable(ct)));
+    public Task Enable(CancellationToken ct = default)
+    {
+        _enabled = true;
+        return Task.WhenAll(Devices.Select(d => d.Enable(ct)));
+    }
 
-    public Task Disable() => Task.WhenAll(Devices.Select(d => d.Disable()));
+    public Task Disable()
+    {
+        _enabled = false;
+        return Task.WhenAll(Devices.Select(d => d.Disable()));
+    }
 
     public Task Poll() => Task.WhenAll(Devices.Select(d => d.Poll()));
 

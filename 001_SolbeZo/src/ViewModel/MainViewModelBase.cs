@@ -446,6 +446,7 @@ namespace SolbeZo.ViewModel
 
             var vmResult = await Navigation.NavigateAsync(PresetPageRoute,
                 (NavParams.PageRoute, PresetPageRoute),
+                (NavParams.Id, Id),
                 (nameof(Sources), Sources),
                 (nameof(Destinations), GetDestinations));
             // A failed navigation is rethrown so that the command's error handling reports it

@@ -65,8 +65,8 @@ internal sealed partial class PresetViewModel<TPresetDestination, TData, TVwDest
         IsEdit      = parameters.GetEditFlag();
         _pageRoute  = parameters.GetPageRoute();
 
-        // A new preset belongs to the group whose destinations it routes.
-        UpdateFromModel(parameters.GetModel<TData>() ?? new TData { GroupId = GetDestinations().Value.First().GroupId });
+        // A new preset belongs to the device whose page opened it.
+        UpdateFromModel(parameters.GetModel<TData>() ?? new TData { GroupId = parameters.GetId() });
 
         return Task.CompletedTask;
     }

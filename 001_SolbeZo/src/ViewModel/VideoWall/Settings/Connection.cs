@@ -76,9 +76,16 @@ internal partial class Connection : ViewModelBase<VwCascade>, IVwConnectionViewM
 		_loggerFactory = loggerFactory;
         _backendRequests = backendRequests;
         Logger = _loggerFactory.CreateLogger<Connection>();
-        // Edits inside any device can change whether it can save, so the save command is asked to
-        // recheck.
-        Devices.ItemPropertyChanged += (s, e) => SaveCommand.NotifyCanExecuteChanged();
+        // Edits inside any device (its address, its edge) can change whether it can save and which
+        // edge steps it can take, so those commands are asked to recheck.
+        Devices.ItemPropertyChanged += (s, e) =>
+        {
+            SaveCommand.NotifyCanExecuteChanged();
+            EdgeXMinusCommand.NotifyCanExecuteChanged();
+            EdgeXPlusCommand.NotifyCanExecuteChanged();
+            EdgeYMinusCommand.NotifyCanExecuteChanged();
+            EdgeYPlusCommand.NotifyCanExecuteChanged();
+        };
 		Devices.CollectionChanged += Devices_CollectionChanged;
     }
 
