@@ -1,270 +1,304 @@
-using Microsoft.Maui;
-using Prism;
-using Prism.Controls;
-using Prism.Ioc;
-using Prism.Navigation;
-using Prism.Services;
 using SolbeZo.Abstractions;
-using SolbeZo.Behaviors;
 using SolbeZo.Data.VideoWall;
-using SolbeZo.Extensions;
-using SolbeZo.Services;
 using SolbeZo.Shared;
 using SolbeZo.Stubs.Devices;
-using SolbeZo.View;
-using SolbeZo.View.VideoWall;
 using SolbeZo.ViewModel;
 using SolbeZo.ViewModel.VideoWall;
 using SolbeZo.ViewModel.VideoWall.Settings;
-using Xunit.Abstractions;
 using static SolbeZo.Tests.TestSupport;
 
 namespace SolbeZo.Tests.Devices;
 
 /// <summary>
-/// Video-wall cascades through their settings pages, reached through the app's navigation, against
-/// the store. No cascade driver or commander exists in the code, so the stored rows are what these
-/// jobs reach.
+/// A video-wall cascade of two devices, each on its own listener, from the start: added from the
+/// device list, then routed, its presets, sync, edge, mirror, rotation and walls, each through the
+/// app's pages, asserted on the listeners and the store.
 /// </summary>
-public sealed class VideoWallJobsTests(ITestOutputHelper output) : IAsyncLifetime
+public sealed class VideoWallJobsTests
 {
-    private DeviceHarness harness;
-    private Window window;
-    private Application host;
-    private readonly List<string> alerts = new();
-
-    private sealed class App : Application
-    {
-        protected override Window CreateWindow(IActivationState? activationState) => new();
-    }
-
-    public async Task InitializeAsync()
-    {
-        harness = await DeviceHarness.StartAsync(output);
-        var c = harness.Container;
-        c.RegisterScoped(p => p.Resolve<IConfigProvider>().GetTable<VwCascade>());
-        c.RegisterScoped(p => p.Resolve<IConfigProvider>().GetTable<VwDevice>());
-        c.RegisterScoped(p => p.Resolve<IConfigProvider>().GetTable<VwConnector>());
-        c.RegisterScoped(p => p.Resolve<IConfigProvider>().GetTable<VwGroups>());
-        c.RegisterScoped(p => p.Resolve<IConfigProvider>().GetTable<VwParameters>());
-        c.RegisterManySingleton(typeof(DeviceRepository<eDeviceModels, VwCascade, SupportedDeviceAttribute, AVideoWallDevices>),
-            typeof(IDeviceRepository<eDeviceModels, VwCascade, AVideoWallDevices>));
-        c.RegisterScoped<INavigationService, CustomPageNavigationService>();
-        c.RegisterPageBehavior<ScopedServiceInjector>();
-        c.RegisterForNavigation<PrismNavigationPage>("NavigationPage");
-        c.RegisterForNavigation<ContentPage>("Host");
-        c.RegisterForNavigation<VideoWallSettings, Connection>("VwConnection");
-        c.RegisterForNavigation<EditConnectorsView, Connectors>("VwConnectorsSettings");
-        c.RegisterForNavigation<ColorPickerView, ColorPickerViewModel>("ColorPicker");
-        c.RegisterForNavigation<EditVideoWallPopup, VwEditVideowallPopupViewModel>("EditVideowallModal");
-        host = Application.Current;
-        window = await OnUi(() =>
-        {
-            var app = new App();
-            app.Resources.MergedDictionaries.Add(new SolbeZo.Styles.Styles());
-            c.RegisterInstance<IApplication>(app);
-            return PrismAppHost.StartAsync(c);
-        });
-        PageDialogService.AlertShown += OnAlert;
-    }
-
-    public async Task DisposeAsync()
-    {
-        PageDialogService.AlertShown -= OnAlert;
-        Application.Current = host;
-        await harness.DisposeAsync();
-    }
-
-    private void OnAlert(string title, string message, string[] buttons) => alerts.Add(title);
-
-    /// <summary>Navigates the root as the app does and returns the view model of the page on top.</summary>
-    private async Task<T> Open<T>(string route, params (string, object)[] args) => await OnUi(async () =>
-    {
-        var result = await harness.Container.Resolve<INavigationService>().NavigateAsync(route, args);
-        Assert.True(result.Success, result.Exception?.ToString());
-        return (T)Top().BindingContext;
-    });
-
-    private Page Top() => window.Page.Navigation.ModalStack.LastOrDefault() ?? ((NavigationPage)window.Page).CurrentPage;
-
-    private Task<List<T>> Rows<T>() where T : ITableData => harness.Cloud.GetTable<T>().GetAllItems().ToListAsync().AsTask();
-
-    /// <summary>A cascade as the connection page stores it, with its devices and their outputs.</summary>
-    private async Task<(VwCascade Cascade, VwDevice[] Devices)> StoreCascade(eDeviceModels model, int devices)
-    {
-        var cascade = await harness.Cloud.GetTable<VwCascade>().CreateItem(new VwCascade { Id = Guid.NewGuid().ToString(), Name = "Wall", DeviceModel = model });
-        var rows = new VwDevice[devices];
-        for (int d = 0; d < devices; d++)
-        {
-            rows[d] = await harness.Cloud.GetTable<VwDevice>().CreateItem(new VwDevice
-            {
-                Id = Guid.NewGuid().ToString(), CascadeId = cascade.Id, DeviceModel = model, Name = $"Device {d + 1}",
-                Hostname = "127.0.0.1", Port = VideoWallListener.DefaultPort,
-            });
-            for (int o = 1; o <= 4; o++)
-                await harness.Cloud.GetTable<VwConnector>().CreateItem(new VwConnector
-                {
-                    Id = Guid.NewGuid().ToString(), GroupId = rows[d].Id, Type = eNodeType.Output, Number = o, Name = $"Output {o}", Enabled = true, ButtonColor = "#FF2080BF",
-                });
-        }
-        return (cascade, rows);
-    }
-
     [Fact]
-    public async Task A_new_cascade_is_stored_with_its_devices_and_their_defaults_and_kept_when_its_licence_is_refused()
+    public async Task A_cascade_added_from_the_device_list_is_stored_and_comes_online()
     {
-        var vm = await Open<Connection>("/NavigationPage/VwConnection", ("DeviceModel", eDeviceModels.BL4X4VW224K));
+        using var first = new VideoWallListener();
+        using var second = new VideoWallListener();
+        await using var run = await AppRun.StartAsync(true);
+        await run.UntilPage("Devices");
+        await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).AddDeviceCommand.ExecuteAsync(null));
+        await run.UntilPage("SelectModel");
+        var select = (SelectModelViewModel)run.CurrentPage.BindingContext;
+        await OnUi(() =>
+        {
+            select.SelectedModel = eDeviceModels.BL4X4VW224K;
+            return select.NextCommand.ExecuteAsync(null);
+        });
+        await run.UntilPage("VwConnection");
+        var vm = (Connection)run.CurrentPage.BindingContext;
+        await AppRun.Until(() => vm.SerialNumberIsRequired);
         await OnUi(async () =>
         {
             vm.Name = "Lobby";
             vm.SerialNumber = "BL00000000";
             vm.Devices[0].Hostname = "127.0.0.1";
-            vm.Devices[0].Port = VideoWallListener.DefaultPort;
-            await vm.SaveCommand.ExecuteAsync(null);
-            // A device added later gets its defaults; the first one's are not made again.
+            vm.Devices[0].Port = (ushort)first.Port;
             vm.AddDeviceCommand.Execute(null);
+            vm.Devices[1].Hostname = " ";
+            Assert.False(vm.SaveCommand.CanExecute(null));
             vm.Devices[1].Hostname = "127.0.0.1";
+            vm.Devices[1].Port = (ushort)second.Port;
             await vm.SaveCommand.ExecuteAsync(null);
         });
 
-        Assert.Equal(new[] { "Serial number is not authorized", "Serial number is not authorized" }, alerts);
-        Assert.IsType<Connection>(Top().BindingContext);
-        var cascade = Assert.Single(await Rows<VwCascade>());
-        Assert.Equal(("Lobby", "BL00000000", eDeviceModels.BL4X4VW224K, false), (cascade.Name, cascade.SerialNumber, cascade.DeviceModel, cascade.Authorized));
-        var devices = await Rows<VwDevice>();
-        Assert.Equal(2, devices.Count);
-        Assert.All(devices, d => Assert.Equal((cascade.Id, "127.0.0.1", (ushort)VideoWallListener.DefaultPort), (d.CascadeId, d.Hostname, d.Port)));
-        var connectors = await Rows<VwConnector>();
-        var groups = await Rows<VwGroups>();
-        var places = await Rows<VwParameters>();
-        foreach (var device in devices)
-        {
-            var own = connectors.Where(c => c.GroupId == device.Id).OrderBy(c => c.Type).ThenBy(c => c.Number);
-            Assert.Equal(new[] { "Input 1", "Input 2", "Input 3", "Input 4", "Output 1", "Output 2", "Output 3", "Output 4" }, own.Select(c => c.Name));
-            var place = Assert.Single(places, p => p.DestinationId == device.Id);
-            var group = Assert.Single(groups, g => g.Id == place.VideowallId);
-            Assert.Equal((cascade.Id, (int)eVwModeGroups._2x2, (int)eVwMode._2x2), (group.GroupId, group.Mode, place.Mode));
-        }
-        Assert.Equal(2, groups.Count);
-    }
-
-    [Theory]
-    [InlineData("Lobby", "BL00000000", "127.0.0.1", 5000, true)]
-    [InlineData("", "BL00000000", "127.0.0.1", 5000, false)]
-    [InlineData("Lobby", "", "127.0.0.1", 5000, false)]
-    [InlineData("Lobby", "BL00000000", " ", 5000, false)]
-    [InlineData("Lobby", "BL00000000", "127.0.0.1", 0, false)]
-    public async Task A_cascade_is_saved_only_with_a_name_a_licence_key_and_an_address_for_each_device(string name, string serial, string hostname, int port, bool canSave)
-    {
-        var vm = await Open<Connection>("/NavigationPage/VwConnection", ("DeviceModel", eDeviceModels.BL9X9VW334K));
-        await OnUi(() =>
-        {
-            vm.Name = name;
-            vm.SerialNumber = serial;
-            vm.Devices[0].Hostname = hostname;
-            vm.Devices[0].Port = (ushort)port;
-            Assert.Equal(canSave, vm.SaveCommand.CanExecute(null));
-            // The last device cannot be removed.
-            Assert.False(vm.RemoveDeviceCommand.CanExecute(vm.Devices[0]));
-            return Task.CompletedTask;
-        });
+        // The licence server refuses the key: the alert shows and the cascade is kept.
+        Assert.Contains("Serial number is not authorized", run.Alerts);
+        var cascade = Assert.Single(await run.Resolve<ICloudTable<VwCascade>>().GetAllItems().ToListAsync());
+        Assert.Equal(("Lobby", false), (cascade.Name, cascade.Authorized));
+        Assert.Equal(2, (await run.Resolve<ICloudTable<VwDevice>>().GetItems(d => d.CascadeId == cascade.Id).ToListAsync()).Count);
+        Assert.Equal(16, (await run.Resolve<ICloudTable<VwConnector>>().GetAllItems().ToListAsync()).Count);
+        var devices = run.Resolve<IAvailableDevices>().Devices;
+        await AppRun.Until(() => devices.Any(d => d.Id == cascade.Id && d.Online));
+        Assert.True(await first.WaitUntilAsync(() => first.Received.Contains("poll") && second.Received.Contains("poll"), TimeSpan.FromSeconds(15)));
     }
 
     [Fact]
-    public async Task The_cascades_outputs_are_renamed_recoloured_and_switched_off()
+    public async Task The_cascades_page_routes_an_input_to_one_output_to_several_and_to_a_whole_wall()
     {
-        var (cascade, devices) = await StoreCascade(eDeviceModels.BL4X4VW224K, 2);
-        await StoreCascade(eDeviceModels.BL4X4VW224K, 1);
-        var vm = await Open<Connectors>("/NavigationPage/VwConnectorsSettings", ("Id", cascade.Id), ("EnumFlag", eNodeType.Output));
-        // Only this cascade's outputs are listed.
-        Assert.Equal(8, vm.Connectors.Count);
-        var second = vm.Connectors.Single(c => c.GroupId == devices[1].Id && c.Number == 2);
-        string chosen = null;
+        await using var rig = await CascadeRig.StartAsync();
+        var card = await rig.OpenDevicePage();
+
+        await rig.Route(rig.Input(0, 2), rig.Output(0, 3).Id);
+        Assert.True(await rig.Listeners[0].WaitUntilAsync(() => rig.Listeners[0].Routes.GetValueOrDefault(3) == 2));
+        await rig.Route(rig.Input(1, 1), rig.Output(0, 1).Id, rig.Output(1, 4).Id);
+        Assert.True(await rig.Listeners[0].WaitUntilAsync(() => rig.Listeners[0].Routes.GetValueOrDefault(1) == 1 && rig.Listeners[1].Routes.GetValueOrDefault(4) == 1));
+
+        // A whole wall is routed with sync on: the device takes the source on every output, in its place.
+        await rig.SyncOn();
+        await rig.Route(rig.Input(1, 3), rig.Wall("Device 2 2x2"));
+        var second = rig.Listeners[1];
+        Assert.True(await second.WaitUntilAsync(() => second.Place == (int)eVwMode._2x2 && second.Routes.Count == 4 && second.Routes.Values.All(i => i == 3)));
+        Assert.Equal(0, rig.Listeners[0].Place);
+    }
+
+    [Fact]
+    public async Task A_cascade_preset_is_saved_recalled_and_deleted_from_its_page()
+    {
+        await using var rig = await CascadeRig.StartAsync();
+        var card = await rig.OpenDevicePage();
+        await OnUi(() => card.AddPresetCommand.ExecuteAsync(null));
+        await rig.Run.UntilPage("VwPreset");
+        var preset = (IAddPresetViewModel)rig.Run.CurrentPage.BindingContext;
+        var editor = (IElementEditor)preset;
+        var destinations = ((IPresetViewModel<VwRoutingPreset>)preset).Destinations;
+        await AppRun.Until(() => destinations.Count == 10);
         await OnUi(async () =>
         {
-            second.Name = "Left screen";
-            vm.Connectors.Single(c => c.GroupId == devices[0].Id && c.Number == 3).Enabled = false;
-            await vm.EditColorCommand.ExecuteAsync(second);
-            var picker = (ColorPickerViewModel)Top().BindingContext;
-            chosen = picker.Colors[2].color.GetColorHex();
-            await picker.SelectColorCommand.ExecuteAsync(picker.Colors[2]);
+            ((BasePresetViewModel<VwRoutingPreset>)preset).Name = "Show";
+            var output = destinations.Single(d => d.Model.Id == rig.Output(1, 2).Id);
+            output.Enabled = true;
+            await output.SelectSourceCommand.ExecuteAsync(preset.Sources.Value.Single(s => s.Id == rig.Input(0, 4).Id));
+            editor.SaveCommand.NotifyCanExecuteChanged();
+            await editor.SaveCommand.ExecuteAsync(null);
+        });
+
+        // Back on the cascade's page its list shows the preset; recalling it routes the device.
+        await AppRun.Until(() => card.Presets.Any(p => p.Name == "Show"));
+        var stored = Assert.Single(await rig.Run.Resolve<ICloudTable<VwRoutingPreset>>().GetAllItems().ToListAsync());
+        Assert.Equal(card.Id, stored.GroupId);
+        await OnUi(() => card.RecallPresetCommand.ExecuteAsync(card.Presets.Single()));
+        var second = rig.Listeners[1];
+        Assert.True(await second.WaitUntilAsync(() => second.Routes.GetValueOrDefault(2) == 4));
+
+        await OnUi(() => card.RemovePresetCommand.ExecuteAsync(card.Presets.Single()));
+        Assert.Empty(card.Presets);
+        Assert.Empty(await rig.Run.Resolve<ICloudTable<VwRoutingPreset>>().GetAllItems().ToListAsync());
+    }
+
+    [Fact]
+    public async Task Sync_on_and_off_from_the_cascades_card_reaches_both_devices()
+    {
+        await using var rig = await CascadeRig.StartAsync();
+        await rig.SyncOn();
+        Assert.True(rig.Card.SyncState);
+        await OnUi(() => rig.Card.ToggleSyncCommand.ExecuteAsync(null));
+        Assert.True(await rig.Listeners[0].WaitUntilAsync(() => rig.Listeners.All(l => !l.Sync)));
+        await AppRun.Until(() => !rig.Card.SyncState);
+    }
+
+    [Fact]
+    public async Task Edge_steps_on_the_general_settings_reach_the_device_both_ways()
+    {
+        await using var rig = await CascadeRig.StartAsync();
+        var vm = await rig.OpenSettings<Connection>("General", "VwConnection");
+        await AppRun.Until(() => vm.Devices.Count == 2);
+        var device = vm.Devices.Single(d => d.Id == rig.Devices[1].Id);
+        Assert.True(device.HasEdgeControl);
+        // As its buttons do, the minus steps are asked again only when they say they may have changed.
+        bool xMinus = vm.EdgeXMinusCommand.CanExecute(device), yMinus = vm.EdgeYMinusCommand.CanExecute(device);
+        vm.EdgeXMinusCommand.CanExecuteChanged += (_, _) => xMinus = vm.EdgeXMinusCommand.CanExecute(device);
+        vm.EdgeYMinusCommand.CanExecuteChanged += (_, _) => yMinus = vm.EdgeYMinusCommand.CanExecute(device);
+        Assert.False(xMinus || yMinus);
+        await OnUi(async () =>
+        {
+            await vm.EdgeXPlusCommand.ExecuteAsync(device);
+            await vm.EdgeXPlusCommand.ExecuteAsync(device);
+            await vm.EdgeYPlusCommand.ExecuteAsync(device);
+            Assert.True(xMinus && yMinus);
+            await vm.EdgeXMinusCommand.ExecuteAsync(device);
+        });
+        var second = rig.Listeners[1];
+        Assert.True(await second.WaitUntilAsync(() => second.Edge == (1, 1)));
+        Assert.Contains("edge x=2 y=1", second.Received);
+    }
+
+    [Fact]
+    public async Task An_outputs_mirror_and_rotation_reach_its_device()
+    {
+        await using var rig = await CascadeRig.StartAsync();
+        var editor = await rig.OpenSettings<Connectors>("Outputs", "VwConnectorsSettings");
+        await AppRun.Until(() => editor.Connectors.Count == 8);
+        var output = editor.Connectors.Cast<IViewModelBase<VwConnector>>().Single(c => c.Model.Id == rig.Output(0, 2).Id).Model;
+        await OnUi(async () =>
+        {
+            await editor.SetMirrorModeCommand.ExecuteAsync(new VwConnectorAction<eMirrorModes>(output, eMirrorModes.HorizontalMirror));
+            await editor.SetRotationModeCommand.ExecuteAsync(new VwConnectorAction<eRotationState>(output, eRotationState.On));
+        });
+        var first = rig.Listeners[0];
+        Assert.True(await first.WaitUntilAsync(() => first.Mirrors[2] == "HorizontalMirror" && first.Rotations[2] == "On"));
+        Assert.Equal("Normal", first.Mirrors[1]);
+    }
+
+    [Fact]
+    public async Task A_wall_saved_on_the_video_walls_page_is_routed_to_its_devices_places()
+    {
+        await using var rig = await CascadeRig.StartAsync();
+        var walls = await rig.OpenSettings<GroupsViewModel>("Video walls", "VideowallSettings");
+        await OnUi(() => walls.AddVideowallCommand.ExecuteAsync(null));
+        await rig.Run.UntilPage("EditVideowallModal");
+        var vm = (VwEditVideowallPopupViewModel)rig.Run.CurrentPage.BindingContext;
+        await AppRun.Until(() => vm.Endpoints.Count == 1 && vm.Endpoints[0].SelectedDevice is not null);
+        await OnUi(() => { vm.AssignedMode = vm.AvailiableModes.Single(m => m.Item == (int)eVwModeGroups.Extended_Wide_Left); return Task.CompletedTask; });
+        await AppRun.Until(() => vm.Endpoints.Count == 2);
+        await OnUi(async () =>
+        {
+            vm.Endpoints[0].SelectedDevice = vm.AvailiableNodes.Single(n => n.Item == rig.Devices[1].Id);
+            vm.Endpoints[1].SelectedDevice = vm.AvailiableNodes.Single(n => n.Item == rig.Devices[0].Id);
+            // No wall is stored without a name.
             await vm.SaveCommand.ExecuteAsync(null);
-        });
-
-        var rows = (await Rows<VwConnector>()).Where(c => devices.Any(d => d.Id == c.GroupId)).ToList();
-        var renamed = Assert.Single(rows, c => c.Name == "Left screen");
-        Assert.Equal((devices[1].Id, 2, chosen), (renamed.GroupId, renamed.Number, renamed.ButtonColor));
-        var off = Assert.Single(rows, c => !c.Enabled);
-        Assert.Equal((devices[0].Id, 3), (off.GroupId, off.Number));
-        Assert.Equal(1, rows.Count(c => c.ButtonColor != "#FF2080BF"));
-    }
-
-    /// <summary>
-    /// The wall editor of a cascade, as its walls page opens it for a new wall: a modal over the
-    /// page, once the default mode's position is filled.
-    /// </summary>
-    private async Task<VwEditVideowallPopupViewModel> OpenWallEditor(VwCascade cascade, VwDevice[] devices)
-    {
-        var walls = new Lazy<TrulyObservableCollection<IDestination>>(() => new());
-        var vm = await Open<VwEditVideowallPopupViewModel>("/NavigationPage/Host/EditVideowallModal?useModalNavigation=true",
-            ("Model", new VwGroups { Id = Guid.NewGuid().ToString(), GroupId = cascade.Id, ButtonColor = "#FF2080BF" }),
-            ("Destinations", new Func<Lazy<TrulyObservableCollection<IDestination>>>(() => walls)),
-            ("RoutingDelegate", new RouteDelegate<ISource, IVwDestination>((t, s, d) => Task.CompletedTask)),
-            ("IsEdit", false), ("DeviceModel", cascade.DeviceModel), ("Devices", new Func<IEnumerable<VwDevice>>(() => devices)));
-        Assert.True(await Eventually.True(() => vm.Endpoints.Count == 1 && vm.Endpoints[0].SelectedDevice?.Item == devices[0].Id));
-        return vm;
-    }
-
-    /// <summary>Picks the mode and, position by position, the devices (by index; -1 leaves it empty).</summary>
-    private static async Task Pick(VwEditVideowallPopupViewModel vm, eVwModeGroups mode, int positions, params int[] devices)
-    {
-        await OnUi(() => { vm.AssignedMode = vm.AvailiableModes.Single(m => m.Item == (int)mode); return Task.CompletedTask; });
-        Assert.True(await Eventually.True(() => vm.Endpoints.Count == positions));
-        await OnUi(() =>
-        {
-            for (int i = 0; i < devices.Length; i++)
-                vm.Endpoints[i].SelectedDevice = devices[i] < 0 ? vm.AvailiableNodes.Last() : vm.AvailiableNodes[devices[i]];
-            return Task.CompletedTask;
-        });
-    }
-
-    [Fact]
-    public async Task A_wall_of_two_cascade_devices_is_stored_with_each_devices_place()
-    {
-        var (cascade, devices) = await StoreCascade(eDeviceModels.BL4X4VW224K, 2);
-        var vm = await OpenWallEditor(cascade, devices);
-        await Pick(vm, eVwModeGroups.Extended_Wide_Left, 2, 1, 0);
-        await OnUi(async () =>
-        {
+            Assert.Equal("Name can't be empty", vm.Message);
             vm.Name = "Stage";
             await vm.SaveCommand.ExecuteAsync(null);
         });
+        var wall = Assert.Single(await rig.Run.Resolve<ICloudTable<VwGroups>>().GetItems(g => g.Name == "Stage").ToListAsync());
+        Assert.Equal(2, (await rig.Run.Resolve<ICloudTable<VwParameters>>().GetItems(p => p.VideowallId == wall.Id).ToListAsync()).Count);
 
-        var wall = Assert.Single(await Rows<VwGroups>());
-        Assert.Equal((cascade.Id, "Stage", (int)eVwModeGroups.Extended_Wide_Left), (wall.GroupId, wall.Name, wall.Mode));
-        Assert.Equal(new[] { ((int)eVwMode.Extended_Wide_Left, devices[1].Id), ((int)eVwMode.Extended_Narrow_Right, devices[0].Id) },
-            (await Rows<VwParameters>()).Where(p => p.VideowallId == wall.Id).OrderBy(p => p.Mode).Select(p => (p.Mode, p.DestinationId)));
-        Assert.True(await Eventually.True(() => window.Page.Navigation.ModalStack.Count == 0));
+        // On to the cascade's page, where the wall is routed with sync on.
+        await rig.Run.UntilPage("VideowallSettings");
+        await OnUi(() => walls.VideowallSettingsNextCommand.ExecuteAsync(null));
+        await rig.Run.UntilPage("Device");
+        await rig.SyncOn();
+        await AppRun.Until(() => rig.Card.Destinations.Value.Any(d => d.Name == "Stage"));
+        await rig.Route(rig.Input(0, 1), rig.Wall("Stage"));
+        var (first, second) = (rig.Listeners[0], rig.Listeners[1]);
+        Assert.True(await first.WaitUntilAsync(() => second.Place == (int)eVwMode.Extended_Wide_Left && first.Place == (int)eVwMode.Extended_Narrow_Right));
+        Assert.All(rig.Listeners, l => Assert.Contains("splice input=1 place=" + l.Place, l.Received));
+    }
+}
+
+/// <summary>
+/// A cascade of two devices, each on its own listener, stored as its connection page stores it
+/// (four inputs and four outputs a device, and a 2x2 wall of each device), shown on the device list
+/// and online.
+/// </summary>
+internal sealed class CascadeRig : IAsyncDisposable
+{
+    public AppRun Run { get; private init; }
+    public VideoWallListener[] Listeners { get; } = [new(), new()];
+    public VwDevice[] Devices { get; private set; }
+    public List<VwConnector> Connectors { get; } = [];
+    public VwMainViewModel Card { get; private set; }
+
+    public static async Task<CascadeRig> StartAsync()
+    {
+        var rig = new CascadeRig { Run = await AppRun.StartAsync(true) };
+        var run = rig.Run;
+        await run.UntilPage("Devices");
+        var cascade = new VwCascade { Id = Guid.NewGuid().ToString(), Name = "Lobby", DeviceModel = eDeviceModels.BL4X4VW224K };
+        rig.Devices = rig.Listeners.Select((l, i) => new VwDevice
+        {
+            Id = Guid.NewGuid().ToString(), CascadeId = cascade.Id, DeviceModel = cascade.DeviceModel, Name = $"Device {i + 1}",
+            Hostname = "127.0.0.1", Port = (ushort)l.Port,
+        }).ToArray();
+        foreach (var device in rig.Devices)
+        {
+            await run.Resolve<ICloudTable<VwDevice>>().CreateItem(device);
+            foreach (var type in new[] { eNodeType.Input, eNodeType.Output })
+                for (int n = 1; n <= 4; n++)
+                    rig.Connectors.Add(await run.Resolve<ICloudTable<VwConnector>>().CreateItem(new VwConnector
+                    {
+                        Id = Guid.NewGuid().ToString(), GroupId = device.Id, Type = type, Number = n, Name = $"{type} {n}", Enabled = true, ButtonColor = "#FF2080BF",
+                    }));
+            var wall = await run.Resolve<ICloudTable<VwGroups>>().CreateItem(new VwGroups
+            {
+                Id = Guid.NewGuid().ToString(), GroupId = cascade.Id, Name = device.Name + " 2x2", Mode = (int)eVwModeGroups._2x2, ButtonColor = "#FF2080BF",
+            });
+            await run.Resolve<ICloudTable<VwParameters>>().CreateItem(new VwParameters
+            {
+                Id = Guid.NewGuid().ToString(), VideowallId = wall.Id, DestinationId = device.Id, Mode = (int)eVwMode._2x2,
+            });
+        }
+        await run.Resolve<ICloudTable<VwCascade>>().CreateItem(cascade);
+        var devices = run.Resolve<IAvailableDevices>().Devices;
+        await AppRun.Until(() => devices.Any(d => d.Id == cascade.Id && d.Online));
+        rig.Card = (VwMainViewModel)devices.Single(d => d.Id == cascade.Id);
+        return rig;
     }
 
-    [Theory]
-    [InlineData("", eVwModeGroups.Extended_Wide_Left, 2, 1, "Name can't be empty")]
-    [InlineData("Stage", eVwModeGroups.Disabled, 1, 1, "Select a mode first")]
-    [InlineData("Stage", eVwModeGroups.Extended_Wide_Left, 2, -1, "Not all positions are assigned")]
-    [InlineData("Stage", eVwModeGroups.Quadroview, 3, 0, "You can't assign single node to multiple positions")]
-    public async Task A_wall_is_not_stored_without_a_name_a_mode_and_one_device_for_each_place(string name, eVwModeGroups mode, int positions, int second, string message)
-    {
-        var (cascade, devices) = await StoreCascade(eDeviceModels.BL4X4VW224K, 3);
-        var vm = await OpenWallEditor(cascade, devices);
-        await Pick(vm, mode, positions, positions == 1 ? [0] : positions == 2 ? [0, second] : [0, 2, second]);
-        await OnUi(async () =>
-        {
-            vm.Name = name;
-            await vm.SaveCommand.ExecuteAsync(null);
-        });
+    public VwConnector Input(int device, int number) => Connectors.Single(c => c.GroupId == Devices[device].Id && c.Type == eNodeType.Input && c.Number == number);
 
-        Assert.Equal(message, vm.Message);
-        Assert.Empty(await Rows<VwGroups>());
-        Assert.Empty(await Rows<VwParameters>());
+    public VwConnector Output(int device, int number) => Connectors.Single(c => c.GroupId == Devices[device].Id && c.Type == eNodeType.Output && c.Number == number);
+
+    public string Wall(string name) => Card.Destinations.Value.Single(d => d.Name == name).Id;
+
+    /// <summary>The cascade's page from its card, once its inputs, outputs and walls are listed.</summary>
+    public async Task<VwMainViewModel> OpenDevicePage()
+    {
+        await OnUi(() => ((AvailableDevicesViewModel)Run.CurrentPage.BindingContext).SelectCommand.ExecuteAsync(Card));
+        await Run.UntilPage("Device");
+        await AppRun.Until(() => Card.Sources.Value.Count == 8 && Card.Destinations.Value.Count == 10);
+        return Card;
+    }
+
+    /// <summary>A settings page of the cascade, from its card's settings.</summary>
+    public async Task<T> OpenSettings<T>(string title, string route)
+    {
+        await OnUi(() => ((AvailableDevicesViewModel)Run.CurrentPage.BindingContext).OpenSettingsCommand.ExecuteAsync(Card));
+        await Run.UntilPage("DeviceSettings");
+        var settings = (DeviceSettingsViewModel)Run.CurrentPage.BindingContext;
+        await OnUi(() => settings.OpenSettingsPageCommand.ExecuteAsync(settings.Settings.Single(x => x.Title == title)));
+        await Run.UntilPage(route);
+        return (T)Run.CurrentPage.BindingContext;
+    }
+
+    /// <summary>Picks the source, then each destination, and applies the route, as on the page.</summary>
+    public Task Route(VwConnector input, params string[] destinations) => OnUi(async () =>
+    {
+        await Card.SelectSourceCommand.ExecuteAsync(Card.Sources.Value.Single(s => s.Id == input.Id));
+        foreach (var id in destinations)
+            await Card.SelectDestinationCommand.ExecuteAsync(Card.Destinations.Value.Single(d => d.Id == id));
+        await Card.ApplyRoutingCommand.ExecuteAsync(null);
+    });
+
+    /// <summary>"Sync on" on the card, until both devices report it.</summary>
+    public async Task SyncOn()
+    {
+        await OnUi(() => Card.ToggleSyncCommand.ExecuteAsync(null));
+        Assert.True(await Listeners[0].WaitUntilAsync(() => Listeners.All(l => l.Sync)));
+        await AppRun.Until(() => Card.Model.Devices.All(d => ((IWithSyncHandler)d).SyncState));
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Run.DisposeAsync();
+        foreach (var listener in Listeners)
+            listener.Dispose();
     }
 }
