@@ -95,7 +95,6 @@ public sealed class VideoWallJobsTests
             var output = destinations.Single(d => d.Model.Id == rig.Output(1, 2).Id);
             output.Enabled = true;
             await output.SelectSourceCommand.ExecuteAsync(preset.Sources.Value.Single(s => s.Id == rig.Input(0, 4).Id));
-            editor.SaveCommand.NotifyCanExecuteChanged();
             await editor.SaveCommand.ExecuteAsync(null);
         });
 

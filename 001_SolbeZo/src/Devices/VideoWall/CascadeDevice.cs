@@ -28,8 +28,8 @@ internal sealed class CascadeDevice : GenericTcpVideowall<VwDevice, VwConnector,
         _connectors = cp.GetTable<VwConnector>();
         // Connectors stored or changed while the device runs (a new device's defaults are stored
         // after it) show up in Sources and Destinations.
-        _connectors.ItemUpdated += c => SetConnectors(_own.Where(o => o.Id != c.Id).Concat(c.GroupId == Id ? [c] : []));
-        _connectors.ItemRemoved += c => SetConnectors(_own.Where(o => o.Id != c.Id));
+        _connectors.ItemUpdated += c => ConnectorChanged(c, false);
+        _connectors.ItemRemoved += c => ConnectorChanged(c, true);
         _transport.CommunicationSucceed += () => SetOnline(true);
         _transport.FailedToConnect += (_, _) => SetOnline(false);
         _commander.Answered += OnAnswered;
@@ -63,6 +63,13 @@ internal sealed class CascadeDevice : GenericTcpVideowall<VwDevice, VwConnector,
 
     private async Task LoadConnectors() => SetConnectors(await _connectors.GetItems(c => c.GroupId == Id).ToArrayAsync().ConfigureAwait(false));
 
+    private void ConnectorChanged(VwConnector connector, bool removed)
+    {
+        var ours = !removed && connector.GroupId == Id;
+        if (ours || _own.Any(c => c.Id == connector.Id))
+            SetConnectors(_own.Where(c => c.Id != connector.Id).Concat(ours ? [connector] : []));
+    }
+
     private void SetConnectors(IEnumerable<VwConnector> connectors)
     {
         _own = connectors.ToArray();
@@ -85,20 +92,18 @@ internal sealed class CascadeDevice : GenericTcpVideowall<VwDevice, VwConnector,
     /// <summary>The cascade routes a preset's pairs itself (AVideoWallDevices.Route(VwRoutingPreset)).</summary>
     public override Task Route(VwRoutingPreset preset) => throw new NotSupportedException();
 
-    public override async Task<bool> EnableVideoWall(VwConnector destination, VwParameters parameters, CancellationToken ct = default)
-    {
-        await _transport.SendRequest(_commander.Mode(parameters.Mode));
-        return true;
-    }
+    public override Task<bool> EnableVideoWall(VwConnector destination, VwParameters parameters, CancellationToken ct = default) => SetPlace(parameters.Mode);
 
     /// <summary>The device leaves its wall place, so its outputs can be routed one by one.</summary>
-    public override async Task<bool> DisableVideoWall(VwConnector destination, CancellationToken ct = default)
+    public override Task<bool> DisableVideoWall(VwConnector destination, CancellationToken ct = default) => SetPlace(0);
+
+    public override Task<bool> DisableVideoWall(VwGroups destination, CancellationToken ct = default) => SetPlace(0);
+
+    private async Task<bool> SetPlace(int place)
     {
-        await _transport.SendRequest(_commander.Mode(0));
+        await _transport.SendRequest(_commander.Mode(place));
         return true;
     }
-
-    public override Task<bool> DisableVideoWall(VwGroups destination, CancellationToken ct = default) => DisableVideoWall((VwConnector)null, ct);
 
     public int X => _commander.X;
     public int Y => _commander.Y;
