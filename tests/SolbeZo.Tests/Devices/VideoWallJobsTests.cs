@@ -149,7 +149,7 @@ public sealed class VideoWallJobsTests
     }
 
     [Fact]
-    public async Task An_outputs_mirror_and_rotation_reach_its_device()
+    public async Task An_outputs_mirror_and_rotation_reach_its_device_and_its_new_name_is_stored()
     {
         await using var rig = await CascadeRig.StartAsync();
         var editor = await rig.OpenSettings<Connectors>("Outputs", "VwConnectorsSettings");
@@ -163,6 +163,16 @@ public sealed class VideoWallJobsTests
         var first = rig.Listeners[0];
         Assert.True(await first.WaitUntilAsync(() => first.Mirrors[2] == "HorizontalMirror" && first.Rotations[2] == "On"));
         Assert.Equal("Normal", first.Mirrors[1]);
+
+        // The page also renames and switches off outputs, stored on Save.
+        var row = editor.Connectors.Single(c => c.Id == output.Id);
+        await OnUi(() =>
+        {
+            (row.Name, row.Enabled) = ("Left screen", false);
+            return editor.SaveCommand.ExecuteAsync(null);
+        });
+        var stored = Assert.Single(await rig.Run.Resolve<ICloudTable<VwConnector>>().GetItems(c => c.Id == output.Id).ToListAsync());
+        Assert.Equal(("Left screen", false), (stored.Name, stored.Enabled));
     }
 
     [Fact]
