@@ -190,7 +190,6 @@ public class AstViewModelTests
             c.RegisterPageBehavior<ScopedServiceInjector>();
             c.RegisterInstance(DispatchProxy.Create<IDeviceRepository<eDeviceModels, Group, IGroupOfNodes>, Groups>());
             c.RegisterSingleton<IDiscoveryService, Discovery>();
-            SolbeZo.Extensions.ContainerExtensions.RegisterDeviceRepository<eDisplayModel, Data.Display, SupportedDisplaysAttribute, IGenericDisplay>(c);
             Table<Group>(c); Table<Node>(c); Table<Videowall>(c); Table<NodeVideowallParameters>(c); Table<Preset>(c); Table<Data.Display>(c);
             c.RegisterForNavigation<PrismNavigationPage>("NavigationPage");
             c.RegisterForNavigation<NodesSettingsPage, NodeSettingsViewModel>("AstNodesSettings");
