@@ -33,13 +33,7 @@ public class AstDevicePageTests
         // The receiver's poll reads its source back; the State tab lists the receiver under it.
         await AppRun.Until(() => Source("Camera").CurrentDestinations.Contains(dest));
 
-        screen.Stop();
-        await Assert.ThrowsAsync<InvalidOperationException>(() => OnUi(() => dest.RouteCommand.ExecuteAsync(Source("Slides"))));
-        Assert.Same(Source("Camera"), dest.CurrentSource);
-
-        // Back on, the receiver is routed by selecting source and destination.
-        screen.Start();
-        await AppRun.Until(() => dest.Online);
+        // Routed again by selecting source and destination, it is listed under its new source alone.
         await OnUi(async () =>
         {
             await device.SelectSourceCommand.ExecuteAsync(Source("Slides"));
@@ -50,6 +44,11 @@ public class AstDevicePageTests
         Assert.False(dest.Selected);
         await AppRun.Until(() => Source("Slides").CurrentDestinations.Contains(dest));
         Assert.Empty(Source("Camera").CurrentDestinations);
+
+        // Unreachable, the receiver refuses the route and keeps its source.
+        screen.Stop();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => OnUi(() => dest.RouteCommand.ExecuteAsync(Source("Camera"))));
+        Assert.Same(Source("Slides"), dest.CurrentSource);
     }
 
     [Fact]
