@@ -55,6 +55,24 @@ internal sealed class AppRun : IAsyncDisposable
 
     private void OnAlert(string title, string message, string[] buttons) { lock (Alerts) Alerts.Add(title); }
 
+    /// <summary>
+    /// "Add device" on the device list, the model chosen and Next: the connection page of that model.
+    /// </summary>
+    public async Task<T> AddDevice<T>(eDeviceModels model, string route)
+    {
+        await UntilPage("Devices");
+        await OnUi(() => ((SolbeZo.ViewModel.AvailableDevicesViewModel)CurrentPage.BindingContext).AddDeviceCommand.ExecuteAsync(null));
+        await UntilPage("SelectModel");
+        var select = (SolbeZo.ViewModel.SelectModelViewModel)CurrentPage.BindingContext;
+        await OnUi(() =>
+        {
+            select.SelectedModel = model;
+            return select.NextCommand.ExecuteAsync(null);
+        });
+        await UntilPage(route);
+        return (T)CurrentPage.BindingContext;
+    }
+
     /// <summary>A switcher's row as "Add device" stores it, with two inputs and two outputs.</summary>
     public async Task<SolbeZo.Data.MatrixMixer> StoreSwitcher(SolbeZo.Data.MatrixMixer row)
     {

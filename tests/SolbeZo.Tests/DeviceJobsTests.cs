@@ -23,17 +23,7 @@ public class DeviceJobsTests
     {
         using var switcher = new UdpSwitcher(UdpProfile.BL16X164K, inputs: 16, outputs: 16);
         await using var run = await AppRun.StartAsync(true);
-        await run.UntilPage("Devices");
-        await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).AddDeviceCommand.ExecuteAsync(null));
-        await run.UntilPage("SelectModel");
-        var select = (SelectModelViewModel)run.CurrentPage.BindingContext;
-        await OnUi(() =>
-        {
-            select.SelectedModel = eDeviceModels.BL16X164K;
-            return select.NextCommand.ExecuteAsync(null);
-        });
-        await run.UntilPage("MatrixConnectionSettings");
-        var settings = (ConnectionSettingsViewModel)run.CurrentPage.BindingContext;
+        var settings = await run.AddDevice<ConnectionSettingsViewModel>(eDeviceModels.BL16X164K, "MatrixConnectionSettings");
         await AppRun.Until(() => settings.SerialNumberIsRequired);
 
         // Typed on the page, as a user would: the view model is changed on the UI thread.

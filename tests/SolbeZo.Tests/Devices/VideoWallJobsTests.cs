@@ -22,17 +22,7 @@ public sealed class VideoWallJobsTests
         using var first = new VideoWallListener();
         using var second = new VideoWallListener();
         await using var run = await AppRun.StartAsync(true);
-        await run.UntilPage("Devices");
-        await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).AddDeviceCommand.ExecuteAsync(null));
-        await run.UntilPage("SelectModel");
-        var select = (SelectModelViewModel)run.CurrentPage.BindingContext;
-        await OnUi(() =>
-        {
-            select.SelectedModel = eDeviceModels.BL4X4VW224K;
-            return select.NextCommand.ExecuteAsync(null);
-        });
-        await run.UntilPage("VwConnection");
-        var vm = (Connection)run.CurrentPage.BindingContext;
+        var vm = await run.AddDevice<Connection>(eDeviceModels.BL4X4VW224K, "VwConnection");
         await AppRun.Until(() => vm.SerialNumberIsRequired);
         await OnUi(async () =>
         {
