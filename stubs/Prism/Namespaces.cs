@@ -47,6 +47,18 @@ namespace Prism.Controls
         public PrismNavigationPage(Page root) : base(root)
         {
         }
+
+        /// <summary>
+        /// The platform's back button: the page on top goes back through its own navigation service, so
+        /// the pages get their navigation events.
+        /// </summary>
+        protected override bool OnBackButtonPressed()
+        {
+            if (CurrentPage.SendBackButtonPressed() || Navigation.NavigationStack.Count < 2)
+                return base.OnBackButtonPressed();
+            Prism.Navigation.PageNavigationService.NavigationOf(CurrentPage)?.GoBackAsync(new Prism.Navigation.NavigationParameters());
+            return true;
+        }
     }
 }
 

@@ -73,15 +73,19 @@ internal sealed class AppRun : IAsyncDisposable
         return (T)CurrentPage.BindingContext;
     }
 
-    /// <summary>A switcher's row as "Add device" stores it, with two inputs and two outputs.</summary>
-    public async Task<SolbeZo.Data.MatrixMixer> StoreSwitcher(SolbeZo.Data.MatrixMixer row)
+    /// <summary>A switcher's row as "Add device" stores it, with its first inputs and outputs (two of each unless told).</summary>
+    public async Task<SolbeZo.Data.MatrixMixer> StoreSwitcher(SolbeZo.Data.MatrixMixer row, int count = 2)
     {
         row = await Resolve<ICloudTable<SolbeZo.Data.MatrixMixer>>().CreateItem(row);
         var connectors = Resolve<ICloudTable<SolbeZo.Data.Connector>>();
-        foreach (var (type, n) in new[] { (eNodeType.Input, 1), (eNodeType.Input, 2), (eNodeType.Output, 1), (eNodeType.Output, 2) })
-            await connectors.CreateItem(new SolbeZo.Data.Connector { GroupId = row.Id, Name = $"{type} {n}", Number = n, Enabled = true, Type = type, ButtonColor = "#FF2080BF" });
+        foreach (var type in new[] { eNodeType.Input, eNodeType.Output })
+            for (int n = 1; n <= count; n++)
+                await connectors.CreateItem(new SolbeZo.Data.Connector { GroupId = row.Id, Name = $"{type} {n}", Number = n, Enabled = true, Type = type, ButtonColor = "#FF2080BF" });
         return row;
     }
+
+    /// <summary>The platform's back button.</summary>
+    public Task GoBack() => OnUi(() => Task.FromResult(Application.Windows[0].Page.SendBackButtonPressed()));
 
     public T Resolve<T>() => App.Services.GetRequiredService<IContainerProvider>().Resolve<T>();
 

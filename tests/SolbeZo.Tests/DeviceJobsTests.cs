@@ -170,6 +170,49 @@ public class MatrixRoutingPageTests
         await AppRun.Until(() => device.Destinations.Value.Single(d => d.Number == 1).CurrentSource?.Number == 2, seconds: 10);
         Assert.Contains(device.Sources.Value.Single(s => s.Number == 2).CurrentDestinations, d => d.Number == 1);
     }
+
+    [Theory]
+    [InlineData(nameof(eDeviceModels.HDBTHD20))]
+    [InlineData(nameof(eDeviceModels.BL4X4HDBTHD22))]
+    public async Task Going_back_to_the_list_keeps_the_switchers_routes_on_the_switcher_and_on_its_page(string modelName)
+    {
+        var model = Enum.Parse<eDeviceModels>(modelName);
+        using var switcher = Devices.MatrixMixerJobsTests.StandInFor(model);
+        await using var run = await AppRun.StartAsync(true);
+        await run.UntilPage("Devices");
+        var list = (AvailableDevicesViewModel)run.CurrentPage.BindingContext;
+        var row = await run.StoreSwitcher(new MatrixMixer(model, "Stage", "", "127.0.0.1", (ushort)switcher.Port, 4, 4, "admin", "admin"), count: 4);
+        var devices = run.Resolve<IAvailableDevices>().Devices;
+        await AppRun.Until(() => devices.Any(d => d.Id == row.Id && d.Online));
+        var device = devices.Single(d => d.Id == row.Id);
+        Task Route(int input, int output) => OnUi(() => device.Destinations.Value.Single(d => d.Number == output).RouteCommand.ExecuteAsync(device.Sources.Value.Single(s => s.Number == input)));
+        bool Shows(params (int Input, int Output)[] routes) => routes.All(r => device.Destinations.Value.Single(d => d.Number == r.Output).CurrentSource?.Number == r.Input);
+
+        await OnUi(() => list.SelectCommand.ExecuteAsync(device));
+        await run.UntilPage("Device");
+        var driver = run.Resolve<IContainerProvider>().MatrixMixers().Get(row.Id);
+        bool Known(int input, int output) => driver.RoutingState.Any(r => r.Key.Number == output && r.Value.Number == input);
+        await Route(4, 1);
+        // The HTTP switcher's route sends the whole table the driver knows: the next waits for the reply.
+        await AppRun.Until(() => Known(4, 1));
+        await Route(4, 2);
+        Assert.True(await switcher.WaitUntilAsync(() => switcher.InputOf(1) == 4 && switcher.InputOf(2) == 4));
+
+        // The list refreshes as it appears; opened again, the page shows the routes at once.
+        await run.GoBack();
+        await run.UntilPage("Devices");
+        await AppRun.Until(() => !list.IsBusy);
+        Assert.True(Known(4, 1) && Known(4, 2));
+        await OnUi(() => list.SelectCommand.ExecuteAsync(device));
+        await run.UntilPage("Device");
+        await AppRun.Until(() => Shows((4, 1), (4, 2)), seconds: 2);
+
+        // A third route leaves the first two on the switcher.
+        await Route(2, 3);
+        Assert.True(await switcher.WaitUntilAsync(() => switcher.InputOf(3) == 2));
+        Assert.Equal((4, 4), (switcher.InputOf(1), switcher.InputOf(2)));
+        await AppRun.Until(() => Shows((4, 1), (4, 2), (2, 3)));
+    }
 }
 
 /// <summary>

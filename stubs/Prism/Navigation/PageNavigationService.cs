@@ -43,6 +43,10 @@ public class PageNavigationService : INavigationService
     /// <summary>The route a page was created for (null for a page navigation did not create).</summary>
     public static string? GetRoute(Page page) => PageStates.TryGetValue(page, out var state) ? state.Route : null;
 
+    /// <summary>The navigation service of a page's own scope (null for a page navigation did not create).</summary>
+    internal static INavigationService? NavigationOf(Page page) =>
+        PageStates.TryGetValue(page, out var state) ? state.Scope?.Resolve<INavigationService>() : null;
+
     public virtual async Task<INavigationResult> NavigateAsync(Uri uri, INavigationParameters parameters)
     {
         var run = new NavigationRun(NavigationMode.New);

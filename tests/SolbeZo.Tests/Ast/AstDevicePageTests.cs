@@ -61,37 +61,7 @@ public class AstDevicePageTests
             await using var run = await AppRun.StartAsync(true);
             var device = await DevicePage(run, await Listed(run, new[] { (camera, "Camera") }.Concat(cells.Select((c, i) => (c, $"Cell {i}"))).ToArray()));
 
-            await OnUi(() => device.OpenSettingsCommand.ExecuteAsync(null));
-            await run.UntilPage("DeviceSettings");
-            var settings = (DeviceSettingsViewModel)run.CurrentPage.BindingContext;
-            await OnUi(() => settings.OpenSettingsPageCommand.ExecuteAsync(settings.Settings.Single(x => x.Title == "Video walls")));
-            await run.UntilPage("AstVideowallSettings");
-            var walls = (GroupsSettingsViewModel)run.CurrentPage.BindingContext;
-            await OnUi(() => walls.AddVideowallCommand.ExecuteAsync(null));
-            await run.UntilPage("AstVideowallNodeSettings");
-            var editor = (AstEditVideowallPopupViewModel)run.CurrentPage.BindingContext;
-            await OnUi(() => { (editor.Name, editor.HorCount) = ("Wall", 2); return Task.CompletedTask; });
-            await AppRun.Until(() => editor.Endpoints.Count == 2);
-            await OnUi(() => { editor.VertCount = 2; return Task.CompletedTask; });
-            await AppRun.Until(() => editor.Endpoints.Count == 4);
-            foreach (var cell in editor.Endpoints.ToArray())
-            {
-                var i = cell.PositionY * 2 + cell.PositionX;
-                await OnUi(() => editor.OpenEndpointCommand.ExecuteAsync(new Button { BindingContext = cell }));
-                await run.UntilPage("AstVideowallEndpointSettings");
-                var endpoint = (EditVideowallEndpointViewModel)run.CurrentPage.BindingContext;
-                await OnUi(() =>
-                {
-                    endpoint.AssignedNode = endpoint.AvailableNodes.Single(n => n.Name == $"Cell {i}");
-                    if (i == 3)
-                        (endpoint.RotationMode, endpoint.OffsetX) = (eVideowallRotationModes.ang_180, 10);
-                    return endpoint.SaveCommand.ExecuteAsync(null);
-                });
-                await run.UntilPage("AstVideowallNodeSettings");
-                Assert.Equal($"Cell {i}", cell.Name);
-            }
-            await OnUi(() => editor.SaveCommand.ExecuteAsync(null));
-            await run.UntilPage("AstVideowallSettings");
+            var (walls, editor) = await BuildWall(run, device);
             var stored = Assert.Single(await run.Resolve<ICloudTable<Videowall>>().GetAllItems().ToListAsync());
             Assert.Equal(("Wall", 2, 2, device.Id), (stored.Name, stored.HorCount, stored.VertCount, stored.GroupId));
             Assert.Equal(4, await run.Resolve<ICloudTable<NodeVideowallParameters>>().GetItems(p => p.VideowallId == stored.Id).CountAsync());
@@ -117,6 +87,77 @@ public class AstDevicePageTests
             await AppRun.Until(() => wall.CurrentSourceName == "Camera");
             Assert.Same(wall, Assert.Single(source.CurrentDestinations));
             Assert.Null(editor.CurrentSource);
+        }
+        finally
+        {
+            foreach (var c in cells) c.Dispose();
+        }
+    }
+
+    [Fact]
+    public async Task Going_back_to_the_list_keeps_the_receivers_and_the_walls_sources_on_the_page_and_the_presets_page()
+    {
+        using var camera = new AstNode(AstRole.Tx);
+        using var screen = new AstNode(AstRole.Rx);
+        var cells = Enumerable.Range(0, 4).Select(_ => new AstNode(AstRole.Rx)).ToArray();
+        try
+        {
+            await using var run = await AppRun.StartAsync(true);
+            var device = await DevicePage(run, await Listed(run, new[] { (camera, "Camera"), (screen, "Screen") }.Concat(cells.Select((c, i) => (c, $"Cell {i}"))).ToArray()));
+            await BuildWall(run, device);
+            await run.GoBack();
+            await run.UntilPage("DeviceSettings");
+            await run.GoBack();
+            await run.UntilPage("Device");
+            IDestination Shown(string name) => device.Destinations.Value.Single(d => d.Name == name);
+            var source = device.Sources.Value.Single();
+            await OnUi(() => Shown("Wall").RouteCommand.ExecuteAsync(source));
+            await OnUi(() => Shown("Screen").RouteCommand.ExecuteAsync(source));
+            Assert.True(await screen.WaitUntilAsync(() => screen.ConnectedTo == camera));
+            // The receivers' poll reads the routes back.
+            bool Lists() => source.CurrentDestinations.Select(d => d.Name).Order().SequenceEqual(new[] { "Screen", "Wall" });
+            await AppRun.Until(() => Lists() && Shown("Wall").CurrentSourceName == "Camera");
+
+            // The list re-applies the group, with new view models for its page; opened again, the
+            // page shows the receiver's and the wall's source at once.
+            var wall = Shown("Wall");
+            await run.GoBack();
+            await run.UntilPage("Devices");
+            await AppRun.Until(() => !ReferenceEquals(Shown("Wall"), wall));
+            await DevicePage(run, device);
+            async Task ShowsTheRoutes()
+            {
+                source = device.Sources.Value.Single();
+                await AppRun.Until(() => Lists() && Shown("Wall").CurrentSourceName == "Camera" && Shown("Screen").CurrentSourceName == "Camera", seconds: 2);
+            }
+            await ShowsTheRoutes();
+
+            // The Presets page starts from them.
+            await OnUi(() => device.AddPresetCommand.ExecuteAsync(null));
+            await run.UntilPage("AstPreset");
+            var preset = (IPresetViewModel<Preset>)run.CurrentPage.BindingContext;
+            await AppRun.Until(() => preset.Destinations.Count == 6);
+            Assert.Equal(new[] { ("Screen", true, "Camera"), ("Wall", true, "Camera") },
+                preset.Destinations.Where(d => d.Name is "Screen" or "Wall").Select(d => (Name: d.Name, d.Enabled, d.SelectedSource?.Name)).OrderBy(d => d.Name));
+            await run.GoBack();
+            await run.UntilPage("Device");
+
+            // So it does after the group's General settings are saved (the licence server refuses them).
+            await OnUi(() => device.OpenSettingsCommand.ExecuteAsync(null));
+            await run.UntilPage("DeviceSettings");
+            var settings = (DeviceSettingsViewModel)run.CurrentPage.BindingContext;
+            await OnUi(() => settings.OpenSettingsPageCommand.ExecuteAsync(settings.Settings.Single(x => x.Title == "Group")));
+            await run.UntilPage("AstGroupSettings");
+            var general = (GroupSettingsPageViewModel)run.CurrentPage.BindingContext;
+            wall = Shown("Wall");
+            await OnUi(() => { general.SerialNumber = "SN-1"; return general.SaveCommand.ExecuteAsync(null); });
+            Assert.Contains("Group is not authorized", run.Alerts);
+            await AppRun.Until(() => !ReferenceEquals(Shown("Wall"), wall));
+            await run.GoBack();
+            await run.UntilPage("DeviceSettings");
+            await run.GoBack();
+            await run.UntilPage("Device");
+            await ShowsTheRoutes();
         }
         finally
         {
@@ -151,6 +192,46 @@ public class AstDevicePageTests
         var row = Assert.Single(await run.Resolve<ICloudTable<Node>>().GetAllItems().ToListAsync());
         Assert.Equal(("root", "Screen"), (row.Username, row.Name));
         Assert.Equal((row.Username, row.Name, true), (node.Username, node.Name, node.Online));
+    }
+
+    /// <summary>
+    /// A 2x2 wall named "Wall" of the receivers "Cell 0" to "Cell 3", the last turned and shifted,
+    /// built from the device settings' Video walls page: that page and the closed editor.
+    /// </summary>
+    private static async Task<(GroupsSettingsViewModel Walls, AstEditVideowallPopupViewModel Editor)> BuildWall(AppRun run, IMainViewModel device)
+    {
+        await OnUi(() => device.OpenSettingsCommand.ExecuteAsync(null));
+        await run.UntilPage("DeviceSettings");
+        var settings = (DeviceSettingsViewModel)run.CurrentPage.BindingContext;
+        await OnUi(() => settings.OpenSettingsPageCommand.ExecuteAsync(settings.Settings.Single(x => x.Title == "Video walls")));
+        await run.UntilPage("AstVideowallSettings");
+        var walls = (GroupsSettingsViewModel)run.CurrentPage.BindingContext;
+        await OnUi(() => walls.AddVideowallCommand.ExecuteAsync(null));
+        await run.UntilPage("AstVideowallNodeSettings");
+        var editor = (AstEditVideowallPopupViewModel)run.CurrentPage.BindingContext;
+        await OnUi(() => { (editor.Name, editor.HorCount) = ("Wall", 2); return Task.CompletedTask; });
+        await AppRun.Until(() => editor.Endpoints.Count == 2);
+        await OnUi(() => { editor.VertCount = 2; return Task.CompletedTask; });
+        await AppRun.Until(() => editor.Endpoints.Count == 4);
+        foreach (var cell in editor.Endpoints.ToArray())
+        {
+            var i = cell.PositionY * 2 + cell.PositionX;
+            await OnUi(() => editor.OpenEndpointCommand.ExecuteAsync(new Button { BindingContext = cell }));
+            await run.UntilPage("AstVideowallEndpointSettings");
+            var endpoint = (EditVideowallEndpointViewModel)run.CurrentPage.BindingContext;
+            await OnUi(() =>
+            {
+                endpoint.AssignedNode = endpoint.AvailableNodes.Single(n => n.Name == $"Cell {i}");
+                if (i == 3)
+                    (endpoint.RotationMode, endpoint.OffsetX) = (eVideowallRotationModes.ang_180, 10);
+                return endpoint.SaveCommand.ExecuteAsync(null);
+            });
+            await run.UntilPage("AstVideowallNodeSettings");
+            Assert.Equal($"Cell {i}", cell.Name);
+        }
+        await OnUi(() => editor.SaveCommand.ExecuteAsync(null));
+        await run.UntilPage("AstVideowallSettings");
+        return (walls, editor);
     }
 
     /// <summary>

@@ -189,15 +189,6 @@ internal abstract class GenericMatrixMixer<T, TReq, TResp> : GenericMatrixMixer 
     public override IReadOnlyDictionary<Connector, Connector> RoutingState => MapRoutes(_commander.RoutingState);
 
     /// <summary>
-    /// The commander follows the new row too (counts, login).
-    /// </summary>
-    public override void UpdateFromModel(SolbeZo.Data.MatrixMixer data)
-    {
-        base.UpdateFromModel(data);
-        _commander.UpdateModel(data);
-    }
-
-    /// <summary>
     /// Disable runs before the commander and transport are disposed, so the poll timer cannot queue
     /// requests on a disposed transport.
     /// </summary>

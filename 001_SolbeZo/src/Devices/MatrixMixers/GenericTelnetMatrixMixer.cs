@@ -54,12 +54,6 @@ internal abstract class GenericTelnetMatrixMixer : GenericMatrixMixer
 
     public override IReadOnlyDictionary<Connector, Connector> RoutingState => MapRoutes(_commander.RoutingState);
 
-    public override void UpdateFromModel(MatrixMixer data)
-    {
-        base.UpdateFromModel(data);
-        _commander.UpdateModel(data);
-    }
-
     /// <summary>
     /// Logs in, polls at once, then polls at the commander's rate. A device that cannot be reached
     /// stays enabled: each poll tick tries to log in again.

@@ -237,6 +237,23 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
             removeFilter: x => x is AstDest);
 
         UpdateVw(col);
+        ShowRoutingState();
+    }
+
+    /// <summary>
+    /// Once the list is built (or rebuilt, with new view models), each receiver takes its current
+    /// source from its node, as the node's feedback would show it.
+    /// </summary>
+    private void ShowRoutingState()
+    {
+        void show()
+        {
+            foreach (var node in Model.Destinations)
+                MainViewModel_ItemPropertyChanged(node, new(nameof(NodeController.RoutingState)));
+        }
+        // Queued, so that the list being built is in place first.
+        if (DispatcherProvider.GetForCurrentThread() is { } dispatcher) dispatcher.Dispatch(show);
+        else show();
     }
 
     private void UpdateVw(in TrulyObservableCollection<IDestination> col)

@@ -140,9 +140,8 @@ internal abstract partial class BaseVideowallViewModel<TData, TParams> :
     {
         if (_dest == null)
         {
-            // Built once and reused until Value_CollectionChanged clears it. DestinationParameters
-            // is not checked again, so the cache only reflects parameters loaded before the first
-            // call.
+            // Built once and reused until Value_CollectionChanged or a reload of the parameters
+            // clears it.
             _dest = _destinations.Invoke().Value.Where(x => CheckIfItBelongs(x.Id)).OfType<IVwDesinationPart>().ToArray();
         }
 
@@ -226,6 +225,13 @@ internal abstract partial class BaseVideowallViewModel<TData, TParams> :
         {
             DestinationParameters.Add(item);
         }
+        // Once its parts are known, the wall shows their current wall mode and source.
+        Dispatch(() =>
+        {
+            _dest = null;
+            CheckIfInVideoWall();
+            CheckCurrentSource();
+        });
     }
 
 
