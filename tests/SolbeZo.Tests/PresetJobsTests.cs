@@ -12,7 +12,7 @@ namespace SolbeZo.Tests;
 
 /// <summary>
 /// An AST group's routing preset, from its device page: saved with a name, listed, then recalled
-/// on the nodes.
+/// on the nodes; recalled on an unreachable receiver, the page's alert says so.
 /// </summary>
 public class AstPresetJobsTests
 {
@@ -61,6 +61,11 @@ public class AstPresetJobsTests
         await AppRun.Until(() => ((SolbeZo.ViewModel.AST.AstSource)device.Sources.Value.Single()).Model.StreamIp == camera.StreamIp);
         await OnUi(() => device.RecallPresetCommand.ExecuteAsync(device.Presets.Single()));
         Assert.True(await screen.WaitUntilAsync(() => screen.ConnectedTo == camera, TimeSpan.FromSeconds(15)));
+
+        // Recalled on an unreachable receiver, the refusal reaches the user as the page's alert.
+        screen.Stop();
+        await OnUi(() => device.RecallPresetCommand.ExecuteAsync(device.Presets.Single()));
+        await AppRun.Until(() => run.Alerts.Contains("Something went wrong"));
     }
 }
 

@@ -86,8 +86,12 @@ internal partial class DestinationConnectorViewModel<TConnector> : BaseConnector
 		{
 			await routeHandler(eSignalType.Audio | eSignalType.Video, source, this);
 			// The live source is updated only after the handler succeeds; on an exception it keeps
-			// the previous value.
+			// the previous value and the row shows the error.
 			CurrentSource = source;
+		}
+		catch (Exception ex)
+		{
+			HandleError(ex);
 		}
 		finally
 		{

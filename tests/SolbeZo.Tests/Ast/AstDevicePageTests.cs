@@ -45,9 +45,17 @@ public class AstDevicePageTests
         await AppRun.Until(() => Source("Slides").CurrentDestinations.Contains(dest));
         Assert.Empty(Source("Camera").CurrentDestinations);
 
-        // Unreachable, the receiver refuses the route and keeps its source.
+        // Selected, then unreachable: the receiver refuses the route from Apply and from its row,
+        // keeps its source and the row says so.
+        await OnUi(async () =>
+        {
+            await device.SelectSourceCommand.ExecuteAsync(Source("Camera"));
+            await device.SelectDestinationCommand.ExecuteAsync(dest);
+        });
         screen.Stop();
-        await Assert.ThrowsAsync<InvalidOperationException>(() => OnUi(() => dest.RouteCommand.ExecuteAsync(Source("Camera"))));
+        await OnUi(() => device.ApplyRoutingCommand.ExecuteAsync(null));
+        Assert.Equal("Sorry, something went wrong: Screen did not take the route", dest.Message);
+        await OnUi(() => dest.RouteCommand.ExecuteAsync(Source("Camera")));
         Assert.Same(Source("Slides"), dest.CurrentSource);
     }
 

@@ -302,9 +302,17 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
         base.Destinations_ItemPropertyChanged(sender, e);
     }
 
-    internal override Task RecallPreset(IPresetViewModel preset)
+    internal override async Task RecallPreset(IPresetViewModel preset)
     {
-        return Model.Route(((IPresetViewModel<Preset>)preset).Model);
+        // A receiver that refuses its route is reported in the page's alert.
+        try
+        {
+            await Model.Route(((IPresetViewModel<Preset>)preset).Model);
+        }
+        catch (Exception ex)
+        {
+            HandleError(ex);
+        }
     }
 
     internal override async Task RemovePreset(IPresetViewModel preset, CancellationToken cts = default)
