@@ -91,6 +91,19 @@ internal sealed class AppRun : IAsyncDisposable
         ? navigation.Navigation.ModalStack.LastOrDefault() ?? navigation.CurrentPage
         : Application.Windows[0].Page;
 
+    /// <summary>
+    /// The menu items of a destination's row on the shown "Device" page's routing tab, as the
+    /// page's row template builds them for that destination.
+    /// </summary>
+    public Task<IList<APES.UI.XF.ContextMenuItem>> RowMenu(IDestination destination) => OnUi(() =>
+    {
+        var device = ((NavigationPage)Application.Windows[0].Page).Navigation.NavigationStack.OfType<SolbeZo.View.MainView>().Single();
+        var row = (SolbeZo.View.RoutingDestinationView)device.Children.OfType<SolbeZo.View.RoutingView>().Single()
+            .FindByName<CollectionView>("routingList").ItemTemplate.CreateContent();
+        row.BindingContext = destination;
+        return Task.FromResult<IList<APES.UI.XF.ContextMenuItem>>(((APES.UI.XF.ContextMenuContainer)row.Content).MenuItems);
+    });
+
     public static async Task Until(Func<bool> condition, int seconds = 30)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);

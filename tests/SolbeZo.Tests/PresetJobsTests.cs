@@ -118,8 +118,9 @@ public class ShortcutJobsTests
 
 /// <summary>
 /// Displays, from a device's settings: on an AST group, one added on a receiver and switched through
-/// the receiver's RS-232 from the displays page, the group's card and the receiver, then removed; on
-/// a CEC switcher, the first one added on an output and switched from the output and the card.
+/// the receiver's RS-232 from the displays page, the group's card and the receiver row's menu item,
+/// whose text follows the display's power, then removed; on a CEC switcher, the first one added on an
+/// output and switched from the output row's menu item and the card.
 /// </summary>
 public class DisplayJobsTests
 {
@@ -134,7 +135,11 @@ public class DisplayJobsTests
         await run.Resolve<ICloudTable<Group>>().CreateItem(new Group("Lab", "") { Id = id });
         var devices = run.Resolve<IAvailableDevices>().Devices;
         await AppRun.Until(() => devices.Any(d => d.Id == id && d.Destinations.Value.Count == 1));
-        await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).OpenSettingsCommand.ExecuteAsync(devices.Single(d => d.Id == id)));
+        // The group's routing page, and from its toolbar the settings.
+        var device = devices.Single(d => d.Id == id);
+        await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).SelectCommand.ExecuteAsync(device));
+        await run.UntilPage("Device");
+        await OnUi(() => device.OpenSettingsCommand.ExecuteAsync(null));
         await run.UntilPage("DeviceSettings");
         var settings = (DeviceSettingsViewModel)run.CurrentPage.BindingContext;
         await OnUi(() => settings.OpenSettingsPageCommand.ExecuteAsync(settings.Settings.Single(x => x.Title == "Displays")));
@@ -154,19 +159,23 @@ public class DisplayJobsTests
         var stored = Assert.Single(await run.Resolve<ICloudTable<Display>>().GetAllItems().ToListAsync());
         Assert.Equal((eDisplayModel.LG494KVW, rx.Id), (stored.DeviceModel, stored.ReceiverId));
         await AppRun.Until(() => displays.Displays.Count == 1);
+        // The receiver's row on the routing page offers the display's item, named for its power.
+        var receiver = device.Destinations.Value.Single();
+        Assert.True(device.SupportsDisplays && device.HasDisplays && receiver.HasDisplay);
+        var item = Assert.Single(await run.RowMenu(receiver));
+        Assert.Equal("Display power on", item.Text);
 
         await OnUi(() => displays.ToggleDisplayCommand.ExecuteAsync(displays.Displays.Single()));
         Assert.True(await screen.WaitUntilAsync(() => screen.DisplayPower == true));
+        await AppRun.Until(() => item.Text == "Display power off");
 
-        // The group's card offers all its displays off, its receiver the display's toggle.
-        var device = devices.Single(d => d.Id == id);
-        var receiver = device.Destinations.Value.Single();
-        Assert.True(device.SupportsDisplays && device.HasDisplays && receiver.HasDisplay);
+        // The group's card switches all its displays off, the row's item the receiver's display.
         await OnUi(() => device.SetDisplaysPowerCommand.ExecuteAsync(false));
         Assert.True(await screen.WaitUntilAsync(() => screen.DisplayPower == false));
-        Assert.True(device.ToggleDisplayCommand.CanExecute(receiver));
-        await OnUi(() => device.ToggleDisplayCommand.ExecuteAsync(receiver));
+        await AppRun.Until(() => item.Text == "Display power on");
+        await OnUi(() => ((IAsyncRelayCommand)item.Command).ExecuteAsync(item.CommandParameter));
         Assert.True(await screen.WaitUntilAsync(() => screen.DisplayPower == true));
+        await AppRun.Until(() => item.Text == "Display power off");
         await OnUi(() => displays.RemoveDisplayCommand.ExecuteAsync(displays.Displays.Single()));
         Assert.Empty(displays.Displays);
         Assert.Empty(await run.Resolve<ICloudTable<Display>>().GetAllItems().ToListAsync());
@@ -184,8 +193,11 @@ public class DisplayJobsTests
         var device = devices.Single(d => d.Id == row.Id);
         Assert.False(device.HasDisplays);
 
-        // With no display yet, the settings offer Displays: the first one is added on output 2.
-        await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).OpenSettingsCommand.ExecuteAsync(device));
+        // With no display yet, the settings (from the routing page's toolbar) offer Displays: the
+        // first one is added on output 2.
+        await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).SelectCommand.ExecuteAsync(device));
+        await run.UntilPage("Device");
+        await OnUi(() => device.OpenSettingsCommand.ExecuteAsync(null));
         await run.UntilPage("DeviceSettings");
         var settings = (DeviceSettingsViewModel)run.CurrentPage.BindingContext;
         await OnUi(() => settings.OpenSettingsPageCommand.ExecuteAsync(settings.Settings.Single(x => x.Title == "Displays")));
@@ -204,10 +216,11 @@ public class DisplayJobsTests
         await run.UntilPage("Displays");
 
         await AppRun.Until(() => device.HasDisplays);
-        var output = device.Destinations.Value.Single(d => d.Number == 2);
-        Assert.True(device.SupportsDisplays && device.ToggleDisplayCommand.CanExecute(output));
-        Assert.False(device.ToggleDisplayCommand.CanExecute(device.Destinations.Value.Single(d => d.Number == 1)));
-        await OnUi(() => device.ToggleDisplayCommand.ExecuteAsync(output));
+        // Only output 2's row offers the display's item; tapped, it switches that display on.
+        Assert.True(device.SupportsDisplays);
+        Assert.Empty(await run.RowMenu(device.Destinations.Value.Single(d => d.Number == 1)));
+        var item = Assert.Single(await run.RowMenu(device.Destinations.Value.Single(d => d.Number == 2)));
+        await OnUi(() => ((IAsyncRelayCommand)item.Command).ExecuteAsync(item.CommandParameter));
         Assert.True(await switcher.WaitUntilAsync(() => switcher.DisplayPower.GetValueOrDefault(2)));
         await OnUi(() => device.SetDisplaysPowerCommand.ExecuteAsync(false));
         Assert.True(await switcher.WaitUntilAsync(() => !switcher.DisplayPower[2]));

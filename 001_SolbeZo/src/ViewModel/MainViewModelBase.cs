@@ -138,12 +138,24 @@ namespace SolbeZo.ViewModel
             if (HasDisplays)
             {
                 foreach (var dest in Destinations.Value)
+                {
                     dest.HasDisplay = displays.Any(d => d.ReceiverId == dest.Id);
+                    dest.DisplayState = displays.Any(d => d.ReceiverId == dest.Id && d.State);
+                }
             }
         }
 
         private void DisplaysOnCollectionChanged(object sender,
             System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+        {
+            CheckIfHasDisplays();
+        }
+
+        /// <summary>
+        /// A display's power, however it was switched, reaches its destination's DisplayState.
+        /// </summary>
+        private void DisplaysOnItemPropertyChanged(object sender,
+            System.ComponentModel.PropertyChangedEventArgs e)
         {
             CheckIfHasDisplays();
         }
@@ -177,6 +189,8 @@ namespace SolbeZo.ViewModel
             SupportsDisplays = model.Model.SupportsDisplays();
             displayFactory.Value.Devices.CollectionChanged -= DisplaysOnCollectionChanged;
             displayFactory.Value.Devices.CollectionChanged += DisplaysOnCollectionChanged;
+            displayFactory.Value.Devices.ItemPropertyChanged -= DisplaysOnItemPropertyChanged;
+            displayFactory.Value.Devices.ItemPropertyChanged += DisplaysOnItemPropertyChanged;
             CheckIfHasDisplays();
             OnPropertyChanged(string.Empty);
         }
