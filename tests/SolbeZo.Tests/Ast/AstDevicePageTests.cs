@@ -103,6 +103,14 @@ public class AstDevicePageTests
             var stored = Assert.Single(await run.Resolve<ICloudTable<Videowall>>().GetAllItems().ToListAsync());
             Assert.Equal(("Wall", 2, 2, device.Id), (stored.Name, stored.HorCount, stored.VertCount, stored.GroupId));
             Assert.Equal(4, await run.Resolve<ICloudTable<NodeVideowallParameters>>().GetItems(p => p.VideowallId == stored.Id).CountAsync());
+            // Opened again from the walls page, the editor is titled for editing the wall.
+            await AppRun.Until(() => walls.Videowalls.Count == 1);
+            await OnUi(() => walls.EditVideowallCommand.ExecuteAsync(walls.Videowalls.Single()));
+            await run.UntilPage("AstVideowallNodeSettings");
+            var edit = (AstEditVideowallPopupViewModel)run.CurrentPage.BindingContext;
+            Assert.Equal("Edit Wall videowall", edit.WindowTitle);
+            await OnUi(() => edit.CancelCommand.ExecuteAsync(null));
+            await run.UntilPage("AstVideowallSettings");
 
             // Back to the routing page, where the wall is listed with the receivers.
             await OnUi(() => walls.VideowallSettingsNextCommand.ExecuteAsync(null));

@@ -51,7 +51,6 @@ internal sealed partial class AstEditVideowallPopupViewModel : BaseVideowallView
 		Guard.IsNotNull(cp, nameof(cp));
 		configProvider = cp;
 		Logger = logger;
-		IsEdit = isEdit;
 
 		PropertyChanged += (s, a) =>
 		{
@@ -78,6 +77,16 @@ internal sealed partial class AstEditVideowallPopupViewModel : BaseVideowallView
 		base.UpdateFromModel(model);
 		HorCount = (short)model.HorCount;
 		VertCount = (short)model.VertCount;
+	}
+
+	/// <summary>
+	/// The walls page says whether it opens a stored wall; the flag is set before the model, whose
+	/// name then refreshes WindowTitle.
+	/// </summary>
+	public override Task InitializeAsync(INavigationParameters parameters)
+	{
+		IsEdit = parameters.GetEditFlag();
+		return base.InitializeAsync(parameters);
 	}
 
 	/// <summary>
