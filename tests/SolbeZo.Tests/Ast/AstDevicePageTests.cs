@@ -45,9 +45,17 @@ public class AstDevicePageTests
         await AppRun.Until(() => Source("Slides").CurrentDestinations.Contains(dest));
         Assert.Empty(Source("Camera").CurrentDestinations);
 
-        // Unreachable, the receiver refuses the route and keeps its source.
+        // Selected, then unreachable: the receiver refuses the route from Apply and from its row,
+        // keeps its source and the row says so.
+        await OnUi(async () =>
+        {
+            await device.SelectSourceCommand.ExecuteAsync(Source("Camera"));
+            await device.SelectDestinationCommand.ExecuteAsync(dest);
+        });
         screen.Stop();
-        await Assert.ThrowsAsync<InvalidOperationException>(() => OnUi(() => dest.RouteCommand.ExecuteAsync(Source("Camera"))));
+        await OnUi(() => device.ApplyRoutingCommand.ExecuteAsync(null));
+        Assert.Equal("Sorry, something went wrong: Screen did not take the route", dest.Message);
+        await OnUi(() => dest.RouteCommand.ExecuteAsync(Source("Camera")));
         Assert.Same(Source("Slides"), dest.CurrentSource);
     }
 
@@ -65,6 +73,14 @@ public class AstDevicePageTests
             var stored = Assert.Single(await run.Resolve<ICloudTable<Videowall>>().GetAllItems().ToListAsync());
             Assert.Equal(("Wall", 2, 2, device.Id), (stored.Name, stored.HorCount, stored.VertCount, stored.GroupId));
             Assert.Equal(4, await run.Resolve<ICloudTable<NodeVideowallParameters>>().GetItems(p => p.VideowallId == stored.Id).CountAsync());
+            // Opened again from the walls page, the editor is titled for editing the wall.
+            await AppRun.Until(() => walls.Videowalls.Count == 1);
+            await OnUi(() => walls.EditVideowallCommand.ExecuteAsync(walls.Videowalls.Single()));
+            await run.UntilPage("AstVideowallNodeSettings");
+            var edit = (AstEditVideowallPopupViewModel)run.CurrentPage.BindingContext;
+            Assert.Equal("Edit Wall videowall", edit.WindowTitle);
+            await OnUi(() => edit.CancelCommand.ExecuteAsync(null));
+            await run.UntilPage("AstVideowallSettings");
 
             // Back to the routing page, where the wall is listed with the receivers.
             await OnUi(() => walls.VideowallSettingsNextCommand.ExecuteAsync(null));
