@@ -176,6 +176,19 @@ public class DisplayJobsTests
         await OnUi(() => ((IAsyncRelayCommand)item.Command).ExecuteAsync(item.CommandParameter));
         Assert.True(await screen.WaitUntilAsync(() => screen.DisplayPower == true));
         await AppRun.Until(() => item.Text == "Display power off");
+
+        // Back on the list, which rebuilds the page's rows, and opened again: the row still tells the
+        // display is on.
+        foreach (var back in new[] { "DeviceSettings", "Device", "Devices" })
+        {
+            await run.GoBack();
+            await run.UntilPage(back);
+        }
+        await AppRun.Until(() => !ReferenceEquals(device.Destinations.Value.Single(), receiver));
+        await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).SelectCommand.ExecuteAsync(device));
+        await run.UntilPage("Device");
+        item = Assert.Single(await run.RowMenu(device.Destinations.Value.Single()));
+        await AppRun.Until(() => item.Text == "Display power off", seconds: 2);
         await OnUi(() => displays.RemoveDisplayCommand.ExecuteAsync(displays.Displays.Single()));
         Assert.Empty(displays.Displays);
         Assert.Empty(await run.Resolve<ICloudTable<Display>>().GetAllItems().ToListAsync());

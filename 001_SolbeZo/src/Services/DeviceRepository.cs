@@ -8,6 +8,7 @@ using SolbeZo.Shared;
 using CommunityToolkit.Diagnostics;
 
 using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
 
 using Prism.Ioc;
 using Prism.Services;
@@ -58,6 +59,8 @@ internal sealed class DeviceRepository<M, D, A, T> : DeviceRepository, IDeviceRe
     private readonly object _gate = new();
     /// <summary>What each device was built to talk to (see <see cref="ConnectionOf"/>), by id.</summary>
     private readonly Dictionary<string, string> _connections = new();
+    /// <summary>The row each device that cannot follow a changed row was built from, by id.</summary>
+    private readonly Dictionary<string, string> _rows = new();
     private ICloudTable<D>? _table;
     private bool _enabled;
 
@@ -110,22 +113,26 @@ internal sealed class DeviceRepository<M, D, A, T> : DeviceRepository, IDeviceRe
 
     /// <summary>
     /// A row whose model or address changed gets a new device in the old one's place (a driver talks
-    /// to one address with one protocol); any other change is applied to the running device. Null
-    /// when no device has the row's id.
+    /// to one address with one protocol); any other change is applied to the running device, or gets
+    /// a new device where the device cannot take it. Null when no device has the row's id.
     /// </summary>
     public T Update(D data)
     {
         Guard.IsNotNull(data);
         T old;
         int index;
-        string builtFor;
+        string builtFor, builtFrom;
         lock (_gate)
         {
             index = Devices.IndexOf(Devices.FirstOrDefault(d => d.Id == data.Id));
             if (index < 0) return null;
             old = Devices[index];
             builtFor = _connections.GetValueOrDefault(data.Id);
+            builtFrom = _rows.GetValueOrDefault(data.Id);
         }
+        // An unchanged row leaves its device as it runs (a display keeps the power it was set to).
+        if (old is not IUpdatable<D> && JsonConvert.SerializeObject(data) == builtFrom)
+            return old;
         if (ConnectionOf(data) == builtFor && old is IUpdatable<D> updatable)
         {
             updatable.UpdateFromModel(data);
@@ -169,7 +176,11 @@ internal sealed class DeviceRepository<M, D, A, T> : DeviceRepository, IDeviceRe
         lock (_gate)
         {
             removed = Devices.Remove(device);
-            if (removed) _connections.Remove(device.Id);
+            if (removed)
+            {
+                _connections.Remove(device.Id);
+                _rows.Remove(device.Id);
+            }
         }
         if (removed) Release(device);
     }
@@ -246,7 +257,7 @@ internal sealed class DeviceRepository<M, D, A, T> : DeviceRepository, IDeviceRe
 
     private T? Construct(D data)
     {
-        lock (_gate) _connections[data.Id] = ConnectionOf(data);
+        lock (_gate) (_connections[data.Id], _rows[data.Id]) = (ConnectionOf(data), JsonConvert.SerializeObject(data));
         if (_customConstructor is not null)
             return _customConstructor(_container, data);
         var driver = _drivers.FirstOrDefault(t => t.IsSupported<A, M>(data.DeviceModel));

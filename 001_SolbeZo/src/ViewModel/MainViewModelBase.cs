@@ -131,7 +131,7 @@ namespace SolbeZo.ViewModel
         /// When no display is linked, the HasDisplay flag on each destination is left unchanged
         /// rather than reset.
         /// </summary>
-        private void CheckIfHasDisplays()
+        protected void CheckIfHasDisplays()
         {
             var displays = displayFactory.Value.GetAllDisplaysForDevice(Id);
             HasDisplays = displays.Any();

@@ -242,7 +242,7 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
 
     /// <summary>
     /// Once the list is built (or rebuilt, with new view models), each receiver takes its current
-    /// source from its node, as the node's feedback would show it.
+    /// source from its node, as the node's feedback would show it, and its display's power.
     /// </summary>
     private void ShowRoutingState()
     {
@@ -250,6 +250,7 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
         {
             foreach (var node in Model.Destinations)
                 MainViewModel_ItemPropertyChanged(node, new(nameof(NodeController.RoutingState)));
+            CheckIfHasDisplays();
         }
         // Queued, so that the list being built is in place first.
         if (DispatcherProvider.GetForCurrentThread() is { } dispatcher) dispatcher.Dispatch(show);

@@ -215,7 +215,8 @@ internal class MainViewModel<TData, TDeviceClass, TConnector, TSource, TDestinat
 
     /// <summary>
     /// Once both lists are built (or rebuilt, with new view models), each destination takes its
-    /// current source from the device's routing state, as its feedback would show it.
+    /// current source from the device's routing state, as its feedback would show it, and its
+    /// display's power.
     /// </summary>
     private void ShowRoutingState()
     {
@@ -223,6 +224,7 @@ internal class MainViewModel<TData, TDeviceClass, TConnector, TSource, TDestinat
         {
             foreach (var (output, input) in Model.RoutingState)
                 Device_Feedback(new MatrixMixerRouteEventArgs(Id, input.Number, output.Number, eSignalType.Video));
+            CheckIfHasDisplays();
         }
         // Queued, so that the list being built is in place first.
         if (DispatcherProvider.GetForCurrentThread() is { } dispatcher) dispatcher.Dispatch(show);
