@@ -1,3 +1,4 @@
+using Prism.Navigation;
 using SolbeZo.Abstractions;
 using SolbeZo.Data.VideoWall;
 using SolbeZo.Shared;
@@ -66,6 +67,51 @@ public sealed class VideoWallJobsTests
         var second = rig.Listeners[1];
         Assert.True(await second.WaitUntilAsync(() => second.Place == (int)eVwMode._2x2 && second.Routes.Count == 4 && second.Routes.Values.All(i => i == 3)));
         Assert.Equal(0, rig.Listeners[0].Place);
+    }
+
+    [Fact]
+    public async Task Each_output_shows_its_own_devices_route_after_polls_on_reopening_and_in_a_new_preset()
+    {
+        await using var rig = await CascadeRig.StartAsync();
+        var card = await rig.OpenDevicePage();
+        var (first, second) = (rig.Listeners[0], rig.Listeners[1]);
+        void ShowsOwnRoutes()
+        {
+            var shown = Assert.Single(card.Destinations.Value.OfType<DestinationConnectorViewModel<VwConnector>>().Where(d => d.CurrentSource is not null));
+            Assert.Equal((rig.Output(1, 1).Id, rig.Input(1, 3).Id), (shown.Id, shown.CurrentSource!.Id));
+        }
+        await rig.Route(rig.Input(1, 3), rig.Output(1, 1).Id);
+        Assert.True(await second.WaitUntilAsync(() => second.Routes.GetValueOrDefault(1) == 3));
+        Assert.Empty(first.Routes);
+        ShowsOwnRoutes();
+
+        // Two more polls of each device are read back.
+        int Polls(VideoWallListener l) => l.Received.Count(r => r == "poll");
+        var (firstPolls, secondPolls) = (Polls(first) + 2, Polls(second) + 2);
+        Assert.True(await first.WaitUntilAsync(() => Polls(first) >= firstPolls && Polls(second) >= secondPolls));
+        await Ui.FlushAsync();
+        ShowsOwnRoutes();
+
+        // With the second device no longer answering, back to the device list and the page opened
+        // again: its rows are made again from what the devices last reported.
+        second.Stop();
+        await OnUi(() => card.Navigation.GoBackAsync());
+        await rig.Run.UntilPage("Devices");
+        await rig.OpenDevicePage();
+        ShowsOwnRoutes();
+
+        // A preset saved from the page holds that route alone.
+        await OnUi(() => card.AddPresetCommand.ExecuteAsync(null));
+        await rig.Run.UntilPage("VwPreset");
+        var preset = (BasePresetViewModel<VwRoutingPreset>)rig.Run.CurrentPage.BindingContext;
+        await AppRun.Until(() => ((IPresetViewModel<VwRoutingPreset>)preset).Destinations.Count == 10);
+        await OnUi(() =>
+        {
+            preset.Name = "Now";
+            return ((IElementEditor)preset).SaveCommand.ExecuteAsync(null);
+        });
+        var pair = Assert.Single(await rig.Run.Resolve<ICloudTable<VwConnectorPresetPair>>().GetAllItems().ToListAsync());
+        Assert.Equal((rig.Input(1, 3).Id, rig.Output(1, 1).Id), (pair.SourceId, pair.DestinationId));
     }
 
     [Fact]

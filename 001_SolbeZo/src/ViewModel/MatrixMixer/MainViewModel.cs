@@ -76,18 +76,19 @@ internal class MainViewModel<TData, TDeviceClass, TConnector, TSource, TDestinat
         DispatcherProvider.BeginInvokeOnMainThreadSafely(() =>
         {
             // Outputs or inputs that are not listed (for example connectors that cannot route
-            // video) are skipped instead of throwing from First().
+            // video) are skipped instead of throwing from First(). Both are the reporting device's
+            // own (a connector's GroupId is its device's id).
             foreach (var output in e.Output)
                 if ((from x in Destinations.Value
-                        where x.Number == output
+                        where x.GroupId == e.ID && x.Number == output
                         select x).Any() &&
-                    (from s in Sources.Value where s.Number == e.Input select s).Any())
+                    (from s in Sources.Value where s.GroupId == e.ID && s.Number == e.Input select s).Any())
                 {
                     var dest = (from x in Destinations.Value
-                        where x.Number == output
+                        where x.GroupId == e.ID && x.Number == output
                         select x).First();
                     var src = (from x in Sources.Value
-                        where x.Number == e.Input
+                        where x.GroupId == e.ID && x.Number == e.Input
                         select x).First();
                     dest.CurrentSource = src;
                     // Checked by Id so repeated feedback for the same route does not add the
@@ -222,7 +223,7 @@ internal class MainViewModel<TData, TDeviceClass, TConnector, TSource, TDestinat
         void show()
         {
             foreach (var (output, input) in Model.RoutingState)
-                Device_Feedback(new MatrixMixerRouteEventArgs(Id, input.Number, output.Number, eSignalType.Video));
+                Device_Feedback(new MatrixMixerRouteEventArgs(output.GroupId, input.Number, output.Number, eSignalType.Video));
         }
         // Queued, so that the list being built is in place first.
         if (DispatcherProvider.GetForCurrentThread() is { } dispatcher) dispatcher.Dispatch(show);
