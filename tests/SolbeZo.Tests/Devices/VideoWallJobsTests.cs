@@ -67,6 +67,14 @@ public sealed class VideoWallJobsTests
         var second = rig.Listeners[1];
         Assert.True(await second.WaitUntilAsync(() => second.Place == (int)eVwMode._2x2 && second.Routes.Count == 4 && second.Routes.Values.All(i => i == 3)));
         Assert.Equal(0, rig.Listeners[0].Place);
+        // The device's poll reads the wall back: its row shows the source.
+        var wall = card.Destinations.Value.Single(d => d.Name == "Device 2 2x2");
+        await AppRun.Until(() => wall.CurrentSourceName == rig.Input(1, 3).Name);
+
+        // One of its outputs routed alone takes the device out of the wall.
+        await rig.Route(rig.Input(1, 2), rig.Output(1, 4).Id);
+        Assert.True(await second.WaitUntilAsync(() => second.Place == 0 && second.Routes[4] == 2));
+        await AppRun.Until(() => wall.CurrentSourceName == "Not in videowall mode");
     }
 
     [Fact]
@@ -245,6 +253,8 @@ public sealed class VideoWallJobsTests
         var (first, second) = (rig.Listeners[0], rig.Listeners[1]);
         Assert.True(await first.WaitUntilAsync(() => second.Place == (int)eVwMode.Extended_Wide_Left && first.Place == (int)eVwMode.Extended_Narrow_Right));
         Assert.All(rig.Listeners, l => Assert.Contains("splice input=1 place=" + l.Place, l.Received));
+        // Both devices' polls read the wall back: its row shows the source.
+        await AppRun.Until(() => rig.Card.Destinations.Value.Single(d => d.Name == "Stage").CurrentSourceName == rig.Input(0, 1).Name);
     }
 }
 

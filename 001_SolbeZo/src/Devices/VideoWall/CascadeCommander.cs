@@ -47,6 +47,8 @@ internal sealed class CascadeCommander : IVideowallCommander<GenericRequestConta
     public ConcurrentDictionary<int, eMirrorModes> Mirrors { get; } = new();
     public ConcurrentDictionary<int, eRotationState> Rotations { get; } = new();
     public bool Sync { get; private set; }
+    /// <summary>The device's place in a wall (an eVwMode), 0 when it is in none, as last reported.</summary>
+    public int Place { get; private set; }
     public int X { get; private set; }
     public int Y { get; private set; }
 
@@ -94,6 +96,9 @@ internal sealed class CascadeCommander : IVideowallCommander<GenericRequestConta
                     break;
                 case "sync":
                     Sync = values["state"] == "on";
+                    break;
+                case "mode":
+                    Place = int.Parse(values["place"]);
                     break;
                 case "edge":
                     X = int.Parse(values["x"]);

@@ -79,13 +79,17 @@ internal sealed class CascadeDevice : GenericTcpVideowall<VwDevice, VwConnector,
 
     private void SetOnline(bool online) => SetProperty(ref _online, online, nameof(Online));
 
-    /// <summary>Each reported route is passed on as feedback; the sync state may have changed.</summary>
+    /// <summary>Each reported route is passed on as feedback; the sync state and the place may have changed.</summary>
     private void OnAnswered()
     {
         foreach (var (output, input) in _commander.Routes)
             InvokeFeedback(new MatrixMixerRouteEventArgs(Id, input, output, eSignalType.Video));
         OnPropertyChanged(nameof(SyncState));
+        OnPropertyChanged(nameof(Place));
     }
+
+    /// <summary>The device's place in a wall (an eVwMode), 0 when it is in none.</summary>
+    public int Place => _commander.Place;
 
     public override Task Route(eSignalType type, VwConnector source, VwConnector destination) => Route(type, source, [destination]);
 

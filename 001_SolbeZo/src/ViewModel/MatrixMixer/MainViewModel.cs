@@ -249,10 +249,14 @@ internal class MainViewModel<TData, TDeviceClass, TConnector, TSource, TDestinat
             // supported.
             return (IDestination)Container.Resolve<TDestination>((typeof(TConnector), x),
                 (typeof(RouteDelegate<ISource, IDestination>), _routeHandler),
-                (typeof(bool), SupportsDisplays && displayFactory.Value.Devices.Any(d => d.ReceiverId == x.Id)));
+                (typeof(bool), SupportsDisplays && displayFactory.Value.Devices.Any(d => d.ReceiverId == x.Id)),
+                (typeof(Func<string>), CurrentVideowallId(x)));
         });
         ShowRoutingState();
     }
+
+    /// <summary>What a destination reads as the wall it is in now; none here.</summary>
+    protected virtual Func<string>? CurrentVideowallId(TConnector destination) => null;
 
     internal override void SelectAll()
     {

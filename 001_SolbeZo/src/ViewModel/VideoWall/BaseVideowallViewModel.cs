@@ -94,9 +94,12 @@ internal abstract partial class BaseVideowallViewModel<TData, TParams> :
         }
     }
 
-    private bool CheckIfItBelongs(string destId)
+    /// <summary>
+    /// A part belongs by its own id (an AST node) or by its device's (an output of a cascade device).
+    /// </summary>
+    private bool CheckIfItBelongs(IConnectorBase dest)
     {
-        return DestinationParameters.Any(p => p.DestinationId == destId);
+        return DestinationParameters.Any(p => p.DestinationId == dest.Id || p.DestinationId == dest.GroupId);
     }
 
     protected void Value_ItemPropertyChanged(object sender, PropertyChangedEventArgs obj)
@@ -108,25 +111,25 @@ internal abstract partial class BaseVideowallViewModel<TData, TParams> :
                 // Each case forwards a change only when the sending part belongs to this wall, so
                 // changes on other displays are ignored.
                 case nameof(part.Online):
-                    if (CheckIfItBelongs(part.Id))
+                    if (CheckIfItBelongs(part))
                     {
                         OnPropertyChanged(nameof(Online));
                     }
                     break;
                 case nameof(part.CurrentSource):
-                    if (CheckIfItBelongs(part.Id))
+                    if (CheckIfItBelongs(part))
                     {
                         CheckCurrentSource();
                     }
                     break;
                 case nameof(part.IsBusy):
-                    if (CheckIfItBelongs(part.Id))
+                    if (CheckIfItBelongs(part))
                     {
                         OnPropertyChanged(obj.PropertyName);
                     }
                     break;
                 case nameof(part.VideowallId):
-                    if (CheckIfItBelongs(part.Id))
+                    if (CheckIfItBelongs(part))
                     {
                         CheckIfInVideoWall();
                     }
@@ -143,7 +146,7 @@ internal abstract partial class BaseVideowallViewModel<TData, TParams> :
             // Built once and reused until Value_CollectionChanged clears it. DestinationParameters
             // is not checked again, so the cache only reflects parameters loaded before the first
             // call.
-            _dest = _destinations.Invoke().Value.Where(x => CheckIfItBelongs(x.Id)).OfType<IVwDesinationPart>().ToArray();
+            _dest = _destinations.Invoke().Value.Where(CheckIfItBelongs).OfType<IVwDesinationPart>().ToArray();
         }
 
         return _dest;
@@ -153,9 +156,10 @@ internal abstract partial class BaseVideowallViewModel<TData, TParams> :
     {
         // Keying on the source Id treats null as an empty Id, so a part with no source counts as
         // one distinct value. Two displays on source A plus one on none gives two entries, and the
-        // wall shows no source.
+        // wall shows no source. The devices of a cascade wall each take the wall's source by its
+        // number, so their own inputs of one number count as one source.
         var uniqueSources = GetDest().Select(x => x.CurrentSource)
-            .DistinctBy(x => x?.Id ?? string.Empty)
+            .DistinctBy(x => x is null ? string.Empty : CheckIfItBelongs(x) ? x.Number.ToString() : x.Id)
             .ToArray();
 
 

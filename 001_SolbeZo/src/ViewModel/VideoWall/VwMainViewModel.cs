@@ -2,6 +2,8 @@ using System.Collections.Specialized;
 using SolbeZo.Abstractions;
 using SolbeZo.Data;
 using SolbeZo.Data.VideoWall;
+using SolbeZo.Devices;
+using SolbeZo.Devices.VideoWall;
 using SolbeZo.ViewModel.MatrixMixer;
 using SolbeZo.Services;
 using SolbeZo.Shared;
@@ -39,10 +41,12 @@ internal sealed partial class VwMainViewModel : MainViewModel<VwCascade, AVideoW
         if (_model != null)
         {
             _model.Devices.CollectionChanged -= Nodes_CollectionChanged;
+            _model.Devices.ItemPropertyChanged -= Nodes_ItemPropertyChanged;
         }
         base.UpdateFromModel(model);
         _model = model;
         _model.Devices.CollectionChanged += Nodes_CollectionChanged;
+        _model.Devices.ItemPropertyChanged += Nodes_ItemPropertyChanged;
         updateIfCreated();
     }
 
@@ -51,6 +55,27 @@ internal sealed partial class VwMainViewModel : MainViewModel<VwCascade, AVideoW
     /// </summary>
     private void Nodes_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e) =>
         DispatcherProvider.BeginInvokeOnMainThreadSafely(updateIfCreated);
+
+    /// <summary>
+    /// A device's place is its outputs' wall, so the walls look at its outputs again.
+    /// </summary>
+    private void Nodes_ItemPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(CascadeDevice.Place) && sender is IWithId device)
+            DispatcherProvider.BeginInvokeOnMainThreadSafely(() =>
+            {
+                if (Destinations.IsValueCreated)
+                    foreach (var output in Destinations.Value.Where(x => x.GroupId == device.Id).ToArray())
+                        Destinations_ItemPropertyChanged(output, new(nameof(IVwDesinationPart.VideowallId)));
+            });
+    }
+
+    /// <summary>
+    /// An output is in the wall that has its device in the place the device reports.
+    /// </summary>
+    protected override Func<string> CurrentVideowallId(VwConnector output) => () =>
+        Destinations.Value.OfType<SimpleVideowallViewModel<VwGroups, VwParameters>>().FirstOrDefault(vw => vw.DestinationParameters.Any(p =>
+            p.DestinationId == output.GroupId && p.Mode == (Model.Devices.GetByIdOrNull(output.GroupId) as CascadeDevice)?.Place))?.Id ?? string.Empty;
 
     internal override void Model_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
