@@ -123,6 +123,24 @@ public sealed class VideoWallJobsTests
     }
 
     [Fact]
+    public async Task Selecting_a_wall_clears_its_devices_outputs_and_selecting_one_of_them_clears_the_wall()
+    {
+        await using var rig = await CascadeRig.StartAsync();
+        var card = await rig.OpenDevicePage();
+        IDestination Row(string id) => card.Destinations.Value.Single(d => d.Id == id);
+        var (wall, own, other) = (Row(rig.Wall("Device 1 2x2")), Row(rig.Output(0, 2).Id), Row(rig.Output(1, 2).Id));
+        await OnUi(async () =>
+        {
+            await card.SelectDestinationCommand.ExecuteAsync(own);
+            await card.SelectDestinationCommand.ExecuteAsync(other);
+            await card.SelectDestinationCommand.ExecuteAsync(wall);
+            Assert.Equal((false, true, true), (own.Selected, other.Selected, wall.Selected));
+            await card.SelectDestinationCommand.ExecuteAsync(own);
+            Assert.Equal((true, true, false), (own.Selected, other.Selected, wall.Selected));
+        });
+    }
+
+    [Fact]
     public async Task A_cascade_preset_is_saved_recalled_and_deleted_from_its_page()
     {
         await using var rig = await CascadeRig.StartAsync();

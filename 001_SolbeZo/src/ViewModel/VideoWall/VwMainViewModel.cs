@@ -221,11 +221,10 @@ internal sealed partial class VwMainViewModel : MainViewModel<VwCascade, AVideoW
                      * If a videowall is selected, we need to unselect everything else
                      */
                     if (vw.Selected == false) break;
-                    // A selected wall clears every destination that is one of its own nodes, so
-                    // the same screen is never routed twice, once alone and once as part of the
-                    // wall.
+                    // A selected wall clears every output of its own devices, so the same screen
+                    // is never routed twice, once alone and once as part of the wall.
                     foreach (var otherDestination in col.Where(x =>
-                                 vw.DestinationParameters.Any(y => y.DestinationId == x.Id)))
+                                 vw.DestinationParameters.Any(y => y.DestinationId == x.GroupId)))
                     {
                         otherDestination.Selected = false;
                     }
@@ -249,7 +248,7 @@ internal sealed partial class VwMainViewModel : MainViewModel<VwCascade, AVideoW
                     if (sender is DestinationConnectorViewModel<VwConnector> { Selected: true } dest)
                     {
                         foreach (var curr in col.OfType<SimpleVideowallViewModel<VwGroups, VwParameters>>()
-                            .Where(x => x.DestinationParameters.Any(y => y.DestinationId == dest.Id)))
+                            .Where(x => x.DestinationParameters.Any(y => y.DestinationId == dest.GroupId)))
                         {
                             curr.Selected = false;
                         }
