@@ -66,6 +66,77 @@ public sealed class VideoWallJobsTests
         var second = rig.Listeners[1];
         Assert.True(await second.WaitUntilAsync(() => second.Place == (int)eVwMode._2x2 && second.Routes.Count == 4 && second.Routes.Values.All(i => i == 3)));
         Assert.Equal(0, rig.Listeners[0].Place);
+        // The device's poll reads the wall back: its row shows the source.
+        var wall = card.Destinations.Value.Single(d => d.Name == "Device 2 2x2");
+        await AppRun.Until(() => wall.CurrentSourceName == rig.Input(1, 3).Name);
+
+        // One of its outputs routed alone takes the device out of the wall.
+        await rig.Route(rig.Input(1, 2), rig.Output(1, 4).Id);
+        Assert.True(await second.WaitUntilAsync(() => second.Place == 0 && second.Routes[4] == 2));
+        await AppRun.Until(() => wall.CurrentSourceName == "Not in videowall mode");
+    }
+
+    [Fact]
+    public async Task Each_output_shows_its_own_devices_route_after_polls_on_reopening_and_in_a_new_preset()
+    {
+        await using var rig = await CascadeRig.StartAsync();
+        var card = await rig.OpenDevicePage();
+        var (first, second) = (rig.Listeners[0], rig.Listeners[1]);
+        void ShowsOwnRoutes()
+        {
+            var shown = Assert.Single(card.Destinations.Value.OfType<DestinationConnectorViewModel<VwConnector>>().Where(d => d.CurrentSource is not null));
+            Assert.Equal((rig.Output(1, 1).Id, rig.Input(1, 3).Id), (shown.Id, shown.CurrentSource!.Id));
+        }
+        await rig.Route(rig.Input(1, 3), rig.Output(1, 1).Id);
+        Assert.True(await second.WaitUntilAsync(() => second.Routes.GetValueOrDefault(1) == 3));
+        Assert.Empty(first.Routes);
+        ShowsOwnRoutes();
+
+        // Two more polls of each device are read back.
+        int Polls(VideoWallListener l) => l.Received.Count(r => r == "poll");
+        var (firstPolls, secondPolls) = (Polls(first) + 2, Polls(second) + 2);
+        Assert.True(await first.WaitUntilAsync(() => Polls(first) >= firstPolls && Polls(second) >= secondPolls));
+        await Ui.FlushAsync();
+        ShowsOwnRoutes();
+
+        // With the second device no longer answering, back to the device list and the page opened
+        // again: its rows are made again from what the devices last reported.
+        second.Stop();
+        await rig.Run.GoBack();
+        await rig.Run.UntilPage("Devices");
+        await rig.OpenDevicePage();
+        ShowsOwnRoutes();
+
+        // A preset saved from the page holds that route alone.
+        await OnUi(() => card.AddPresetCommand.ExecuteAsync(null));
+        await rig.Run.UntilPage("VwPreset");
+        var preset = (BasePresetViewModel<VwRoutingPreset>)rig.Run.CurrentPage.BindingContext;
+        await AppRun.Until(() => ((IPresetViewModel<VwRoutingPreset>)preset).Destinations.Count == 10);
+        await OnUi(() =>
+        {
+            preset.Name = "Now";
+            return ((IElementEditor)preset).SaveCommand.ExecuteAsync(null);
+        });
+        var pair = Assert.Single(await rig.Run.Resolve<ICloudTable<VwConnectorPresetPair>>().GetAllItems().ToListAsync());
+        Assert.Equal((rig.Input(1, 3).Id, rig.Output(1, 1).Id), (pair.SourceId, pair.DestinationId));
+    }
+
+    [Fact]
+    public async Task Selecting_a_wall_clears_its_devices_outputs_and_selecting_one_of_them_clears_the_wall()
+    {
+        await using var rig = await CascadeRig.StartAsync();
+        var card = await rig.OpenDevicePage();
+        IDestination Row(string id) => card.Destinations.Value.Single(d => d.Id == id);
+        var (wall, own, other) = (Row(rig.Wall("Device 1 2x2")), Row(rig.Output(0, 2).Id), Row(rig.Output(1, 2).Id));
+        await OnUi(async () =>
+        {
+            await card.SelectDestinationCommand.ExecuteAsync(own);
+            await card.SelectDestinationCommand.ExecuteAsync(other);
+            await card.SelectDestinationCommand.ExecuteAsync(wall);
+            Assert.Equal((false, true, true), (own.Selected, other.Selected, wall.Selected));
+            await card.SelectDestinationCommand.ExecuteAsync(own);
+            Assert.Equal((true, true, false), (own.Selected, other.Selected, wall.Selected));
+        });
     }
 
     [Fact]
@@ -199,6 +270,8 @@ public sealed class VideoWallJobsTests
         var (first, second) = (rig.Listeners[0], rig.Listeners[1]);
         Assert.True(await first.WaitUntilAsync(() => second.Place == (int)eVwMode.Extended_Wide_Left && first.Place == (int)eVwMode.Extended_Narrow_Right));
         Assert.All(rig.Listeners, l => Assert.Contains("splice input=1 place=" + l.Place, l.Received));
+        // Both devices' polls read the wall back: its row shows the source.
+        await AppRun.Until(() => rig.Card.Destinations.Value.Single(d => d.Name == "Stage").CurrentSourceName == rig.Input(0, 1).Name);
     }
 }
 

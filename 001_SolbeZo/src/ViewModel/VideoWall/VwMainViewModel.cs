@@ -2,6 +2,8 @@ using System.Collections.Specialized;
 using SolbeZo.Abstractions;
 using SolbeZo.Data;
 using SolbeZo.Data.VideoWall;
+using SolbeZo.Devices;
+using SolbeZo.Devices.VideoWall;
 using SolbeZo.ViewModel.MatrixMixer;
 using SolbeZo.Services;
 using SolbeZo.Shared;
@@ -39,10 +41,12 @@ internal sealed partial class VwMainViewModel : MainViewModel<VwCascade, AVideoW
         if (_model != null)
         {
             _model.Devices.CollectionChanged -= Nodes_CollectionChanged;
+            _model.Devices.ItemPropertyChanged -= Nodes_ItemPropertyChanged;
         }
         base.UpdateFromModel(model);
         _model = model;
         _model.Devices.CollectionChanged += Nodes_CollectionChanged;
+        _model.Devices.ItemPropertyChanged += Nodes_ItemPropertyChanged;
         updateIfCreated();
     }
 
@@ -51,6 +55,27 @@ internal sealed partial class VwMainViewModel : MainViewModel<VwCascade, AVideoW
     /// </summary>
     private void Nodes_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e) =>
         DispatcherProvider.BeginInvokeOnMainThreadSafely(updateIfCreated);
+
+    /// <summary>
+    /// A device's place is its outputs' wall, so the walls look at its outputs again.
+    /// </summary>
+    private void Nodes_ItemPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(CascadeDevice.Place) && sender is IWithId device)
+            DispatcherProvider.BeginInvokeOnMainThreadSafely(() =>
+            {
+                if (Destinations.IsValueCreated)
+                    foreach (var output in Destinations.Value.Where(x => x.GroupId == device.Id).ToArray())
+                        Destinations_ItemPropertyChanged(output, new(nameof(IVwDesinationPart.VideowallId)));
+            });
+    }
+
+    /// <summary>
+    /// An output is in the wall that has its device in the place the device reports.
+    /// </summary>
+    protected override Func<string> CurrentVideowallId(VwConnector output) => () =>
+        Destinations.Value.OfType<SimpleVideowallViewModel<VwGroups, VwParameters>>().FirstOrDefault(vw => vw.DestinationParameters.Any(p =>
+            p.DestinationId == output.GroupId && p.Mode == (Model.Devices.GetByIdOrNull(output.GroupId) as CascadeDevice)?.Place))?.Id ?? string.Empty;
 
     internal override void Model_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
@@ -196,11 +221,10 @@ internal sealed partial class VwMainViewModel : MainViewModel<VwCascade, AVideoW
                      * If a videowall is selected, we need to unselect everything else
                      */
                     if (vw.Selected == false) break;
-                    // A selected wall clears every destination that is one of its own nodes, so
-                    // the same screen is never routed twice, once alone and once as part of the
-                    // wall.
+                    // A selected wall clears every output of its own devices, so the same screen
+                    // is never routed twice, once alone and once as part of the wall.
                     foreach (var otherDestination in col.Where(x =>
-                                 vw.DestinationParameters.Any(y => y.DestinationId == x.Id)))
+                                 vw.DestinationParameters.Any(y => y.DestinationId == x.GroupId)))
                     {
                         otherDestination.Selected = false;
                     }
@@ -224,7 +248,7 @@ internal sealed partial class VwMainViewModel : MainViewModel<VwCascade, AVideoW
                     if (sender is DestinationConnectorViewModel<VwConnector> { Selected: true } dest)
                     {
                         foreach (var curr in col.OfType<SimpleVideowallViewModel<VwGroups, VwParameters>>()
-                            .Where(x => x.DestinationParameters.Any(y => y.DestinationId == dest.Id)))
+                            .Where(x => x.DestinationParameters.Any(y => y.DestinationId == dest.GroupId)))
                         {
                             curr.Selected = false;
                         }
