@@ -73,6 +73,19 @@ internal sealed class AppRun : IAsyncDisposable
         return (T)CurrentPage.BindingContext;
     }
 
+    /// <summary>
+    /// The device page's Settings, then the settings page of that title: its view model.
+    /// </summary>
+    public async Task<T> OpenSettings<T>(IMainViewModel device, string title, string route)
+    {
+        await OnUi(() => device.OpenSettingsCommand.ExecuteAsync(null));
+        await UntilPage("DeviceSettings");
+        var settings = (SolbeZo.ViewModel.DeviceSettingsViewModel)CurrentPage.BindingContext;
+        await OnUi(() => settings.OpenSettingsPageCommand.ExecuteAsync(settings.Settings.Single(x => x.Title == title)));
+        await UntilPage(route);
+        return (T)CurrentPage.BindingContext;
+    }
+
     /// <summary>A switcher's row as "Add device" stores it, with its first inputs and outputs (two of each unless told).</summary>
     public async Task<SolbeZo.Data.MatrixMixer> StoreSwitcher(SolbeZo.Data.MatrixMixer row, int count = 2)
     {

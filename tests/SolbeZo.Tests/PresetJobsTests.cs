@@ -139,12 +139,7 @@ public class DisplayJobsTests
         var device = devices.Single(d => d.Id == id);
         await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).SelectCommand.ExecuteAsync(device));
         await run.UntilPage("Device");
-        await OnUi(() => device.OpenSettingsCommand.ExecuteAsync(null));
-        await run.UntilPage("DeviceSettings");
-        var settings = (DeviceSettingsViewModel)run.CurrentPage.BindingContext;
-        await OnUi(() => settings.OpenSettingsPageCommand.ExecuteAsync(settings.Settings.Single(x => x.Title == "Displays")));
-        await run.UntilPage("Displays");
-        var displays = (DisplaysSettingsViewModel)run.CurrentPage.BindingContext;
+        var displays = await run.OpenSettings<DisplaysSettingsViewModel>(device, "Displays", "Displays");
 
         await OnUi(() => displays.AddDisplayCommand.ExecuteAsync(null));
         await run.UntilPage("AddDisplay");
@@ -210,12 +205,7 @@ public class DisplayJobsTests
         // first one is added on output 2.
         await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).SelectCommand.ExecuteAsync(device));
         await run.UntilPage("Device");
-        await OnUi(() => device.OpenSettingsCommand.ExecuteAsync(null));
-        await run.UntilPage("DeviceSettings");
-        var settings = (DeviceSettingsViewModel)run.CurrentPage.BindingContext;
-        await OnUi(() => settings.OpenSettingsPageCommand.ExecuteAsync(settings.Settings.Single(x => x.Title == "Displays")));
-        await run.UntilPage("Displays");
-        var displays = (DisplaysSettingsViewModel)run.CurrentPage.BindingContext;
+        var displays = await run.OpenSettings<DisplaysSettingsViewModel>(device, "Displays", "Displays");
         Assert.Empty(displays.Displays);
         await OnUi(() => displays.AddDisplayCommand.ExecuteAsync(null));
         await run.UntilPage("AddDisplay");

@@ -159,12 +159,7 @@ public class AstDevicePageTests
             await run.UntilPage("Device");
 
             // So it does after the group's General settings are saved (the licence server refuses them).
-            await OnUi(() => device.OpenSettingsCommand.ExecuteAsync(null));
-            await run.UntilPage("DeviceSettings");
-            var settings = (DeviceSettingsViewModel)run.CurrentPage.BindingContext;
-            await OnUi(() => settings.OpenSettingsPageCommand.ExecuteAsync(settings.Settings.Single(x => x.Title == "Group")));
-            await run.UntilPage("AstGroupSettings");
-            var general = (GroupSettingsPageViewModel)run.CurrentPage.BindingContext;
+            var general = await run.OpenSettings<GroupSettingsPageViewModel>(device, "Group", "AstGroupSettings");
             wall = Shown("Wall");
             await OnUi(() => { general.SerialNumber = "SN-1"; return general.SaveCommand.ExecuteAsync(null); });
             Assert.Contains("Group is not authorized", run.Alerts);
@@ -216,12 +211,7 @@ public class AstDevicePageTests
     /// </summary>
     private static async Task<(GroupsSettingsViewModel Walls, AstEditVideowallPopupViewModel Editor)> BuildWall(AppRun run, IMainViewModel device)
     {
-        await OnUi(() => device.OpenSettingsCommand.ExecuteAsync(null));
-        await run.UntilPage("DeviceSettings");
-        var settings = (DeviceSettingsViewModel)run.CurrentPage.BindingContext;
-        await OnUi(() => settings.OpenSettingsPageCommand.ExecuteAsync(settings.Settings.Single(x => x.Title == "Video walls")));
-        await run.UntilPage("AstVideowallSettings");
-        var walls = (GroupsSettingsViewModel)run.CurrentPage.BindingContext;
+        var walls = await run.OpenSettings<GroupsSettingsViewModel>(device, "Video walls", "AstVideowallSettings");
         await OnUi(() => walls.AddVideowallCommand.ExecuteAsync(null));
         await run.UntilPage("AstVideowallNodeSettings");
         var editor = (AstEditVideowallPopupViewModel)run.CurrentPage.BindingContext;
