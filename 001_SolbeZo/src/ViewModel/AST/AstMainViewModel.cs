@@ -250,7 +250,7 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
         {
             foreach (var node in Model.Destinations)
                 MainViewModel_ItemPropertyChanged(node, new(nameof(NodeController.RoutingState)));
-            CheckIfHasDisplays();
+            if (Destinations.IsValueCreated) CheckIfHasDisplays();
         }
         // Queued, so that the list being built is in place first.
         if (DispatcherProvider.GetForCurrentThread() is { } dispatcher) dispatcher.Dispatch(show);

@@ -225,7 +225,7 @@ internal class MainViewModel<TData, TDeviceClass, TConnector, TSource, TDestinat
         {
             foreach (var (output, input) in Model.RoutingState)
                 Device_Feedback(new MatrixMixerRouteEventArgs(output.GroupId, input.Number, output.Number, eSignalType.Video));
-            CheckIfHasDisplays();
+            if (Destinations.IsValueCreated) CheckIfHasDisplays();
         }
         // Queued, so that the list being built is in place first.
         if (DispatcherProvider.GetForCurrentThread() is { } dispatcher) dispatcher.Dispatch(show);
