@@ -86,15 +86,20 @@ internal sealed class AppRun : IAsyncDisposable
         return (T)CurrentPage.BindingContext;
     }
 
-    /// <summary>A switcher's row as "Add device" stores it, with its first inputs and outputs (two of each unless told).</summary>
-    public async Task<SolbeZo.Data.MatrixMixer> StoreSwitcher(SolbeZo.Data.MatrixMixer row, int count = 2)
+    /// <summary>
+    /// A switcher's row as "Add device" stores it, with its first inputs and outputs (two of each
+    /// unless told): its entry in the device list, once online.
+    /// </summary>
+    public async Task<IMainViewModel> StoreSwitcher(SolbeZo.Data.MatrixMixer row, int count = 2)
     {
         row = await Resolve<ICloudTable<SolbeZo.Data.MatrixMixer>>().CreateItem(row);
         var connectors = Resolve<ICloudTable<SolbeZo.Data.Connector>>();
         foreach (var type in new[] { eNodeType.Input, eNodeType.Output })
             for (int n = 1; n <= count; n++)
                 await connectors.CreateItem(new SolbeZo.Data.Connector { GroupId = row.Id, Name = $"{type} {n}", Number = n, Enabled = true, Type = type, ButtonColor = "#FF2080BF" });
-        return row;
+        var devices = Resolve<IAvailableDevices>().Devices;
+        await Until(() => devices.Any(d => d.Id == row.Id && d.Online));
+        return devices.Single(d => d.Id == row.Id);
     }
 
     /// <summary>The platform's back button.</summary>

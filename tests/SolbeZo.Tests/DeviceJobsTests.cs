@@ -157,13 +157,10 @@ public class MatrixRoutingPageTests
         switcher.SetRoute(2, 1);
         await using var run = await AppRun.StartAsync(true);
         await run.UntilPage("Devices");
-        var row = await run.StoreSwitcher(new MatrixMixer(eDeviceModels.MatrixMixerBlxHD20CEC, "Stage", "", "127.0.0.1", (ushort)switcher.Port, 2, 2));
-        var devices = run.Resolve<IAvailableDevices>().Devices;
-        await AppRun.Until(() => devices.Any(d => d.Id == row.Id && d.Online));
+        var device = await run.StoreSwitcher(new MatrixMixer(eDeviceModels.MatrixMixerBlxHD20CEC, "Stage", "", "127.0.0.1", (ushort)switcher.Port, 2, 2));
         // The first poll's answer reached the driver before the page is opened.
-        var driver = run.Resolve<IContainerProvider>().MatrixMixers().Get(row.Id);
+        var driver = run.Resolve<IContainerProvider>().MatrixMixers().Get(device.Id);
         await AppRun.Until(() => driver.RoutingState.Any(r => r.Key.Number == 1 && r.Value.Number == 2));
-        var device = devices.Single(d => d.Id == row.Id);
 
         await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).SelectCommand.ExecuteAsync(device));
         await run.UntilPage("Device");
@@ -181,16 +178,13 @@ public class MatrixRoutingPageTests
         await using var run = await AppRun.StartAsync(true);
         await run.UntilPage("Devices");
         var list = (AvailableDevicesViewModel)run.CurrentPage.BindingContext;
-        var row = await run.StoreSwitcher(new MatrixMixer(model, "Stage", "", "127.0.0.1", (ushort)switcher.Port, 4, 4, "admin", "admin"), count: 4);
-        var devices = run.Resolve<IAvailableDevices>().Devices;
-        await AppRun.Until(() => devices.Any(d => d.Id == row.Id && d.Online));
-        var device = devices.Single(d => d.Id == row.Id);
+        var device = await run.StoreSwitcher(new MatrixMixer(model, "Stage", "", "127.0.0.1", (ushort)switcher.Port, 4, 4, "admin", "admin"), count: 4);
         Task Route(int input, int output) => OnUi(() => device.Destinations.Value.Single(d => d.Number == output).RouteCommand.ExecuteAsync(device.Sources.Value.Single(s => s.Number == input)));
         bool Shows(params (int Input, int Output)[] routes) => routes.All(r => device.Destinations.Value.Single(d => d.Number == r.Output).CurrentSource?.Number == r.Input);
 
         await OnUi(() => list.SelectCommand.ExecuteAsync(device));
         await run.UntilPage("Device");
-        var driver = run.Resolve<IContainerProvider>().MatrixMixers().Get(row.Id);
+        var driver = run.Resolve<IContainerProvider>().MatrixMixers().Get(device.Id);
         bool Known(int input, int output) => driver.RoutingState.Any(r => r.Key.Number == output && r.Value.Number == input);
         await Route(4, 1);
         // The HTTP switcher's route sends the whole table the driver knows: the next waits for the reply.
@@ -226,10 +220,7 @@ public class MatrixPresetJobsTests
         using var switcher = new UdpSwitcher(UdpProfile.BL16X164K, inputs: 16, outputs: 16);
         await using var run = await AppRun.StartAsync(true);
         await run.UntilPage("Devices");
-        var row = await run.StoreSwitcher(new MatrixMixer(eDeviceModels.BL16X164K, "Hall", "", "127.0.0.1", (ushort)switcher.Port, 16, 16));
-        var devices = run.Resolve<IAvailableDevices>().Devices;
-        await AppRun.Until(() => devices.Any(d => d.Id == row.Id && d.Online));
-        var device = devices.Single(d => d.Id == row.Id);
+        var device = await run.StoreSwitcher(new MatrixMixer(eDeviceModels.BL16X164K, "Hall", "", "127.0.0.1", (ushort)switcher.Port, 16, 16));
         await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).SelectCommand.ExecuteAsync(device));
         await run.UntilPage("Device");
 

@@ -195,10 +195,7 @@ public class DisplayJobsTests
         using var switcher = new TcpLineSwitcher(inputs: 2, outputs: 2);
         await using var run = await AppRun.StartAsync(true);
         await run.UntilPage("Devices");
-        var row = await run.StoreSwitcher(new MatrixMixer(eDeviceModels.MatrixMixerBlxHD20CEC, "Stage", "", "127.0.0.1", (ushort)switcher.Port, 2, 2));
-        var devices = run.Resolve<IAvailableDevices>().Devices;
-        await AppRun.Until(() => devices.Any(d => d.Id == row.Id && d.Online));
-        var device = devices.Single(d => d.Id == row.Id);
+        var device = await run.StoreSwitcher(new MatrixMixer(eDeviceModels.MatrixMixerBlxHD20CEC, "Stage", "", "127.0.0.1", (ushort)switcher.Port, 2, 2));
         Assert.False(device.HasDisplays);
 
         // With no display yet, the settings (from the routing page's toolbar) offer Displays: the
