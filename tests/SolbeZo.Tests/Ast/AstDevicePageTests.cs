@@ -177,6 +177,40 @@ public class AstDevicePageTests
     }
 
     [Fact]
+    public async Task Selecting_a_wall_clears_a_selected_wall_that_shares_a_receiver_with_it()
+    {
+        var cells = Enumerable.Range(0, 3).Select(_ => new AstNode(AstRole.Rx)).ToArray();
+        try
+        {
+            await using var run = await AppRun.StartAsync(true);
+            var device = await DevicePage(run, await Listed(run, cells.Select((c, i) => (c, $"Cell {i}")).ToArray()));
+            // Two walls of two receivers side by side, as the walls page stores them: both hold "Cell 1".
+            foreach (var (name, first) in new[] { ("Left", 0), ("Right", 1) })
+            {
+                var wall = await run.Resolve<ICloudTable<Videowall>>().CreateItem(new Videowall { Id = Guid.NewGuid().ToString(), GroupId = device.Id, Name = name, HorCount = 2 });
+                for (int x = 0; x < 2; x++)
+                    await run.Resolve<ICloudTable<NodeVideowallParameters>>().CreateItem(new NodeVideowallParameters(device.Id, wall.Id, x, 0)
+                    {
+                        Id = Guid.NewGuid().ToString(), DestinationId = device.Destinations.Value.Single(d => d.Name == $"Cell {first + x}").Id,
+                    });
+            }
+            var walls = device.Destinations.Value.OfType<SimpleVideowallViewModel<Videowall, NodeVideowallParameters>>();
+            await AppRun.Until(() => walls.Count() == 2 && walls.All(w => w.DestinationParameters.Count == 2));
+            var (left, right) = (walls.Single(w => w.Name == "Left"), walls.Single(w => w.Name == "Right"));
+            await OnUi(async () =>
+            {
+                await device.SelectDestinationCommand.ExecuteAsync(left);
+                await device.SelectDestinationCommand.ExecuteAsync(right);
+            });
+            Assert.Equal((false, true), (left.Selected, right.Selected));
+        }
+        finally
+        {
+            foreach (var c in cells) c.Dispose();
+        }
+    }
+
+    [Fact]
     public async Task A_node_edit_refused_by_the_node_and_cancelled_leaves_the_node_as_stored()
     {
         using var screen = new AstNode(AstRole.Rx);

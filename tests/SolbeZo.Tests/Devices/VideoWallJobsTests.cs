@@ -140,6 +140,43 @@ public sealed class VideoWallJobsTests
     }
 
     [Fact]
+    public async Task Selecting_a_wall_clears_a_selected_wall_that_shares_a_device_with_it()
+    {
+        await using var rig = await CascadeRig.StartAsync();
+        await rig.StoreStage();
+        var card = await rig.OpenDevicePage();
+        IDestination Row(string name) => card.Destinations.Value.Single(d => d.Name == name);
+        await OnUi(async () =>
+        {
+            await card.SelectDestinationCommand.ExecuteAsync(Row("Device 1 2x2"));
+            await card.SelectDestinationCommand.ExecuteAsync(Row("Stage"));
+        });
+        Assert.Equal((false, true), (Row("Device 1 2x2").Selected, Row("Stage").Selected));
+    }
+
+    [Fact]
+    public async Task On_a_new_preset_a_wall_and_its_devices_outputs_switch_each_other_off()
+    {
+        await using var rig = await CascadeRig.StartAsync();
+        await rig.StoreStage();
+        var card = await rig.OpenDevicePage();
+        await OnUi(() => card.AddPresetCommand.ExecuteAsync(null));
+        await rig.Run.UntilPage("VwPreset");
+        var destinations = ((IPresetViewModel<VwRoutingPreset>)rig.Run.CurrentPage.BindingContext).Destinations;
+        await AppRun.Until(() => destinations.Count == 11);
+        var (stage, output) = (destinations.Single(d => d.Name == "Stage"), destinations.Single(d => d.Model.Id == rig.Output(0, 1).Id));
+        await OnUi(() =>
+        {
+            stage.Enabled = true;
+            output.Enabled = true;
+            Assert.Equal((false, true), (stage.Enabled, output.Enabled));
+            stage.Enabled = true;
+            Assert.Equal((true, false), (stage.Enabled, output.Enabled));
+            return Task.CompletedTask;
+        });
+    }
+
+    [Fact]
     public async Task A_cascade_preset_is_saved_recalled_and_deleted_from_its_page()
     {
         await using var rig = await CascadeRig.StartAsync();
@@ -287,6 +324,7 @@ internal sealed class CascadeRig : IAsyncDisposable
     public VwDevice[] Devices { get; private set; }
     public List<VwConnector> Connectors { get; } = [];
     public VwMainViewModel Card { get; private set; }
+    private int walls;
 
     public static async Task<CascadeRig> StartAsync()
     {
@@ -308,14 +346,7 @@ internal sealed class CascadeRig : IAsyncDisposable
                     {
                         Id = Guid.NewGuid().ToString(), GroupId = device.Id, Type = type, Number = n, Name = $"{type} {n}", Enabled = true, ButtonColor = "#FF2080BF",
                     }));
-            var wall = await run.Resolve<ICloudTable<VwGroups>>().CreateItem(new VwGroups
-            {
-                Id = Guid.NewGuid().ToString(), GroupId = cascade.Id, Name = device.Name + " 2x2", Mode = (int)eVwModeGroups._2x2, ButtonColor = "#FF2080BF",
-            });
-            await run.Resolve<ICloudTable<VwParameters>>().CreateItem(new VwParameters
-            {
-                Id = Guid.NewGuid().ToString(), VideowallId = wall.Id, DestinationId = device.Id, Mode = (int)eVwMode._2x2,
-            });
+            await rig.StoreWall(cascade.Id, device.Name + " 2x2", eVwModeGroups._2x2, (device, eVwMode._2x2));
         }
         await run.Resolve<ICloudTable<VwCascade>>().CreateItem(cascade);
         var devices = run.Resolve<IAvailableDevices>().Devices;
@@ -323,6 +354,24 @@ internal sealed class CascadeRig : IAsyncDisposable
         rig.Card = (VwMainViewModel)devices.Single(d => d.Id == cascade.Id);
         return rig;
     }
+
+    /// <summary>A wall of the cascade as the Video walls page stores it: a row a device, with its place.</summary>
+    public async Task StoreWall(string cascadeId, string name, eVwModeGroups mode, params (VwDevice Device, eVwMode Place)[] parts)
+    {
+        var wall = await Run.Resolve<ICloudTable<VwGroups>>().CreateItem(new VwGroups
+        {
+            Id = Guid.NewGuid().ToString(), GroupId = cascadeId, Name = name, Mode = (int)mode, ButtonColor = "#FF2080BF",
+        });
+        foreach (var (device, place) in parts)
+            await Run.Resolve<ICloudTable<VwParameters>>().CreateItem(new VwParameters
+            {
+                Id = Guid.NewGuid().ToString(), VideowallId = wall.Id, DestinationId = device.Id, Mode = (int)place,
+            });
+        walls++;
+    }
+
+    /// <summary>"Stage": a wall across both devices, the second on the left.</summary>
+    public Task StoreStage() => StoreWall(Card.Id, "Stage", eVwModeGroups.Extended_Wide_Left, (Devices[1], eVwMode.Extended_Wide_Left), (Devices[0], eVwMode.Extended_Narrow_Right));
 
     public VwConnector Input(int device, int number) => Connectors.Single(c => c.GroupId == Devices[device].Id && c.Type == eNodeType.Input && c.Number == number);
 
@@ -335,7 +384,7 @@ internal sealed class CascadeRig : IAsyncDisposable
     {
         await OnUi(() => ((AvailableDevicesViewModel)Run.CurrentPage.BindingContext).SelectCommand.ExecuteAsync(Card));
         await Run.UntilPage("Device");
-        await AppRun.Until(() => Card.Sources.Value.Count == 8 && Card.Destinations.Value.Count == 10);
+        await AppRun.Until(() => Card.Sources.Value.Count == 8 && Card.Destinations.Value.Count == 8 + walls);
         return Card;
     }
 

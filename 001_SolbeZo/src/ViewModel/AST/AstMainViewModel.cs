@@ -296,7 +296,7 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
 
                         foreach (var tar in col.OfType<SimpleVideowallViewModel<Videowall, NodeVideowallParameters>>().Where(
                                      x => x.Id != vw.Id && x.DestinationParameters.Any(node => vw.DestinationParameters.Any(
-                                         currentNode => currentNode.Id == node.DestinationId))))
+                                         currentNode => currentNode.DestinationId == node.DestinationId))))
                         {
                             tar.Selected = false;
                         }

@@ -187,14 +187,14 @@ internal sealed partial class PresetViewModel<TPresetDestination, TData, TVwDest
             var n = sender as PresetDestinationViewModel;
             var destination = n.Destination;
 
-            // Enabling a wall switches off its member screens and any other wall sharing a member
-            // screen, so a screen never stays on under two owners. Disabling anything changes
+            // Enabling a wall switches off its member screens (a cascade's by their device) and any
+            // other wall sharing a member, so a screen never stays on under two owners. Disabling anything changes
             // nothing else.
             if (destination is TVwDest vw)
             {
                 if (n.Enabled)
                 {
-                    foreach (var d in Destinations.Where(x => vw.DestinationParameters.Any(y => y.DestinationId == x.Model.Id)))
+                    foreach (var d in Destinations.Where(x => vw.DestinationParameters.Any(y => y.DestinationId == x.Model.Id || y.DestinationId == x.Model.GroupId)))
                     {
                         d.Enabled = false;
                     }
@@ -213,9 +213,9 @@ internal sealed partial class PresetViewModel<TPresetDestination, TData, TVwDest
                 {
                     if (n.Enabled)
                     {
-                        // Enabling a single screen switches off every wall that lists that screen
-                        // among its DestinationParameters.
-                        foreach (var d in Destinations.Where(x => x.Model is TVwDest dest && dest.DestinationParameters.Any(y => y.DestinationId == node.Id)))
+                        // Enabling a single screen switches off every wall that lists that screen,
+                        // or its device (a cascade's output), among its DestinationParameters.
+                        foreach (var d in Destinations.Where(x => x.Model is TVwDest dest && dest.DestinationParameters.Any(y => y.DestinationId == node.Id || y.DestinationId == node.GroupId)))
                         {
                             d.Enabled = false;
                         }

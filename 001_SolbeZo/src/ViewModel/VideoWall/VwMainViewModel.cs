@@ -234,7 +234,7 @@ internal sealed partial class VwMainViewModel : MainViewModel<VwCascade, AVideoW
                     foreach (var currentWalls in col.OfType<SimpleVideowallViewModel<VwGroups, VwParameters>>().Where(x =>
                                  x.Id != vw.Id && x.DestinationParameters.Any(node =>
                                      vw.DestinationParameters.Any(currentNode =>
-                                         currentNode.Id == node.DestinationId))))
+                                         currentNode.DestinationId == node.DestinationId))))
                     {
                         currentWalls.Selected = false;
                     }
