@@ -131,7 +131,7 @@ namespace SolbeZo.ViewModel
         /// When no display is linked, the HasDisplay flag on each destination is left unchanged
         /// rather than reset.
         /// </summary>
-        protected void CheckIfHasDisplays()
+        private void CheckIfHasDisplays()
         {
             var displays = displayFactory.Value.GetAllDisplaysForDevice(Id);
             HasDisplays = displays.Any();
@@ -143,6 +143,22 @@ namespace SolbeZo.ViewModel
                     dest.DisplayState = displays.Any(d => d.ReceiverId == dest.Id && d.State);
                 }
             }
+        }
+
+        /// <summary>
+        /// Once a list is built (or rebuilt, with new view models), its rows take the device's
+        /// current state from the replay, as the device's feedback would show it, and their
+        /// displays' power. Queued, so that the list being built is in place first.
+        /// </summary>
+        protected void ShowRoutingState(Action replay)
+        {
+            void show()
+            {
+                replay();
+                if (Destinations.IsValueCreated) CheckIfHasDisplays();
+            }
+            if (DispatcherProvider.GetForCurrentThread() is { } dispatcher) dispatcher.Dispatch(show);
+            else show();
         }
 
         private void DisplaysOnCollectionChanged(object sender,

@@ -241,21 +241,13 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
     }
 
     /// <summary>
-    /// Once the list is built (or rebuilt, with new view models), each receiver takes its current
-    /// source from its node, as the node's feedback would show it, and its display's power.
+    /// Once the list is built, each receiver takes its current source from its node.
     /// </summary>
-    private void ShowRoutingState()
+    private void ShowRoutingState() => ShowRoutingState(() =>
     {
-        void show()
-        {
-            foreach (var node in Model.Destinations)
-                MainViewModel_ItemPropertyChanged(node, new(nameof(NodeController.RoutingState)));
-            if (Destinations.IsValueCreated) CheckIfHasDisplays();
-        }
-        // Queued, so that the list being built is in place first.
-        if (DispatcherProvider.GetForCurrentThread() is { } dispatcher) dispatcher.Dispatch(show);
-        else show();
-    }
+        foreach (var node in Model.Destinations)
+            MainViewModel_ItemPropertyChanged(node, new(nameof(NodeController.RoutingState)));
+    });
 
     private void UpdateVw(in TrulyObservableCollection<IDestination> col)
     {

@@ -215,22 +215,14 @@ internal class MainViewModel<TData, TDeviceClass, TConnector, TSource, TDestinat
     }
 
     /// <summary>
-    /// Once both lists are built (or rebuilt, with new view models), each destination takes its
-    /// current source from the device's routing state, as its feedback would show it, and its
-    /// display's power.
+    /// Once both lists are built, each destination takes its current source from the device's
+    /// routing state.
     /// </summary>
-    private void ShowRoutingState()
+    private void ShowRoutingState() => ShowRoutingState(() =>
     {
-        void show()
-        {
-            foreach (var (output, input) in Model.RoutingState)
-                Device_Feedback(new MatrixMixerRouteEventArgs(output.GroupId, input.Number, output.Number, eSignalType.Video));
-            if (Destinations.IsValueCreated) CheckIfHasDisplays();
-        }
-        // Queued, so that the list being built is in place first.
-        if (DispatcherProvider.GetForCurrentThread() is { } dispatcher) dispatcher.Dispatch(show);
-        else show();
-    }
+        foreach (var (output, input) in Model.RoutingState)
+            Device_Feedback(new MatrixMixerRouteEventArgs(output.GroupId, input.Number, output.Number, eSignalType.Video));
+    });
 
     protected override void UpdateSources(in TrulyObservableCollection<ISource> col)
     {

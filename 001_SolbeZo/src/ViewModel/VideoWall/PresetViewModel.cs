@@ -188,8 +188,8 @@ internal sealed partial class PresetViewModel<TPresetDestination, TData, TVwDest
             var destination = n.Destination;
 
             // Enabling a wall switches off its member screens (a cascade's by their device) and any
-            // other wall sharing a member, so a screen never stays on under two owners. Disabling anything changes
-            // nothing else.
+            // other wall sharing a member, so a screen never stays on under two owners. Disabling
+            // anything changes nothing else.
             if (destination is TVwDest vw)
             {
                 if (n.Enabled)
