@@ -115,15 +115,30 @@ internal sealed class AppRun : IAsyncDisposable
 
     /// <summary>
     /// The menu items of a destination's row on the shown "Device" page's routing tab, as the
-    /// page's row template builds them for that destination.
+    /// page's row template builds them for that destination (after the one it showed before, as a
+    /// list recycles its rows).
     /// </summary>
-    public Task<IList<APES.UI.XF.ContextMenuItem>> RowMenu(IDestination destination) => OnUi(() =>
+    public Task<IList<APES.UI.XF.ContextMenuItem>> RowMenu(IDestination destination, IDestination shownBefore = null) => OnUi(() =>
     {
         var device = ((NavigationPage)Application.Windows[0].Page).Navigation.NavigationStack.OfType<SolbeZo.View.MainView>().Single();
         var row = (SolbeZo.View.RoutingDestinationView)device.Children.OfType<SolbeZo.View.RoutingView>().Single()
             .FindByName<CollectionView>("routingList").ItemTemplate.CreateContent();
+        row.BindingContext = shownBefore;
         row.BindingContext = destination;
         return Task.FromResult<IList<APES.UI.XF.ContextMenuItem>>(((APES.UI.XF.ContextMenuContainer)row.Content).MenuItems);
+    });
+
+    /// <summary>
+    /// The menu items of a device's card on the device list, as the list's template builds them
+    /// for that device after the one the card showed before.
+    /// </summary>
+    public Task<IList<APES.UI.XF.ContextMenuItem>> CardMenu(IMainViewModel device, IMainViewModel shownBefore) => OnUi(() =>
+    {
+        var list = ((NavigationPage)Application.Windows[0].Page).Navigation.NavigationStack.OfType<SolbeZo.View.AvailableDevicesView>().Single();
+        var card = (SolbeZo.View.DeviceView)((DataTemplate)list.Resources["deviceTemplate"]).CreateContent();
+        card.BindingContext = shownBefore;
+        card.BindingContext = device;
+        return Task.FromResult<IList<APES.UI.XF.ContextMenuItem>>(card.FindByName<APES.UI.XF.ContextMenuContainer>("contextMenuContainer").MenuItems);
     });
 
     public static async Task Until(Func<bool> condition, int seconds = 30)

@@ -219,6 +219,7 @@ public class DisplayJobsTests
         // Only output 2's row offers the display's item; tapped, it switches that display on.
         Assert.True(device.SupportsDisplays);
         Assert.Empty(await run.RowMenu(device.Destinations.Value.Single(d => d.Number == 1)));
+        Assert.Empty(await run.RowMenu(device.Destinations.Value.Single(d => d.Number == 1), device.Destinations.Value.Single(d => d.Number == 2)));
         var item = Assert.Single(await run.RowMenu(device.Destinations.Value.Single(d => d.Number == 2)));
         await OnUi(() => ((IAsyncRelayCommand)item.Command).ExecuteAsync(item.CommandParameter));
         Assert.True(await switcher.WaitUntilAsync(() => switcher.DisplayPower.GetValueOrDefault(2)));

@@ -20,8 +20,8 @@ namespace SolbeZo.Converters
                 }
             }
 
-            // A null value or parameter makes GetType throw here before this exception is built.
-            throw new NotSupportedException($"Not suppoerted types value [{value.GetType()}] param [{parameter.GetType()}]");
+            // A null value or parameter shows as an empty type name.
+            throw new NotSupportedException($"Not suppoerted types value [{value?.GetType()}] param [{parameter?.GetType()}]");
         }
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {

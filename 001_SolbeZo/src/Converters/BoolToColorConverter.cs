@@ -27,8 +27,8 @@ namespace SolbeZo.Converters
                 else
                     return this.True;
             }
-            // Non-bool input returns false, not a Color.
-            return false;
+            // Non-bool input returns the default color.
+            return SolbeZo.Constants.Colors.Default;
         }
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
@@ -37,8 +37,8 @@ namespace SolbeZo.Converters
                 // Only the exact True color maps back to true; any other color gives false.
                 return color == this.True ? true : false;
             }
-            // Non-color input returns a color constant, not a bool.
-            return SolbeZo.Constants.Colors.Default;
+            // Non-color input returns false.
+            return false;
         }
 
     }

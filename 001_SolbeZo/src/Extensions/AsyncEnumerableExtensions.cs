@@ -40,7 +40,8 @@ public static class AsyncEnumerableExtensions {
         // Items are added one at a time as the stream yields them, so the collection can be seen
         // partly filled before the task ends.
         await foreach (T item in pItems)
-            collection.Add(item);
+            lock (collection)
+                collection.Add(item);
     }
 
     /// <summary>

@@ -26,6 +26,7 @@ internal class ActionsService : IActionsService, IErrorHandler
   private readonly ILogger _logger;
 
   private readonly List<AppActionContainer> _actionHandlers = new();
+  private readonly SemaphoreSlim _updating = new(1, 1);
 
   private const string PresetActionIcon = "preset";
 
@@ -118,18 +119,27 @@ internal class ActionsService : IActionsService, IErrorHandler
 
   public async Task UpdateActions(CancellationToken cts, bool sync)
   {
-    // The three families are gathered into one list before publishing, so the quick actions are
-    // replaced in a single SetAsync call.
-    await _actionHandlers.UpdateList(
-      PrepareActions<Group, NodeController, NodeController, Preset, IGroupOfNodes>(_astPresetData.Value, _asts.Value, cts, sync),
-      PrepareActions<SolbeZo.Data.MatrixMixer, Connector, Connector, RoutingPreset, IConcreteMatrixMixer>(_mmPresetData.Value, _mm.Value, cts, false),
-      PrepareActions<VwCascade, VwConnector, VwConnector, VwRoutingPreset, AVideoWallDevices>(_vwPresetData.Value, _vw.Value, cts, false)
-    ).ConfigureAwait(false);
+    // One refresh at a time: each clears and refills the shared list.
+    await _updating.WaitAsync(cts).ConfigureAwait(false);
+    try
+    {
+      // The three families are gathered into one list before publishing, so the quick actions are
+      // replaced in a single SetAsync call.
+      await _actionHandlers.UpdateList(
+        PrepareActions<Group, NodeController, NodeController, Preset, IGroupOfNodes>(_astPresetData.Value, _asts.Value, cts, sync),
+        PrepareActions<SolbeZo.Data.MatrixMixer, Connector, Connector, RoutingPreset, IConcreteMatrixMixer>(_mmPresetData.Value, _mm.Value, cts, false),
+        PrepareActions<VwCascade, VwConnector, VwConnector, VwRoutingPreset, AVideoWallDevices>(_vwPresetData.Value, _vw.Value, cts, false)
+      ).ConfigureAwait(false);
 
-    // Sorting by ShortcutId keeps the home-screen order stable regardless of which table yielded
-    // first.
-    await DispatcherProvider.Current.InvokeOnMainThreadSafely(() =>
-      AppActions.Current.SetAsync(_actionHandlers.OrderBy(x => x.ShortcutId).Select(x => x.AppAction).ToArray()), this);
+      // Sorting by ShortcutId keeps the home-screen order stable regardless of which table yielded
+      // first.
+      await DispatcherProvider.Current.InvokeOnMainThreadSafely(() =>
+        AppActions.Current.SetAsync(_actionHandlers.OrderBy(x => x.ShortcutId).Select(x => x.AppAction).ToArray()), this);
+    }
+    finally
+    {
+      _updating.Release();
+    }
   }
 
   private static async IAsyncEnumerable<AppActionContainer> PrepareActions

@@ -49,8 +49,7 @@ internal partial class CloudService : ObservableObject, IConfigProvider, IErrorH
     public string UserId => userId;
 
     /// <summary>
-    /// Last five characters of the user id, cached on first use; the cache is not cleared on
-    /// logout, so a later user keeps the first user's suffix.
+    /// Last five characters of the user id, cached on first use; the cache is cleared on logout.
     /// </summary>
     internal string QuerySuffix => _querySuffix ??= string.Join("", UserId.TakeLast(5));
 
@@ -122,8 +121,8 @@ internal partial class CloudService : ObservableObject, IConfigProvider, IErrorH
     }
 
     /// <summary>
-    /// Only the first authorization after startup or logout opens the database; later token
-    /// refreshes are ignored. Failures are logged rather than rethrown.
+    /// Only the first authorization after startup or logout, or the first after an offline start,
+    /// opens the online mode; later token refreshes are ignored. Failures are logged rather than rethrown.
     /// </summary>
     private async Task Auth_UserWereAuthorized(string userId, AuthenticationToken e)
     {
@@ -131,7 +130,7 @@ internal partial class CloudService : ObservableObject, IConfigProvider, IErrorH
         {
             Guard.IsNotNull(e);
             Guard.IsNotNullOrWhiteSpace(userId);
-            if (firstTimeauth)
+            if (firstTimeauth || DbMode != eDbMode.Online)
             {
                 await InitialiazeOnlineMode(userId, e);
                 firstTimeauth = false;
@@ -339,6 +338,7 @@ internal partial class CloudService : ObservableObject, IConfigProvider, IErrorH
         client = null;
         DbMode = eDbMode.Unloaded;
         userId = string.Empty;
+        _querySuffix = null;
         firstTimeauth = true;
         Cts?.Dispose();
         Cts = null;

@@ -14,6 +14,7 @@ public partial class DeviceView : ContentView
     ContextMenuItem rebootMenuItem;
     ContextMenuItem standbyContextMenuItem;
     ContextMenuItem syncContextMenuItem;
+    IMainViewModel subscribedViewModel;
 
     IMainViewModel ViewModel => BindingContext as IMainViewModel;
 
@@ -25,11 +26,20 @@ public partial class DeviceView : ContentView
     protected override void OnBindingContextChanged()
     {
         base.OnBindingContextChanged();
+        if (subscribedViewModel is not null)
+            subscribedViewModel.PropertyChanged -= ViewModel_PropertyChanged;
+        subscribedViewModel = ViewModel;
 
         // A null or non-IMainViewModel context leaves the menu as it is; every update below reads
         // the context through this cast.
         if (ViewModel is null)
             return;
+
+        // A recycled card drops the items built for its previous view model, so they are built
+        // again with this one's commands.
+        foreach (var item in new[] { displayPowerOnMenuItem, displayPowerOffMenuItem, rebootMenuItem, standbyContextMenuItem, syncContextMenuItem })
+            contextMenuContainer.MenuItems.Remove(item);
+        displayPowerOnMenuItem = displayPowerOffMenuItem = rebootMenuItem = standbyContextMenuItem = syncContextMenuItem = null;
 
         // These calls append items after the XAML-declared Settings and Remove, so their order
         // here sets the menu order the first time they are added.
@@ -58,8 +68,8 @@ public partial class DeviceView : ContentView
             withDisplaysViewModel.SupportsDisplays &&
             withDisplaysViewModel.HasDisplays)
         {
-            // Each item is built once and kept in a field, so the same instance can later be found
-            // by Contains and Remove.
+            // Each item is built once a view model and kept in a field, so the same instance can
+            // later be found by Contains and Remove.
             displayPowerOnMenuItem ??= new ContextMenuItem()
             {
                 BindingContext = ViewModel,

@@ -15,6 +15,7 @@ public partial class MultiRoutingView : ContentPage, IDestructible
 	private readonly Lazy<MultiRoutingSourceView> src;
 
 	private IMainViewModel ViewModel => BindingContext as IMainViewModel;
+	private IMainViewModel? subscribedViewModel;
 
 	private ToolbarItem ApplyButton
 	{
@@ -77,6 +78,11 @@ public partial class MultiRoutingView : ContentPage, IDestructible
 			src.Value.BindingContext = BindingContext;
 		}
 
+		if (subscribedViewModel != null)
+		{
+			subscribedViewModel.PropertyChanged -= SourcesOnItemPropertyChanged;
+		}
+		subscribedViewModel = ViewModel;
 		if (ViewModel != null)
 		{
 			ViewModel.PropertyChanged += SourcesOnItemPropertyChanged;

@@ -53,6 +53,8 @@ public sealed partial class RoutingDestinationView : ContentView
 
         if (ViewModel.HasDisplay)
             enableDisplayBinding();
+        else
+            disableDisplayBinding();
         ViewModel.PropertyChanged += ViewModel_PropertyChanged;
     }
 

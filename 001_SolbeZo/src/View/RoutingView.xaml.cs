@@ -26,9 +26,14 @@ public partial class RoutingView : ContentPage, IDestructible
 
 
 
+    IMainViewModel? subscribedViewModel;
+
     protected override void OnBindingContextChanged()
     {
         base.OnBindingContextChanged();
+        if (subscribedViewModel is not null)
+            subscribedViewModel.PropertyChanged -= ViewModel_PropertyChanged;
+        subscribedViewModel = ViewModel;
         if (ViewModel is not null)
         {
             ViewModel.PropertyChanged += ViewModel_PropertyChanged;

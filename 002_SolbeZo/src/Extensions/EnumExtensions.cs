@@ -64,7 +64,7 @@ public static class EnumExtensions
     /// <returns>An enumerable sequence of tuples, where each tuple contains the API version as a string and the corresponding
     /// enum value. The sequence includes one entry per distinct API version.</returns>
     public static IEnumerable<(string version, TEnum value)> GetEnumVersionMapping<TEnum>() where TEnum : Enum
-        => GetEnumVersionMapping(typeof(TEnum)).Cast<(string version, TEnum value)>();
+        => GetEnumVersionMapping(typeof(TEnum)).Select(x => (x.version, (TEnum)x.value));
     /// <summary>
     /// Builds a mapping between API version strings and their corresponding enumeration values for the specified enum
     /// type.

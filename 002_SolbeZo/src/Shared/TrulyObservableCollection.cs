@@ -21,15 +21,30 @@ namespace SolbeZo.Shared
         #region "Constructors"
 
         /// <summary>
-        /// Items passed before the handler is attached raise no CollectionChanged, so they are not
-        /// subscribed.
+        /// Items passed before the handler is attached raise no CollectionChanged, so they are
+        /// subscribed here.
         /// </summary>
         public TrulyObservableCollection()
             : base() => CollectionChanged += FullObservableCollectionCollectionChanged;
 
         public TrulyObservableCollection(IEnumerable<T> pItems)
-            : base(pItems) => CollectionChanged += FullObservableCollectionCollectionChanged;
+            : base(pItems)
+        {
+            CollectionChanged += FullObservableCollectionCollectionChanged;
+            foreach (T item in this)
+                item.PropertyChanged += TrulyObservableCollection_PropertyChanged;
+        }
         #endregion
+
+        /// <summary>
+        /// Clear raises a Reset that carries no removed items, so they are unsubscribed here.
+        /// </summary>
+        protected override void ClearItems()
+        {
+            foreach (T item in this)
+                item.PropertyChanged -= TrulyObservableCollection_PropertyChanged;
+            base.ClearItems();
+        }
 
         private void FullObservableCollectionCollectionChanged(
             Object? sender,

@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.Input;
 using SolbeZo.Abstractions;
 using SolbeZo.Data.VideoWall;
 using SolbeZo.Shared;
@@ -215,7 +216,12 @@ public sealed class VideoWallJobsTests
         await using var rig = await CascadeRig.StartAsync();
         await rig.SyncOn();
         Assert.True(rig.Card.SyncState);
-        await OnUi(() => rig.Card.ToggleSyncCommand.ExecuteAsync(null));
+        // Switched off from the card's menu, on a card that the list recycled from another cascade.
+        var annex = await rig.Run.Resolve<ICloudTable<VwCascade>>().CreateItem(new VwCascade { Id = Guid.NewGuid().ToString(), Name = "Annex", DeviceModel = eDeviceModels.BL4X4VW224K });
+        var devices = rig.Run.Resolve<IAvailableDevices>().Devices;
+        await AppRun.Until(() => devices.Any(d => d.Id == annex.Id));
+        var sync = (await rig.Run.CardMenu(rig.Card, devices.Single(d => d.Id == annex.Id))).Single(i => i.Text == "Sync is on");
+        await OnUi(() => ((IAsyncRelayCommand)sync.Command).ExecuteAsync(null));
         Assert.True(await rig.Listeners[0].WaitUntilAsync(() => rig.Listeners.All(l => !l.Sync)));
         await AppRun.Until(() => !rig.Card.SyncState);
     }
