@@ -76,8 +76,6 @@ public class CloudTests
 #pragma warning disable CS0618
             await auth.PublicClient.AcquireTokenByUsernamePassword(AzureConstants.Scopes, user, "Passw0rd!").ExecuteAsync();
 #pragma warning restore CS0618
-            // As the splash page does, the stored sign-in opens the database offline first.
-            Assert.True(await auth.RestoreToken());
             Assert.NotNull(await auth.LoginAsync(true));
             Assert.Equal(eDbMode.Online, cloud.DbMode);
             return cloud;

@@ -19,7 +19,8 @@ public class StartTests
         await using var run = await AppRun.StartAsync(signedIn);
         await run.UntilPage(next);
         Assert.Equal(new[] { "Splash", next }, run.Routes.Where(r => r is "Splash" or "Login" or "Devices"));
-        Assert.Equal(signedIn ? eDbMode.Unsynced : eDbMode.Unloaded, run.Resolve<IConfigProvider>().DbMode);
+        // A stored sign-in opens the database offline; the first call to the backend then signs in online.
+        await AppRun.Until(() => run.Resolve<IConfigProvider>().DbMode == (signedIn ? eDbMode.Online : eDbMode.Unloaded));
     }
 
     [Fact]
