@@ -40,6 +40,9 @@ public sealed partial class HttpSwitcher : MatrixStandIn
         get { lock (Gate) return polls; }
     }
 
+    /// <summary>How long each answer is held back (a slow device); the request is served at once.</summary>
+    public TimeSpan AnswerDelay { get; set; }
+
     public override string Description => $"{Profile} HTTP switcher {Inputs}x{Outputs}";
 
     public override string Protocol => "tcp";
@@ -66,6 +69,8 @@ public sealed partial class HttpSwitcher : MatrixStandIn
             var (status, body) = Handle(request.Method, path, request.Body);
             bool close = request.Headers.TryGetValue("connection", out var c) && c.Equals("close", StringComparison.OrdinalIgnoreCase);
             var bytes = Encoding.UTF8.GetBytes(body);
+            if (AnswerDelay > TimeSpan.Zero)
+                await Task.Delay(AnswerDelay, ct).ConfigureAwait(false);
             var head = $"HTTP/1.1 {status} {(status == 200 ? "OK" : status == 404 ? "Not Found" : "Bad Request")}\r\n" +
                        "Content-Type: text/plain; charset=utf-8\r\n" +
                        $"Content-Length: {bytes.Length}\r\n" +

@@ -93,7 +93,10 @@ internal class HttpTransport: ObservableObject, ITransport<GenericRequestContain
                     var tries = 0;
                     bool success = false;
                     // Peek rather than Dequeue keeps the request at the head while it is retried.
-                    var req = SendQueue.Peek();
+                    // The queue is locked wherever it is used, since callers fill it from other
+                    // threads.
+                    GenericRequestContainer<HttpRequestMessage, HttpResponseMessage> req;
+                    lock (SendQueue) req = SendQueue.Peek();
                     do
                     {
 
@@ -169,11 +172,12 @@ internal class HttpTransport: ObservableObject, ITransport<GenericRequestContain
 
                     } while (tries < req.RepeatCount && !success);
 
-                    // Disable may have cleared the queue during the send, so check before
-                    // removing.
-                    if(SendQueue.Any())
+                    // Disable may have cleared the queue during the send, and a request sent after a
+                    // new Enable may be at the head, so only this request is removed.
+                    lock (SendQueue)
                     {
-                        SendQueue.Dequeue();
+                        if(SendQueue.Any() && ReferenceEquals(SendQueue.Peek(), req))
+                            SendQueue.Dequeue();
                     }
 
                     if(success)
@@ -213,9 +217,10 @@ internal class HttpTransport: ObservableObject, ITransport<GenericRequestContain
                                                 new LoggingHandler(_logger)
                                                 );
 
-            // Start a loop only if none is running; a running loop keeps going because Enabled is
-            // true again.
-            if(queueIsRunning.CurrentCount >0)
+            // Start a loop unless one runs that Disable did not cancel. A cancelled loop may still
+            // be inside a send or delay and would exit without sending, so the new loop waits in
+            // ProcessQueue until it has gone.
+            if(queueIsRunning.CurrentCount >0 || queueCts.IsCancellationRequested)
             {
                 queueCts = new CancellationTokenSource();
                 ProcessQueue(queueCts.Token).FireAndForgetSafeAsync(this);
@@ -229,7 +234,7 @@ internal class HttpTransport: ObservableObject, ITransport<GenericRequestContain
         Enabled = false;
         queueCts?.Cancel();
         _client?.Dispose();
-        SendQueue.Clear();
+        lock (SendQueue) SendQueue.Clear();
 
         return Task.CompletedTask;
     }
@@ -245,7 +250,7 @@ internal class HttpTransport: ObservableObject, ITransport<GenericRequestContain
         // Sending while disabled builds the client and starts the queue loop first.
         await Enable();
 
-        SendQueue.Enqueue(request);
+        lock (SendQueue) SendQueue.Enqueue(request);
     }
 
     public event EventHandler<Exception>? FailedToConnect;
