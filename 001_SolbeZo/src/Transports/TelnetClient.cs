@@ -107,6 +107,7 @@ namespace SolbeZo.Transports
 
         public async Task<ConnectionResult> Login(string Username, string Password, int LoginTimeOutMs, CancellationToken cancelFromSource)
         {
+            var OldTimeOutMs = TimeOutMs;
             try
             {
                 // A still-open session is closed first, sending the bye sequence, so the new login
@@ -127,12 +128,12 @@ namespace SolbeZo.Transports
                     await Close(false);
                     return ConnectionResult.Offline;
                 }
-                var OldTimeOutMs = TimeOutMs;
                 // Login prompts can be slow, so the per-poll delay is raised for the login steps
-                // and restored on each normal return; an exception leaves the login value in
-                // place.
+                // and restored on every way out, a cancellation or an exception too.
                 TimeOutMs = LoginTimeOutMs;
-                var line = await Read(_loginStepDelimeter);
+                // The first reply ends at the user-name prompt, or at the command prompt when the
+                // server asks for no login.
+                var line = await Read(_loginStepDelimeterExtended);
                 if (cancelFromSource.IsCancellationRequested)
                     return ConnectionResult.Canceled;
                 // Reaching the delimiter means the server asked for a user name; reaching only the
@@ -157,6 +158,7 @@ namespace SolbeZo.Transports
                 }
                 if (line.TrimEnd().EndsWith(_startOfLine))
                 {
+                    IsSignedIn = true;
                     TimeOutMs = OldTimeOutMs;
                     return ConnectionResult.Online;
                 }
@@ -203,6 +205,10 @@ namespace SolbeZo.Transports
                 setErrorTimeStamp();
                 _logger.LogError(ex, "");
                 return ConnectionResult.Unknown;
+            }
+            finally
+            {
+                TimeOutMs = OldTimeOutMs;
             }
         }
 
@@ -339,6 +345,9 @@ namespace SolbeZo.Transports
             {
                 if (wasOpened)
                 {
+                    // Cleared first, so a bye write that fails does not call Close again and wait
+                    // on the lock held here.
+                    wasOpened = false;
                     if (IsConnected && sendExit)
                     {
                         // The bye sequence is written while the lock is held and the socket is
@@ -352,7 +361,6 @@ namespace SolbeZo.Transports
                     await Task.Delay(100);
                     tcpSocket?.Close();
                     tcpSocket?.Dispose();
-                    wasOpened = false;
                     IsSignedIn = false;
                     tcpSocket = null;
                 }
