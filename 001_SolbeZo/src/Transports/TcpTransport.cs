@@ -96,8 +96,10 @@ internal class TcpTransport : ObservableObject, ITransport<GenericRequestContain
                     try
                     {
                         // Dequeued before the write, so a payload whose write fails is not
-                        // retried.
-                        var req = SendQueue.Dequeue();
+                        // retried. The queue is locked wherever it is used, since callers fill it
+                        // from other threads.
+                        GenericRequestContainer<byte[], byte[]> req;
+                        lock (SendQueue) req = SendQueue.Dequeue();
                         await _stream.WriteAsync(req.Request, 0, req.Request.Length, token);
                     }
                     catch (SocketException ex)
@@ -140,7 +142,7 @@ internal class TcpTransport : ObservableObject, ITransport<GenericRequestContain
             // disabled.
             if (!Enabled)
             {
-                SendQueue.Clear();
+                lock (SendQueue) SendQueue.Clear();
             }
             queueIsRunning.Release();
         }
@@ -151,13 +153,16 @@ internal class TcpTransport : ObservableObject, ITransport<GenericRequestContain
     /// </summary>
     private async Task Receive()
     {
+        // Each reader keeps to the stream it was started for and ends once a reconnect replaces it,
+        // so two readers never share one stream.
+        var stream = _stream;
         try
         {
             do
             {
                  receiveDone.Reset();
                  if(Enabled 
-                    && (_stream?.DataAvailable?? false) 
+                    && (stream?.DataAvailable?? false) 
                  )
                  {
                     int read;
@@ -166,7 +171,7 @@ internal class TcpTransport : ObservableObject, ITransport<GenericRequestContain
                         byte[] buffer = new byte[2048];
                         // Reads until no bytes are buffered, so one burst becomes a single call; a
                         // reply split across polls can arrive as two chunks.
-                        while (_stream.DataAvailable && (read = _stream.Read(buffer, 0, buffer.Length)) > 0)
+                        while (stream.DataAvailable && (read = stream.Read(buffer, 0, buffer.Length)) > 0)
                         {
                             local.Write(buffer, 0, read);
                         }
@@ -189,7 +194,7 @@ internal class TcpTransport : ObservableObject, ITransport<GenericRequestContain
 
                 await Task.Delay(queueRate);
             } 
-            while (Enabled && _client?.Connected == true);
+            while (Enabled && stream == _stream && _client?.Connected == true);
         }
         catch (ObjectDisposedException)
         {
@@ -215,9 +220,9 @@ internal class TcpTransport : ObservableObject, ITransport<GenericRequestContain
         // Reconnects when never enabled or after a failure has set Online to false.
         if (!Enabled || !Online)
         {
-            if (connectionSemaphore.CurrentCount > 0)
+            // Taken at once or not at all, so two callers cannot both start a connect.
+            if (connectionSemaphore.Wait(0))
             {
-                await connectionSemaphore.WaitAsync();
                 try
                 {
                     if (_client != null)
@@ -306,12 +311,15 @@ internal class TcpTransport : ObservableObject, ITransport<GenericRequestContain
         await Enable();
         // A RepeatCount of 0 still sends once; otherwise the same payload is queued RepeatCount
         // times in a row.
-        if(request.RepeatCount == 0)
-            SendQueue.Enqueue(request);
-        else
+        lock (SendQueue)
         {
-            for(int i= 0; i < request.RepeatCount; i++)
+            if(request.RepeatCount == 0)
                 SendQueue.Enqueue(request);
+            else
+            {
+                for(int i= 0; i < request.RepeatCount; i++)
+                    SendQueue.Enqueue(request);
+            }
         }
     }
 
