@@ -57,16 +57,17 @@ internal class UdpTransport : ObservableObject, ITransport<GenericRequestContain
     public async Task Enable()
     {
         if (Enabled && Online) return;
+        var rebuilding = false;
         try
         {
-            // Only a caller that finds the connect semaphore free rebuilds the socket; a
+            // Only a caller that takes the free connect semaphore at once rebuilds the socket; a
             // concurrent caller just waits for it and returns without reconnecting.
-            if (connectSemaphore.CurrentCount > 0)
+            if (connectSemaphore.Wait(0))
             {
-                await connectSemaphore.WaitAsync();
                 // Taking the disconnect semaphore keeps Disable from closing the socket while it
                 // is being replaced.
                 await disconnectSemaphore.WaitAsync();
+                rebuilding = true;
                 if (_socket is not null)
                 {
                     _socket.Close();
@@ -95,9 +96,10 @@ internal class UdpTransport : ObservableObject, ITransport<GenericRequestContain
         }
         finally
         {
-            // Release only when held, so the count never rises above one.
+            // Release only when held, so the count never rises above one; the disconnect semaphore
+            // only by the caller that took it, not while Disable holds it.
             if (connectSemaphore.CurrentCount == 0) connectSemaphore.Release();
-            if (disconnectSemaphore.CurrentCount == 0) disconnectSemaphore.Release();
+            if (rebuilding && disconnectSemaphore.CurrentCount == 0) disconnectSemaphore.Release();
         }
     }
 
@@ -219,8 +221,10 @@ internal class UdpTransport : ObservableObject, ITransport<GenericRequestContain
                     try
                     {
                         // Peek then Dequeue in finally, so a failed request is dropped rather than
-                        // retried.
-                        var request = SendQueue.Peek();
+                        // retried. The queue is locked wherever it is used here, as callers may
+                        // fill it from other threads.
+                        GenericRequestContainer<byte[], byte[]> request;
+                        lock (SendQueue) request = SendQueue.Peek();
                         await SendRequest(request);
                     }
                     catch (Exception ex)
@@ -231,7 +235,8 @@ internal class UdpTransport : ObservableObject, ITransport<GenericRequestContain
                     }
                     finally
                     {
-                        if (SendQueue.Any()) SendQueue.Dequeue();
+                        lock (SendQueue)
+                            if (SendQueue.Any()) SendQueue.Dequeue();
 
                         // clearQueue is never set, so failedCount is never reset here.
                         if(clearQueue) failedCount = 0;
@@ -241,9 +246,6 @@ internal class UdpTransport : ObservableObject, ITransport<GenericRequestContain
                 // default.
                 await Task.Delay(queueRate, token);
             } while (!token.IsCancellationRequested && Enabled);
-
-            // The queue is emptied only when the loop ended because the transport was disabled.
-            if (!Enabled) SendQueue.Clear();
         }
         catch (TaskCanceledException)
         {
@@ -256,6 +258,10 @@ internal class UdpTransport : ObservableObject, ITransport<GenericRequestContain
         }
         finally
         {
+            // The queue is emptied only when the loop ended because the transport was disabled,
+            // also when Disable's cancellation ended the delay.
+            if (!Enabled)
+                lock (SendQueue) SendQueue.Clear();
             if (queueIsRunning.CurrentCount == 0) queueIsRunning.Release();
         }
     }
