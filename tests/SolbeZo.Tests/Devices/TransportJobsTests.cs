@@ -31,6 +31,24 @@ public class TransportJobsTests(ITestOutputHelper output)
     }
 
     [Fact]
+    public async Task A_telnet_switcher_that_was_switched_off_is_disabled_without_hanging()
+    {
+        using var standIn = new TelnetSwitcher(TelnetProfile.BL4X4HDBTHD22);
+        await using var harness = await DeviceHarness.StartAsync(output);
+        var device = await harness.BuildAsync(await harness.StoreMatrixMixer(eDeviceModels.BL4X4HDBTHD22, standIn.Port));
+        await device.Enable();
+        Assert.True(await Eventually.True(() => device.Online), "the device did not come online");
+
+        // Switched off: a poll still goes out on the dropped connection, then the app sleeps and
+        // the goodbye it writes fails.
+        standIn.Stop();
+        var poll = device.Poll();
+        var disable = device.Disable();
+        Assert.Same(disable, await Task.WhenAny(disable, Task.Delay(TimeSpan.FromSeconds(10))));
+        await poll;
+    }
+
+    [Fact]
     public async Task A_telnet_node_that_shows_its_prompt_without_a_login_comes_online()
     {
         await using var rig = await AstRig.StartAsync();
