@@ -351,9 +351,16 @@ namespace SolbeZo.Transports
                     if (IsConnected && sendExit)
                     {
                         // The bye sequence is written while the lock is held and the socket is
-                        // still alive, then it is given time to go out.
-                        await this.WriteLine(_byeSequence);
-                        await Task.Delay(100);
+                        // still alive, then it is given time to go out. A peer that has gone fails
+                        // the write, and the session is closed all the same.
+                        try
+                        {
+                            await this.WriteLine(_byeSequence);
+                            await Task.Delay(100);
+                        }
+                        catch (IOException)
+                        {
+                        }
                     }
                     cts?.Cancel();
                     // The pause lets a read or write that was cancelled observe the token before
