@@ -77,6 +77,9 @@ public class AstNodeJobTests
         await using var rig = await AstRig.StartAsync();
         var rx = rig.Node(AstRole.Rx);
         var controller = rig.Controller(rx);
+        // A node not yet enabled takes no settings, so it is not rebooted either.
+        await controller.Rs232UpdateSettings(new Rs232Settings.Dto(), CancellationToken.None);
+        Assert.Equal(0, rx.Reboots);
         await controller.Enable();
 
         await controller.Rs232UpdateSettings(new Rs232Settings.Dto(), CancellationToken.None);

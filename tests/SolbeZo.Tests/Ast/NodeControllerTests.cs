@@ -80,6 +80,23 @@ public class NodeControllerTests
     }
 
     [Fact]
+    public async Task A_wall_without_an_id_found_when_the_poll_logs_in_again_is_switched_off()
+    {
+        await using var rig = await AstRig.StartAsync();
+        var rx = rig.Node(AstRole.Rx);
+        foreach (var (corner, value) in new[] { ("vw_v2_x1", "0"), ("vw_v2_y1", "0"), ("vw_v2_x2", "5000"), ("vw_v2_y2", "5000") })
+            rx.SetParameter(corner, value);
+        rx.Stop();
+        var controller = rig.Controller(rx);
+        await controller.Enable();
+        Assert.False(controller.Online);
+
+        // The poll's login finds the wall, which has no id, and takes the node out of it.
+        rx.Start();
+        Assert.True(await rx.WaitUntilAsync(() => rx.VideoWall is null && controller.Online && !controller.IsInVideoWallMode, TimeSpan.FromSeconds(15)), "the wall was not switched off");
+    }
+
+    [Fact]
     public async Task A_node_without_an_address_is_not_dialled()
     {
         await using var rig = await AstRig.StartAsync();

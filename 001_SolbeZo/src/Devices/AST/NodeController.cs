@@ -880,7 +880,10 @@ internal sealed partial class NodeController : ObservableObject, IRs232, IEquata
         await pollSemaphore.WaitAsync(cts);
 
         if(cts.IsCancellationRequested)
+        {
+            pollSemaphore.Release();
             return false;
+        }
 
         bool result = false;
         try
@@ -1067,9 +1070,9 @@ internal sealed partial class NodeController : ObservableObject, IRs232, IEquata
             // node.
             if (string.IsNullOrWhiteSpace(VideowallId) || !VideoWallIsValid(Id, VideowallId))
             {
-                // DisableVideoWall takes the poll semaphore itself, so this must not be reached
-                // while the caller already holds it.
-                await DisableVideoWall(cts);
+                // DisableVideoWall takes the poll semaphore itself, which the poll may hold here,
+                // so it is started without awaiting and runs once the caller releases it.
+                DisableVideoWall(cts).FireAndForgetSafeAsync(this);
             }
         }
         else if (results.All(x => x == 0))
@@ -1128,17 +1131,16 @@ internal sealed partial class NodeController : ObservableObject, IRs232, IEquata
         finally
         {
             // This check also runs when a read threw; empty values then differ from the expected
-            // ones and force the write, save and reboot.
+            // ones and force the write and save, and the reboot once they went through.
             if (no_soip != "n" || soip_type2 != "n" || soip_guest_on != "y")
             {
-                await SetParameters(new Dictionary<string, string>
+                if (await SetParameters(new Dictionary<string, string>
                 {
                     { "no_soip", "n" },
                     { "soip_type2", "n" },
                     { "soip_guest_on", "y" },
-                }, cts, save: true);
-
-                await Restart();
+                }, cts, save: true))
+                    await Restart();
             }
         }
     }
