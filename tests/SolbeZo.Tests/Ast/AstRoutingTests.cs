@@ -73,6 +73,8 @@ public class AstRoutingTests
             Assert.True(Of(cells[i]).IsInVideoWallMode);
         }
         Assert.Contains($"e e_vw_enable_3333_5000_6666_10000_2", cells[4].Received);
+        // The cell's walls are listed by the wall each of its parameter rows names.
+        Assert.Same(wall, (await group.GetNodeVideowalls(Of(cells[4])).SingleAsync()).Item2);
 
         // A plain route to one cell takes that screen out of the wall first.
         await group.Route(eSignalType.AV, Of(camera), Of(cells[0]));
@@ -81,5 +83,17 @@ public class AstRoutingTests
         Assert.Equal("n", cells[0].SavedParameters["en_video_wall"]);
         Assert.False(cells[0].SavedParameters.ContainsKey("blav_Videowall_id"));
         Assert.NotNull(cells[1].VideoWall);
+    }
+
+    [Fact]
+    public void A_wall_of_4K_screens_is_split_into_equal_cells()
+    {
+        var cells = Enumerable.Range(0, 4).Select(i => new NodeVideowallParameters("g", "w", i % 2, i / 2)
+        {
+            DisplayWidth = 3840, DisplayHeight = 2160,
+        }).UpdateValues().ToArray();
+
+        Assert.Equal((0, 0, 5000, 5000), (cells[0].TopLeftX, cells[0].TopLeftY, cells[0].BottomRightX, cells[0].BottomRightY));
+        Assert.Equal((5000, 5000, 10000, 10000), (cells[3].TopLeftX, cells[3].TopLeftY, cells[3].BottomRightX, cells[3].BottomRightY));
     }
 }

@@ -63,6 +63,21 @@ public class GroupOfNodesTests
     }
 
     [Fact]
+    public async Task A_node_added_by_address_with_a_call_cancelled_while_it_connects_leaves_the_group()
+    {
+        await using var rig = await AstRig.StartAsync();
+        var (group, _) = await rig.GroupAsync();
+        var rx = rig.Node(AstRole.Rx);
+        using var stop = new CancellationTokenSource();
+        group.Devices.CollectionChanged += (_, e) => { if (e.NewItems is not null) stop.Cancel(); };
+
+        Assert.Null(await group.AddNodeByIp(rx.Address, stop.Token, rig.Table<Node>(), (ushort)rx.Port));
+
+        Assert.Empty(group.Devices);
+        Assert.True(await rx.WaitUntilAsync(() => rx.OpenConnections == 0), "the node was left connected");
+    }
+
+    [Fact]
     public async Task Restart_all_reboots_every_node_and_they_come_back()
     {
         await using var rig = await AstRig.StartAsync();

@@ -323,7 +323,7 @@ namespace SolbeZo.Devices.AST
         public IAsyncEnumerable<(NodeVideowallParameters, Videowall)> GetNodeVideowalls(NodeController group)
         {
             return _videowallParamsData.GetItems(x => x.DestinationId == group.Id).Select(x =>
-                (x, WallDeviceGroups.GetById(x.GroupId)));
+                (x, WallDeviceGroups.GetById(x.VideowallId)));
         }
 
         public Task<bool> EnableVideoWall(NodeController destination, NodeVideowallParameters parameters,

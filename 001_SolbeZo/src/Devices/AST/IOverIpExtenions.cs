@@ -30,17 +30,17 @@ internal static class IOverIpExtenions
     public const int SCALE = 10000;
     /// <summary>
     /// Populates the TopLeft and BottomRight properties of each <see cref="NodeVideowallParameters"/> based on its position
-    /// and the inferred full video wall resolution (assumes 1920x1080 resolution for all screens).
+    /// and the inferred full video wall resolution (from the screens' own sizes, 1920x1080 where unknown).
     /// </summary>
     /// <param name="parameters">The videowall parameters to process.</param>
     /// <returns>The modified parameter collection, enriched with the scaled corner coordinates.</returns>
     public static IEnumerable<NodeVideowallParameters> UpdateValues(this IEnumerable<NodeVideowallParameters> parameters)
     {
-        // Wall size is taken from the highest grid positions at 1920x1080 per cell, regardless of
-        // each cell's own size. For example, a 2x2 wall gives 3840x2160. An empty input makes Max
-        // throw when the first item is requested.
-        int Xtotal = 1920 * (parameters.Select(x => x.PositionX).Max() + 1);
-        int Ytotal = (1 + parameters.Select(x => x.PositionY).Max()) * 1080;
+        // Wall size is the far edge of the furthest cell at each cell's own size (-1 counting as
+        // 1920x1080). For example, a 2x2 wall of 1920x1080 cells gives 3840x2160. An empty input
+        // makes Max throw when the first item is requested.
+        int Xtotal = parameters.Select(x => (x.PositionX + 1) * (x.DisplayWidth == -1 ? 1920 : x.DisplayWidth)).Max();
+        int Ytotal = parameters.Select(x => (x.PositionY + 1) * (x.DisplayHeight == -1 ? 1080 : x.DisplayHeight)).Max();
 
         foreach (NodeVideowallParameters param in parameters)
         {
@@ -213,12 +213,14 @@ internal static class IOverIpExtenions
             await configProvider.CreateItem(data, cts);
         }
         // The group builds the node, adds it to Devices and enables it; it stays in Devices even if
-        // enabling fails or is cancelled.
+        // enabling fails.
         TNode node = await model.AddOrUpdateNode(data);
         if (cts.IsCancellationRequested)
         {
-            // A cancelled call returns default (null for reference types) even though the node was
-            // already added.
+            // A cancelled call takes the node it added out of the model again and returns default
+            // (null for reference types).
+            await node.Disable();
+            model.Devices.Remove(node);
             return default;
         }
         return node;
