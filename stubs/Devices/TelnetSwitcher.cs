@@ -106,7 +106,8 @@ public sealed partial class TelnetSwitcher : MatrixStandIn, ITelnetDevice
         var m = VideoRoute().Match(c);
         if (m.Success)
         {
-            int output = int.Parse(m.Groups[1].Value), input = int.Parse(m.Groups[2].Value);
+            // matrix= sets the Data value of the output's line: the zero-based input.
+            int output = int.Parse(m.Groups[1].Value), input = int.Parse(m.Groups[2].Value) + 1;
             return SetRoute(input, output) ? Bl4x4Line(output, input) : "Error: parameter out of range\r\n";
         }
         return "Unknown command\r\n";

@@ -88,7 +88,8 @@ class BL4X4HDBTHD22 : GenericTelnetMatrixMixer
         private Dictionary<int, int> _routingState;
         /// <summary>
         /// Arguments are output then input, so callers pass them swapped relative to the Route
-        /// parameter order.
+        /// parameter order. The matrix value is the zero-based Data the poll reports, so callers
+        /// pass the one-based input less 1.
         /// </summary>
         private const string routingPattern = "#video_d out{0} matrix={1}";
         private static readonly string[] responseSeparator = { TelnetControlCharacters.CrLf };
@@ -107,19 +108,19 @@ class BL4X4HDBTHD22 : GenericTelnetMatrixMixer
         }
         public TelnetRequestContainer Route(int input, int output, eSignalType signalType)
         {
-            return new TelnetRequestContainer(string.Format(routingPattern, output, input), EOL);
+            return new TelnetRequestContainer(string.Format(routingPattern, output, input - 1), EOL);
         }
 
         public TelnetRequestContainer Route(int input, IEnumerable<int> outputs, eSignalType signalType)
         {
             // Multiple commands are joined with "\n" while the request ends in CRLF, so all of
             // them go out in one request.
-            return new TelnetRequestContainer(string.Join("\n", outputs.Select(o => string.Format(routingPattern, o, input))), EOL);
+            return new TelnetRequestContainer(string.Join("\n", outputs.Select(o => string.Format(routingPattern, o, input - 1))), EOL);
         }
 
         public TelnetRequestContainer Route(Dictionary<int, int> routes, eSignalType signalType)
         {
-            return new TelnetRequestContainer(string.Join("\n", routes.Select(io => string.Format(routingPattern, io.Key, io.Value))), EOL);
+            return new TelnetRequestContainer(string.Join("\n", routes.Select(io => string.Format(routingPattern, io.Key, io.Value - 1))), EOL);
         }
 
         protected void OnFeedback(MatrixMixerRouteEventArgs args) => Feedback?.Invoke(this, args);
