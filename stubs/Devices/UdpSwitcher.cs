@@ -165,11 +165,11 @@ public sealed partial class UdpSwitcher : MatrixStandIn
         {
             case 0x07:
             {
-                // Scene response: output i is body[offset + i], the raw (1-based) input.
+                // Scene response: output i is body[offset + i], the zero-based input, as routes send it.
                 lock (Gate) PollsAnswered++;
                 var routes = Routes;
                 var scene = new byte[SceneOffset + Outputs + 1];
-                for (int o = 1; o <= Outputs; o++) scene[SceneOffset + o] = (byte)routes[o];
+                for (int o = 1; o <= Outputs; o++) scene[SceneOffset + o] = (byte)(routes[o] - 1);
                 return MixProFrame(seq, 0x27, scene);
             }
             case 0x0B:

@@ -323,9 +323,9 @@ namespace SolbeZo.Devices.MatrixMixers
                             for (int i = 1; i <= _data.OutputCount; i++)
                             {
                                 // Output i is read from Body[offset + i], so output 1 comes from
-                                // offset + 1. The raw byte is stored and reported without
-                                // shifting.
-                                RoutingState[i] = rp.Body[_sceneResponseBodyOffset + i];
+                                // offset + 1. The byte is the zero-based input, as routes send it,
+                                // so 1 is added.
+                                RoutingState[i] = rp.Body[_sceneResponseBodyOffset + i] + 1;
                                 OnFeedback(new MatrixMixerRouteEventArgs(Id, RoutingState[i], i, eSignalType.Audio | eSignalType.Video));
                             }
                         }
