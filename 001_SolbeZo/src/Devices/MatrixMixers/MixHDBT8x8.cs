@@ -153,7 +153,7 @@ namespace SolbeZo.Devices.MatrixMixers
             {
                 if (Outs.Max() > OutputCount || Outs.Min() < 1)
                     ThrowHelper.ThrowArgumentOutOfRangeException(nameof(Outs));
-                if (In < 1 && In > InputCount)
+                if (In < 1 || In > InputCount)
                     ThrowHelper.ThrowArgumentOutOfRangeException(nameof(In));
 
                 return Route(Outs.ToDictionary(x => x, y => In), Type);
@@ -163,7 +163,7 @@ namespace SolbeZo.Devices.MatrixMixers
             {
                 if (Out > OutputCount || Out < 1)
                     ThrowHelper.ThrowArgumentOutOfRangeException(nameof(Out));
-                if (In < 1 && In > InputCount)
+                if (In < 1 || In > InputCount)
                     ThrowHelper.ThrowArgumentOutOfRangeException(nameof(In));
 
                 return Route(new Dictionary<int, int>() { { Out, In } }, eSignalType.All);
@@ -184,7 +184,7 @@ namespace SolbeZo.Devices.MatrixMixers
                 request.Headers.ConnectionClose = true;
 
                 //Include the other outputs as the gear resets the routing state fully on every request
-                var routesToSend = RoutingState;
+                var routesToSend = new Dictionary<int, int>(RoutingState);
                 newRoutes.ToList().ForEach(x => routesToSend[x.Key] = x.Value);
 
                 // Example for 8 outputs: "v_o1=3&v_o2=1&...&v_o8=1". An output stored as 0,
