@@ -83,9 +83,9 @@ internal class Discovery(ILogger<Discovery> logger) : IDiscoveryService
         // Lets a cancellation token end the WhenAny wait, because ReceiveAsync here takes no
         // token.
         TaskCompletionSource<UdpReceiveResult> cts = new();
-        // The registration is never disposed, so it stays attached to the token after this method
-        // returns.
-        cancellationToken.Register(() => { cts.TrySetCanceled(); });
+        // The registration is disposed when this method returns, so it does not stay attached to
+        // the token.
+        using var registration = cancellationToken.Register(() => { cts.TrySetCanceled(); });
         try
         {
             receiveDone.Reset();

@@ -220,9 +220,10 @@ internal class HDBTHD20 : GenericHttpMatrixMixer
 			// parsed table that is missing outputs also counts as a mismatch.
 			if (DateTime.Now.Subtract(RouteDateTime).TotalMinutes < 1 && RoutingDictionary.Any() && !CompareDictionaries.CompareX(RoutingDictionary, routes))
 			{
-				// The re-send goes through Route, which records a fresh timestamp. Re-sends can
-				// therefore continue for as long as the device keeps disagreeing.
+				// The re-send goes through Route, which records the table again; the original
+				// timestamp is kept, so re-sends stop a minute after the first send.
 				SendRequestFromCommander(Route(RoutingDictionary));
+				recentRoutes = (RouteDateTime, recentRoutes.Item2);
 				return false;
 			}
 			return true;

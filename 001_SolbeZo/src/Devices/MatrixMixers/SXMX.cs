@@ -303,7 +303,7 @@ namespace SolbeZo.Devices.MatrixMixers
 
             public int[] ParseVideoRouting(string response)
             {
-                int[] SourcesArray = new int[_outputCount];
+                int[] SourcesArray = null;
 
                 try
                 {
@@ -311,12 +311,12 @@ namespace SolbeZo.Devices.MatrixMixers
                     var parts = splitResponse(response);
 
                     // The first two characters of the first field pick the format: "0E" carries
-                    // routing and "52" returns null so Poll ignores it.
+                    // routing; "52", any other reply and one that fails to parse give null, so Poll
+                    // ignores it.
                     if (parts[0].Substring(0, 2) == "0E")
                     {
                         // The routing follows 6 + outputCount header fields. Example: with 4
-                        // outputs, fields 10 to 13 are parsed. On a parse failure the result is
-                        // all zeros.
+                        // outputs, fields 10 to 13 are parsed.
                         SourcesArray = Array.ConvertAll(parts.SubArray(6 + this._outputCount, _outputCount), int.Parse);
                     }
                     else if (parts[0].Substring(0, 2) == "52")
