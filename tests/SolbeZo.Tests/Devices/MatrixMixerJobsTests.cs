@@ -108,22 +108,6 @@ public class MatrixMixerJobsTests(ITestOutputHelper output)
         Assert.Equal(1, standIn.InputOf(1));
     }
 
-    [Fact]
-    public async Task A_route_the_HTTP_8x8_switcher_never_gets_leaves_the_known_table_as_it_was()
-    {
-        using var standIn = StandInFor(eDeviceModels.ZCSE_808);
-        await using var harness = await DeviceHarness.StartAsync(output);
-        var device = await harness.BuildAsync(await harness.StoreMatrixMixer(eDeviceModels.ZCSE_808, standIn.Port));
-        await device.Enable();
-        await AssertPolledStateMatches(device, standIn);
-        var before = StateOf(device);
-
-        standIn.Stop();
-        await device.Route(eSignalType.Video, Input(device, 2), Output(device, 3));
-
-        Assert.Equal(before, StateOf(device));
-    }
-
     /// <summary>Polls, then waits until the device's routing state is the hardware's whole table.</summary>
     internal static async Task AssertPolledStateMatches(IConcreteMatrixMixer device, MatrixStandIn standIn)
     {

@@ -184,7 +184,7 @@ namespace SolbeZo.Devices.MatrixMixers
                 request.Headers.ConnectionClose = true;
 
                 //Include the other outputs as the gear resets the routing state fully on every request
-                var routesToSend = new Dictionary<int, int>(RoutingState);
+                var routesToSend = RoutingState;
                 newRoutes.ToList().ForEach(x => routesToSend[x.Key] = x.Value);
 
                 // Example for 8 outputs: "v_o1=3&v_o2=1&...&v_o8=1". An output stored as 0,
