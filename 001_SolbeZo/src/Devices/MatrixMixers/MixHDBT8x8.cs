@@ -153,7 +153,7 @@ namespace SolbeZo.Devices.MatrixMixers
             {
                 if (Outs.Max() > OutputCount || Outs.Min() < 1)
                     ThrowHelper.ThrowArgumentOutOfRangeException(nameof(Outs));
-                if (In < 1 && In > InputCount)
+                if (In < 1 || In > InputCount)
                     ThrowHelper.ThrowArgumentOutOfRangeException(nameof(In));
 
                 return Route(Outs.ToDictionary(x => x, y => In), Type);
@@ -163,7 +163,7 @@ namespace SolbeZo.Devices.MatrixMixers
             {
                 if (Out > OutputCount || Out < 1)
                     ThrowHelper.ThrowArgumentOutOfRangeException(nameof(Out));
-                if (In < 1 && In > InputCount)
+                if (In < 1 || In > InputCount)
                     ThrowHelper.ThrowArgumentOutOfRangeException(nameof(In));
 
                 return Route(new Dictionary<int, int>() { { Out, In } }, eSignalType.All);
