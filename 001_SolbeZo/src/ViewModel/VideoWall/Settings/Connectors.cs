@@ -41,9 +41,9 @@ internal sealed partial class Connectors : EditConnectorsViewModel<VwConnector, 
     internal async Task SetMirrorMode(VwConnectorAction<eMirrorModes> c)
     {
         var device = GetMirrorHandler(c.connector);
-        // A connector with no entry in MirrorState is skipped, and so is one already in the
-        // requested mode, so no command is sent for either.
-        if (device.MirrorState.TryGetValue(c.connector.Number, out var mirrorMode) && mirrorMode != c.arg)
+        // A connector whose device is not running (no handler), or with no entry in MirrorState,
+        // is skipped, and so is one already in the requested mode, so no command is sent for any.
+        if (device is not null && device.MirrorState.TryGetValue(c.connector.Number, out var mirrorMode) && mirrorMode != c.arg)
         {
             await device.SetMirror(c.connector.Number, c.arg);
         }
@@ -63,9 +63,9 @@ internal sealed partial class Connectors : EditConnectorsViewModel<VwConnector, 
     internal async Task SetRotationMode(VwConnectorAction<eRotationState> c)
     {
         var device = GetRotationHandler(c.connector);
-        // Mirrors SetMirrorMode: a rotation is sent only when the connector has a known state that
-        // differs from the requested one.
-        if (device.RotationState.TryGetValue(c.connector.Number, out var state) && state != c.arg)
+        // Mirrors SetMirrorMode: a rotation is sent only when the connector's device is running and
+        // has a known state that differs from the requested one.
+        if (device is not null && device.RotationState.TryGetValue(c.connector.Number, out var state) && state != c.arg)
         {
             await device.SetRotation(c.connector.Number, c.arg);
         }
