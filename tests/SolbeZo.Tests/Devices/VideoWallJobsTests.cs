@@ -274,6 +274,19 @@ public sealed class VideoWallJobsTests
     }
 
     [Fact]
+    public async Task The_general_settings_save_of_a_cascade_ends_on_the_ui_thread()
+    {
+        await using var rig = await CascadeRig.StartAsync();
+        var vm = await rig.OpenSettings<Connection>("General", "VwConnection");
+        await AppRun.Until(() => vm.Devices.Count == 2);
+        var offUi = new List<string>();
+        vm.PropertyChanged += (_, e) => { if (Ui.IsDispatchRequired) lock (offUi) offUi.Add(e.PropertyName); };
+        await OnUi(() => vm.SaveCommand.ExecuteAsync(null));
+        Assert.False(vm.IsBusy);
+        Assert.Empty(offUi);
+    }
+
+    [Fact]
     public async Task A_wall_saved_on_the_video_walls_page_is_routed_to_its_devices_places()
     {
         await using var rig = await CascadeRig.StartAsync();

@@ -79,6 +79,7 @@ internal sealed partial class ConnectionSettingsViewModel : ViewModelBase<Data.M
     private async Task Save(CancellationToken cts = default)
     {
         IsBusy = true;
+        Exception failure = null;
         try
         {
             _model.Name = Name;
@@ -95,10 +96,17 @@ internal sealed partial class ConnectionSettingsViewModel : ViewModelBase<Data.M
                     .Concat(Enumerable.Range(1, _model.OutputCount).Select(i => NewConnector(i, eNodeType.Output))), cts);
             }
         }
+        catch (Exception e)
+        {
+            failure = e;
+        }
         finally
         {
+            // A failed save says why and stays on the page with the user's edits.
             if (SerialNumberIsRequired && !_model.Authorized)
                 await DisplayAlertAsync("Serial number is not authorized", "Please enter correct serial number or contact support", "Ok");
+            else if (failure is not null)
+                await DisplayAlertAsync("Saving failed", failure.Message, "Ok");
             else if (IsEdit)
                 await Navigation.GoBackAsync();
             else

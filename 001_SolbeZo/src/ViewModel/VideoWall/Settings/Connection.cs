@@ -197,6 +197,7 @@ internal partial class Connection : ViewModelBase<VwCascade>, IVwConnectionViewM
 	private async Task Save(CancellationToken cts = default)
 	{
         IsBusy = true;
+        Exception failure = null;
         try
 		{
             _model.Name = Name;
@@ -212,7 +213,7 @@ internal partial class Connection : ViewModelBase<VwCascade>, IVwConnectionViewM
             devices = await _devicesData.UpsertItems(devices, cts);
 			// Syncing the devices before the connector and group checks keeps those checks and the
 			// new rows aligned with the stored devices.
-			await ((ICloudTable)_devicesData).Sync().ConfigureAwait(false);
+			await ((ICloudTable)_devicesData).Sync();
             var attr = eDeviceModelsHelpers.LazyAttrs.Value[Model.DeviceModel];
             foreach (VwDevice d in devices)
             {
@@ -231,7 +232,7 @@ internal partial class Connection : ViewModelBase<VwCascade>, IVwConnectionViewM
                             Enabled = true,
                             ButtonColor = "#FF2080BF",
                             Type = eNodeType.Input
-                        }, cts).ConfigureAwait(false);
+                        }, cts);
                     }
                     for (int i = 1; i <= attr.OutputCount; i++)
                         await _connectorData.CreateItem(new VwConnector()
@@ -243,8 +244,8 @@ internal partial class Connection : ViewModelBase<VwCascade>, IVwConnectionViewM
                             Enabled = true,
                             ButtonColor = "#FF2080BF",
                             Type = eNodeType.Output
-                        }, cts).ConfigureAwait(false);
-                    await ((ICloudTable)_connectorData).Sync().ConfigureAwait(false);
+                        }, cts);
+                    await ((ICloudTable)_connectorData).Sync();
 				}
                 // A default layout group is created only once per device (while the device is in
                 // no wall); any device model other than the two cascaders throws here, after the
@@ -272,17 +273,23 @@ internal partial class Connection : ViewModelBase<VwCascade>, IVwConnectionViewM
                         DestinationId = d.Id,
                         Mode = num
                     }, cts);
-                    await ((ICloudTable)_groupsData).Sync().ConfigureAwait(false);
+                    await ((ICloudTable)_groupsData).Sync();
                 }
 			}
+		}
+		catch (Exception e)
+		{
+			failure = e;
 		}
 		finally
 		{
 			// The outcome branch runs even when saving throws; an unauthorized serial shows an
-			// alert instead of leaving, and new cascades move on to the device page while edits go
-			// back.
+			// alert instead of leaving, a failed save says why and stays on the page with the
+			// user's edits, and new cascades move on to the device page while edits go back.
 			if (serialNumberIsRequired && !_model.Authorized)
 				await DisplayAlertAsync("Serial number is not authorized", "Please enter correct serial number or contact support", "Ok");
+			else if (failure is not null)
+				await DisplayAlertAsync("Saving failed", failure.Message, "Ok");
             else if (IsEdit)
                 await Navigation.GoBackAsync();
             else
