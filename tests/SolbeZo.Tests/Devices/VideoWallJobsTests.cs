@@ -287,6 +287,26 @@ public sealed class VideoWallJobsTests
     }
 
     [Fact]
+    public async Task Cancel_pressed_while_a_wall_is_saved_stops_the_save_and_keeps_the_popup_open()
+    {
+        await using var rig = await CascadeRig.StartAsync();
+        var walls = await rig.OpenSettings<GroupsViewModel>("Video walls", "VideowallSettings");
+        await OnUi(() => walls.AddVideowallCommand.ExecuteAsync(null));
+        await rig.Run.UntilPage("EditVideowallModal");
+        var vm = (VwEditVideowallPopupViewModel)rig.Run.CurrentPage.BindingContext;
+        await AppRun.Until(() => vm.Endpoints.Count == 1 && vm.Endpoints[0].SelectedDevice is not null);
+        // Cancel is pressed while the wall's row is being written.
+        rig.Run.Resolve<ICloudTable<VwGroups>>().ItemUpdated += _ => vm.CancelCommand.Execute(null);
+        await OnUi(() =>
+        {
+            vm.Name = "Stage";
+            return vm.SaveCommand.ExecuteAsync(null);
+        });
+        Assert.False(vm.IsBusy);
+        Assert.Same(vm, rig.Run.CurrentPage.BindingContext);
+    }
+
+    [Fact]
     public async Task A_wall_saved_on_the_video_walls_page_is_routed_to_its_devices_places()
     {
         await using var rig = await CascadeRig.StartAsync();

@@ -369,6 +369,10 @@ internal sealed partial class VwEditVideowallPopupViewModel : BaseVideowallViewM
                 Message = "Not all nodes are assigned";
             }
         }
+        catch (OperationCanceledException) when (_saveCts.IsCancellationRequested)
+        {
+            // Cancel stopped the save: the popup stays open with the user's edits.
+        }
         finally
         {
             IsBusy = false;
@@ -401,14 +405,16 @@ internal sealed partial class VwEditVideowallPopupViewModel : BaseVideowallViewM
     private bool isBusy;
     #region Property changed handlers
     /// <summary>
-    /// Handlers are attached on each OnAppearing but removed only in Destroy, so one appearance
-    /// should be matched by one Destroy.
+    /// Handlers are attached on each OnAppearing, taken off first so they are on once, and removed
+    /// in Destroy.
     /// </summary>
     public override void OnAppearing()
     {
         if (this._destinations is not null)
         {
             var tobsvc = _destinations().Value;
+            tobsvc.ItemPropertyChanged -= Value_ItemPropertyChanged;
+            tobsvc.CollectionChanged -= Value_CollectionChanged;
             tobsvc.ItemPropertyChanged += Value_ItemPropertyChanged;
             tobsvc.CollectionChanged += Value_CollectionChanged;
         }
