@@ -116,13 +116,11 @@ namespace SolbeZo.ViewModel
                                 // The old items are cast to this handler's device type, so each
                                 // store must raise its events only with devices of its own kind.
                                 var removedDevice = (TDeviceImpl)item;
-                                // Every entry is cast to the device view model interface of this
-                                // kind. If Devices also holds screens of another kind, that cast
-                                // can fail, so matching by Id assumes the entries checked before
-                                // a match share the type.
+                                // Only screens of this kind are matched by Id; Devices also holds
+                                // the screens of the other kinds.
                                 var devToRemove = Devices.FirstOrDefault(
-                                    dev => ((IAlbetixDeviceViewModel<TDeviceData, TDeviceImpl>)dev)
-                                                .Model.Id == removedDevice.Id);
+                                    dev => dev is IAlbetixDeviceViewModel<TDeviceData, TDeviceImpl> vm
+                                           && vm.Model.Id == removedDevice.Id);
 
                                 if (devToRemove != null)
                                 {
@@ -143,7 +141,7 @@ namespace SolbeZo.ViewModel
                             foreach (var device in e.NewItems.Cast<TDeviceImpl>())
                             {
                                 var dev = Devices.FirstOrDefault(
-                                    dev => ((IAlbetixDeviceViewModel<TDeviceData, TDeviceImpl>)dev).Model.Id ==
+                                    dev => dev is IAlbetixDeviceViewModel<TDeviceData, TDeviceImpl> vm && vm.Model.Id ==
                                            device.Id);
 
                                 if (dev == null)

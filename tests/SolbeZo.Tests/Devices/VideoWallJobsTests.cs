@@ -307,6 +307,26 @@ public sealed class VideoWallJobsTests
     }
 
     [Fact]
+    public async Task A_switcher_listed_after_a_cascade_follows_its_row_and_is_removed_from_the_device_list()
+    {
+        await using var rig = await CascadeRig.StartAsync();
+        var table = rig.Run.Resolve<ICloudTable<SolbeZo.Data.MatrixMixer>>();
+        var row = await table.CreateItem(new SolbeZo.Data.MatrixMixer(eDeviceModels.BL16X164K, "Hall", "", "127.0.0.1", 9, 16, 16));
+        var devices = rig.Run.Resolve<IAvailableDevices>().Devices;
+        await AppRun.Until(() => devices.Any(d => d.Id == row.Id));
+        IViewModelBase<IConcreteMatrixMixer> Card() => (IViewModelBase<IConcreteMatrixMixer>)devices.Single(d => d.Id == row.Id);
+        // A new address gets a new driver, which the switcher's entry shows.
+        var repository = rig.Run.Resolve<IDeviceRepository<eDeviceModels, SolbeZo.Data.MatrixMixer, IConcreteMatrixMixer>>();
+        var old = repository.Get(row.Id);
+        row.Port = 10;
+        await table.UpdateItem(row);
+        await AppRun.Until(() => repository.Get(row.Id) != old && Card().Model == repository.Get(row.Id), seconds: 10);
+
+        await OnUi(() => ((AvailableDevicesViewModel)rig.Run.CurrentPage.BindingContext).RemoveCommand.ExecuteAsync(devices.Single(d => d.Id == row.Id)));
+        await AppRun.Until(() => devices.All(d => d.Id != row.Id), seconds: 10);
+    }
+
+    [Fact]
     public async Task A_wall_saved_on_the_video_walls_page_is_routed_to_its_devices_places()
     {
         await using var rig = await CascadeRig.StartAsync();
