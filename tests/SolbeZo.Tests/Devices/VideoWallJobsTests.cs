@@ -74,6 +74,9 @@ public sealed class VideoWallJobsTests
         await rig.Route(rig.Input(1, 2), rig.Output(1, 4).Id);
         Assert.True(await second.WaitUntilAsync(() => second.Place == 0 && second.Routes[4] == 2));
         await AppRun.Until(() => wall.CurrentSourceName == "Not in videowall mode");
+        // Its outputs now show two sources: the wall is no longer listed under the one it had.
+        await AppRun.Until(() => wall.CurrentSource is null);
+        Assert.DoesNotContain(wall, card.Sources.Value.Single(s => s.Id == rig.Input(1, 3).Id).CurrentDestinations);
     }
 
     [Fact]

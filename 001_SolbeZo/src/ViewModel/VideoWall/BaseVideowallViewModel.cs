@@ -177,7 +177,9 @@ internal abstract partial class BaseVideowallViewModel<TData, TParams> :
         }
         else
         {
-            // no sources or different sources in various destinations
+            // no sources or different sources in various destinations: the wall leaves its old
+            // source's destination list too
+            CurrentSource?.CurrentDestinations.Remove(this);
             CurrentSource = null;
         }
 
