@@ -36,6 +36,30 @@ public class StartTests
     }
 
     [Fact]
+    public async Task While_the_login_button_signs_in_the_start_up_sign_in_is_disabled()
+    {
+        await using var run = await AppRun.StartAsync(false);
+        await run.UntilPage("Login");
+        var login = (LoginViewModel)run.CurrentPage.BindingContext;
+        // As a button does, the start-up sign-in is asked again only when it says it may have changed.
+        bool canStart = login.LoginOnStartCommand.CanExecute(null), startAtAlert = true;
+        login.LoginOnStartCommand.CanExecuteChanged += (_, _) => canStart = login.LoginOnStartCommand.CanExecute(null);
+        void OnAlert(string title, string message, string[] buttons) => startAtAlert = canStart;
+        Prism.Services.PageDialogService.AlertShown += OnAlert;
+        try
+        {
+            await OnUi(() => login.LoginCommand.ExecuteAsync(null));
+        }
+        finally
+        {
+            Prism.Services.PageDialogService.AlertShown -= OnAlert;
+        }
+        Assert.Contains("Authentication failed", run.Alerts);
+        Assert.False(startAtAlert);
+        Assert.True(canStart);
+    }
+
+    [Fact]
     public async Task Signing_out_from_the_menu_closes_the_database_and_shows_login()
     {
         await using var run = await AppRun.StartAsync(true);

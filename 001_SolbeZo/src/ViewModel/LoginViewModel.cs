@@ -45,7 +45,8 @@ public sealed partial class LoginViewModel : ViewModelBase
     {
         // Every time the page appears, a silent sign-in is attempted; CanExecute blocks a second
         // run while IsBusy is set.
-        LoginOnStartCommand.Execute(null);
+        if (LoginOnStartCommand.CanExecute(null))
+            LoginOnStartCommand.Execute(null);
     }
 
     public override void OnNavigatedFrom(INavigationParameters parameters)
@@ -58,6 +59,7 @@ public sealed partial class LoginViewModel : ViewModelBase
     protected override ILogger<LoginViewModel> Logger { get; }
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(LoginOnStartCommand), nameof(LoginCommand))]
     private bool isBusy;
 
     /// <summary>
