@@ -147,10 +147,13 @@ internal sealed partial class AstEditVideowallPopupViewModel : BaseVideowallView
 		yield break;
 	}
 
+	private bool updatePending;
+
 	private async Task UpdateEndpoints()
 	{
-		// While an update is running, count changes are ignored and not reapplied later, so a
-		// stepper move made during an update is dropped.
+		// A count change made while an update is running (a stepper move, or the second count
+		// of a loaded wall) is applied once that update ends.
+		updatePending = IsUpdating;
 		if (!IsUpdating)
 		{
 			IsUpdating = true;
@@ -202,6 +205,8 @@ internal sealed partial class AstEditVideowallPopupViewModel : BaseVideowallView
 			{
 				IsUpdating = false;
 			}
+			if (updatePending)
+				await UpdateEndpoints();
 		}
 	}
 
