@@ -128,14 +128,14 @@ namespace SolbeZo.ViewModel
         #region Displays
 
         /// <summary>
-        /// When no display is linked, the HasDisplay flag on each destination is left unchanged
-        /// rather than reset.
+        /// The rows are marked once they exist, or when a display is linked; with no display left,
+        /// each row's HasDisplay is reset.
         /// </summary>
         private void CheckIfHasDisplays()
         {
             var displays = displayFactory.Value.GetAllDisplaysForDevice(Id);
             HasDisplays = displays.Any();
-            if (HasDisplays)
+            if (HasDisplays || Destinations.IsValueCreated)
             {
                 foreach (var dest in Destinations.Value)
                 {
