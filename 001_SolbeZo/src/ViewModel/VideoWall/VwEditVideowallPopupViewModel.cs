@@ -353,15 +353,15 @@ internal sealed partial class VwEditVideowallPopupViewModel : BaseVideowallViewM
                 Model.ButtonColor = ButtonColor ?? "#FF2080BF";
                 // The group row is written before its position rows, so if the second upsert fails
                 // the wall exists with old or missing position settings.
-                var reqres = await _configProvider.UpsertItem(Model, _saveCts.Token).ConfigureAwait(false);
+                var reqres = await _configProvider.UpsertItem(Model, _saveCts.Token);
                 if (reqres is null)
                 {
                     throw new ApplicationException("something went wrong!");
                 }
-                await _destinationParams.UpsertItems(nodesResult, _saveCts.Token).ConfigureAwait(false);
+                await _destinationParams.UpsertItems(nodesResult, _saveCts.Token);
 
-                // ConfigureAwait(false) can leave the code off the UI thread, so navigation is
-                // dispatched back onto it.
+                // The save stays on the UI thread (as IsBusy's change in finally must), and
+                // navigation is dispatched onto it.
                 await _dispatcher.DispatchAsync(() => Navigation.GoBackAsync(NavParams.UseModalInstance));
             }
             else
