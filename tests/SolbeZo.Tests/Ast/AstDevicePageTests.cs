@@ -211,6 +211,39 @@ public class AstDevicePageTests
     }
 
     [Fact]
+    public async Task Cancel_pressed_while_a_wall_is_saved_returns_to_the_walls_page()
+    {
+        var cells = Enumerable.Range(0, 4).Select(_ => new AstNode(AstRole.Rx)).ToArray();
+        try
+        {
+            await using var run = await AppRun.StartAsync(true);
+            var device = await DevicePage(run, await Listed(run, cells.Select((c, i) => (c, $"Cell {i}")).ToArray()));
+            // A 2x2 wall as the walls page stores it, opened again from that page.
+            var wall = await run.Resolve<ICloudTable<Videowall>>().CreateItem(new Videowall { Id = Guid.NewGuid().ToString(), GroupId = device.Id, Name = "Wall", HorCount = 2, VertCount = 2 });
+            for (int i = 0; i < 4; i++)
+                await run.Resolve<ICloudTable<NodeVideowallParameters>>().CreateItem(new NodeVideowallParameters(device.Id, wall.Id, i % 2, i / 2)
+                {
+                    Id = Guid.NewGuid().ToString(), DestinationId = device.Destinations.Value.Single(d => d.Name == $"Cell {i}").Id,
+                });
+            var walls = await run.OpenSettings<GroupsSettingsViewModel>(device, "Video walls", "AstVideowallSettings");
+            await AppRun.Until(() => walls.Videowalls.Count == 1);
+            await OnUi(() => walls.EditVideowallCommand.ExecuteAsync(walls.Videowalls.Single()));
+            await run.UntilPage("AstVideowallNodeSettings");
+            var edit = (AstEditVideowallPopupViewModel)run.CurrentPage.BindingContext;
+            await AppRun.Until(() => edit.Endpoints.Count == 4 && !edit.IsUpdating);
+            // Cancel, enabled on the page, is pressed while the wall's screens are being written.
+            run.Resolve<ICloudTable<NodeVideowallParameters>>().ItemUpdated += _ => edit.CancelCommand.Execute(null);
+            await OnUi(() => edit.SaveCommand.ExecuteAsync(null));
+            await run.UntilPage("AstVideowallSettings");
+            Assert.False(edit.IsBusy);
+        }
+        finally
+        {
+            foreach (var c in cells) c.Dispose();
+        }
+    }
+
+    [Fact]
     public async Task A_node_edit_refused_by_the_node_and_cancelled_leaves_the_node_as_stored()
     {
         using var screen = new AstNode(AstRole.Rx);

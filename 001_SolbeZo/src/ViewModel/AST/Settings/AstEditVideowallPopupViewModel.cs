@@ -301,6 +301,11 @@ internal sealed partial class AstEditVideowallPopupViewModel : BaseVideowallView
 				Message = "Not all nodes are assigned";
 			}
 		}
+		catch (OperationCanceledException) when (saveCts.IsCancellationRequested)
+		{
+			// Cancel stopped a store call of the save: back to the parent, as the checks above do.
+			await Navigation.ReturnToParent(Model);
+		}
 		finally
 		{
 			IsBusy = false;
