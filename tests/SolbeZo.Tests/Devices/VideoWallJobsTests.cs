@@ -75,6 +75,9 @@ public sealed class VideoWallJobsTests
         await rig.Route(rig.Input(1, 2), rig.Output(1, 4).Id);
         Assert.True(await second.WaitUntilAsync(() => second.Place == 0 && second.Routes[4] == 2));
         await AppRun.Until(() => wall.CurrentSourceName == "Not in videowall mode");
+        // Its outputs now show two sources: the wall is no longer listed under the one it had.
+        await AppRun.Until(() => wall.CurrentSource is null);
+        Assert.DoesNotContain(wall, card.Sources.Value.Single(s => s.Id == rig.Input(1, 3).Id).CurrentDestinations);
     }
 
     [Fact]
@@ -277,6 +280,59 @@ public sealed class VideoWallJobsTests
         });
         var stored = Assert.Single(await rig.Run.Resolve<ICloudTable<VwConnector>>().GetItems(c => c.Id == output.Id).ToListAsync());
         Assert.Equal(("Left screen", false), (stored.Name, stored.Enabled));
+    }
+
+    [Fact]
+    public async Task The_general_settings_save_of_a_cascade_ends_on_the_ui_thread()
+    {
+        await using var rig = await CascadeRig.StartAsync();
+        var vm = await rig.OpenSettings<Connection>("General", "VwConnection");
+        await AppRun.Until(() => vm.Devices.Count == 2);
+        var offUi = new List<string>();
+        vm.PropertyChanged += (_, e) => { if (Ui.IsDispatchRequired) lock (offUi) offUi.Add(e.PropertyName); };
+        await OnUi(() => vm.SaveCommand.ExecuteAsync(null));
+        Assert.False(vm.IsBusy);
+        Assert.Empty(offUi);
+    }
+
+    [Fact]
+    public async Task Cancel_pressed_while_a_wall_is_saved_stops_the_save_and_keeps_the_popup_open()
+    {
+        await using var rig = await CascadeRig.StartAsync();
+        var walls = await rig.OpenSettings<GroupsViewModel>("Video walls", "VideowallSettings");
+        await OnUi(() => walls.AddVideowallCommand.ExecuteAsync(null));
+        await rig.Run.UntilPage("EditVideowallModal");
+        var vm = (VwEditVideowallPopupViewModel)rig.Run.CurrentPage.BindingContext;
+        await AppRun.Until(() => vm.Endpoints.Count == 1 && vm.Endpoints[0].SelectedDevice is not null);
+        // Cancel is pressed while the wall's row is being written.
+        rig.Run.Resolve<ICloudTable<VwGroups>>().ItemUpdated += _ => vm.CancelCommand.Execute(null);
+        await OnUi(() =>
+        {
+            vm.Name = "Stage";
+            return vm.SaveCommand.ExecuteAsync(null);
+        });
+        Assert.False(vm.IsBusy);
+        Assert.Same(vm, rig.Run.CurrentPage.BindingContext);
+    }
+
+    [Fact]
+    public async Task A_switcher_listed_after_a_cascade_follows_its_row_and_is_removed_from_the_device_list()
+    {
+        await using var rig = await CascadeRig.StartAsync();
+        var table = rig.Run.Resolve<ICloudTable<SolbeZo.Data.MatrixMixer>>();
+        var row = await table.CreateItem(new SolbeZo.Data.MatrixMixer(eDeviceModels.BL16X164K, "Hall", "", "127.0.0.1", 9, 16, 16));
+        var devices = rig.Run.Resolve<IAvailableDevices>().Devices;
+        await AppRun.Until(() => devices.Any(d => d.Id == row.Id));
+        IViewModelBase<IConcreteMatrixMixer> Card() => (IViewModelBase<IConcreteMatrixMixer>)devices.Single(d => d.Id == row.Id);
+        // A new address gets a new driver, which the switcher's entry shows.
+        var repository = rig.Run.Resolve<IDeviceRepository<eDeviceModels, SolbeZo.Data.MatrixMixer, IConcreteMatrixMixer>>();
+        var old = repository.Get(row.Id);
+        row.Port = 10;
+        await table.UpdateItem(row);
+        await AppRun.Until(() => repository.Get(row.Id) != old && Card().Model == repository.Get(row.Id), seconds: 10);
+
+        await OnUi(() => ((AvailableDevicesViewModel)rig.Run.CurrentPage.BindingContext).RemoveCommand.ExecuteAsync(devices.Single(d => d.Id == row.Id)));
+        await AppRun.Until(() => devices.All(d => d.Id != row.Id), seconds: 10);
     }
 
     [Fact]

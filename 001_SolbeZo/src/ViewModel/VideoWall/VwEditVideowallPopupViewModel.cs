@@ -353,21 +353,25 @@ internal sealed partial class VwEditVideowallPopupViewModel : BaseVideowallViewM
                 Model.ButtonColor = ButtonColor ?? "#FF2080BF";
                 // The group row is written before its position rows, so if the second upsert fails
                 // the wall exists with old or missing position settings.
-                var reqres = await _configProvider.UpsertItem(Model, _saveCts.Token).ConfigureAwait(false);
+                var reqres = await _configProvider.UpsertItem(Model, _saveCts.Token);
                 if (reqres is null)
                 {
                     throw new ApplicationException("something went wrong!");
                 }
-                await _destinationParams.UpsertItems(nodesResult, _saveCts.Token).ConfigureAwait(false);
+                await _destinationParams.UpsertItems(nodesResult, _saveCts.Token);
 
-                // ConfigureAwait(false) can leave the code off the UI thread, so navigation is
-                // dispatched back onto it.
+                // The save stays on the UI thread (as IsBusy's change in finally must), and
+                // navigation is dispatched onto it.
                 await _dispatcher.DispatchAsync(() => Navigation.GoBackAsync(NavParams.UseModalInstance));
             }
             else
             {
                 Message = "Not all nodes are assigned";
             }
+        }
+        catch (OperationCanceledException) when (_saveCts.IsCancellationRequested)
+        {
+            // Cancel stopped the save: the popup stays open with the user's edits.
         }
         finally
         {
@@ -401,14 +405,16 @@ internal sealed partial class VwEditVideowallPopupViewModel : BaseVideowallViewM
     private bool isBusy;
     #region Property changed handlers
     /// <summary>
-    /// Handlers are attached on each OnAppearing but removed only in Destroy, so one appearance
-    /// should be matched by one Destroy.
+    /// Handlers are attached on each OnAppearing, taken off first so they are on once, and removed
+    /// in Destroy.
     /// </summary>
     public override void OnAppearing()
     {
         if (this._destinations is not null)
         {
             var tobsvc = _destinations().Value;
+            tobsvc.ItemPropertyChanged -= Value_ItemPropertyChanged;
+            tobsvc.CollectionChanged -= Value_CollectionChanged;
             tobsvc.ItemPropertyChanged += Value_ItemPropertyChanged;
             tobsvc.CollectionChanged += Value_CollectionChanged;
         }
