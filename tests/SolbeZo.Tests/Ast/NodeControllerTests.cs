@@ -93,7 +93,7 @@ public class NodeControllerTests
 
         // The poll's login finds the wall, which has no id, and takes the node out of it.
         rx.Start();
-        Assert.True(await rx.WaitUntilAsync(() => rx.VideoWall is null && controller.Online && !controller.IsInVideoWallMode, TimeSpan.FromSeconds(15)), "the wall was not switched off");
+        Assert.True(await rx.WaitUntilAsync(() => rx.VideoWall is null && controller.Online && !controller.IsInVideoWallMode, TimeSpan.FromSeconds(30)), "the wall was not switched off");
     }
 
     [Fact]

@@ -178,7 +178,7 @@ internal abstract class GenericMatrixMixer<T, TReq, TResp> : GenericMatrixMixer 
         }
 
         // clear trasnport queue
-        _transport.SendQueue.Clear();
+        lock (_transport.SendQueue) _transport.SendQueue.Clear();
 
     }
 

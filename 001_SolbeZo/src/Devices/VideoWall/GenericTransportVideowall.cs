@@ -129,7 +129,7 @@ namespace SolbeZo.Devices.VideoWall
 
                 // Clears requests still waiting in the queue, so none of them go out after a later
                 // re-enable.
-                doc.SendQueue.Clear();
+                lock (doc.SendQueue) doc.SendQueue.Clear();
             }
         }
 
