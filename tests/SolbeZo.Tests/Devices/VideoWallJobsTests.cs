@@ -299,11 +299,7 @@ public sealed class VideoWallJobsTests
     public async Task Cancel_pressed_while_a_wall_is_saved_stops_the_save_and_keeps_the_popup_open()
     {
         await using var rig = await CascadeRig.StartAsync();
-        var walls = await rig.OpenSettings<GroupsViewModel>("Video walls", "VideowallSettings");
-        await OnUi(() => walls.AddVideowallCommand.ExecuteAsync(null));
-        await rig.Run.UntilPage("EditVideowallModal");
-        var vm = (VwEditVideowallPopupViewModel)rig.Run.CurrentPage.BindingContext;
-        await AppRun.Until(() => vm.Endpoints.Count == 1 && vm.Endpoints[0].SelectedDevice is not null);
+        var (_, vm) = await rig.AddWall();
         // Cancel is pressed while the wall's row is being written.
         rig.Run.Resolve<ICloudTable<VwGroups>>().ItemUpdated += _ => vm.CancelCommand.Execute(null);
         await OnUi(() =>
@@ -339,11 +335,7 @@ public sealed class VideoWallJobsTests
     public async Task A_wall_saved_on_the_video_walls_page_is_routed_to_its_devices_places()
     {
         await using var rig = await CascadeRig.StartAsync();
-        var walls = await rig.OpenSettings<GroupsViewModel>("Video walls", "VideowallSettings");
-        await OnUi(() => walls.AddVideowallCommand.ExecuteAsync(null));
-        await rig.Run.UntilPage("EditVideowallModal");
-        var vm = (VwEditVideowallPopupViewModel)rig.Run.CurrentPage.BindingContext;
-        await AppRun.Until(() => vm.Endpoints.Count == 1 && vm.Endpoints[0].SelectedDevice is not null);
+        var (walls, vm) = await rig.AddWall();
         await OnUi(() => { vm.AssignedMode = vm.AvailiableModes.Single(m => m.Item == (int)eVwModeGroups.Extended_Wide_Left); return Task.CompletedTask; });
         await AppRun.Until(() => vm.Endpoints.Count == 2);
         await OnUi(async () =>
@@ -448,6 +440,17 @@ internal sealed class CascadeRig : IAsyncDisposable
         await Run.UntilPage("Device");
         await AppRun.Until(() => Card.Sources.Value.Count == 8 && Card.Destinations.Value.Count == 8 + walls);
         return Card;
+    }
+
+    /// <summary>The Video walls page and its Add: the new wall's editor, once its first place has a device.</summary>
+    public async Task<(GroupsViewModel Walls, VwEditVideowallPopupViewModel Editor)> AddWall()
+    {
+        var walls = await OpenSettings<GroupsViewModel>("Video walls", "VideowallSettings");
+        await OnUi(() => walls.AddVideowallCommand.ExecuteAsync(null));
+        await Run.UntilPage("EditVideowallModal");
+        var vm = (VwEditVideowallPopupViewModel)Run.CurrentPage.BindingContext;
+        await AppRun.Until(() => vm.Endpoints.Count == 1 && vm.Endpoints[0].SelectedDevice is not null);
+        return (walls, vm);
     }
 
     /// <summary>A settings page of the cascade, from its card's settings.</summary>
