@@ -185,15 +185,8 @@ public class AstDevicePageTests
             await using var run = await AppRun.StartAsync(true);
             var device = await DevicePage(run, await Listed(run, cells.Select((c, i) => (c, $"Cell {i}")).ToArray()));
             // Two walls of two receivers side by side, as the walls page stores them: both hold "Cell 1".
-            foreach (var (name, first) in new[] { ("Left", 0), ("Right", 1) })
-            {
-                var wall = await run.Resolve<ICloudTable<Videowall>>().CreateItem(new Videowall { Id = Guid.NewGuid().ToString(), GroupId = device.Id, Name = name, HorCount = 2 });
-                for (int x = 0; x < 2; x++)
-                    await run.Resolve<ICloudTable<NodeVideowallParameters>>().CreateItem(new NodeVideowallParameters(device.Id, wall.Id, x, 0)
-                    {
-                        Id = Guid.NewGuid().ToString(), DestinationId = device.Destinations.Value.Single(d => d.Name == $"Cell {first + x}").Id,
-                    });
-            }
+            await StoreWall(run, device, "Left", 2, 1, first: 0);
+            await StoreWall(run, device, "Right", 2, 1, first: 1);
             var walls = device.Destinations.Value.OfType<SimpleVideowallViewModel<Videowall, NodeVideowallParameters>>();
             await AppRun.Until(() => walls.Count() == 2 && walls.All(w => w.DestinationParameters.Count == 2));
             var (left, right) = (walls.Single(w => w.Name == "Left"), walls.Single(w => w.Name == "Right"));
@@ -219,12 +212,7 @@ public class AstDevicePageTests
             await using var run = await AppRun.StartAsync(true);
             var device = await DevicePage(run, await Listed(run, cells.Select((c, i) => (c, $"Cell {i}")).ToArray()));
             // A 2x2 wall as the walls page stores it, opened again from that page.
-            var wall = await run.Resolve<ICloudTable<Videowall>>().CreateItem(new Videowall { Id = Guid.NewGuid().ToString(), GroupId = device.Id, Name = "Wall", HorCount = 2, VertCount = 2 });
-            for (int i = 0; i < 4; i++)
-                await run.Resolve<ICloudTable<NodeVideowallParameters>>().CreateItem(new NodeVideowallParameters(device.Id, wall.Id, i % 2, i / 2)
-                {
-                    Id = Guid.NewGuid().ToString(), DestinationId = device.Destinations.Value.Single(d => d.Name == $"Cell {i}").Id,
-                });
+            await StoreWall(run, device, "Wall", 2, 2);
             var walls = await run.OpenSettings<GroupsSettingsViewModel>(device, "Video walls", "AstVideowallSettings");
             await AppRun.Until(() => walls.Videowalls.Count == 1);
             await OnUi(() => walls.EditVideowallCommand.ExecuteAsync(walls.Videowalls.Single()));
@@ -305,6 +293,19 @@ public class AstDevicePageTests
         await OnUi(() => editor.SaveCommand.ExecuteAsync(null));
         await run.UntilPage("AstVideowallSettings");
         return (walls, editor);
+    }
+
+    /// <summary>
+    /// A wall of the group as the walls page stores it: its screens "Cell {first}" on, row by row.
+    /// </summary>
+    private static async Task StoreWall(AppRun run, IMainViewModel device, string name, int columns, int rows, int first = 0)
+    {
+        var wall = await run.Resolve<ICloudTable<Videowall>>().CreateItem(new Videowall { Id = Guid.NewGuid().ToString(), GroupId = device.Id, Name = name, HorCount = columns, VertCount = rows });
+        for (int i = 0; i < columns * rows; i++)
+            await run.Resolve<ICloudTable<NodeVideowallParameters>>().CreateItem(new NodeVideowallParameters(device.Id, wall.Id, i % columns, i / columns)
+            {
+                Id = Guid.NewGuid().ToString(), DestinationId = device.Destinations.Value.Single(d => d.Name == $"Cell {first + i}").Id,
+            });
     }
 
     /// <summary>
