@@ -85,13 +85,15 @@ internal sealed class AstRig : IAsyncDisposable
         var group = Container.Resolve<GroupOfNodes>((typeof(Group), data));
         groups.Add(group);
         // The group loads its rows in the background; announcing its walls is the load's last step.
-        // (With no rows the load may end before this subscription: a short wait then stands in.)
+        // An empty group is waited on too, as a load still reading the tables would take in the row
+        // that the test stores next. With no rows the load mostly ends before this subscription,
+        // and the wait then runs out.
         var loaded = new TaskCompletionSource();
         group.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(GroupOfNodes.WallDeviceGroups)) loaded.TrySetResult();
         };
-        await Task.WhenAny(loaded.Task, Task.Delay(members.Length == 0 ? 500 : 15000));
+        await Task.WhenAny(loaded.Task, Task.Delay(members.Length == 0 ? 5000 : 15000));
         Assert.True(members.Length == 0 || loaded.Task.IsCompleted, "the group did not load its nodes");
         Assert.Equal(members.Length, group.Devices.Count);
         Assert.All(group.Devices, d => Assert.True(d.Online && d.Type != Shared.eNodeType.None));
