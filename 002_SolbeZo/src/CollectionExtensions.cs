@@ -37,8 +37,8 @@ static class CollectionExtensions
             // Stale items are gathered into an array first, because removing from collection while
             // enumerating it would break the enumeration. Items are matched by Id only, not by
             // equality.
-            var i = collection.OfType<ViewModel>().Where(x => !newCollection.Select(y => y.Id).Contains(x.Id)).ToArray();
-            foreach (var group in i)
+            var discard = collection.OfType<ViewModel>().Where(x => !newCollection.Select(y => y.Id).Contains(x.Id)).ToArray();
+            foreach (var group in discard)
             {
                 // The handler runs while the item is still in the list. Removal and disposal
                 // follow it.
@@ -62,15 +62,15 @@ static class CollectionExtensions
             }
             // IndexOf locates by equality rather than by Id. When it yields -1, the new item is
             // appended instead of being dropped.
-            var existingGroupId = collection.IndexOf(existingGroup);
-            if (existingGroupId == -1)
+            var index = collection.IndexOf(existingGroup);
+            if (index == -1)
             {
                 collection.Add(newVm);
                 continue;
             }
             // The old instance is overwritten in place. It is not passed to the handler or
             // disposed.
-            collection[existingGroupId] = newVm;
+            collection[index] = newVm;
         }
     }
     /// <summary>
@@ -110,14 +110,14 @@ static class CollectionExtensions
                 newCollectionIds.Add(newVm.Id);
                 continue;
             }
-            var existingGroupId = collection.IndexOf(existingGroup);
-            if (existingGroupId == -1)
+            var index = collection.IndexOf(existingGroup);
+            if (index == -1)
             {
                 collection.Add(newVm);
                 newCollectionIds.Add(newVm.Id);
                 continue;
             }
-            collection[existingGroupId] = newVm;
+            collection[index] = newVm;
             newCollectionIds.Add(newVm.Id);
         }
 

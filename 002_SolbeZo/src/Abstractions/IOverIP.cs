@@ -31,6 +31,6 @@ namespace SolbeZo.Abstractions
         /// <summary>
         /// Yields each video wall the node is in, along with the node's parameters for that wall.
         /// </summary>
-        IAsyncEnumerable<(TVwDestParam, TVwDeviceGroup)> GetNodeVideowalls(TNode group);
+        IAsyncEnumerable<(TVwDestParam, TVwDeviceGroup)> GetNodeVideowalls(TNode node);
     }
 }

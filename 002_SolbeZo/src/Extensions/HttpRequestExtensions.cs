@@ -98,7 +98,7 @@ namespace SolbeZo.Extensions
         /// Sent as an "api-version" request header, not as a message property.
         /// </summary>
         public static void AddApiVersionProperty(this HttpRequestMessage msg, String ver) =>
-            msg.AddHeader("api-version", ver);
+            msg.AddHeader(MagicStrings.ApiVersion, ver);
 
         public static void AddHeader(this HttpRequestMessage msg, String header, String val) =>
             msg.Headers.Add(header, val);

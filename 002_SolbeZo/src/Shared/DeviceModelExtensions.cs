@@ -46,7 +46,7 @@ namespace SolbeZo.Shared
                     throw new ArgumentOutOfRangeException(nameof(enumType));
                 versionMappings[enumType] = enumType
                     .GetEnumVersionMapping()
-                    .ToDictionary(x => x.Item1, x => x.Item2);
+                    .ToDictionary(x => x.version, x => x.value);
             }
 
             return versionMappings[enumType];
