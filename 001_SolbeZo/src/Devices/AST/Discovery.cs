@@ -82,10 +82,10 @@ internal class Discovery(ILogger<Discovery> logger) : IDiscoveryService
     {
         // Lets a cancellation token end the WhenAny wait, because ReceiveAsync here takes no
         // token.
-        TaskCompletionSource<UdpReceiveResult> cts = new();
+        TaskCompletionSource<UdpReceiveResult> cancelled = new();
         // The registration is disposed when this method returns, so it does not stay attached to
         // the token.
-        using var registration = cancellationToken.Register(() => { cts.TrySetCanceled(); });
+        using var registration = cancellationToken.Register(() => { cancelled.TrySetCanceled(); });
         try
         {
             receiveDone.Reset();
@@ -93,7 +93,7 @@ internal class Discovery(ILogger<Discovery> logger) : IDiscoveryService
             {
                 Task<UdpReceiveResult> rxTask = rx.ReceiveAsync();
                 // On cancellation the pending rxTask is abandoned rather than awaited.
-                var task = await Task.WhenAny(rxTask, cts.Task);
+                var task = await Task.WhenAny(rxTask, cancelled.Task);
 
                 if (task.IsCanceled)
                 {

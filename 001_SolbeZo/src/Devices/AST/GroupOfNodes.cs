@@ -320,9 +320,9 @@ namespace SolbeZo.Devices.AST
                 (x, Devices.GetById(x.DestinationId)));
         }
 
-        public IAsyncEnumerable<(NodeVideowallParameters, Videowall)> GetNodeVideowalls(NodeController group)
+        public IAsyncEnumerable<(NodeVideowallParameters, Videowall)> GetNodeVideowalls(NodeController node)
         {
-            return _videowallParamsData.GetItems(x => x.DestinationId == group.Id).Select(x =>
+            return _videowallParamsData.GetItems(x => x.DestinationId == node.Id).Select(x =>
                 (x, WallDeviceGroups.GetById(x.VideowallId)));
         }
 

@@ -80,10 +80,10 @@ internal static class IOverIpExtenions
     {
         // Every cloud node is added or updated at once. The results list which Ids are still
         // valid.
-        var addTasks = await Task.WhenAll(await nodes.Select(x => model.AddOrUpdateNode(x)).ToArrayAsync());
+        var currentNodes = await Task.WhenAll(await nodes.Select(x => model.AddOrUpdateNode(x)).ToArrayAsync());
         // ToArray takes a snapshot, so removing items does not change the collection being looped
         // over.
-        foreach (var old in model.Devices.Where(x => !addTasks.Any(y => y.Id == x.Id)).ToArray())
+        foreach (var old in model.Devices.Where(x => !currentNodes.Any(y => y.Id == x.Id)).ToArray())
         {
             try
             {

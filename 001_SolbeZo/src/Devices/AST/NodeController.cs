@@ -815,18 +815,18 @@ internal sealed partial class NodeController : ObservableObject, IRs232, IEquata
             if (!Enabled || !Online)
                 return 0;
 
-            var enable = string.Empty;
+            var command = string.Empty;
 
             if (args != null)
-                enable = $"e {Enum.GetName(typeof(eLinkManagerActions), action)}::{string.Join("::", args)}";
+                command = $"e {Enum.GetName(typeof(eLinkManagerActions), action)}::{string.Join("::", args)}";
             else
-                enable = $"e {Enum.GetName(typeof(eLinkManagerActions), action)}";
+                command = $"e {Enum.GetName(typeof(eLinkManagerActions), action)}";
 
             eLinkManagerState result = 0;
 
-            if (!string.IsNullOrWhiteSpace(enable))
+            if (!string.IsNullOrWhiteSpace(command))
             {
-                TelnetRequestContainer query = new(enable, SOL);
+                TelnetRequestContainer query = new(command, SOL);
 
                 await client.Enqueue(query, cts);
                 var lmState = await GetParameter(LMPARAM, "STATE", cts);
@@ -909,8 +909,8 @@ internal sealed partial class NodeController : ObservableObject, IRs232, IEquata
             // top-left is floored at zero and only the bottom-right is capped.
             if (TopLeftX < 0) TopLeftX = 0;
             if (TopLeftY < 0) TopLeftY = 0;
-            if (BottomRightX > 10000) BottomRightX = 10000;
-            if (BottomRightY > 10000) BottomRightY = 10000;
+            if (BottomRightX > IOverIpExtenions.SCALE) BottomRightX = IOverIpExtenions.SCALE;
+            if (BottomRightY > IOverIpExtenions.SCALE) BottomRightY = IOverIpExtenions.SCALE;
 
             // The window is sent as four corner values plus the API version, e.g. TopLeft (100,0)
             // with offset (-200,50) and BottomRight (9900,5000) becomes
@@ -971,8 +971,8 @@ internal sealed partial class NodeController : ObservableObject, IRs232, IEquata
         await pollSemaphore.WaitAsync();
 
         bool result = false;
-        bool result1 = false;
-        bool result2 = false;
+        bool wallCleared = false;
+        bool rotationReset = false;
         try
         {
             var cmd = $"e e_vw_enable_0_0_0_0_{apiVersion}";
@@ -985,10 +985,10 @@ internal sealed partial class NodeController : ObservableObject, IRs232, IEquata
 
             // Both the echoed command plus prompt and a bare prompt are accepted as a successful
             // reply.
-            result1 = !cts.IsCancellationRequested && !string.IsNullOrWhiteSpace(response.Response) &&
+            wallCleared = !cts.IsCancellationRequested && !string.IsNullOrWhiteSpace(response.Response) &&
                       (response.Response.StartsWith(cmd + "\r\n/ #") || response.Response.StartsWith(SOL));
 
-            if (!result1)
+            if (!wallCleared)
                 return false;
 
             var cmdRotate = "e e_vw_rotate_0";
@@ -996,10 +996,10 @@ internal sealed partial class NodeController : ObservableObject, IRs232, IEquata
 
             response = await client.Enqueue(query, cts);
 
-            result2 = !cts.IsCancellationRequested && !string.IsNullOrWhiteSpace(response.Response) &&
+            rotationReset = !cts.IsCancellationRequested && !string.IsNullOrWhiteSpace(response.Response) &&
                         (response.Response.StartsWith(cmdRotate + "\r\n/ #") || response.Response.StartsWith(SOL));
 
-            if (!result2)
+            if (!rotationReset)
                 return false;
 
             var param = new Dictionary<string, string> { { "en_video_wall", "n" }, { "blav_Videowall_id", "" } };
@@ -1015,14 +1015,14 @@ internal sealed partial class NodeController : ObservableObject, IRs232, IEquata
             pollSemaphore.Release();
             // Videowall state is cleared only when all three steps succeeded; an early return
             // leaves IsInVideoWallMode as it was.
-            if (result && result1 && result2)
+            if (result && wallCleared && rotationReset)
             {
                 IsInVideoWallMode = false;
                 VideowallId = "";
             }
         }
 
-        return result && result1 && result2;
+        return result && wallCleared && rotationReset;
     }
 
     public async Task<bool> EnableVideoWall(NodeVideowallParameters nodeParams, CancellationToken cts)
@@ -1156,7 +1156,7 @@ internal sealed partial class NodeController : ObservableObject, IRs232, IEquata
 
         TelnetRequestContainer resp = await client.Enqueue(req, cts);
 
-        var rx = resp.Response ?? null;
+        var rx = resp.Response;
 
         _logger.LogDebug($"ast {this.Hostname}:{this.Port} rs232 Tx:'{resp.Request}' Rx:'{rx}'");
 
@@ -1190,15 +1190,15 @@ internal sealed partial class NodeController : ObservableObject, IRs232, IEquata
         if (other is null)
             return false;
 
-        if (other is not NodeController otherV2)
+        if (other is not NodeController otherNode)
             return false;
 
-        return Equals(otherV2);
+        return Equals(otherNode);
     }
 
     public override bool Equals(object? obj)
     {
-        return obj is NodeController otherV2 && Equals(otherV2);
+        return obj is NodeController otherNode && Equals(otherNode);
     }
 
     public bool Equals(NodeController? obj)

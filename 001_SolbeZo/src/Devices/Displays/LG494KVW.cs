@@ -13,7 +13,7 @@ namespace SolbeZo.Devices.Displays;
 /// that the command is awaited before updating internal state.
 /// </remarks>
 [SolbeZo.Shared.SupportedDisplays(Shared.eDisplayModel.LG494KVW)]
-internal class LG494KVW(string id, string deviceLinkId, string connectorId, IRs232 df, IErrorHandler err) : GenericRs232Display(id, deviceLinkId, connectorId, new LG494KVWCommander(), df, err)
+internal class LG494KVW(string id, string groupId, string connectorId, IRs232 deviceLink, IErrorHandler errorHandler) : GenericRs232Display(id, groupId, connectorId, new LG494KVWCommander(), deviceLink, errorHandler)
 {
     /// <summary>
     /// Matches the model named in the SupportedDisplays attribute above.

@@ -137,9 +137,9 @@ class BLMODPROHD201616 : GenericTelnetMatrixMixer
                     case "SUCCESS":
                         // Inside the SUCCESS message, group 1 is the output and group 2 is the
                         // input.
-                        Match thirdLine = regexRoutingState.Match(secondLine.Groups[2].Value);
-                        int input = int.Parse(thirdLine.Groups[2].Value);
-                        int output = int.Parse(thirdLine.Groups[1].Value);
+                        Match routeMatch = regexRoutingState.Match(secondLine.Groups[2].Value);
+                        int input = int.Parse(routeMatch.Groups[2].Value);
+                        int output = int.Parse(routeMatch.Groups[1].Value);
                         RoutingState[output] = input;
                         OnFeedback(new MatrixMixerRouteEventArgs(Id, input, output, eSignalType.AudioVideo));
                         break;

@@ -100,10 +100,8 @@ sealed class BLXHD20CEC : GenericTcpMatrixMixer, IWithCec, IWithReboot, IWithSta
 
 			foreach (var message in messages)
 			{
-				string _m = message;
-
 				//Routing status 
-				if (regexRoutingStatus.IsMatch(_m))
+				if (regexRoutingStatus.IsMatch(message))
 				{
 					Match m = regexRoutingStatus.Match(message);
 					int input = int.Parse(m.Groups[1].Value);

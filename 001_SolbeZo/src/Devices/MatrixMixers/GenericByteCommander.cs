@@ -13,14 +13,14 @@ namespace SolbeZo.Devices.MatrixMixers;
 /// </summary>
 internal abstract class GenericByteCommander : ObservableObject, IGenericMatrixMixerCommander<GenericRequestContainer<byte[], byte[]>, byte[], byte[]>
 {
-    public string Id { get => ((IWithIdSetter)_data).Id; }
+    public string Id { get => _data.Id; }
 
     #region ICommanderBase
     public int InputCount { get => _data.InputCount; }
     public int OutputCount { get => _data.OutputCount; }
     public Dictionary<int, int> RoutingState { get; private set; }
-    public string IP { get => ((IWithNetworkDetails)_data).Hostname; }
-    public int Port { get => ((IWithNetworkDetails)_data).Port; }
+    public string IP { get => _data.Hostname; }
+    public int Port { get => _data.Port; }
     /// <summary>
     /// The poll interval is in milliseconds, so 5000 means one poll every five seconds.
     /// </summary>
@@ -32,7 +32,7 @@ internal abstract class GenericByteCommander : ObservableObject, IGenericMatrixM
     /// reports the state from before that route.
     /// </summary>
     public virtual bool SkipFeedbackIfRouteIsInQueue => true;
-    public eDeviceModels Model { get => ((IWithModel<eDeviceModels>)_data).DeviceModel; }
+    public eDeviceModels Model { get => _data.DeviceModel; }
     public abstract bool PollAvailiable { get; }
     public abstract bool RoutingWithDictionaryIsSupported { get; }
     public abstract bool RoutingWithArrayIsSupported { get; }

@@ -14,7 +14,7 @@ internal abstract class GenericUdpMatrixMixer : GenericMatrixMixer<GenericReques
 	/// The transport hands every received datagram straight to the commander's ParseResponse. The
 	/// final 500 is passed to UdpTransport as given.
 	/// </summary>
-	public GenericUdpMatrixMixer(IGenericUdpMatrixMixerCommander commander, SolbeZo.Data.MatrixMixer data, IConfigProvider connectors, ILogger logger) : base(new UdpTransport(data.Hostname, data.Port, commander.ParseResponse, logger, 500), commander, data, connectors, logger)
+	public GenericUdpMatrixMixer(IGenericUdpMatrixMixerCommander commander, SolbeZo.Data.MatrixMixer data, IConfigProvider configProvider, ILogger logger) : base(new UdpTransport(data.Hostname, data.Port, commander.ParseResponse, logger, 500), commander, data, configProvider, logger)
 	{
 		// This turns the commander's success signal into the mixer's own communication-succeeded
 		// notification.

@@ -60,10 +60,10 @@ internal class HDBTHD20 : GenericHttpMatrixMixer
 			{
 				ThrowHelper.ThrowArgumentNullException(nameof(data));
 			}
-			Model = ((Abstractions.IWithModel<eDeviceModels>)data).DeviceModel;
-			Id = ((Abstractions.IWithIdSetter)data).Id;
-			IP = ((Abstractions.IWithNetworkDetails)data).Hostname;
-			Port = ((Abstractions.IWithNetworkDetails)data).Port;
+			Model = data.DeviceModel;
+			Id = data.Id;
+			IP = data.Hostname;
+			Port = data.Port;
 			UriBase = new Uri($"http://{IP}:{Port}/");
 
 			var attr = EnumHelper.GetAttributeOfType<DeviceTypeAttribute>(Model);
@@ -123,12 +123,12 @@ internal class HDBTHD20 : GenericHttpMatrixMixer
 						// If a route sent within the last minute is not yet shown by the device,
 						// that route is re-sent. This poll's result is then dropped, so feedback
 						// does not flip back to the old state.
-						var x = CheckRecentRoute(newRoutes);
-						if (x)
+						var upToDate = CheckRecentRoute(newRoutes);
+						if (upToDate)
 						{
 							SendFeedback(newRoutes);
 						}
-						return x;
+						return upToDate;
 					}
 					return false;
 				}
@@ -176,7 +176,7 @@ internal class HDBTHD20 : GenericHttpMatrixMixer
 			}
 			// The entries are joined with no separator, giving for example "#video_d out1
 			// matrix=1#video_d out2 matrix=3".
-			var content = new StringContent(string.Join("", updatedRouting.Select(x => (string)$"#video_d out{x.Key} matrix={x.Value}")));
+			var content = new StringContent(string.Join("", updatedRouting.Select(x => $"#video_d out{x.Key} matrix={x.Value}")));
 			content.Headers.ContentType = MediaTypeHeaderValue.Parse("text/plain;charset=UTF-8");
 			var request = new HttpRequestMessage()
 			{
@@ -247,10 +247,10 @@ internal class HDBTHD20 : GenericHttpMatrixMixer
 					{
 						var o = oMatch.Value.Substring(3);
 						var i = iMatch.Value.Substring(3);
-						var x = int.Parse(o);
-						var y = int.Parse(i);
+						var output = int.Parse(o);
+						var input = int.Parse(i);
 
-						routingDictionary[x] = y;
+						routingDictionary[output] = input;
 					}
 				}
 			}

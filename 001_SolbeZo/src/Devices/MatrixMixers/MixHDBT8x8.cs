@@ -112,23 +112,23 @@ namespace SolbeZo.Devices.MatrixMixers
 
             public GenericRequestContainer<HttpRequestMessage, HttpResponseMessage> Poll()
             {
-                var u = new HttpRequestMessage()
+                var request = new HttpRequestMessage()
                 {
                     Method = HttpMethod.Get,
                 };
                 // The connection is closed after each request instead of being reused.
-                u.Headers.ConnectionClose = true;
+                request.Headers.ConnectionClose = true;
                 // The device path ends in a timestamp formatted like a browser date string, e.g.
                 // "all_dat.getMon Jan 06 2025 14:03:09 GMT+0000 (Coordinated Universal Time)". The
                 // time is local while the suffix always says GMT+0000.
                 var date = DateTime.Now.ToString("ddd MMM dd yyyy HH:mm:ss ");
                 var tz = "GMT+0000 (Coordinated Universal Time)";
                 var target = $"all_dat.get{date}{tz}";
-                u.RequestUri = new Uri(UriBase, target);
+                request.RequestUri = new Uri(UriBase, target);
 
                 return new GenericRequestContainer<HttpRequestMessage, HttpResponseMessage>
                 {
-                    Request = u,
+                    Request = request,
                     Type = eRequestType.Poll,
                     Arg = null,
 
@@ -207,9 +207,9 @@ namespace SolbeZo.Devices.MatrixMixers
                         resp.EnsureSuccessStatusCode();
                         // Arg holds the full map that was sent, so on success feedback reports
                         // every output that differs from the stored state.
-                        if (!(req.Arg is Dictionary<int, int> response))
+                        if (!(req.Arg is Dictionary<int, int> sentRoutes))
                             return false;
-                        SendFeedback(response);
+                        SendFeedback(sentRoutes);
                         return true;
                     },
 

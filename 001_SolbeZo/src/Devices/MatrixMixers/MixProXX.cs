@@ -72,7 +72,7 @@ namespace SolbeZo.Devices.MatrixMixers
                         }
                         else
                         {
-                            crc = (ushort)(((ushort)(crc << 1)));
+                            crc = (ushort)(crc << 1);
                         }
                         data = (ushort)(data << 1);
                     }
@@ -197,9 +197,9 @@ namespace SolbeZo.Devices.MatrixMixers
                 {
                     // The trailer written here is two zero bytes; the crc property is not
                     // included.
-                    var up = this.Combined();
-                    var uc = new byte[2];
-                    return ByteArray.Combine(new[] { up, uc });
+                    var packet = this.Combined();
+                    var trailer = new byte[2];
+                    return ByteArray.Combine(new[] { packet, trailer });
                 }
 
                 public GenericRequestContainer<byte[], byte[]> GetGenericRequestContainer()
@@ -224,7 +224,7 @@ namespace SolbeZo.Devices.MatrixMixers
             public override GenericRequestContainer<byte[], byte[]> Route(int Input, int Output, eSignalType Type = default)
             {
                 // Body is the zero-based input followed by the shifted output index.
-                byte[] body = new[] { (byte)InToHex(Input), (byte)OutToHex(Output) };
+                byte[] body = new[] { InToHex(Input), OutToHex(Output) };
 
                 return new Packet
                 {
@@ -239,7 +239,7 @@ namespace SolbeZo.Devices.MatrixMixers
                 // One input byte followed by one byte per output lets a single packet route the
                 // input to several outputs.
                 byte[] body = ByteArray.Combine(new[] {
-                    new[] { (byte)InToHex(Input) },
+                    new[] { InToHex(Input) },
                     this.OutToHex(Output)
                 });
 

@@ -177,13 +177,13 @@ namespace SolbeZo.Devices.MatrixMixers
             }
         }
 
-        public override async Task Route(RoutingPreset Arg)
+        public override async Task Route(RoutingPreset Preset)
         {
 
        
 
 
-            await foreach (var pair in _inputOutputPairs.GetItems(x => x.PresetId == Arg.Id && x.Enabled))
+            await foreach (var pair in _inputOutputPairs.GetItems(x => x.PresetId == Preset.Id && x.Enabled))
             {
                 await Route(eSignalType.Video, pair.Input, pair.Output).ConfigureAwait(false);
             };
@@ -214,7 +214,7 @@ namespace SolbeZo.Devices.MatrixMixers
                 {
                     foreach (var Output in Out)
                     {
-                        int _fC = 0;
+                        int attempts = 0;
                         // Each output is sent and polled repeatedly until the polled state shows
                         // the requested input, at most 10 times: a device that answers but does
                         // not switch is given up on like one that fails.
@@ -231,7 +231,7 @@ namespace SolbeZo.Devices.MatrixMixers
                             // Polling after every attempt updates _routingState, which the loop
                             // condition reads.
                             await Poll();
-                        } while (_routingState[Output - 1] != In - 1 && ++_fC < 10);
+                        } while (_routingState[Output - 1] != In - 1 && ++attempts < 10);
                     }
 
                     return;
@@ -341,11 +341,11 @@ namespace SolbeZo.Devices.MatrixMixers
                 {
                     // Splits on '&' but keeps a double-quoted field as one part, with "" as an
                     // escaped quote inside it.
-                    var request = new Regex(@"(?:^|&)(""(?:[^""]+|"""")*""|[^&]*)", RegexOptions.Compiled);
+                    var fieldRegex = new Regex(@"(?:^|&)(""(?:[^""]+|"""")*""|[^&]*)", RegexOptions.Compiled);
                     var strArray = new List<string>();
                     string val = null;
 
-                    foreach (Match match in request.Matches(response))
+                    foreach (Match match in fieldRegex.Matches(response))
                     {
                         val = match.Value;
                         // An empty match adds an extra empty string as well as the trimmed value,

@@ -25,6 +25,6 @@ namespace SolbeZo.Devices.VideoWall
         /// Typed alias over the inherited transport field, so TCP subclasses can use the concrete
         /// transport members without casting.
         /// </summary>
-        protected TcpTransport _transport => doc;
+        protected TcpTransport _transport => transport;
     }
 }

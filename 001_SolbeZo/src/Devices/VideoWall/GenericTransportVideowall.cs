@@ -31,7 +31,7 @@ namespace SolbeZo.Devices.VideoWall
     {
         // Every request in this class goes through this transport, including polls, routes and the
         // queue clearing on disable.
-        protected readonly TTransport doc;
+        protected readonly TTransport transport;
         protected TCommander _commander { get; }
         protected readonly ICloudTable<TVwParams> _destinationParameters;
             
@@ -44,11 +44,11 @@ namespace SolbeZo.Devices.VideoWall
             Guard.IsNotNull(commander, nameof(commander));
             Guard.IsNotNull(destinationParameters, nameof(destinationParameters));
 
-            doc = transport;
+            this.transport = transport;
             _commander = commander;
             _destinationParameters = destinationParameters;
             // Requests the commander makes on its own go out through the transport too.
-            _commander.SendRequestFromCommander += request => doc.SendRequest(request).FireAndForgetSafeAsync(this);
+            _commander.SendRequestFromCommander += request => this.transport.SendRequest(request).FireAndForgetSafeAsync(this);
         }
 
         public override async Task Route(eSignalType[] type, IConnectorBase source, TVwDest group)
@@ -62,7 +62,7 @@ namespace SolbeZo.Devices.VideoWall
                 {
                     Debug.WriteLine("Casset should auto sync");
                     // With sync off, the wall is skipped without any request being sent.
-                    await doc.SendRequest(_commander.Route(source, dest));
+                    await transport.SendRequest(_commander.Route(source, dest));
                 }
             }
         }
@@ -77,7 +77,7 @@ namespace SolbeZo.Devices.VideoWall
                 // success; a false result skips that destination without an error.
                 if (await DisableVideoWall(dest))
                 {
-                    await doc.SendRequest(_commander.Route(source, dest));
+                    await transport.SendRequest(_commander.Route(source, dest));
                 }
                 
             }));
@@ -94,7 +94,7 @@ namespace SolbeZo.Devices.VideoWall
             if (Enabled) return;
             Enabled = true;
             cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            await doc.Enable();
+            await transport.Enable();
             if (_commander.PollAvailiable)
             {
                 pollTimer = new System.Timers.Timer(_commander.PollRate);
@@ -116,7 +116,7 @@ namespace SolbeZo.Devices.VideoWall
                 // Cancels before the transport is disabled, so pending work stops before the
                 // connection goes down.
                 this.cts.Cancel();
-                await doc.Disable();
+                await transport.Disable();
 
                 // The timer is disposed only when polling is supported and a timer exists, and it
                 // is never recreated here.
@@ -129,7 +129,7 @@ namespace SolbeZo.Devices.VideoWall
 
                 // Clears requests still waiting in the queue, so none of them go out after a later
                 // re-enable.
-                lock (doc.SendQueue) doc.SendQueue.Clear();
+                lock (transport.SendQueue) transport.SendQueue.Clear();
             }
         }
 
@@ -142,7 +142,7 @@ namespace SolbeZo.Devices.VideoWall
             // Walls whose commander cannot poll return at once without sending anything.
             if (_commander.PollAvailiable)
             {
-                await doc.SendRequest(_commander.Poll());
+                await transport.SendRequest(_commander.Poll());
             }
         }
 
@@ -164,10 +164,10 @@ namespace SolbeZo.Devices.VideoWall
             
             // If there is an unlock message in the queue sending a new request is going to cause a conflict and we just need to wait until it's gone before we can
             // look for a new state.
-            if (doc.SendQueue.All(x => x.Type != eRequestType.Response))
+            if (transport.SendQueue.All(x => x.Type != eRequestType.Response))
             {
                 await Enable();
-                await doc.SendRequest(_commander.Poll());
+                await transport.SendRequest(_commander.Poll());
 
             }
         }
