@@ -74,7 +74,7 @@ namespace SolbeZo.Transports
         public TelnetClient(string Hostname,
                             int Port,
                             Microsoft.Extensions.Logging.ILogger logger,
-                            string loginStepDelimeter = ":",
+                            string loginStepDelimeter = TelnetControlCharacters.Colon,
                             string startOfLine = "/ #",
                             string byeSequence = "exit",
                             int readTimeout = 200
@@ -550,8 +550,8 @@ namespace SolbeZo.Transports
             {
                 // Replies are matched by Sequence; an entry is taken out once found, so answered
                 // requests do not pile up over a long session.
-                if (response.TryRemove(request.Sequence, out var test))
-                    resp = test;
+                if (response.TryRemove(request.Sequence, out var reply))
+                    resp = reply;
                 else
                 {
                     try

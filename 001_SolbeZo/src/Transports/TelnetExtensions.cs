@@ -13,12 +13,12 @@ namespace SolbeZo.Transports
         /// <summary>
         /// Telnet lines end with CR LF.
         /// </summary>
-        public static Task WriteLine(this TelnetClient client, string cmd) => client.Write(cmd + "\r\n");
-        public static Task Write(this TelnetClient client, string b)
+        public static Task WriteLine(this TelnetClient client, string cmd) => client.Write(cmd + TelnetControlCharacters.CrLf);
+        public static Task Write(this TelnetClient client, string text)
         {
             // The search string is a null char followed by the text "xFF", not byte 255; ASCII
             // turns non-ASCII chars into '?'.
-            var writeData = Encoding.ASCII.GetBytes(b.Replace("\0xFF", "\0xFF\0xFF"));
+            var writeData = Encoding.ASCII.GetBytes(text.Replace("\0xFF", "\0xFF\0xFF"));
             return client.Write(writeData);
         }
     }

@@ -17,10 +17,10 @@ public partial class AddPreset : ContentPage
 		InitializeComponent();
 
         // Recomputes source widths whenever the list is resized.
-        DestinationsList.SizeChanged += RoutingList_SizeChanged;
+        DestinationsList.SizeChanged += DestinationsList_SizeChanged;
     }
 
-    private void RoutingList_SizeChanged(object sender, EventArgs e)
+    private void DestinationsList_SizeChanged(object sender, EventArgs e)
     {
         MinimumSourceWidth = GetMinimumSourceWidth();
     }
@@ -28,11 +28,11 @@ public partial class AddPreset : ContentPage
     public double GetMinimumSourceWidth()
     {
         var width = DestinationsList.Width - 80;
-        var values = ViewModel?.Sources.Value.Count();
+        var sourceCount = ViewModel?.Sources.Value.Count();
 
         // Null when there is no IAddPresetViewModel, giving 100; a count of zero yields infinity.
         // Example: list width 480, 4 sources: (480-80)/4 = 100.
-        return (width / values) ?? 100;
+        return (width / sourceCount) ?? 100;
     }
 
     internal IAddPresetViewModel? ViewModel => BindingContext as IAddPresetViewModel;

@@ -80,16 +80,16 @@ public partial class MultiRoutingView : ContentPage, IDestructible
 
 		if (subscribedViewModel != null)
 		{
-			subscribedViewModel.PropertyChanged -= SourcesOnItemPropertyChanged;
+			subscribedViewModel.PropertyChanged -= ViewModel_PropertyChanged;
 		}
 		subscribedViewModel = ViewModel;
 		if (ViewModel != null)
 		{
-			ViewModel.PropertyChanged += SourcesOnItemPropertyChanged;
+			ViewModel.PropertyChanged += ViewModel_PropertyChanged;
 		}
 	}
 
-	private void SourcesOnItemPropertyChanged(object? sender, PropertyChangedEventArgs e)
+	private void ViewModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
 	{
 		switch (e.PropertyName)
 		{
@@ -137,7 +137,7 @@ public partial class MultiRoutingView : ContentPage, IDestructible
     {
         if (ViewModel != null)
         {
-            ViewModel.PropertyChanged -= SourcesOnItemPropertyChanged;
+            ViewModel.PropertyChanged -= ViewModel_PropertyChanged;
         }
     }
 }

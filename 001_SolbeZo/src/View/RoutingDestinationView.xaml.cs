@@ -16,7 +16,7 @@ public sealed partial class RoutingDestinationView : ContentView
     /// Also pushes the command straight onto an already-created menu item; if the item was never
     /// created, its binding to this property picks the value up on creation.
     /// </summary>
-    public IAsyncRelayCommand<IDestination> ToggleDisplayCommand { get => (IAsyncRelayCommand<IDestination>)GetValue(ToggleDisplayCommandProperty); set { var val = value; SetValue(ToggleDisplayCommandProperty, value); if (toggleDisplay.IsValueCreated) toggleDisplay.Value.SetValue(ContextMenuItem.CommandProperty, val); } }
+    public IAsyncRelayCommand<IDestination> ToggleDisplayCommand { get => (IAsyncRelayCommand<IDestination>)GetValue(ToggleDisplayCommandProperty); set { SetValue(ToggleDisplayCommandProperty, value); if (toggleDisplay.IsValueCreated) toggleDisplay.Value.SetValue(ContextMenuItem.CommandProperty, value); } }
     private readonly Lazy<ContextMenuItem> toggleDisplay;
     private IDestination? subscribedViewModel;
 

@@ -1,17 +1,19 @@
 using System;
 using System.Linq;
+using Prism.Navigation;
+using SolbeZo.ViewModel.AST.Settings;
 #nullable disable
 
 namespace SolbeZo.View.AST.Settings
 {
-    public partial class EditVideowallPopup : global::Microsoft.Maui.Controls.ContentPage, global::Prism.Navigation.IDestructible
+    public partial class EditVideowallPopup : ContentPage, IDestructible
     {
 		public EditVideowallPopup()
 		{
 			InitializeComponent();
 		}
 
-		private global::SolbeZo.ViewModel.AST.Settings.AstEditVideowallPopupViewModel ViewModel => BindingContext as global::SolbeZo.ViewModel.AST.Settings.AstEditVideowallPopupViewModel;
+		private AstEditVideowallPopupViewModel ViewModel => BindingContext as AstEditVideowallPopupViewModel;
 
 		protected override void OnBindingContextChanged()
 		{
@@ -48,7 +50,7 @@ namespace SolbeZo.View.AST.Settings
 
 		private void AddColumn()
 		{
-			endpointGrid.ColumnDefinitions.Add(new global::Microsoft.Maui.Controls.ColumnDefinition { Width = new global::Microsoft.Maui.GridLength(1, global::Microsoft.Maui.GridUnitType.Auto) });
+			endpointGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new Microsoft.Maui.GridLength(1, Microsoft.Maui.GridUnitType.Auto) });
 		}
 
 		private void RemoveColumn()
@@ -59,7 +61,7 @@ namespace SolbeZo.View.AST.Settings
 
 		private void AddRow()
 		{
-			endpointGrid.RowDefinitions.Add(new global::Microsoft.Maui.Controls.RowDefinition { Height = new global::Microsoft.Maui.GridLength(1, global::Microsoft.Maui.GridUnitType.Auto) });
+			endpointGrid.RowDefinitions.Add(new RowDefinition { Height = new Microsoft.Maui.GridLength(1, Microsoft.Maui.GridUnitType.Auto) });
 		}
 
 		private void RemoveRow()
