@@ -169,9 +169,7 @@ internal sealed partial class AddOrEditDisplayViewModel : ViewModelBase, IElemen
             var gen = parameters.GetModel<GenericDisplayViewModel>();
             id = gen.Id;
             previouslyAssignedReceiverId = gen.Model.ReceiverId;
-            // The stored model is read through the generic device interface so the same model
-            // value can be preselected in the picker.
-            previouslyAssignedModel = ((IGenericDeviceBase<eDisplayModel>)gen.Model).Model;
+            previouslyAssignedModel = gen.Model.Model;
         }
         UpdateFromModel();
         return Task.CompletedTask;

@@ -37,14 +37,14 @@ abstract partial class BaseConnectorViewModel<TData> : UpdatableViewModelBase<TD
 		_model ?? throw new ArgumentNullException(nameof(_model));
 
 	public override string Id =>
-		((IWithId?)_model)?.Id ?? string.Empty;
+		_model?.Id ?? string.Empty;
 
 	public string GroupId =>
-		((IConnectorBase?)_model)?.GroupId ?? string.Empty;
+		_model?.GroupId ?? string.Empty;
 
 	public string Name
 	{
-		get => ((IConnectorBase?)_model)?.Name ?? string.Empty;
+		get => _model?.Name ?? string.Empty;
 		set
 		{
 			// only in case of IWithName mode takes values from the outside
@@ -59,7 +59,7 @@ abstract partial class BaseConnectorViewModel<TData> : UpdatableViewModelBase<TD
 
 	public bool Enabled
 	{
-		get => ((IConnectorBase?)_model)?.Enabled ?? false;
+		get => _model?.Enabled ?? false;
 		set
 		{
 			// in case of IWithEnable takes values from the outside
@@ -74,7 +74,7 @@ abstract partial class BaseConnectorViewModel<TData> : UpdatableViewModelBase<TD
 	{
 		// A model without a colour shows this ARGB hex default; nothing is written back to the
 		// model.
-		get => _model.ButtonColor ?? "#FF2080BF";
+		get => _model.ButtonColor ?? Constants.ColorsBase.Default;
 		set => SetProperty(_model.ButtonColor, value, _model, (model, value) => model.ButtonColor = value);
 	}
 

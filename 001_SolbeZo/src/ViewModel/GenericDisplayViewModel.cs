@@ -21,20 +21,20 @@ internal sealed partial class GenericDisplayViewModel: ViewModelBase<IGenericDis
 
     private readonly IGenericDisplay _model;
 
-    private readonly Func<Lazy<TrulyObservableCollection<IDestination>>> _hostVm;
+    private readonly Func<Lazy<TrulyObservableCollection<IDestination>>> _getDestinations;
 
     [ObservableProperty]
     private string message = "";
 
     public GenericDisplayViewModel(IGenericDisplay display,
-        Func<Lazy<TrulyObservableCollection<IDestination>>> hostViewModel, ILogger<GenericDisplayViewModel> logger)
+        Func<Lazy<TrulyObservableCollection<IDestination>>> getDestinations, ILogger<GenericDisplayViewModel> logger)
     {
         Guard.IsNotNull(display);
-        Guard.IsNotNull(hostViewModel);
+        Guard.IsNotNull(getDestinations);
         Guard.IsNotNull(logger);
 
         _model = display;
-        _hostVm = hostViewModel;
+        _getDestinations = getDestinations;
         Logger = logger;
         // The view model re-raises State from the model's own change events, so power changes made
         // elsewhere still reach the view.
@@ -63,7 +63,7 @@ internal sealed partial class GenericDisplayViewModel: ViewModelBase<IGenericDis
     /// rather than null.
     /// </summary>
     public string ReceiverName =>
-        _hostVm.InvokeLazy()
+        _getDestinations.InvokeLazy()
                    .FirstOrDefault(x => x.Id == _model.ReceiverId)
                    ?.Name
                ?? string.Empty;

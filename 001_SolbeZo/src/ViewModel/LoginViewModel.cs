@@ -17,7 +17,7 @@ public sealed partial class LoginViewModel : ViewModelBase
 {
     private readonly IConfigProvider _configProvider;
     private readonly IAuthenticate _authenticate;
-    private readonly IOnlineResolver _onlineResolverResolver;
+    private readonly IOnlineResolver _onlineResolver;
     private const string _id = "LoginViewModel";
 
     /// <summary>
@@ -25,20 +25,20 @@ public sealed partial class LoginViewModel : ViewModelBase
     /// </summary>
     /// <param name="cp"></param>
     /// <param name="auth">Authentication Handler</param>
-    /// <param name="onlineResolverResolver"></param>
+    /// <param name="onlineResolver"></param>
     /// <param name="logger">Logger</param>
     public LoginViewModel(IConfigProvider cp, IAuthenticate auth,
-        IOnlineResolver onlineResolverResolver, 
+        IOnlineResolver onlineResolver, 
         ILogger<LoginViewModel> logger)
     {
         Guard.IsNotNull(logger);
         Guard.IsNotNull(auth);
-        Guard.IsNotNull(onlineResolverResolver);
+        Guard.IsNotNull(onlineResolver);
         Guard.IsNotNull(logger);
         Logger        = logger;
         _authenticate = auth;
         _configProvider = cp;
-        _onlineResolverResolver = onlineResolverResolver;
+        _onlineResolver = onlineResolver;
     }
 
     public override void OnAppearing()
@@ -75,7 +75,7 @@ public sealed partial class LoginViewModel : ViewModelBase
         try
         {
             //If offline, just go to the Devices screen and see if the previous offline data is available...
-            if (_onlineResolverResolver.IsOnline)
+            if (_onlineResolver.IsOnline)
             {
                 //We are online, so try to login...
                 AuthenticationToken? alreadySignedIn = default;
@@ -134,7 +134,7 @@ public sealed partial class LoginViewModel : ViewModelBase
         IsBusy = true;
         try
         {
-            if (_onlineResolverResolver.IsOnline)
+            if (_onlineResolver.IsOnline)
             {
                 try
                 {

@@ -43,7 +43,7 @@ namespace SolbeZo.ViewModel
         protected readonly ILoggerFactory LoggerFactory;
         protected readonly IContainerProvider Container;
         protected readonly IOnlineResolver OnlineResolver;
-        protected readonly ICommonRouting _la;
+        protected readonly ICommonRouting _routing;
         protected virtual TDeviceClass _model { get; set; }
         public override TDeviceClass Model => _model;
 
@@ -54,7 +54,7 @@ namespace SolbeZo.ViewModel
             ICloudTable<TConnector> connectors,
             ICloudTable<Display> displays,
             IOnlineResolver or,
-            ICommonRouting la,
+            ICommonRouting routing,
             ILoggerFactory loggerFactory,
             IContainerProvider container)
         {
@@ -71,7 +71,7 @@ namespace SolbeZo.ViewModel
             this.presetData = presetData;
             this.connectors = connectors;
             OnlineResolver = or;
-            _la = la;
+            _routing = routing;
             LoggerFactory = loggerFactory;
             Container = container;
             // Both collections are built on first access through Value, so the UpdateSources and
@@ -401,7 +401,7 @@ namespace SolbeZo.ViewModel
         [RelayCommand(CanExecute = nameof(CanExecuteWithPreset))]
         protected async Task EditPreset(IPresetViewModel preset)
         {
-            if (await _la.CheckAuth(Navigation, CancellationToken.None))
+            if (await _routing.CheckAuth(Navigation, CancellationToken.None))
             {
                 await Navigation.NavigateAsync(PresetPageRoute,
                     (NavParams.PageRoute, PresetPageRoute),
@@ -524,7 +524,7 @@ namespace SolbeZo.ViewModel
         [RelayCommand]
         private async Task OpenSettings(CancellationToken ct = default)
         {
-            await _la.OpenSettings(Navigation,
+            await _routing.OpenSettings(Navigation,
                 this,
                 ct);
         }

@@ -61,16 +61,16 @@ abstract partial class VideoWallSettingsViewModelBase<TParent, TData> : ViewMode
         _model = await parameters.GetModel<TParent>(availableDevices) ?? throw new ArgumentOutOfRangeException(nameof(parameters), parameters, "Invalid model parameter");
         _model.Destinations.Value.CollectionChanged += Destinations_CollectionChanged;
         // Initial fill; later changes arrive through the CollectionChanged handler.
-        _updateNodes();
+        _updateVideowalls();
     }
 
     private void Destinations_CollectionChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
-        => _updateNodes();
+        => _updateVideowalls();
 
     /// <summary>
     /// Only destinations that are video walls are mirrored, re-sorted on every update.
     /// </summary>
-    private void _updateNodes()
+    private void _updateVideowalls()
         => Videowalls.UpdateCollection(Model.Destinations.Value.OfType<IVwDestination>());
 
     [RelayCommand]

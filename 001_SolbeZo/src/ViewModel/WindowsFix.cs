@@ -8,7 +8,7 @@ class WindowsFix : ViewModelBase
     /// Starts navigation without awaiting, so OnAppearing returns at once.
     /// </summary>
     public override void OnAppearing() =>
-        SolbeZo.Extensions.TaskExtension.FireAndForgetSafeAsync(ResolveNextPage(), this);
+        ResolveNextPage().FireAndForgetSafeAsync(this);
 
     internal async Task ResolveNextPage()
     {

@@ -42,9 +42,9 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
 
     public AstMainViewModel(IDeviceRepository<eDeviceModels, Group, IGroupOfNodes> df, Lazy<IDeviceRepository<eDisplayModel
     , Data.Display, IGenericDisplay>> displayFactory, ICloudTable<Videowall> vwGroupsData, ICloudTable<Preset> presetData,
-        ICloudTable<Node> connectors, ICloudTable<Data.Display> displays, IOnlineResolver or, ICommonRouting ad,
+        ICloudTable<Node> connectors, ICloudTable<Data.Display> displays, IOnlineResolver or, ICommonRouting cr,
         ILoggerFactory loggerFactory, IContainerProvider container, IGroupOfNodes device)
-            : base(df, displayFactory, presetData, connectors, displays, or, ad, loggerFactory, container)
+            : base(df, displayFactory, presetData, connectors, displays, or, cr, loggerFactory, container)
     {
         Logger = loggerFactory.CreateLogger(GetType());
 
@@ -81,9 +81,9 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
         // ToArray takes a snapshot, so clearing Selected inside the loop cannot change which
         // destinations get routed. Destinations whose RouteCommand refuses this source are skipped
         // and stay selected.
-        var en = Destinations.Value.Where(dest => dest.Selected && dest.RouteCommand.CanExecute(selSource)).ToArray();
-        var tasks = new List<Task>(en.Length);
-        foreach (var dest in en)
+        var destinations = Destinations.Value.Where(dest => dest.Selected && dest.RouteCommand.CanExecute(selSource)).ToArray();
+        var tasks = new List<Task>(destinations.Length);
+        foreach (var dest in destinations)
         {
             tasks.Add(dest.RouteCommand.ExecuteAsync(selSource));
             dest.Selected = false;
@@ -93,7 +93,7 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
         await Task.WhenAll(tasks).ConfigureAwait(false);
     }
 
-    private void MainViewModel_ItemPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+    private void Nodes_ItemPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         Dispatch(() =>
         {
@@ -110,9 +110,9 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
                         ISource s = null;
                         // Only the routing state of the first enabled type is used. If it has no
                         // entry, s stays null and the destination is treated as having no source.
-                        if (node.RoutingState.TryGetValue(NodeController.EnabledTypes[0], out var v0))
+                        if (node.RoutingState.TryGetValue(NodeController.EnabledTypes[0], out var streamIp))
                         {
-                            s = Sources.Value.OfType<AstSource>().FirstOrDefault(x => x.Model.StreamIp == v0);
+                            s = Sources.Value.OfType<AstSource>().FirstOrDefault(x => x.Model.StreamIp == streamIp);
                         }
 
                         var d = Destinations.Value.GetByIdOrNull(node.Id);
@@ -168,7 +168,7 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
         //Unsubscribe
         if (_model != null)
         {
-            _model.Devices.ItemPropertyChanged -= MainViewModel_ItemPropertyChanged;
+            _model.Devices.ItemPropertyChanged -= Nodes_ItemPropertyChanged;
             _model.Devices.CollectionChanged -= Nodes_CollectionChanged;
 
             _model.PropertyChanged -= ModelOnPropertyChanged;
@@ -178,7 +178,7 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
         _model = model;
 
         //Subscribe
-        _model.Devices.ItemPropertyChanged += MainViewModel_ItemPropertyChanged;
+        _model.Devices.ItemPropertyChanged += Nodes_ItemPropertyChanged;
         _model.Devices.CollectionChanged += Nodes_CollectionChanged;
 
         //Sub to WallDeviceGroups
@@ -196,8 +196,7 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
         {
             DispatcherProvider.BeginInvokeOnMainThreadSafely(() =>
             {
-                var col = Destinations.Value;
-                UpdateVw(col);
+                UpdateVw(Destinations.Value);
             });
         }
     }
@@ -208,14 +207,12 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
         {
             if (Sources.IsValueCreated)
             {
-                var col = Sources.Value;
-                UpdateSources(col);
+                UpdateSources(Sources.Value);
             }
 
             if (Destinations.IsValueCreated)
             {
-                var col = Destinations.Value;
-                UpdateDestinations(col);
+                UpdateDestinations(Destinations.Value);
             }
         }, this);
     }
@@ -246,7 +243,7 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
     private void ShowRoutingState() => ShowRoutingState(() =>
     {
         foreach (var node in Model.Destinations)
-            MainViewModel_ItemPropertyChanged(node, new(nameof(NodeController.RoutingState)));
+            Nodes_ItemPropertyChanged(node, new(nameof(NodeController.RoutingState)));
     });
 
     private void UpdateVw(in TrulyObservableCollection<IDestination> col)
@@ -329,7 +326,7 @@ internal sealed class AstMainViewModel : MainViewModelBase<Group, IGroupOfNodes,
     {
         // The preset is deleted and the list reloaded only when the auth check passes. Otherwise
         // nothing happens.
-        if (await _la.CheckAuth(Navigation))
+        if (await _routing.CheckAuth(Navigation))
         {
             await presetData.DeleteItem(((IPresetViewModel<Preset>)preset).Model, cts);
             await UpdatePresetsView(cts);

@@ -113,7 +113,7 @@ internal class MainViewModel<TData, TDeviceClass, TConnector, TSource, TDestinat
     internal override async Task RemovePreset(IPresetViewModel preset, CancellationToken cts)
     {
         // Both the list entry and the stored row are removed only after authorization succeeds.
-        if (await _la.CheckAuth(Navigation, cts))
+        if (await _routing.CheckAuth(Navigation, cts))
         {
             // Removed from the list before the cloud delete, so a failed delete leaves the row
             // stored but hidden until the next refresh.
@@ -179,14 +179,12 @@ internal class MainViewModel<TData, TDeviceClass, TConnector, TSource, TDestinat
         // device when first read.
         if (Sources.IsValueCreated)
         {
-            var col = Sources.Value;
-            UpdateSources(in col);
+            UpdateSources(Sources.Value);
         }
 
         if (Destinations.IsValueCreated)
         {
-            var col2 = Destinations.Value;
-            UpdateDestinations(in col2);
+            UpdateDestinations(Destinations.Value);
         }
     }
 
@@ -199,16 +197,14 @@ internal class MainViewModel<TData, TDeviceClass, TConnector, TSource, TDestinat
                 if (Sources.IsValueCreated)
                     DispatcherProvider.BeginInvokeOnMainThreadSafely(() =>
                     {
-                        var col = Sources.Value;
-                        UpdateSources(in col);
+                        UpdateSources(Sources.Value);
                     },this);
                 break;
             case nameof(Model.Destinations):
                 if (Destinations.IsValueCreated)
                     DispatcherProvider.BeginInvokeOnMainThreadSafely(() =>
                     {
-                        var col = Destinations.Value;
-                        UpdateDestinations(in col);
+                        UpdateDestinations(Destinations.Value);
                     },this);
                 break;
         }

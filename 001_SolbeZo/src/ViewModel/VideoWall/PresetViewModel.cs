@@ -94,25 +94,25 @@ internal sealed partial class PresetViewModel<TPresetDestination, TData, TVwDest
 
         // Plain screens are split from walls so Returns and For can be built from the two groups
         // separately; only entries with a current source end up in either list.
-        var firstOff = Destinations.Where(x => x.Model is not TVwDest);
-        var firstOn = firstOff.Where(x => x.Model.CurrentSource is not null);
+        var screens = Destinations.Where(x => x.Model is not TVwDest);
+        var screensWithSource = screens.Where(x => x.Model.CurrentSource is not null);
 
-        var second = Destinations.Where(x => x.Model is TVwDest);
-        var secOn = second.Where(x => x.Model.CurrentSource is not null);
+        var walls = Destinations.Where(x => x.Model is TVwDest);
+        var wallsWithSource = walls.Where(x => x.Model.CurrentSource is not null);
 
-        var selectNot =   firstOff
-                        .Concat(secOn)
+        var returns =   screens
+                        .Concat(wallsWithSource)
                         .Where(x => x.Model.CurrentSource is not null)
                         .Select(x => x.Model);
 
         // Returns takes every screen and wall that has a current source.
-        _model.Returns = selectNot.ToList();
+        _model.Returns = returns.ToList();
 
-        var selected = firstOn.Concat(second
+        var withSource = screensWithSource.Concat(walls
                         .Where(x => x.Model.CurrentSource != null));
 
         // For takes the same entries with the screens listed first, then the walls.
-        _model.For = selected.Select(x => x.Model).ToList();
+        _model.For = withSource.Select(x => x.Model).ToList();
 
         // The preset is stored, then one pair per screen or wall that is on and has a source; the
         // pairs stored before are replaced.
@@ -184,15 +184,15 @@ internal sealed partial class PresetViewModel<TPresetDestination, TData, TVwDest
         {
             // Sender is assumed to be a PresetDestinationViewModel; any other item type raising an
             // Enabled change would fail on the next line.
-            var n = sender as PresetDestinationViewModel;
-            var destination = n.Destination;
+            var changed = sender as PresetDestinationViewModel;
+            var destination = changed.Destination;
 
             // Enabling a wall switches off its member screens (a cascade's by their device) and any
             // other wall sharing a member, so a screen never stays on under two owners. Disabling
             // anything changes nothing else.
             if (destination is TVwDest vw)
             {
-                if (n.Enabled)
+                if (changed.Enabled)
                 {
                     foreach (var d in Destinations.Where(x => vw.DestinationParameters.Any(y => y.DestinationId == x.Model.Id || y.DestinationId == x.Model.GroupId)))
                     {
@@ -209,9 +209,9 @@ internal sealed partial class PresetViewModel<TPresetDestination, TData, TVwDest
             }
             else
             {
-                if (n.Destination is { } node)
+                if (changed.Destination is { } node)
                 {
-                    if (n.Enabled)
+                    if (changed.Enabled)
                     {
                         // Enabling a single screen switches off every wall that lists that screen,
                         // or its device (a cascade's output), among its DestinationParameters.

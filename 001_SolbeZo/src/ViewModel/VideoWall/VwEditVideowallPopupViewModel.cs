@@ -262,7 +262,7 @@ internal sealed partial class VwEditVideowallPopupViewModel : BaseVideowallViewM
     /// </summary>
     private async ValueTask<VwParameters> GetParam(int mode)
     {
-        var ep = Endpoints.First(x => x.Mode == (int)mode);
+        var ep = Endpoints.First(x => x.Mode == mode);
         var param = await getParam(mode);
         if (param is not null)
         {
@@ -350,7 +350,7 @@ internal sealed partial class VwEditVideowallPopupViewModel : BaseVideowallViewM
                 Model.Name = Name;
                 Model.Mode = AssignedMode?.Item ?? 0;
                 // A wall saved without a chosen color gets this default button color.
-                Model.ButtonColor = ButtonColor ?? "#FF2080BF";
+                Model.ButtonColor = ButtonColor ?? Constants.ColorsBase.Default;
                 // The group row is written before its position rows, so if the second upsert fails
                 // the wall exists with old or missing position settings.
                 var reqres = await _configProvider.UpsertItem(Model, _saveCts.Token);
@@ -412,11 +412,11 @@ internal sealed partial class VwEditVideowallPopupViewModel : BaseVideowallViewM
     {
         if (this._destinations is not null)
         {
-            var tobsvc = _destinations().Value;
-            tobsvc.ItemPropertyChanged -= Value_ItemPropertyChanged;
-            tobsvc.CollectionChanged -= Value_CollectionChanged;
-            tobsvc.ItemPropertyChanged += Value_ItemPropertyChanged;
-            tobsvc.CollectionChanged += Value_CollectionChanged;
+            var dests = _destinations().Value;
+            dests.ItemPropertyChanged -= Value_ItemPropertyChanged;
+            dests.CollectionChanged -= Value_CollectionChanged;
+            dests.ItemPropertyChanged += Value_ItemPropertyChanged;
+            dests.CollectionChanged += Value_CollectionChanged;
         }
     }
     public override void Destroy()
@@ -424,9 +424,9 @@ internal sealed partial class VwEditVideowallPopupViewModel : BaseVideowallViewM
         base.Destroy();
         if (_destinations is not null)
         {
-            var tobsvc = _destinations().Value;
-            tobsvc.ItemPropertyChanged -= Value_ItemPropertyChanged;
-            tobsvc.CollectionChanged -= Value_CollectionChanged;
+            var dests = _destinations().Value;
+            dests.ItemPropertyChanged -= Value_ItemPropertyChanged;
+            dests.CollectionChanged -= Value_CollectionChanged;
         }
     }
 

@@ -140,8 +140,7 @@ internal sealed partial class AstEditVideowallPopupViewModel : BaseVideowallView
 				}
 				// Positions with no view model are read from the store, or created fresh when
 				// absent.
-				NodeVideowallParameters @param = await this.GetVideowallParam(c, r);
-				yield return @param;
+				yield return await this.GetVideowallParam(c, r);
 			}
 		}
 		yield break;
@@ -189,14 +188,13 @@ internal sealed partial class AstEditVideowallPopupViewModel : BaseVideowallView
 				// add new rows
 				if (Endpoints.Count == 0 || Endpoints.Max(x => x.Model.PositionX) < HorCount - 1)
 				{
-					// Same pass for columns. Here the loop variable is the column index and goes
-					// first to SetEndpointViewModel, e.g. growing from 2 to 3 columns on 2 rows
-					// fills (2,0) and (2,1).
-					for (int r = Endpoints.Select(x => x.Model.PositionX).Prepend(0).Max(); r < HorCount; r++)
+					// Same pass for columns. Here the outer loop is over the columns, e.g. growing
+					// from 2 to 3 columns on 2 rows fills (2,0) and (2,1).
+					for (int c = Endpoints.Select(x => x.Model.PositionX).Prepend(0).Max(); c < HorCount; c++)
 					{
-						for (int c = 0; c < VertCount; c++)
+						for (int r = 0; r < VertCount; r++)
 						{
-							await SetEndpointViewModel(r, c);
+							await SetEndpointViewModel(c, r);
 						}
 					}
 				}
@@ -281,8 +279,7 @@ internal sealed partial class AstEditVideowallPopupViewModel : BaseVideowallView
 					{
 						nvwp.SetVwParamsId(Model.Id, Model.GroupId);
 					}
-					NodeVideowallParameters[] nvwp2 = await this._destinationParams.UpsertItems(nodesResult, saveCts.Token);
-					nodesResult = nvwp2;
+					nodesResult = await this._destinationParams.UpsertItems(nodesResult, saveCts.Token);
 
 					if (saveCts.IsCancellationRequested)
 					{
@@ -377,10 +374,10 @@ internal sealed partial class AstEditVideowallPopupViewModel : BaseVideowallView
 
 	private async Task<NodeVideowallParameters> GetVideowallParam(int x, int y)
 	{
-		NodeVideowallParameters? @param = await this._destinationParams.GetItems(p => p.VideowallId == Model.Id && p.PositionX == x && p.PositionY == y).FirstOrDefaultAsync();
+		NodeVideowallParameters? param = await this._destinationParams.GetItems(p => p.VideowallId == Model.Id && p.PositionX == x && p.PositionY == y).FirstOrDefaultAsync();
 		// A new entry gets a fresh Guid id and inherits the wall's group and id.
-		@param ??= new NodeVideowallParameters() { GroupId = Model.GroupId, VideowallId = Model.Id, PositionX = x, PositionY = y, Id = Guid.NewGuid().ToString() };
-		return @param;
+		param ??= new NodeVideowallParameters() { GroupId = Model.GroupId, VideowallId = Model.Id, PositionX = x, PositionY = y, Id = Guid.NewGuid().ToString() };
+		return param;
 	}
 
 	/// <summary>

@@ -213,7 +213,7 @@ internal partial class Connection : ViewModelBase<VwCascade>, IVwConnectionViewM
             devices = await _devicesData.UpsertItems(devices, cts);
 			// Syncing the devices before the connector and group checks keeps those checks and the
 			// new rows aligned with the stored devices.
-			await ((ICloudTable)_devicesData).Sync();
+			await _devicesData.Sync();
             var attr = eDeviceModelsHelpers.LazyAttrs.Value[Model.DeviceModel];
             foreach (VwDevice d in devices)
             {
@@ -230,7 +230,7 @@ internal partial class Connection : ViewModelBase<VwCascade>, IVwConnectionViewM
                             Name = $"Input {i}",
                             Number = i,
                             Enabled = true,
-                            ButtonColor = "#FF2080BF",
+                            ButtonColor = Constants.ColorsBase.Default,
                             Type = eNodeType.Input
                         }, cts);
                     }
@@ -242,27 +242,27 @@ internal partial class Connection : ViewModelBase<VwCascade>, IVwConnectionViewM
                             Name = $"Output {i}",
                             Number = i,
                             Enabled = true,
-                            ButtonColor = "#FF2080BF",
+                            ButtonColor = Constants.ColorsBase.Default,
                             Type = eNodeType.Output
                         }, cts);
-                    await ((ICloudTable)_connectorData).Sync();
+                    await _connectorData.Sync();
 				}
                 // A default layout group is created only once per device (while the device is in
                 // no wall); any device model other than the two cascaders throws here, after the
                 // cascade and devices are already stored.
                 if (!await _groupsParamsData.GetItems(x => x.DestinationId == d.Id).AnyAsync())
                 {
-                    (int mode, int num, string title) = Model.DeviceModel switch
+                    (int mode, int deviceMode, string title) = Model.DeviceModel switch
                     {
-                        eDeviceModels.ChromeCascader2x2 => (6, 6, "2x2"),
-                        eDeviceModels.ChromeCascader3x3 => (10, 10, "3x3"),
+                        eDeviceModels.ChromeCascader2x2 => ((int)eVwModeGroups.Single_Extended, (int)eVwMode._2x2, "2x2"),
+                        eDeviceModels.ChromeCascader3x3 => ((int)eVwModeGroups3x3.Single, (int)eVwMode3x3._3x3, "3x3"),
                         _ => throw new ArgumentOutOfRangeException(nameof(Model.DeviceModel), Model.DeviceModel, "device model not supported")
                     };
                     var grp = await _groupsData.CreateItem(new VwGroups()
                     {
                         GroupId = d.CascadeId,
                         Id = Guid.NewGuid().ToString(),
-                        ButtonColor = "#FF2080BF",
+                        ButtonColor = Constants.ColorsBase.Default,
                         Mode = mode,
                         Name = d.Name + " " + title
                     }, cts);
@@ -271,9 +271,9 @@ internal partial class Connection : ViewModelBase<VwCascade>, IVwConnectionViewM
                         Id = Guid.NewGuid().ToString(),
                         VideowallId = grp.Id,
                         DestinationId = d.Id,
-                        Mode = num
+                        Mode = deviceMode
                     }, cts);
-                    await ((ICloudTable)_groupsData).Sync();
+                    await _groupsData.Sync();
                 }
 			}
 		}
