@@ -18,7 +18,7 @@ public static class MauiProgram
     {
         var builder = MauiApp.CreateBuilder();
         builder.UseMauiApp<App>()
-            .ConfigureFonts(fonts => fonts.AddFont("MaterialIcons-Regular.ttf", "Material"));
+            .ConfigureFonts(fonts => fonts.AddFont(Styles.FontIcons.FontFile, Styles.FontIcons.FontFamily));
         builder.Logging.AddConsole();
 
         var platform = new LocalPlatformHelper();

@@ -64,18 +64,18 @@ namespace SolbeZo
         /// </summary>
         public static async Task<T> GetModel<T>(this INavigationParameters p, Lazy<IAvailableDevices> getCollection, int tryCount = 2) where T : class, IWithId
         {
-            var modelType = default(T);
-            if (!p.TryGetValue(NavParams.Model, out modelType))
+            var model = default(T);
+            if (!p.TryGetValue(NavParams.Model, out model))
             {
                 if (p.TryGetValue(NavParams.Id, out string id))
                 {
                     // A device with a matching Id but another type becomes null through "as" and
                     // is retried as if it were missing.
-                    modelType = getCollection.Value.Devices.FirstOrDefault(x => x.Id == id) as T;
+                    model = getCollection.Value.Devices.FirstOrDefault(x => x.Id == id) as T;
                 }
             }
 
-            if (modelType is null && tryCount > 0)   // -- the model may not be available yet, e.g. while a device is moved from one store to another.
+            if (model is null && tryCount > 0)       // -- the model may not be available yet, e.g. while a device is moved from one store to another.
                                                     // -- Wait before trying again.
             {
                 await Task.Delay(100);
@@ -83,7 +83,7 @@ namespace SolbeZo
                 return await p.GetModel<T>(getCollection, tryCount);
             }
 
-            return modelType;
+            return model;
         }
 
         /// <summary>
@@ -92,16 +92,16 @@ namespace SolbeZo
         /// </summary>
         public static T GetModel<T>(this INavigationParameters p, ICollection<T> getCollection) where T : class, IWithId
         {
-            var modelType = default(T);
-            if (!p.TryGetValue(NavParams.Model, out modelType))
+            var model = default(T);
+            if (!p.TryGetValue(NavParams.Model, out model))
             {
                 if (p.TryGetValue(NavParams.Id, out string id))
                 {
-                    modelType = getCollection.FirstOrDefault(x => x.Id == id);
+                    model = getCollection.FirstOrDefault(x => x.Id == id);
                 }
             }
 
-            return modelType;
+            return model;
         }
 
         public static RouteDelegate<TSrc, TDest> GetRouteDelegate<TSrc, TDest>(this INavigationParameters p) 

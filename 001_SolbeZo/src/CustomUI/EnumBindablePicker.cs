@@ -63,10 +63,10 @@ namespace SolbeZo.CustomUI
         {
             var name = value.ToString();
 
-            var enumTypes = typeof(T).GetRuntimeField(value.ToString());
+            var field = typeof(T).GetRuntimeField(value.ToString());
 
             // SingleOrDefault throws if a member carries more than one DisplayAttribute.
-            var displayAttribute = enumTypes?.GetCustomAttributes<System.ComponentModel.DataAnnotations.DisplayAttribute>(false).SingleOrDefault();
+            var displayAttribute = field?.GetCustomAttributes<System.ComponentModel.DataAnnotations.DisplayAttribute>(false).SingleOrDefault();
             if (displayAttribute != null && !string.IsNullOrEmpty(displayAttribute.Name))
                 name = displayAttribute.Name;
 

@@ -43,7 +43,7 @@ public class Connector : TableData, IConnector, IWithEnable, IWithNameSetter, IW
             // All four channels at -1 mark an unset colour, which falls back to a fixed default
             // hex instead of being converted.
             if ( buttonColorA == -1 && buttonColorB == -1 && buttonColorG == -1 && buttonColorR == -1 )
-                return "#FF2080BF";
+                return Constants.ColorsBase.Default;
             else
                 return Extensions.ColorExtensions.GetColorHex( buttonColorR, buttonColorG, buttonColorB, buttonColorA );
         }
@@ -115,7 +115,7 @@ public class Connector : TableData, IConnector, IWithEnable, IWithNameSetter, IW
         hash.Add( UserId );
         hash.Add( Name );
         hash.Add( (int)Type );
-        hash.Add( (int)Number );
+        hash.Add( Number );
         hash.Add( Enabled );
         hash.Add( GroupId );
         return hash.ToHashCode();

@@ -26,7 +26,7 @@ internal static class CloudServiceHelpers {
             string userId,
             string dbVersion = "X",
             string query = "?mode=rwc")
-        => new UriBuilder($"file://{platformHelper.DirPwd}{Path.DirectorySeparatorChar}{"avstore"}-{dbVersion}-{userId}.db") {
+        => new UriBuilder($"file://{platformHelper.DirPwd}{Path.DirectorySeparatorChar}avstore-{dbVersion}-{userId}.db") {
                 Query = query,
             }.Uri.ToString();
 

@@ -171,13 +171,13 @@ namespace SolbeZo.Extensions
                     }
                     // Looks through the nodes of every AST group for the receiver with the stored
                     // id.
-                    var recConTask = container.Asts().Devices.SelectMany(x => x.Devices).GetByIdOrNull(data.ReceiverId);
-                    if (recConTask is not null)
+                    var receiver = container.Asts().Devices.SelectMany(x => x.Devices).GetByIdOrNull(data.ReceiverId);
+                    if (receiver is not null)
                     {
                          // Pushes default RS-232 settings to the receiver without waiting for the
                          // result. Construction continues even if that update fails.
-                         recConTask.Rs232UpdateSettings(new Devices.Rs232Settings.Dto(), CancellationToken.None).FireAndForgetSafeAsync(recConTask);
-                        return new LG494KVW(data.Id, recConTask!.GroupId, data.ReceiverId, recConTask!, recConTask);
+                         receiver.Rs232UpdateSettings(new Devices.Rs232Settings.Dto(), CancellationToken.None).FireAndForgetSafeAsync(receiver);
+                        return new LG494KVW(data.Id, receiver!.GroupId, data.ReceiverId, receiver!, receiver);
                     }
                     else
                     {

@@ -87,10 +87,10 @@ namespace SolbeZo.Services
                             // UTC, as the JWT ValidTo value is.
                             if (CurrentToken.HasValue && CurrentToken.Value.ExpiresOn > DateTime.UtcNow)
                                 return CurrentToken;
-                            using var cancellationToken = new CancellationTokenSource();
+                            using var timeoutSource = new CancellationTokenSource();
                             // The silent refresh is abandoned after 90 seconds; the caller's ct is
                             // not linked to this source.
-                            cancellationToken.CancelAfter(TimeSpan.FromSeconds(90));
+                            timeoutSource.CancelAfter(TimeSpan.FromSeconds(90));
                             user = await GetAccount();
                             if (user is null)
                             {
@@ -101,7 +101,7 @@ namespace SolbeZo.Services
                                 // The token is cleared before the silent attempt so a failed
                                 // refresh leaves callers with null rather than the expired token.
                                 CurrentToken = null;
-                                token = await AcquireTokenSilently(user, cancellationToken.Token).ConfigureAwait(false);
+                                token = await AcquireTokenSilently(user, timeoutSource.Token).ConfigureAwait(false);
                             }
                         }
                         else
@@ -140,8 +140,7 @@ namespace SolbeZo.Services
                     // leaves token null and skips this block.
                     if (token is not null && !string.IsNullOrWhiteSpace(token.IdToken))
                     {
-                        var authToken = await ObtainEasyAuthToken(token).ConfigureAwait(false);
-                        CurrentToken = authToken;
+                        CurrentToken = await ObtainEasyAuthToken(token).ConfigureAwait(false);
                         await GetAccount();
                         // GetAccount is re-read first so CurrentAccount matches the account MSAL
                         // just stored before listeners are told.

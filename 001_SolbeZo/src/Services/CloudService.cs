@@ -227,13 +227,13 @@ internal partial class CloudService : ObservableObject, IConfigProvider, IErrorH
         {
             throw new InitializationException(@"Database was not initialized");
         }
-        if (!string.IsNullOrEmpty(tableName) && Tables.TryGetValue(tableName!, out ICloudTable value1))
+        if (!string.IsNullOrEmpty(tableName) && Tables.TryGetValue(tableName!, out ICloudTable byName))
         {
-            return (ICloudTable<T>)value1;
+            return (ICloudTable<T>)byName;
         }
-        if (Tables.TryGetValue(typeof(T).Name.ToLowerInvariant(), out ICloudTable value2))
+        if (Tables.TryGetValue(typeof(T).Name.ToLowerInvariant(), out ICloudTable byType))
         {
-            return (ICloudTable<T>)value2;
+            return (ICloudTable<T>)byType;
         }
         var table = CreateTable<T>(tableName, _container.IsRegistered<SetComplexId<T>>() ? _container.Resolve<SetComplexId<T>>() : null);
         if (_onlineResolverResolver.IsOnline)
@@ -381,8 +381,7 @@ internal partial class CloudService : ObservableObject, IConfigProvider, IErrorH
         {
             return new();
         }
-        var list = await response.Content.ReadFromJsonAsync<Dictionary<eDeviceModels, bool>>();
-        return list;
+        return await response.Content.ReadFromJsonAsync<Dictionary<eDeviceModels, bool>>();
     }
     /// <summary>
     /// Returns only whether the server accepted the request; local data is left as it is.

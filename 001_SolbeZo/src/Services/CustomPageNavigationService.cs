@@ -30,18 +30,18 @@ public class CustomPageNavigationService : PageNavigationService
         }
         var segmentName = segments.Dequeue();
         var segmentParameters = UriParsingHelper.GetSegmentParameters(segmentName);
-        if (((IParameters)parameters).ContainsKey("useModalNavigation"))
-            useModalNavigation = ((IParameters)parameters).GetValue<bool>("useModalNavigation");
+        if (parameters.ContainsKey("useModalNavigation"))
+            useModalNavigation = parameters.GetValue<bool>("useModalNavigation");
         else
-            useModalNavigation = ((IParameters)segmentParameters).GetValue<bool>("useModalNavigation");
+            useModalNavigation = segmentParameters.GetValue<bool>("useModalNavigation");
 
         // Forces modal navigation when no navigation page can host a push: the page has no
         // navigation-page parent and is either not a flyout page or is the flyout pane of its
         // parent.
-        if (!useModalNavigation.Value && !HasNavigationPageParent(currentPage, out _) && ((currentPage is not FlyoutPage) || (((Element)currentPage).Parent is FlyoutPage flyout && flyout.Flyout == currentPage)))
+        if (!useModalNavigation.Value && !HasNavigationPageParent(currentPage, out _) && ((currentPage is not FlyoutPage) || (currentPage.Parent is FlyoutPage flyout && flyout.Flyout == currentPage)))
             useModalNavigation = true;
-        animated = !((IParameters)parameters).ContainsKey("animated") ? !((IParameters)segmentParameters).ContainsKey("animated") || ((IParameters)segmentParameters).GetValue<bool>("animated") : ((IParameters)parameters).GetValue<bool>("animated");
-        if (segmentName == "__RemovePage")
+        animated = !parameters.ContainsKey("animated") ? !segmentParameters.ContainsKey("animated") || segmentParameters.GetValue<bool>("animated") : parameters.GetValue<bool>("animated");
+        if (segmentName == RemovePageSegment)
             return ProcessNavigationForRemovePageSegments(currentPage, segmentName, segments, parameters, useModalNavigation, animated);
         if (currentPage == null)
             return ProcessNavigationForRootPage(segmentName, segments, parameters, useModalNavigation, animated);
@@ -60,16 +60,16 @@ public class CustomPageNavigationService : PageNavigationService
     /// </summary>
     internal static bool HasNavigationPageParent(Page page, out NavigationPage navigationPage)
     {
-        if (((Element)page)?.Parent != null)
+        if (page?.Parent != null)
         {
-            if (((Element)page).Parent is NavigationPage navigationPage1)
+            if (page.Parent is NavigationPage parentNavigationPage)
             {
-                navigationPage = navigationPage1;
+                navigationPage = parentNavigationPage;
                 return true;
             }
-            if (((Element)page).Parent is TabbedPage && ((Element)page).Parent?.Parent is NavigationPage navigationPage3)
+            if (page.Parent is TabbedPage && page.Parent?.Parent is NavigationPage outerNavigationPage)
             {
-                navigationPage = navigationPage3;
+                navigationPage = outerNavigationPage;
                 return true;
             }
         }

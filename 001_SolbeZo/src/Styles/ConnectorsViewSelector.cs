@@ -31,7 +31,7 @@ namespace SolbeZo.Styles
             return item switch
             {
                 ConnectorEditorViewModel<Connector> model => model.Type == eNodeType.Source ? EditSourceConnector.Value : EditDestinationConnector.Value,
-                ConnectorEditorViewModel<VwConnector> source => source.Type == eNodeType.Source ? EditSourceConnector.Value : EditVwDestinationConnector.Value,
+                ConnectorEditorViewModel<VwConnector> model => model.Type == eNodeType.Source ? EditSourceConnector.Value : EditVwDestinationConnector.Value,
                 _ => throw new SwitchExpressionException(item)
             };
         }
