@@ -6,7 +6,7 @@ namespace SolbeZo.Shared
         /// True when both are null or the same instance, or they hold equal values for the same
         /// keys. Keys use dict2's comparer.
         /// </summary>
-        public static Boolean CompareX<TKey, TValue>(
+        public static Boolean HaveSameEntries<TKey, TValue>(
             Dictionary<TKey, TValue>? dict1,
             Dictionary<TKey, TValue>? dict2
         )
