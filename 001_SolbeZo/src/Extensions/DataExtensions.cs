@@ -31,7 +31,7 @@ internal static class DataExtensions
     /// <summary>
     /// Inverts the routing: pairs (1,5),(2,5),(3,7) as (output,input) yield (5,[1,2]) and (7,[3]).
     /// </summary>
-    public static IAsyncEnumerable<(int Input, int[] Outputs)> RoutingStateAE2(this RoutingPreset preset,
+    public static IAsyncEnumerable<(int Input, int[] Outputs)> RoutingStateByInputAE(this RoutingPreset preset,
         ICloudTable<InputOutputPair> ioPairs) =>
         preset.GetEnabledPairs(ioPairs)
             .GroupBy(x => x.Input)

@@ -34,7 +34,7 @@ internal partial class CloudService : ObservableObject, IConfigProvider, IErrorH
     private readonly ILogger<CloudService> _logger;
 
     private readonly IPlatformHelper platformHelper;
-    private readonly IOnlineResolver _onlineResolverResolver;
+    private readonly IOnlineResolver _onlineResolver;
 
     private readonly Prism.Ioc.IContainerProvider _container;
     internal readonly string dbVersionPrefix;
@@ -80,7 +80,7 @@ internal partial class CloudService : ObservableObject, IConfigProvider, IErrorH
         _loggerFactory = loggerFactory;
         _logger = _loggerFactory.CreateLogger<CloudService>();
         authenticate = authProvider;
-        _onlineResolverResolver = onlineResolver;
+        _onlineResolver = onlineResolver;
 
         authenticate.UserWereAuthorized += Auth_UserWereAuthorized;
         authenticate.UserWereAuthorizedBefore += Auth_UserWereAuthorizedBefore;
@@ -236,7 +236,7 @@ internal partial class CloudService : ObservableObject, IConfigProvider, IErrorH
             return (ICloudTable<T>)byType;
         }
         var table = CreateTable<T>(tableName, _container.IsRegistered<SetComplexId<T>>() ? _container.Resolve<SetComplexId<T>>() : null);
-        if (_onlineResolverResolver.IsOnline)
+        if (_onlineResolver.IsOnline)
         {
             table.Sync(CancellationToken.None, false).FireAndForgetOnNewThreadSafeAsync(this);
         }
@@ -280,7 +280,7 @@ internal partial class CloudService : ObservableObject, IConfigProvider, IErrorH
         try
         {
             IsSyncing = true;
-            if (DbMode == eDbMode.Online || _onlineResolverResolver.IsOnline)
+            if (DbMode == eDbMode.Online || _onlineResolver.IsOnline)
             {
                 await client.PushTablesAsync(cts);
             }

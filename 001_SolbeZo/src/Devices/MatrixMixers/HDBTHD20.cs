@@ -218,7 +218,7 @@ internal class HDBTHD20 : GenericHttpMatrixMixer
 			// A re-send happens only when the recorded table is under a minute old, not empty, and
 			// differs from what the device reports. Because it is a full table, comparing it to a
 			// parsed table that is missing outputs also counts as a mismatch.
-			if (DateTime.Now.Subtract(RouteDateTime).TotalMinutes < 1 && RoutingDictionary.Any() && !CompareDictionaries.CompareX(RoutingDictionary, routes))
+			if (DateTime.Now.Subtract(RouteDateTime).TotalMinutes < 1 && RoutingDictionary.Any() && !CompareDictionaries.HaveSameEntries(RoutingDictionary, routes))
 			{
 				// The re-send goes through Route, which records the table again; the original
 				// timestamp is kept, so re-sends stop a minute after the first send.

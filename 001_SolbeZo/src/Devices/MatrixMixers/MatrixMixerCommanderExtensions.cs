@@ -51,7 +51,7 @@ internal static class MatrixMixerCommanderExtensions
             yield break;
         }
         var requests = commander.RoutingWithArrayIsSupported
-            ? preset.RoutingStateAE2(ioPairs).RouteByArray(commander, type)
+            ? preset.RoutingStateByInputAE(ioPairs).RouteByArray(commander, type)
             : preset.RoutingStateAE(ioPairs).RouteOneByOne(commander, type);
         await foreach (var request in requests)
             yield return request;
