@@ -1,6 +1,6 @@
 // Stands in for one device of a video-wall cascade (BL4X4VW224K, BL9X9VW334K; 192.168.1.168:5000 in
 // the enum). The code holds no command set for these devices: its commander
-// (001_SolbeZo/src/Devices/VideoWall/CascadeCommander.cs) writes one plain text line per request, its
+// (SolbeZo/src/Devices/VideoWall/CascadeCommander.cs) writes one plain text line per request, its
 // kind and values, and this reads those lines, keeps what they set and answers "poll" with the lines
 // of its state.
 using System.Net;
