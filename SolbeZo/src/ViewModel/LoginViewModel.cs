@@ -107,7 +107,7 @@ public sealed partial class LoginViewModel : ViewModelBase
                 {
                     // Navigates only when a token came back; otherwise the user stays here to sign
                     // in interactively.
-                    await Navigate("__RemovePage/Devices");
+                    await Navigate(NavRoutes.DevicesFull);
                 }
 
             }
@@ -115,7 +115,7 @@ public sealed partial class LoginViewModel : ViewModelBase
             {
                 // When offline, only local-only mode goes on to Devices; other modes stay on this
                 // page.
-                await Navigate("__RemovePage/Devices");
+                await Navigate(NavRoutes.DevicesFull);
             }
         }
         finally

@@ -13,7 +13,7 @@ class WindowsFix : ViewModelBase
     internal async Task ResolveNextPage()
     {
         // Removes this page from the stack and moves on to Devices.
-        await Navigate("__RemovePage/Devices").ConfigureAwait(false);
+        await Navigate(NavRoutes.DevicesFull).ConfigureAwait(false);
     }
 
     public override string Id => nameof(WindowsFix);

@@ -372,7 +372,7 @@ namespace SolbeZo.Devices.AST
                 deviceAttribute.Port,
                 deviceAttribute.Username,
                 deviceAttribute.Password,
-                string.Empty, "#FF2080BF", 0, default, _loggerFactory)
+                string.Empty, Constants.ColorsBase.Default, 0, default, _loggerFactory)
             {
                 Number = Devices.Count()
             };
