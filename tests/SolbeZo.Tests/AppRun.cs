@@ -144,7 +144,8 @@ internal sealed class AppRun : IAsyncDisposable
     public static async Task Until(Func<bool> condition, int seconds = 30)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
+        // The condition reads the app's lists on the UI thread, where the app changes them.
+        while (!await OnUi(() => Task.FromResult(condition())).WaitAsync(TimeSpan.FromSeconds(seconds)))
         {
             if (DateTime.UtcNow > end) throw new TimeoutException();
             await Task.Delay(50);

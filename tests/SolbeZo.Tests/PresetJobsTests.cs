@@ -32,6 +32,8 @@ public class AstPresetJobsTests
         var devices = run.Resolve<IAvailableDevices>().Devices;
         await AppRun.Until(() => devices.Any(d => d.Id == row.Id));
         var device = devices.Single(d => d.Id == row.Id);
+        // The group's load adds its nodes off the UI thread; its page opens once both are in.
+        await AppRun.Until(() => ((SolbeZo.ViewModel.AST.AstMainViewModel)device).Model.Devices.Count == 2);
         await OnUi(() => ((AvailableDevicesViewModel)run.CurrentPage.BindingContext).SelectCommand.ExecuteAsync(device));
         await run.UntilPage("Device");
         await AppRun.Until(() => device.Sources.Value.Count == 1 && device.Destinations.Value.Count == 1);
@@ -134,6 +136,8 @@ public class DisplayJobsTests
         var rx = await run.Resolve<ICloudTable<Node>>().CreateItem(AstRig.Row(id, screen, "Screen"));
         await run.Resolve<ICloudTable<Group>>().CreateItem(new Group("Lab", "") { Id = id });
         var devices = run.Resolve<IAvailableDevices>().Devices;
+        // The group's load adds its node off the UI thread; its lists are first read once it is in.
+        await AppRun.Until(() => devices.Any(d => d.Id == id && ((SolbeZo.ViewModel.AST.AstMainViewModel)d).Model.Devices.Count == 1));
         await AppRun.Until(() => devices.Any(d => d.Id == id && d.Destinations.Value.Count == 1));
         // The group's routing page, and from its toolbar the settings.
         var device = devices.Single(d => d.Id == id);

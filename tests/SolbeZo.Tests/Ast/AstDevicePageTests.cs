@@ -300,11 +300,14 @@ public class AstDevicePageTests
     /// </summary>
     private static async Task StoreWall(AppRun run, IMainViewModel device, string name, int columns, int rows, int first = 0)
     {
+        // The screens' ids are read on the UI thread, before the stored wall joins the destinations there.
+        var screens = await OnUi(() => Task.FromResult(Enumerable.Range(first, columns * rows)
+            .Select(i => device.Destinations.Value.Single(d => d.Name == $"Cell {i}").Id).ToArray()));
         var wall = await run.Resolve<ICloudTable<Videowall>>().CreateItem(new Videowall { Id = Guid.NewGuid().ToString(), GroupId = device.Id, Name = name, HorCount = columns, VertCount = rows });
         for (int i = 0; i < columns * rows; i++)
             await run.Resolve<ICloudTable<NodeVideowallParameters>>().CreateItem(new NodeVideowallParameters(device.Id, wall.Id, i % columns, i / columns)
             {
-                Id = Guid.NewGuid().ToString(), DestinationId = device.Destinations.Value.Single(d => d.Name == $"Cell {first + i}").Id,
+                Id = Guid.NewGuid().ToString(), DestinationId = screens[i],
             });
     }
 
@@ -322,6 +325,8 @@ public class AstDevicePageTests
         var devices = run.Resolve<IAvailableDevices>().Devices;
         await AppRun.Until(() => devices.Any(d => d.Id == id));
         var device = devices.Single(d => d.Id == id);
+        // The group's load adds its nodes off the UI thread; its lists are first read once all are in.
+        await AppRun.Until(() => ((AstMainViewModel)device).Model.Devices.Count == members.Length);
         var streams = members.Where(m => m.Node.Role == AstRole.Tx).Select(m => m.Node.StreamIp).ToArray();
         await AppRun.Until(() => device.Sources.Value.Count + device.Destinations.Value.Count == members.Length
             && streams.All(ip => device.Sources.Value.OfType<AstSource>().Any(s => s.Model.StreamIp == ip)));
